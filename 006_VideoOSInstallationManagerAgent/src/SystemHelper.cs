@@ -1,0 +1,191 @@
+using System.Diagnostics;
+using System.Runtime.Versioning;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using Microsoft.Extensions.Logging;
+using Microsoft.Win32;
+using VideoOS.Installation.Manager.Agent.ProductDetails;
+using VideoOS.Installation.Manager.Core;
+using VideoOS.Installation.Manager.Core.CommonUtils;
+using VideoOS.Installation.Manager.Core.Oem;
+
+namespace VideoOS.Installation.Manager.Agent;
+
+public static class SystemHelper
+{
+    /// <summary>
+    /// A non-empty list makes GetSiteInfo report ExpectingReboot, whatever the installed products
+    /// are.
+    /// </summary>
+    internal static List<string> ExpectingRebootFiles = new List<string>();
+
+    /// <summary>
+    /// Returns true on the first reboot indicator found; the checks run from product-specific
+    /// rename operations to general Windows servicing markers.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+	public static bool IsPendingWindowsUpdate()
+	{
+		RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager");
+		if (rk != null)
+		{
+			string[] regArrayValue = rk.GetValue("PendingFileRenameOperations") as string[];
+			string[] regArrayValue2 = rk.GetValue("PendingFileRenameOperations2") as string[];
+			if (regArrayValue != null)
+			{
+				// Contains on a string array matches whole entries only, not substrings of a path.
+				if (regArrayValue.Contains("VideoOS") ||
+					regArrayValue.Contains(OemManager.BrandName) ||
+					regArrayValue.Contains(OemManager.CompanyName))
+				{
+					return true;
+				}
+			}
+
+			if (regArrayValue2 != null)
+            {
+                if (regArrayValue2.Contains("VideoOS") ||
+                    regArrayValue2.Contains(OemManager.BrandName) ||
+                    regArrayValue2.Contains(OemManager.CompanyName))
+                {
+                    return true;
+                }
+            }
+		}
+
+		rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Netlogon");
+		if (rk != null)
+		{
+			object regValue1 = rk.GetValue("JoinDomain");
+			object regValue2 = rk.GetValue("AvoidSpnSet");
+			if (regValue1 != null || regValue2 != null)
+			{
+				return true;
+			}
+		}
+
+		rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce");
+		if (rk != null)
+		{
+			if (rk.GetValue("DVDRebootSignal") != null)
+			{
+				return true;
+			}
+		}
+		rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Updates");
+		if (rk != null)
+		{
+			Object MyValue = rk.GetValue("UpdateExeVolatile");
+			// A value of "0" means no pending update, so only a non-zero value counts.
+			if (MyValue != null && MyValue.ToString() != "0")
+			{
+				return true;
+			}
+		}
+
+		rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Services\Pending");
+		if (rk != null)
+		{
+			if (rk.SubKeyCount > 0)
+			{
+				return true;
+			}
+		}
+
+		// These keys signal a pending reboot just by being present; their values are not read.
+		if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired") != null
+			|| Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\PostRebootReporting") != null
+			|| Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending") != null
+			|| Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootInProgress") != null
+			|| Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\PackagesPending") != null
+			|| Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\ServerManager\CurrentRebootAttempts") != null)
+		{
+			return true;
+		}
+
+		{
+			// Despite the variable names, the ComputerName key holds the name set for after reboot
+			// and ActiveComputerName holds the current one; a case-insensitive mismatch means a
+			// rename is waiting on a reboot.
+			RegistryKey activeCompNameKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\ComputerName\ComputerName");
+			RegistryKey pendingCompNameKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\ComputerName\ActiveComputerName");
+			if (activeCompNameKey != null && pendingCompNameKey != null)
+			{
+				object activeComputerName = activeCompNameKey.GetValue("ComputerName");
+				object pendingComputerName = pendingCompNameKey.GetValue("ComputerName");
+				if (activeComputerName != null && pendingComputerName != null &&
+				    !string.Equals(activeComputerName.ToString(), pendingComputerName.ToString(),
+					    StringComparison.InvariantCultureIgnoreCase))
+				{
+					return true;
+				}
+			}
+		}
+
+		return false;
+	}
+
+	/// <summary>
+	/// Hostname and IPs are always filled; HasInstalledComponents stays false and ProductComponents
+	/// unchanged when the product list is null or empty.
+	/// </summary>
+	[SupportedOSPlatform("windows")]
+	public static SiteInfoDTO GetSiteInfo (ProductAndPatchDetailsManager productsManager)
+	{
+		var hostName = NetworkHelper.MachineName; 
+		SiteInfoDTO siteInfo = new SiteInfoDTO
+		{
+			Hostname = hostName,
+			IpAddresses = NetworkHelper.ResolveHostnameToIP(NetworkHelper.MachineName)
+		};
+
+		if (ExpectingRebootFiles.Count > 0)
+		{
+			siteInfo.Status = HostStatus.ExpectingReboot;
+		}
+
+		List<ProductComponentDTO> installedProducts = productsManager.LoadInstalledProducts();
+		if (installedProducts == null || installedProducts.Count <= 0)
+		{
+			return siteInfo;
+		}
+		siteInfo.HasInstalledComponents = true;
+
+		foreach (var installedProduct in installedProducts)
+		{
+			siteInfo.ProductComponents.Add(installedProduct);
+		}
+
+		return siteInfo;
+	}
+
+	public static ProcessResult StartProcessAsCurrentUser(string processCommandLine, string arguments = null, string processWorkingDirectory = null, Process userProcess = null, ILogger<ProcessServices> logger = null)
+	{
+		ProcessServices processServices = new ProcessServices(logger);
+		var result = processServices.StartProcessAsCurrentUser(processCommandLine, arguments, processWorkingDirectory, userProcess);
+		return result;
+	}
+
+	/// <summary>
+	/// Grants read and execute only to files inside the packages folder; any other path is logged
+	/// and left unchanged.
+	/// </summary>
+	public static void ConfigureTaskFilePermissions(string packageFilePath, string packagesFolder, ILogger<ProcessServices> logger) 
+	{
+		var packageFullPath = Path.GetFullPath(packageFilePath);
+
+		// Validate that the file is located inside the configured packages folder to prevent traversal/injection
+		var packagesFolderFullPath = Path.GetFullPath(packagesFolder);
+		// The trailing separator stops a sibling folder such as "Packages2" from passing as inside
+		// "Packages", and full paths resolve ".." segments before the comparison.
+		var packagesFolderPrefix = Path.TrimEndingDirectorySeparator(packagesFolderFullPath) + Path.DirectorySeparatorChar;
+		if (!packageFullPath.StartsWith(packagesFolderPrefix, StringComparison.OrdinalIgnoreCase))
+		{
+			logger.LogDebug("File '{packageFullPath}' is not in the packages folder '{packagesFolderFullPath}'. Skipping setting permissions.", packageFullPath, packagesFolderFullPath);
+			return;
+		}
+
+		logger.LogDebug("Setting [Read & Execute] permissions for file '{file}'", packageFullPath);
+		WindowsSecurityHelper.SetAccessToFile(packageFullPath, FileSystemRights.ReadAndExecute, null);
+	}
+}

@@ -1,0 +1,6 @@
+namespace VideoOS.Installation.Manager.LocalService.SignalR
+{
+    public class SitesHub : Microsoft.AspNetCore.SignalR.Hub<ISitesHub>
+    {
+    }
+}

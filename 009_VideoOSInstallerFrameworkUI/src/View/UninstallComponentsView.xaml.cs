@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+
+namespace VideoOS.Installer.Framework.UI.View
+{
+    /// <summary>
+    /// Interaction logic for UninstallComponentsView.xaml
+    /// </summary>
+    public partial class UninstallComponentsView : UserControl
+    {
+        /// <summary>
+        /// Builds the control from its XAML; this class adds no behaviour of its own.
+        /// </summary>
+        public UninstallComponentsView()
+        {
+            InitializeComponent();
+        }
+    }
+}
