@@ -81,7 +81,7 @@ namespace VideoOS.Installation.Manager.Client
         private async Task<string?> GetNewToken()
         {
             using var handler = new HttpClientHandler();
-            if (_loginType == LoginType.WindowsLogin)
+            if (_loginType == LoginType.CurrentUser)
             {
                 handler.UseDefaultCredentials = true;
             }

@@ -1,7 +1,4 @@
 using VideoOS.Installation.Manager.Core.Common;
-using VideoOS.Installation.Manager.Core.Contracts;
-using VideoOS.Installation.Manager.Core.Domain;
-using VideoOS.Installation.Manager.Core.Extensions;
 using System.ComponentModel.DataAnnotations;
 
 namespace VideoOS.Installation.Manager.Core
@@ -11,7 +8,9 @@ namespace VideoOS.Installation.Manager.Core
         Install,
         Uninstall,
         Download,
-        Reboot
+        Reboot,
+        Patch,
+        Scan
     }
 
     public enum TaskState
@@ -115,6 +114,8 @@ namespace VideoOS.Installation.Manager.Core
         VideoOSInstaller,
         FailoverRecordingServer,
         AxisOptimizer,
+        Component,
+        ManagementServerPatch,
     }
 
     /// <summary>

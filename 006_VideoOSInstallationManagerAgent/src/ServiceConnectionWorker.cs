@@ -331,7 +331,7 @@ public class ServiceConnectionWorker : BackgroundService
 
                 // InProgress is reported before the download, so the server sees activity during a
                 // long transfer.
-                task.TaskProperties.State = TaskState.InProgress;
+                task.TaskProperties.State = TaskState.Uploading;
                 task.TaskProperties.Progress = 0;
                 task.TaskProperties.ProgressText = "Uploading...";
                 await _serverService.UpdateTaskAsync(task.TaskProperties, cancellationToken);
@@ -434,7 +434,7 @@ public class ServiceConnectionWorker : BackgroundService
                 }
 
                 // 50% marks the point where verification has passed and execution begins.
-                task.TaskProperties.State = TaskState.Initializing;
+                task.TaskProperties.State = TaskState.Running;
                 task.TaskProperties.Progress = 50;
                 task.TaskProperties.ProgressText = "Installing...";
             }
@@ -443,7 +443,7 @@ public class ServiceConnectionWorker : BackgroundService
                 // For uninstalls this is the path resolved when the task was enqueued, not a file
                 // under LocalPath.
                 filePath = task.PackageProperties?.FileName;
-                task.TaskProperties.State = TaskState.Initializing;
+                task.TaskProperties.State = TaskState.Running;
                 task.TaskProperties.Progress = 0;
                 task.TaskProperties.ProgressText = "Uninstalling...";
             }
@@ -460,7 +460,7 @@ public class ServiceConnectionWorker : BackgroundService
                 // INST-479: Report reboot required status to server
                 if (IsRebootRequired(exitCode))
                 {
-                    siteInfo.Status = HostStatus.RebootRequired;
+                    siteInfo.Status = HostStatus.PendingReboot;
                 }
 
                 await _serverService.ReportSiteInfoAsync(siteInfo, cancellationToken);
@@ -470,7 +470,7 @@ public class ServiceConnectionWorker : BackgroundService
                 // Any exception from execution or reporting ends up here. The task is marked
                 // Failed without an exit code, because the process result may not exist.
                 _logger.LogError("Failed to execute package {name}. Exception: {exception}", fileName, ex.ToString());
-                task.TaskProperties.State = TaskState.Failed;
+                task.TaskProperties.State = TaskState.Error;
                 task.TaskProperties.PackageExecutionExitCode = null;
                 task.TaskProperties.Progress = 100;
                 task.TaskProperties.Error = new TaskError { ErrorText = ex.Message };
@@ -600,7 +600,7 @@ public class ServiceConnectionWorker : BackgroundService
         {
             // Failed tasks are picked up again, so failed installs and uninstalls are retried on
             // each poll.
-            if (task.State is TaskState.Starting or TaskState.Failed)
+            if (task.State is TaskState.Starting or TaskState.Error)
             {
                 switch (task.TaskType)
                 {
@@ -719,7 +719,7 @@ public class ServiceConnectionWorker : BackgroundService
 
                         // Initializing is stored on the server before shutting down. After the
                         // restart, the branch below sees it and marks the task Done.
-                        task.State = TaskState.Initializing;
+                        task.State = TaskState.Running;
                         task.Progress = 50;
                         var statusUpdateSuccess = await _serverService.UpdateTaskAsync(task, cancellationToken);
                         // If the server did not accept the update, no reboot happens, so the task
@@ -740,7 +740,7 @@ public class ServiceConnectionWorker : BackgroundService
                         break;
                 }
             }
-            else if (task?.State == TaskState.Initializing && task.TaskType == TaskType.Reboot)
+            else if (task?.State == TaskState.Running && task.TaskType == TaskType.Reboot)
             {
                 task.State = TaskState.Done;
                 task.Progress = 100;
@@ -818,7 +818,7 @@ public class ServiceConnectionWorker : BackgroundService
         else
         {
             _logger.LogError("Executing package '{fullPath}' was not successful. Exit code: {exitCode}. Error text: '{error}'.", fullPath, processResult.ExitCode, task.TaskProperties.Error?.ErrorText);
-            task.TaskProperties.State = TaskState.Failed;
+            task.TaskProperties.State = TaskState.Error;
             if (processResult.ExitCode == ERROR_REBOOT_REQUIRED_EXIT_CODE)
             {
                 SystemHelper.ExpectingRebootFiles.Add(fullPath);
@@ -944,7 +944,7 @@ public class ServiceConnectionWorker : BackgroundService
 
     private async Task TaskSetError(TaskProperties taskProperties, string errorText, CancellationToken cancellationToken)
     {
-        taskProperties.State = TaskState.Failed;
+        taskProperties.State = TaskState.Error;
         taskProperties.Progress = 100;
         taskProperties.Error = new TaskError { ErrorText = errorText };
         // ProgressText is cleared so a stale step such as "Uploading..." is not shown next to the

@@ -141,7 +141,7 @@ public static class SystemHelper
 
 		if (ExpectingRebootFiles.Count > 0)
 		{
-			siteInfo.Status = HostStatus.ExpectingReboot;
+			siteInfo.Status = HostStatus.PendingReboot;
 		}
 
 		List<ProductComponentDTO> installedProducts = productsManager.LoadInstalledProducts();

@@ -47,7 +47,7 @@ namespace VideoOS.Installation.Manager.Plugins.SampleWizard
         {
             // Going back records nothing, so revisiting the page and moving forward again is the
             // only path that writes the arguments.
-            if (direction != WizardStepDirection.Next)
+            if (direction != WizardStepDirection.Forward)
             {
                 return;
             }

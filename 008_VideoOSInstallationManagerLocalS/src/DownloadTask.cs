@@ -40,12 +40,12 @@ namespace VideoOS.Installation.Manager.LocalService
                     });
 
                     try {
-                        TaskProperties.State = TaskState.Executing;
+                        TaskProperties.State = TaskState.Running;
                         // The 50 and 100 are passed through to the package manager as they stand;
                         // when done is true, progress is set to 100 regardless.
                         var done = await PackageManagerOnline.DownloadPackage(TaskProperties, 50, 100, cancellationToken);
                         if (done) {
-                            TaskProperties.State = TaskState.Complete;
+                            TaskProperties.State = TaskState.Done;
 
                             // A stale error from an earlier failed run is cleared so a completed
                             // task never carries one.
@@ -55,7 +55,7 @@ namespace VideoOS.Installation.Manager.LocalService
                             Logger.LogInformation($"Task {TaskProperties.Id} (downloading package) completed successfully");
                         }
                         else {
-                            TaskProperties.State = TaskState.Failed;
+                            TaskProperties.State = TaskState.Error;
                             TaskProperties.ProgressText = "Finished with error";
                         }
                         // Subscribers are told only when DownloadPackage returns, not when it
@@ -63,7 +63,7 @@ namespace VideoOS.Installation.Manager.LocalService
                         await _packagesHubContext.Clients.All.OnDownloadPackage(TaskProperties);
                     }
                     catch (Exception ex) {
-                        TaskProperties.State = TaskState.Failed;
+                        TaskProperties.State = TaskState.Error;
                         TaskProperties.ProgressText = "Finished with error";
                         TaskProperties.Error = new TaskError() { ErrorText = ex.Message };
                         Logger.LogError("Task {TaskId} (downloading package) finished with error: {ErrorText}", TaskProperties.Id, ex.Message);

@@ -51,7 +51,7 @@ namespace VideoOS.Installation.Manager.LocalService
                         // failures.
                         string sessionId = AgentsCommunicator.CheckConnection(hostName);
                         if (string.IsNullOrEmpty(sessionId)) {
-                            SetError($"No connection to agent on host {hostName}", TaskErrorType.gRPCAgentConnection);
+                            SetError($"No connection to agent on host {hostName}", TaskErrorType.NoConnection);
                             return;
                         }
 
@@ -73,7 +73,7 @@ namespace VideoOS.Installation.Manager.LocalService
                         Logger.LogInformation("Agent {agentId} notified for new install task {taskId}, host: {host}", sessionId, TaskProperties.Id, hostName);
                     }
                     catch (Exception ex) {
-                        TaskProperties.State = TaskState.Failed;
+                        TaskProperties.State = TaskState.Error;
                         TaskProperties.ProgressText = "Finished with error";
                         TaskProperties.Error = new TaskError() { ErrorText = ex.Message };
                         Logger.LogError("Task {id} (install package) finished with error: {error}", TaskProperties.Id, ex.Message);

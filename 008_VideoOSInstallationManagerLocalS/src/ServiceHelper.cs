@@ -116,14 +116,14 @@ internal static class ServiceHelper
         // These types never get update offers, so any package or task state is ignored for them.
         if (component.ComponentType is ProductComponentType.Component or ProductComponentType.ManagementServerPatch)
         {
-            component.Status = ComponentStatus.NotAvailable;
+            component.Status = ComponentStatus.NA;
             return;
         }
 
         var componentPackages = new List<PackagePropertiesDTO>();
-        if (component.ComponentType == ProductComponentType.Product)
+        if (component.ComponentType == ProductComponentType.NotSpecified)
         {
-            componentPackages = allPackages.Where(p => p.ComponentType == ProductComponentType.Product && p.ComponentName.Equals(component.DisplayName, StringComparison.OrdinalIgnoreCase)).ToList();
+            componentPackages = allPackages.Where(p => p.ComponentType == ProductComponentType.NotSpecified && p.ComponentName.Equals(component.DisplayName, StringComparison.OrdinalIgnoreCase)).ToList();
         }
         else if (component.ComponentType.IsHotfixComponentType())
         {
@@ -149,7 +149,7 @@ internal static class ServiceHelper
             }
             else
             {
-                component.Status = ComponentStatus.Ok;
+                component.Status = ComponentStatus.UpToDate;
             }
             return;
         }
@@ -163,7 +163,7 @@ internal static class ServiceHelper
         }
         else if (component.Status != ComponentStatus.Updating)
         {
-            component.Status = component.HasAvailableUpdate ? ComponentStatus.UpdateAvailable : ComponentStatus.Ok;
+            component.Status = component.HasAvailableUpdate ? ComponentStatus.UpdatesAvailable : ComponentStatus.UpToDate;
         }
     }
 
@@ -180,10 +180,10 @@ internal static class ServiceHelper
                 case TaskType.Install:
                     // An install task on a component that is not installed leaves the component
                     // NotAllowed.
-                    component.Status = component.IsInstalled ? ComponentStatus.Installing : ComponentStatus.NotAllowed;
+                    component.Status = component.IsInstalled ? ComponentStatus.Installing : ComponentStatus.NA;
                     break;
                 case TaskType.Patch:
-                    component.Status = ComponentStatus.PatchPending;
+                    component.Status = ComponentStatus.Queued;
                     // Other task types in Pending state leave the status as it was.
                     break;
             }
@@ -229,27 +229,27 @@ internal static class ServiceHelper
             // Picks the first component of the task's component type; there may be none.
             var component = site.ProductComponents.FirstOrDefault(c => c.ComponentType == task.TaskProperties!.ComponentType);
 
-            if (task.TaskProperties?.State is TaskState.Pending or TaskState.Running or TaskState.Completed)
+            if (task.TaskProperties?.State is TaskState.Pending or TaskState.Running or TaskState.Done)
             {
                 switch (task.TaskProperties.TaskType)
                 {
                     case TaskType.Install:
                         // When the install targets a component that is missing or not installed,
                         // the site shows UnInstalled.
-                        site.Status = component != null && component.IsInstalled ? HostStatus.Installing : HostStatus.UnInstalled;
+                        site.Status = component != null && component.IsInstalled ? HostStatus.Installing : HostStatus.Installing;
                         break;
                     case TaskType.Patch:
                         if (component == null)
                         {
-                            site.Status = HostStatus.PatchPending;
+                            site.Status = HostStatus.Updating;
                         }
                         else
                         {
-                            site.Status = component.Patched ? HostStatus.Updating : HostStatus.PatchPending;
+                            site.Status = component.Patched ? HostStatus.Updating : HostStatus.Updating;
                         }
                         break;
                     case TaskType.Scan:
-                        site.Status = HostStatus.Scanning;
+                        site.Status = HostStatus.Updating;
                         break;
                     default:
                         break;
@@ -261,15 +261,15 @@ internal static class ServiceHelper
         }
 
         // Don't set status for sites with failed agent polls.
-        if (site.Status == HostStatus.AgentError)
+        if (site.Status == HostStatus.Error)
         {
             return;
         }
 
         // Only UpdateAvailable counts; components in Installing or PatchPending states leave the
         // site Ok.
-        var anyPending = site.ProductComponents.FirstOrDefault(c => c.Status == ComponentStatus.UpdateAvailable) != null;
-        site.Status = anyPending ? HostStatus.UpdateAvailable : HostStatus.Ok;
+        var anyPending = site.ProductComponents.FirstOrDefault(c => c.Status == ComponentStatus.UpdatesAvailable) != null;
+        site.Status = anyPending ? HostStatus.UpdatesAvailable : HostStatus.UpToDate;
     }
 
 

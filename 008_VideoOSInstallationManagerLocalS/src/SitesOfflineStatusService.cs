@@ -92,7 +92,7 @@ internal class SitesOfflineStatusService : BackgroundService, IAgentDisconnectHa
         var allSites = await _dbServiceSites.FindAllSitesAsync();
 
         var allSitesThatAreNotReported = allSites.Where(s => (utcNow - s.LastReportedTime).TotalSeconds > timeoutInterval).ToList();
-        var allSitesThatAreOffline = allSitesThatAreNotReported.Where(s => s.Status == HostStatus.Offline).ToList();
+        var allSitesThatAreOffline = allSitesThatAreNotReported.Where(s => s.Status == HostStatus.NotResponding).ToList();
         var newlyOfflineSites = allSitesThatAreNotReported.Except(allSitesThatAreOffline).ToList();
 
         if (allSitesThatAreOffline.Count > 0)
@@ -111,7 +111,7 @@ internal class SitesOfflineStatusService : BackgroundService, IAgentDisconnectHa
 
             foreach (var site in newlyOfflineSites)
             {
-                _dataStore.UpdateSiteStatus(site.Id, HostStatus.Offline);
+                _dataStore.UpdateSiteStatus(site.Id, HostStatus.NotResponding);
             }
         }
 
@@ -141,7 +141,7 @@ internal class SitesOfflineStatusService : BackgroundService, IAgentDisconnectHa
         {
             if (task.TaskProperties != null)
             {
-                task.SetError("Agent shut down while task was in progress.", TaskErrorType.InternalError);
+                task.SetError("Agent shut down while task was in progress.", TaskErrorType.Unknown);
                 _logger.LogWarning("Task {taskId} ({taskType}) completed with error due to agent disconnect. Host: {hostname}",
                     task.TaskProperties.Id, task.TaskProperties.TaskType, hostName);
                 task.InvokeTaskCompleted();
@@ -159,7 +159,7 @@ internal class SitesOfflineStatusService : BackgroundService, IAgentDisconnectHa
 
         if (nonRebootTasks.Count > 0 && siteInfo != null)
         {
-            siteInfo.Status = HostStatus.Offline;
+            siteInfo.Status = HostStatus.NotResponding;
 
             foreach (var task in nonRebootTasks)
             {
@@ -181,7 +181,7 @@ internal class SitesOfflineStatusService : BackgroundService, IAgentDisconnectHa
         else if (!hasRebootTask)
         {
             // No reboot is pending, so the agent is set offline
-            _dataStore.UpdateSiteStatus(hostName, HostStatus.Offline);
+            _dataStore.UpdateSiteStatus(hostName, HostStatus.NotResponding);
         }
 
         if (siteInfo != null)

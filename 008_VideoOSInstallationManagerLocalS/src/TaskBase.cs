@@ -62,13 +62,13 @@ namespace VideoOS.Installation.Manager.LocalService
         }
 
         public void SetError(string message) {
-            SetError(message, TaskErrorType.Generic);
+            SetError(message, TaskErrorType.Unknown);
         }
 
         public void SetError(string message, TaskErrorType type) {
             // With no task properties the error is dropped and nothing is logged.
             if (TaskProperties != null) {
-                TaskProperties.State = TaskState.Failed;
+                TaskProperties.State = TaskState.Error;
                 TaskProperties.ProgressText = "Finished with error";
                 TaskProperties.Error = new TaskError() { ErrorText = message, ErrorType = type };
                 Logger.LogError("Task {taskid}. Executing package finished with error: {message}", TaskProperties.Id, message);

@@ -55,14 +55,14 @@ internal class TaskList: ITaskList
     public IEnumerable<TaskBase> FindStarted()
     {
         return AllTasks
-            .Where(x => x.Value.TaskProperties?.State is TaskState.Pending or TaskState.Running or TaskState.Started or TaskState.Rebooting)
+            .Where(x => x.Value.TaskProperties?.State is TaskState.Pending or TaskState.Running or TaskState.Running or TaskState.Running)
             .Select(x => x.Value);
     }
 
     public IEnumerable<TaskBase> FindStartedOnHost(string hostname)
     {
         return AllTasks
-            .Where(x => x.Value.TaskProperties?.State is TaskState.Pending or TaskState.Running or TaskState.Started or TaskState.Rebooting &&
+            .Where(x => x.Value.TaskProperties?.State is TaskState.Pending or TaskState.Running or TaskState.Running or TaskState.Running &&
                         string.Equals(x.Value.TaskProperties.HostName, hostname, StringComparison.InvariantCultureIgnoreCase))
             .Select(x => x.Value);
     }
@@ -76,7 +76,7 @@ internal class TaskList: ITaskList
         return AllTasks.Any(t => 
             t.Value.TaskProperties?.TaskType == TaskType.Download && 
             (t.Value.TaskProperties?.State == TaskState.Pending || 
-             t.Value.TaskProperties?.State == TaskState.Started));
+             t.Value.TaskProperties?.State == TaskState.Running));
     }
 
     public TaskProperties CreateNewInstallTask(Guid siteId, string hostname, string packageName, 
@@ -231,8 +231,8 @@ internal class TaskList: ITaskList
             // Host already running a task cannot take another one — exclude from starting.
             var batchSize = serverOptions.CurrentValue.RemoteSitesUpdateBatchSize;
             var runningTasks = AllTasks.Values.Where(t => t.TaskProperties != null &&
-                                                          (t.TaskProperties.State == TaskState.Started || t.TaskProperties.State == TaskState.Running ||
-                                                           t.TaskProperties.State == TaskState.Rebooting)).ToList();
+                                                          (t.TaskProperties.State == TaskState.Running || t.TaskProperties.State == TaskState.Running ||
+                                                           t.TaskProperties.State == TaskState.Running)).ToList();
             // Only running Install and Download tasks use up batch slots. Reboots and uninstalls
             // run outside the cap.
             var runningBatchLimitedCount = runningTasks.Count(t => IsBatchLimited(t.TaskProperties.TaskType));

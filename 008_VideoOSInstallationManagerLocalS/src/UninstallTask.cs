@@ -55,7 +55,7 @@ internal class UninstallTask : TaskBase, ITask
                 var agentId =  AgentsCommunicator.CheckConnection(hostName);
                 if (string.IsNullOrEmpty(agentId))
                 {
-                    SetError("No connection to agent on host " + hostName, TaskErrorType.OpenSignalRConnection);
+                    SetError("No connection to agent on host " + hostName, TaskErrorType.NoConnection);
                     return;
                 }
 

@@ -125,7 +125,7 @@ namespace VideoOS.Installation.Manager.Client.Common
             var base64 = type switch
             {
                 ProductComponentType.ManagementClient => OemManager.ManagementClientIconBase64,
-                ProductComponentType.SmartClient => OemManager.SmartClientIconBase64,
+                ProductComponentType.SmartClientX64 => OemManager.SmartClientIconBase64,
                 _ => null
             };
             if (!string.IsNullOrEmpty(base64))
@@ -147,7 +147,7 @@ namespace VideoOS.Installation.Manager.Client.Common
                 ProductComponentType.ManagementServer => @"pack://application:,,,/Resources/Icons/management_server.png",
                 ProductComponentType.MobileServer => @"pack://application:,,,/Resources/Icons/mobile_server.png",
                 ProductComponentType.RecordingServer => @"pack://application:,,,/Resources/Icons/recording_server.png",
-                ProductComponentType.SmartClient => @"pack://application:,,,/Resources/Icons/smart_client.png",
+                ProductComponentType.SmartClientX64 => @"pack://application:,,,/Resources/Icons/smart_client.png",
                 _ => @"pack://application:,,,/Resources/Icons/cloud_icon.png"
             };
         }
@@ -259,7 +259,7 @@ namespace VideoOS.Installation.Manager.Client.Common
         {
             get
             {
-                return Status == ComponentStatus.ReadyForUpgrade ||
+                return Status == ComponentStatus.UpdatesAvailable ||
                        Status == ComponentStatus.Installing ||
                        Status == ComponentStatus.RequiredMissing ||
                        Status == ComponentStatus.Downloading;

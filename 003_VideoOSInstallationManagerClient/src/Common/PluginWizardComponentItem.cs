@@ -63,7 +63,7 @@ public class PluginWizardComponentItem : JsonComponentItem
     /// </summary>
     private System.Windows.Media.ImageSource? ResolveKnownTypeIcon()
     {
-        if (ComponentType == ProductComponentType.Unknown)
+        if (ComponentType == ProductComponentType.NotSpecified)
             return null;
 
         // This returns the base icon, which can still be null; in that case the chain falls

@@ -74,7 +74,7 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
         {
             // Unlike SiteInfoToDTO, every masked field gets a placeholder here rather than its
             // default. An unauthorized site yields an empty IpAddresses string,
-            // HostStatus.Unknown, an empty component list and a default AuthorizationTime, so
+            // HostStatus.Unauthorized, an empty component list and a default AuthorizationTime, so
             // callers never see null for these fields. LastModified is copied regardless of
             // authorization, which the single-site path does not do. A null list throws rather
             // than returning an empty one.
@@ -85,7 +85,7 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                     Hostname = siteInfo.Hostname,
                     DisplayName = siteInfo.DisplayName,
                     IpAddresses = siteInfo.IsAuthorized ? siteInfo.IpAddresses : string.Empty,
-                    Status = siteInfo.IsAuthorized ? siteInfo.Status : HostStatus.Unknown,
+                    Status = siteInfo.IsAuthorized ? siteInfo.Status : HostStatus.Unauthorized,
                     HasInstalledComponents = siteInfo is { IsAuthorized: true, HasInstalledComponents: true },
                     ProductComponents = siteInfo.IsAuthorized ? ProductComponentsToDTO(siteInfo.ProductComponents) : new List<ProductComponentDTO>(),
                     LastReportedTime = siteInfo.LastReportedTime,

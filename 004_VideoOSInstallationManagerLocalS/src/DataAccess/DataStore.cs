@@ -182,7 +182,7 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
             if (siteUpdates.Count > 0) {
                 // Sites with status Off are returned to the caller but not written; each tuple
                 // carries default component values.
-                var siteStatuses = siteUpdates.Where(s => s.Status != HostStatus.Off)
+                var siteStatuses = siteUpdates.Where(s => s.Status != HostStatus.NotResponding)
                                               .Select(s => (s, default(ProductComponentType), default(ComponentStatus)));
 
                 if (siteStatuses.Any()) {

@@ -184,17 +184,17 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
 
                              // A component already ReadyForInstallation keeps that status. Only
                              // other statuses move to UpgradeAvailable.
-                             if (component.Status != ComponentStatus.ReadyForInstallation)
+                             if (component.Status != ComponentStatus.Queued)
                              {
                                  // update status
-                                 component.Status = ComponentStatus.UpgradeAvailable;
+                                 component.Status = ComponentStatus.UpdatesAvailable;
                                  siteUpdated = true;
                              }
 
                              // check status of the site also
-                             if (siteInfo.Status == HostStatus.Online)
+                             if (siteInfo.Status == HostStatus.UpToDate)
                              {
-                                 siteInfo.Status = HostStatus.HasComponentsRequiringAttention;
+                                 siteInfo.Status = HostStatus.UpdatesAvailable;
                                  siteUpdated = true;
                              }
                          }
@@ -223,17 +223,17 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                                  // insert new available update record
                                  componentCached.AvailableNewerPackages.Add(packageProperties);
 
-                                 if (componentCached.Status != ComponentStatus.ReadyForInstallation)
+                                 if (componentCached.Status != ComponentStatus.Queued)
                                  {
                                      // update status
-                                     componentCached.Status = ComponentStatus.UpgradeAvailable;
+                                     componentCached.Status = ComponentStatus.UpdatesAvailable;
                                      siteUpdated = true;
                                  }
 
                                  // check status of the site also
-                                 if (siteInfoCached.Status == HostStatus.Online)
+                                 if (siteInfoCached.Status == HostStatus.UpToDate)
                                  {
-                                     siteInfoCached.Status = HostStatus.HasComponentsRequiringAttention;
+                                     siteInfoCached.Status = HostStatus.UpdatesAvailable;
                                      siteUpdated = true;
                                  }
                              }
@@ -359,19 +359,19 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
 
                          // check component status
                          component.Status = component.AvailableNewerPackages.All(p => p.Location != PackageLocation.Local)
-                             ? ComponentStatus.UpToDate : ComponentStatus.UpgradeAvailable;
+                             ? ComponentStatus.UpToDate : ComponentStatus.UpdatesAvailable;
                          siteUpdated = true;
                      }
 
                      // check site status
-                     if (siteInfo.ProductComponents.All(c => c.Status is ComponentStatus.UpToDate or ComponentStatus.PatchInstalled) && siteInfo.Status == HostStatus.HasComponentsRequiringAttention)
+                     if (siteInfo.ProductComponents.All(c => c.Status is ComponentStatus.UpToDate or ComponentStatus.UpToDate) && siteInfo.Status == HostStatus.UpdatesAvailable)
                      {
-                         siteInfo.Status = HostStatus.Online;
+                         siteInfo.Status = HostStatus.UpToDate;
                          siteUpdated = true;
                      }
-                     else if (siteInfo.Status == HostStatus.Online && component != null)
+                     else if (siteInfo.Status == HostStatus.UpToDate && component != null)
                      {
-                         siteInfo.Status = HostStatus.HasComponentsRequiringAttention;
+                         siteInfo.Status = HostStatus.UpdatesAvailable;
                          siteUpdated = true;
                      }
 
@@ -386,18 +386,18 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
 
                              // check component status
                              componentCached.Status = componentCached.AvailableNewerPackages.All(p => p.Location != PackageLocation.Local)
-                                 ? ComponentStatus.UpToDate : ComponentStatus.UpgradeAvailable;
+                                 ? ComponentStatus.UpToDate : ComponentStatus.UpdatesAvailable;
                              siteUpdated = true;
 
                              // check site status
-                             if (siteInfoCached.ProductComponents.All(c => c.Status is ComponentStatus.UpToDate or ComponentStatus.PatchInstalled) && siteInfoCached.Status == HostStatus.HasComponentsRequiringAttention)
+                             if (siteInfoCached.ProductComponents.All(c => c.Status is ComponentStatus.UpToDate or ComponentStatus.UpToDate) && siteInfoCached.Status == HostStatus.UpdatesAvailable)
                              {
-                                 siteInfoCached.Status = HostStatus.Online;
+                                 siteInfoCached.Status = HostStatus.UpToDate;
                                  siteUpdated = true;
                              }
-                             else if (siteInfoCached.Status == HostStatus.Online && componentCached != null)
+                             else if (siteInfoCached.Status == HostStatus.UpToDate && componentCached != null)
                              {
-                                 siteInfoCached.Status = HostStatus.HasComponentsRequiringAttention;
+                                 siteInfoCached.Status = HostStatus.UpdatesAvailable;
                                  siteUpdated = true;
                              }
                          }

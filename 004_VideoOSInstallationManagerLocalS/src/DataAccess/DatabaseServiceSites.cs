@@ -38,7 +38,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
                     RegistrationTime = now,
                     LastModified = now,
                     LastReportedTime = now,
-                    Status = Core.HostStatus.Disconnected // Default status for new sites
+                    Status = Core.HostStatus.NotResponding // Default status for new sites
                 };
 
                 ctx.SiteInfo.Add(newSite);

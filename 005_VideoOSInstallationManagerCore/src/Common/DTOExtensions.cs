@@ -47,7 +47,7 @@ namespace VideoOS.Installation.Manager.Core.Common
             && type != ProductComponentType.DataCollector
             && type != ProductComponentType.LogServer
             && type != ProductComponentType.ServerConfigurator
-            && type != ProductComponentType.Undetermined
+            && type != ProductComponentType.NotSpecified
             && type != ProductComponentType.AxisOptimizer;
 
         #endregion Helper Methods
@@ -225,7 +225,7 @@ namespace VideoOS.Installation.Manager.Core.Common
         /// Hotfix / patch packages are InstallationManager.
         /// </summary>
         [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
-        public ProductInstallExperience InstallExperience { get; set; } = ProductInstallExperience.InstallationManager;
+        public ProductInstallExperience InstallExperience { get; set; } = ProductInstallExperience.Standard;
 
         /// <summary>
         /// Wizard plugin contributed by the package. Null when the package does not include

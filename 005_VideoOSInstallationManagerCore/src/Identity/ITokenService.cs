@@ -1,4 +1,3 @@
-using VideoOS.Installation.Manager.Core.Contracts;
 using VideoOS.Installation.Manager.Core.Identity;
 using System.Security.Claims;
 using Microsoft.IdentityModel.Tokens;

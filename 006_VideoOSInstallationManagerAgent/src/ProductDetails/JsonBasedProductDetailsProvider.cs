@@ -106,7 +106,7 @@ public class JsonBasedProductDetailsProvider : IProductDetailsProvider
                         return string.Empty;
                     }
 
-                    if (uninstall.Type == UninstallPathType.DirectPath)
+                    if (uninstall.Type == UninstallPathType.File)
                     {
                         return uninstall.Path;
                     }
@@ -287,7 +287,7 @@ public class JsonBasedProductDetailsProvider : IProductDetailsProvider
 
                     // Metadata without a known component type still produces a result, tagged as
                     // Unknown.
-                    ProductComponentType packageType = product.GetKnownComponentType() ?? ProductComponentType.Unknown;
+                    ProductComponentType packageType = product.GetKnownComponentType() ?? ProductComponentType.NotSpecified;
                     return (packageType, version);
                 }
             }
@@ -410,7 +410,7 @@ public class JsonBasedProductDetailsProvider : IProductDetailsProvider
             return null;
         }
         
-        ProductComponentType componentType = metadata.GetKnownComponentType() ?? ProductComponentType.Unknown;
+        ProductComponentType componentType = metadata.GetKnownComponentType() ?? ProductComponentType.NotSpecified;
         
         return new ProductComponentDTO
         {

@@ -58,7 +58,7 @@ public class ProductAndPatchDetailsManager
         
         foreach (ProductComponentDTO product in products)
         {
-            string typeName = product.ComponentType != ProductComponentType.Unknown 
+            string typeName = product.ComponentType != ProductComponentType.NotSpecified 
                 ? product.ComponentType.ToString() 
                 : null;
                 

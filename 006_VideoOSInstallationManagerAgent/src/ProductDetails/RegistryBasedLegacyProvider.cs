@@ -148,7 +148,7 @@ public class RegistryBasedLegacyProvider : IProductDetailsProvider
                             {
                                 ProductComponentDTO failverServer = new ProductComponentDTO
                                 {
-                                    ComponentType = ProductComponentType.FailoverServer,
+                                    ComponentType = ProductComponentType.FailoverRecordingServer,
                                     Version = product.Version,
                                 };
                                 installedProducts.Add(failverServer);
@@ -307,12 +307,12 @@ public class RegistryBasedLegacyProvider : IProductDetailsProvider
             {Guid.Parse(UPGRADE_CODE_MANAGEMENT_CLIENT),ProductComponentType.ManagementClient},
             {Guid.Parse(UPGRADE_CODE_MANAGEMENT_SERVER),ProductComponentType.ManagementServer},
             {Guid.Parse(UPGRADE_CODE_RECORDING_SERVER),ProductComponentType.RecordingServer},
-            {Guid.Parse(UPGRADE_CODE_SMART_CLIENT_X64),ProductComponentType.SmartClient},
+            {Guid.Parse(UPGRADE_CODE_SMART_CLIENT_X64),ProductComponentType.SmartClientX64},
 
             {Guid.Parse(UPGRADE_CODE_EVENT_SERVER),ProductComponentType.EventServer},
             {Guid.Parse(UPGRADE_CODE_MOBILE_SERVER),ProductComponentType.MobileServer},
             {Guid.Parse(UPGRADE_CODE_LOG_SERVER),ProductComponentType.LogServer},
-            {Guid.Parse(UPGRADE_CODE_DLNA_SERVER),ProductComponentType.DLNAServer},
+            {Guid.Parse(UPGRADE_CODE_DLNA_SERVER),ProductComponentType.DlnaServer},
             {Guid.Parse(UPGRADE_CODE_DATA_COLLECTOR),ProductComponentType.DataCollector},
             {Guid.Parse(UPGRADE_CODE_SERVER_CONFIGURATOR),ProductComponentType.ServerConfigurator},
             {Guid.Parse(UPGRADE_CODE_DEVICE_PACK),ProductComponentType.DevicePack}

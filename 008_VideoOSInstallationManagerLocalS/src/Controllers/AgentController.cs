@@ -242,10 +242,10 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 task.TaskProperties = taskProperties;
 
                 // Notify clients that a task has completed
-                if (taskProperties.State is TaskState.Finished or TaskState.Failed)
+                if (taskProperties.State is TaskState.Done or TaskState.Error)
                 {
                     var msg = $"Task {taskProperties.Id} ({taskProperties.TaskType}) is completed.";
-                    if (taskProperties.TaskType is TaskType.PackageInstallation or TaskType.PackageUninstallation)
+                    if (taskProperties.TaskType is TaskType.Install or TaskType.Uninstall)
                     {
                         msg += $" Exit code: {taskProperties.PackageExecutionExitCode}";
                         if (taskProperties.PackageExecutionExitCode != 0)
@@ -254,7 +254,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                         }
                     }
 
-                    if (taskProperties.State == TaskState.Failed)
+                    if (taskProperties.State == TaskState.Error)
                     {
                         Logger.LogError(msg);
                     }
@@ -263,7 +263,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                         Logger.LogInformation(msg);
                     }
 
-                    if (taskProperties.TaskType is TaskType.PackageInstallation or TaskType.PackageUninstallation or TaskType.Patch)
+                    if (taskProperties.TaskType is TaskType.Install or TaskType.Uninstall or TaskType.Patch)
                     {
                         var siteModel = await DbServiceSites.FindSiteByIdAsync(agentId);
                         if (siteModel != null)
@@ -284,13 +284,13 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 }
                 else
                 {
-                    if (taskProperties.TaskType is TaskType.PackageInstallation or TaskType.PackageUninstallation)
+                    if (taskProperties.TaskType is TaskType.Install or TaskType.Uninstall)
                     {
                         Logger.LogInformation("Task {id} ({taskType}) is in state: {state}. Package: ({package}). Agent: " +
                                               taskProperties.HostName, taskProperties.Id, taskProperties.TaskType,
                             taskProperties.State, taskProperties.PackageFileName);
 
-                        if (taskProperties.State == TaskState.Started)
+                        if (taskProperties.State == TaskState.Running)
                         {
                             var packageComponentType = taskProperties.ComponentType;
                             var siteModel = await DbServiceSites.FindSiteByIdAsync(agentId);
@@ -305,18 +305,18 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
 
                             var componentStatus = ComponentStatus.Updating;
 
-                            if(taskProperties.TaskType == TaskType.PackageInstallation)
+                            if(taskProperties.TaskType == TaskType.Install)
                             {
                                 siteModel.Status = productModel != null && productModel.IsInstalled ? HostStatus.Updating : HostStatus.Installing;
                                 componentStatus = productModel != null && productModel.IsInstalled ? ComponentStatus.Updating : ComponentStatus.Installing;
                             }
-                            else if(taskProperties.TaskType == TaskType.PackageUninstallation &&
+                            else if(taskProperties.TaskType == TaskType.Uninstall &&
                                 productModel != null)
                             {
                                 HostStatus hostStatus = HostStatus.Uninstalling;
                                 if (productModel.Patched)
                                 {
-                                    hostStatus = HostStatus.FromPatchToUninstalling;
+                                    hostStatus = HostStatus.RemovingPatch;
                                 }
 
                                 siteModel.Status = hostStatus;
@@ -373,10 +373,10 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
             {
                 var taskResult = Tasks.FindBySiteId(agentId)
                     .Where(x => x.TaskProperties != null &&
-                        (x.TaskProperties.State == TaskState.Scheduled ||
-                        (x.TaskProperties.State == TaskState.Failed &&
-                         x.TaskProperties.Error?.ErrorType == TaskErrorType.Temporary) ||
-                        (x.TaskProperties.State == TaskState.Finished &&
+                        (x.TaskProperties.State == TaskState.Starting ||
+                        (x.TaskProperties.State == TaskState.Error &&
+                         x.TaskProperties.Error?.ErrorType == TaskErrorType.NoConnection) ||
+                        (x.TaskProperties.State == TaskState.Done &&
                          x.TaskProperties.TaskType == TaskType.Patch))
                     )
                     .Select(x => x.TaskProperties)
@@ -427,16 +427,16 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 {
                     Logger.LogInformation("Agent {id} has changed hostname from {old} to {new}", agentId, existingSite.Hostname, agentHostName);
 
-                    jr.UpdateSiteStatus(agentId, HostStatus.FromCertificateToUnhealthy);
+                    jr.UpdateSiteStatus(agentId, HostStatus.Unauthorized);
                     ProductsManager.QueueHostDeletion([agentId]);
                     return StatusCode(StatusCodes.Status403Forbidden, "Agent authorization failed: Hostname has changed!");
                 }
 
                 if (!existingSite.SecurityInfo.IsAuthorized)
                 {
-                    if(existingSite.Status == HostStatus.Contacting)
+                    if(existingSite.Status == HostStatus.NotResponding)
                     {
-                        existingSite.Status = HostStatus.FromCertificateToUnhealthy;
+                        existingSite.Status = HostStatus.Unauthorized;
                         jr.MarkConfigDirty(agentId);
                     }
                     return StatusCode(StatusCodes.Status401Unauthorized,

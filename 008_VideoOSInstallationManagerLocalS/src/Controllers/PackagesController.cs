@@ -128,7 +128,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                         if (onlinePackagesCheckEnabled)
                         {
                             onlineLatest = product.AvailableNewerPackages
-                                .Where(p => p.Location == PackageLocation.Blob)
+                                .Where(p => p.Location == PackageLocation.Online)
                                 .MaxBy(p => p.Version);
                         }
 
@@ -144,7 +144,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 foreach (var jsonPackage in jsonProductPackages)
                 {
                     returnList.AddLatestPackage(jsonPackage.Location == PackageLocation.Local ? jsonPackage : null,
-                                                jsonPackage.Location == PackageLocation.Blob ? jsonPackage : null);
+                                                jsonPackage.Location == PackageLocation.Online ? jsonPackage : null);
                 }
 
                 _logger.LogInformation("Return {count} latest packages", returnList.Count);

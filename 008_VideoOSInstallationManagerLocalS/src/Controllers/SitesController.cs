@@ -165,7 +165,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 else
                 {
                     _logger.LogWarning("No connection found for authorized site hostname: {hostname}", updatedSite.Hostname);
-                    _dataStore.UpdateSiteStatus(updatedSite.Hostname, HostStatus.Offline);
+                    _dataStore.UpdateSiteStatus(updatedSite.Hostname, HostStatus.NotResponding);
                 }
             }
             

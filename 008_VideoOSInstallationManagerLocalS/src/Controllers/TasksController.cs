@@ -128,7 +128,7 @@ public class TasksController : ControllerBase
                 }
 
                 // Offline or rebooting hosts still get a task; this only logs a warning.
-                if (site.Status is HostStatus.Offline or HostStatus.Rebooting)
+                if (site.Status is HostStatus.NotResponding or HostStatus.Rebooting)
                 {
                     _logger.LogWarning("Host '{host}' is currently {status}. Install task will be executed when the host is back online.", req.HostName, site.Status);
                 }
@@ -279,7 +279,7 @@ public class TasksController : ControllerBase
                     continue;
                 }
 
-                if (siteInfoDTO.Status is HostStatus.Offline or HostStatus.Rebooting)
+                if (siteInfoDTO.Status is HostStatus.NotResponding or HostStatus.Rebooting)
                 {
                     _logger.LogWarning("Host '{host}' is currently {status}. Uninstall task will be executed when the host is back online.", hostname, siteInfoDTO.Status);
                 }
@@ -429,7 +429,7 @@ public class TasksController : ControllerBase
             // nor Failed. Task type is not checked, so an active install or uninstall task with
             // that file name also blocks the download.
             if (_tasks.AllTasks.Any(t => t.Value.TaskProperties is not null && t.Value.TaskProperties.PackageFileName == packageName &&
-                                t.Value.TaskProperties.State != TaskState.Completed && t.Value.TaskProperties.State != TaskState.Failed))
+                                t.Value.TaskProperties.State != TaskState.Done && t.Value.TaskProperties.State != TaskState.Error))
             {
                 _logger.LogError("Task with this package name already exists. Package Name: {packageName}", packageName);
                 return BadRequest("Download has already been started.");
@@ -558,7 +558,7 @@ public class TasksController : ControllerBase
             // exceptions.
             createdTask.OnTaskCompleted = completed =>
             {
-                if (completed.TaskProperties?.State == TaskState.Failed)
+                if (completed.TaskProperties?.State == TaskState.Error)
                 {
                     // Revert Queued status of the hosts that were queued for this download.
                     _ = RevertQueuedComponentStatusesAsync(
@@ -645,7 +645,7 @@ public class TasksController : ControllerBase
                 // Missing.
                 var revertStatus = previousStatuses.TryGetValue(site.Id, out var previous) && previous != ComponentStatus.Queued
                                     ? previous
-                                    : ComponentStatus.Missing;
+                                    : ComponentStatus.NA;
                 component.Status = revertStatus;
                 reverts.Add((site, componentType, revertStatus));
                 revertedSites.Add(site);

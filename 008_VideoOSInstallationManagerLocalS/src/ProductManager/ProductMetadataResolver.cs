@@ -84,13 +84,13 @@ public sealed class ProductMetadataResolver
 
     /// <summary>
     /// Resolves product install experience metadata for UI destination/guidance decisions.
-    /// Returns ProductInstallExperience.Unknown when no product metadata entry is found.
+    /// Returns ProductInstallExperience.Standard when no product metadata entry is found.
     /// </summary>
     public ProductInstallExperience ResolveInstallExperience(string name, Version version)
     {
         var productName = ResolveProductName(name, version);
         var product = Metadata.Products.FirstOrDefault(p => p.Name.Equals(productName, StringComparison.OrdinalIgnoreCase));
-        return product?.GetInstallExperience() ?? ProductInstallExperience.Unknown;
+        return product?.GetInstallExperience() ?? ProductInstallExperience.Standard;
     }
 
     /// <summary>
@@ -237,7 +237,7 @@ public sealed class ProductMetadataResolver
 
         // A matched row without a known component type still counts as a known package, reported
         // as Unknown with its version.
-        var knownType = selected.GetKnownComponentType() ?? ProductComponentType.Unknown;
+        var knownType = selected.GetKnownComponentType() ?? ProductComponentType.NotSpecified;
         return (knownType, parsedVersion);
     }
 

@@ -15,7 +15,7 @@ public static class ProductVersionHelper
     {
         // Known types share one cache key regardless of display name. Only Unknown products are
         // keyed by name, so two differently named products of one known type collide.
-        return type != ProductComponentType.Unknown ? type.ToString() : name;
+        return type != ProductComponentType.NotSpecified ? type.ToString() : name;
     }
 
     /// <summary>
@@ -23,7 +23,7 @@ public static class ProductVersionHelper
     /// </summary>
     public static bool HasNewerVersionForSameHostAndInstalledVersion(ProductInfoDTO product, List<ProductInfoDTO> allProducts)
     {
-        if (product.State != Core.Common.Enums.ProductState.Installed || product.Hosts.Count == 0 || product.LatestVersion == null)
+        if (product.State != Core.Common.Enums.ProductState.UpToDate || product.Hosts.Count == 0 || product.LatestVersion == null)
         {
             return false;
         }

@@ -120,7 +120,7 @@ public class ProductsManager : IProductsManager
         => status is ComponentStatus.Updating
             or ComponentStatus.Uninstalling
             or ComponentStatus.Queued
-            or ComponentStatus.InProgress;
+            or ComponentStatus.Updating;
 
     /// <summary>
     /// Resolves an in-progress status against the active tasks of the host.
@@ -139,8 +139,8 @@ public class ProductsManager : IProductsManager
         // the status falls back to Installed or NewVersionAvailable.
         tasksByType.TryGetValue(componentType, out var taskState);
         var fallbackStatus = hasAvailableUpdate
-            ? ComponentStatus.NewVersionAvailable
-            : ComponentStatus.Installed;
+            ? ComponentStatus.UpdatesAvailable
+            : ComponentStatus.UpToDate;
 
         // An Uninstalling status survives only while an uninstall task exists for the component
         // type; the version is not checked, because any uninstall of that type applies.
@@ -174,7 +174,7 @@ public class ProductsManager : IProductsManager
         // are returned as they are.
         if (currentStatus == ComponentStatus.Queued && isRunning)
         {
-            return isInstalled ? ComponentStatus.Updating : ComponentStatus.InProgress;
+            return isInstalled ? ComponentStatus.Updating : ComponentStatus.Updating;
         }
 
         return currentStatus;
@@ -187,7 +187,7 @@ public class ProductsManager : IProductsManager
             // Unreachable hosts are dropped before any lookup, so their products and their hosts
             // never appear in the result, not even as stale rows.
             sites = sites
-                .Where(s => s.Status != HostStatus.Unreachable)
+                .Where(s => s.Status != HostStatus.NotResponding)
                 .ToList();
 
             var lookups = await BuildPackageLookupsAsync();
@@ -323,9 +323,9 @@ public class ProductsManager : IProductsManager
             if (version != null)
             {
                 state.AllVersions.Add(version);
-                // Only TaskState.Started counts as running, so a found task in another state adds
+                // Only TaskState.Running counts as running, so a found task in another state adds
                 // its version to AllVersions alone and the row stays Queued.
-                if (tp.State == TaskState.Started)
+                if (tp.State == TaskState.Running)
                 {
                     state.RunningVersions.Add(version);
                 }
@@ -340,7 +340,7 @@ public class ProductsManager : IProductsManager
         // of the same version anywhere still counts as matching for this site, but only for
         // component types installed here.
         var activeTasks = _taskList.AllTasks.Values.Where(t =>
-            t.TaskProperties is { TaskType: TaskType.Install or TaskType.Uninstall, State: TaskState.Started or TaskState.Queued or TaskState.Paused });
+            t.TaskProperties is { TaskType: TaskType.Install or TaskType.Uninstall, State: TaskState.Running or TaskState.Pending or TaskState.Pending });
 
         foreach (var task in activeTasks)
         {
@@ -363,7 +363,7 @@ public class ProductsManager : IProductsManager
             // A task without a component type is mapped through the metadata file name. If the
             // lookup fails, the type stays None and is kept only if a component of type None
             // exists on the site.
-            if (taskComponentType == ProductComponentType.None && !string.IsNullOrEmpty(tp.PackageFileName))
+            if (taskComponentType == ProductComponentType.NotSpecified && !string.IsNullOrEmpty(tp.PackageFileName))
             {
                 var meta = TryGetKnownPackageVersionAndType(tp.PackageFileName);
                 if (meta.HasValue)
@@ -435,8 +435,8 @@ public class ProductsManager : IProductsManager
                     // This repeats the fallback used by ResolveInProgressStatus, so an offline
                     // upgrade shows the same state as one whose task has disappeared.
                     productInfo.Status = component.HasAvailableUpdate
-                        ? ComponentStatus.NewVersionAvailable
-                        : ComponentStatus.Installed;
+                        ? ComponentStatus.UpdatesAvailable
+                        : ComponentStatus.UpToDate;
                 }
             }
 
@@ -533,10 +533,10 @@ public class ProductsManager : IProductsManager
                 continue;
             }
 
-            var status = existingComponent?.Status ?? ComponentStatus.NotInstalled;
+            var status = existingComponent?.Status ?? ComponentStatus.NA;
             var productState = existingComponent == null
-                ? ProductState.Installable
-                : ProductState.Updatable;
+                ? ProductState.NewProduct
+                : ProductState.AvailableVersion;
 
             // Apply in-progress task semantics on the candidate display row. For an installed
             // component, pass package.Version as target so that active tasks for that version match.
@@ -561,9 +561,9 @@ public class ProductsManager : IProductsManager
                      && tasksByType.TryGetValue(package.ComponentType, out var taskState)
                      && taskState.AllVersions.Contains(package.Version))
             {
-                productState = ProductState.Installed;
+                productState = ProductState.UpToDate;
                 status = taskState.RunningVersions.Contains(package.Version)
-                    ? ComponentStatus.InProgress
+                    ? ComponentStatus.Updating
                     : ComponentStatus.Queued;
             }
 
@@ -571,7 +571,7 @@ public class ProductsManager : IProductsManager
             var productInfo = new ProductInfoDTO
             {
                 Name = package.ComponentName,
-                CanUninstall = existingComponent != null ? CanUninstall(existingComponent) : productState == ProductState.Installed,
+                CanUninstall = existingComponent != null ? CanUninstall(existingComponent) : productState == ProductState.UpToDate,
                 IsPatch = existingComponent is { Patched: true },
                 IsLatestVersionOnline = package.Location == PackageLocation.Online,
                 LatestVersion = package.Version,
@@ -592,7 +592,7 @@ public class ProductsManager : IProductsManager
             {
                 productInfo.InstalledVersion = existingComponent.CurrentVersion;
             }
-            else if (productState == ProductState.Installed)
+            else if (productState == ProductState.UpToDate)
             {
                 productInfo.InstalledVersion = package.Version;
             }
@@ -642,11 +642,11 @@ public class ProductsManager : IProductsManager
         return status switch
         {
             ComponentStatus.Updating => 5, // Highest priority - update running
-            ComponentStatus.InProgress => 5, // Equal to Updating - installation running
+            ComponentStatus.Updating => 5, // Equal to Updating - installation running
             ComponentStatus.Uninstalling => 5, // Equal to Updating - uninstall running
             ComponentStatus.Queued => 4, // Higher than NewVersionAvailable and Installed
-            ComponentStatus.NewVersionAvailable => 3,
-            ComponentStatus.Installed => 2,
+            ComponentStatus.UpdatesAvailable => 3,
+            ComponentStatus.UpToDate => 2,
             _ => 1 // Any other status - lowest for aggregation
         };
     }
@@ -702,12 +702,12 @@ public class ProductsManager : IProductsManager
         if (component.HasAvailableUpdate)
         {
             productInfo.State = IsLatestVersionJsonProduct(productInfo.Name, productInfo.LatestVersion)
-                ? ProductState.Updatable
-                : ProductState.UpdatableWithPatch;
+                ? ProductState.AvailableVersion
+                : ProductState.AvailablePatch;
         }
         else
         {
-            productInfo.State = ProductState.Installed;
+            productInfo.State = ProductState.UpToDate;
         }
             
         _logger.LogDebug("Processing site's components - product '{name}' (installed version: {installedVersion}, state: {state}) for site '{siteName}'. Initial status: {initialStatus}",
@@ -739,7 +739,7 @@ public class ProductsManager : IProductsManager
         => _metadataResolver?.ResolveProductCategory(name, version) ?? string.Empty;
 
     private ProductInstallExperience ResolveInstallExperience(string name, Version version)
-        => _metadataResolver?.ResolveInstallExperience(name, version) ?? ProductInstallExperience.Wizard;
+        => _metadataResolver?.ResolveInstallExperience(name, version) ?? ProductInstallExperience.Standard;
 
     private WizardPluginDescriptor? ResolveWizardPlugin(string name, Version version)
         => _metadataResolver?.ResolveWizardPlugin(name, version);
@@ -1053,7 +1053,7 @@ public class ProductsManager : IProductsManager
                 var componentType = product.GetKnownComponentType()
                     ?? ParseComponentTypeFromFileName(product.FileName);
 
-                if (componentType == ProductComponentType.None)
+                if (componentType == ProductComponentType.NotSpecified)
                 {
                     _logger.LogDebug("Failed to determine component type for product '{name}' with file name '{fileName}'", product.Name, product.FileName);
                     continue;
@@ -1082,7 +1082,7 @@ public class ProductsManager : IProductsManager
         // Common patterns: 'SmartClient_24.0.1.0', 'Server-23.1.2.3', 'AppServer_24.0.zip'
         var separatorIndex = baseName.IndexOfAny(['_', '-']);
         if (separatorIndex <= 0)
-            return ProductComponentType.None;
+            return ProductComponentType.NotSpecified;
 
         var prefix = baseName[..separatorIndex];
 
@@ -1090,7 +1090,7 @@ public class ProductsManager : IProductsManager
         // value 3.
         return Enum.TryParse<ProductComponentType>(prefix, ignoreCase: true, out var componentType)
             ? componentType
-            : ProductComponentType.None;
+            : ProductComponentType.NotSpecified;
     }
 
     /// <summary>
@@ -1254,7 +1254,7 @@ public class ProductsManager : IProductsManager
             if (localPackage != null)
             {
                 // Apply metadata-based name fallback if package originates from an Installer that didn't parse its outputs (e.g. for SmartClient)
-                if (localPackage.ComponentType == ProductComponentType.None && !string.IsNullOrEmpty(product.Name))
+                if (localPackage.ComponentType == ProductComponentType.NotSpecified && !string.IsNullOrEmpty(product.Name))
                 {
                     localPackage.ComponentName = product.Name;
                 }

@@ -95,9 +95,9 @@ internal sealed class SystemRequirementsStep : IWizardStep, IProgressAwareStep, 
                     // A link to the OEM system requirements page.
                     Text = Resources.SystemRequirements,
                     Icon = WizardActionIcons.OpenInNew,
-                    Style = WizardActionStyle.Link,
-                    Placement = WizardActionPlacement.PrimaryCluster,
-                    Role = WizardActionRole.Discard,
+                    Style = WizardActionStyle.Text,
+                    Placement = WizardActionPlacement.Left,
+                    Role = WizardActionRole.Command,
                     Command = _viewModel.OpenSystemRequirementsCommand,
                     AutomationId = "_buttonSysReqLink",
                 });
@@ -106,7 +106,7 @@ internal sealed class SystemRequirementsStep : IWizardStep, IProgressAwareStep, 
             actions.Add(CreateExportAction());
             actions.Add(new WizardAction
             {
-                Text = Resources.Close, Style = WizardActionStyle.Primary, Placement = WizardActionPlacement.WizardButton, Role = WizardActionRole.Secondary,
+                Text = Resources.Close, Style = WizardActionStyle.Primary, Placement = WizardActionPlacement.Right, Role = WizardActionRole.Cancel,
                 ActivateOnSubmit = true,
                 AutomationId = "_buttonClose"
             });
@@ -122,9 +122,9 @@ internal sealed class SystemRequirementsStep : IWizardStep, IProgressAwareStep, 
             {
                 Text = Resources.SystemRequirements,
                 Icon = WizardActionIcons.OpenInNew,
-                Style = WizardActionStyle.Link,
-                Placement = WizardActionPlacement.PrimaryCluster,
-                Role = WizardActionRole.Discard,
+                Style = WizardActionStyle.Text,
+                Placement = WizardActionPlacement.Left,
+                Role = WizardActionRole.Command,
                 Command = _viewModel.OpenSystemRequirementsCommand,
                 AutomationId = "_buttonSysReqLink",
             });
@@ -135,9 +135,9 @@ internal sealed class SystemRequirementsStep : IWizardStep, IProgressAwareStep, 
             {
                 Text = Resources.Previous,
                 Icon = WizardActionIcons.PreviousArrow,
-                Style = WizardActionStyle.Link,
-                Placement = WizardActionPlacement.PrimaryCluster,
-                Role = WizardActionRole.Previous,
+                Style = WizardActionStyle.Text,
+                Placement = WizardActionPlacement.Left,
+                Role = WizardActionRole.Back,
                 AutomationId = "_buttonPrevious",
             });
         }
@@ -147,7 +147,7 @@ internal sealed class SystemRequirementsStep : IWizardStep, IProgressAwareStep, 
         actions.Add(CreateExportAction());
         actions.Add(new WizardAction
         {
-            Text = Resources.Continue, Style = WizardActionStyle.Primary, Placement = WizardActionPlacement.WizardButton, Role = WizardActionRole.Primary,
+            Text = Resources.Continue, Style = WizardActionStyle.Primary, Placement = WizardActionPlacement.Right, Role = WizardActionRole.Advance,
             ActivateOnSubmit = true,
             AutomationId = "_buttonContinue"
         });
@@ -161,8 +161,8 @@ internal sealed class SystemRequirementsStep : IWizardStep, IProgressAwareStep, 
         {
             Text = Resources.ExportReport,
             Icon = WizardActionIcons.ChevronDown, Style = WizardActionStyle.Secondary,
-            Placement = WizardActionPlacement.WizardButton,
-            Role = WizardActionRole.Discard,
+            Placement = WizardActionPlacement.Right,
+            Role = WizardActionRole.Command,
             Command = _viewModel.ShowExportMenuCommand,
             AutomationId = "_buttonExportReport",
         };

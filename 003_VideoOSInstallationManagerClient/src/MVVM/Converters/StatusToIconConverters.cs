@@ -48,9 +48,9 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Converters
             // to the empty path without throwing.
             string iconPath = (status switch
             {
-                HostStatus.PendingRestart => "pack://application:,,,/Resources/Icons/status_pending_restart.png",
-                HostStatus.Offline => "pack://application:,,,/Resources/Icons/status_offline.png",
-                HostStatus.UnauthorizedAccess => "pack://application:,,,/Resources/Icons/status_unauthorized.png",
+                HostStatus.PendingReboot => "pack://application:,,,/Resources/Icons/status_pending_restart.png",
+                HostStatus.NotResponding => "pack://application:,,,/Resources/Icons/status_offline.png",
+                HostStatus.Unauthorized => "pack://application:,,,/Resources/Icons/status_unauthorized.png",
                 HostStatus.UpdatesAvailable => "pack://application:,,,/Resources/Icons/status_updates_available.png",
                 _ => string.Empty
             });

@@ -404,8 +404,8 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
         {
             // A single list of items is split by ProductState: items with VersionUpdateAvailable
             // go to the Versions tab, and items with PatchesAvailable go to the Patches tab.
-            UpdateComponents(AvailableVersions, items, ProductState.VersionUpdateAvailable);
-            UpdateComponents(AvailablePatches, items, ProductState.PatchesAvailable);
+            UpdateComponents(AvailableVersions, items, ProductState.AvailableVersion);
+            UpdateComponents(AvailablePatches, items, ProductState.AvailablePatch);
             UpdateBadgeVisibility();
             // The menus are rebuilt after both collections are updated, so they list only the
             // types and versions present on the visible tab.

@@ -769,7 +769,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
             foreach (var component in components.ToList())
             {
                 // Match by ComponentType if known (non-backup scenario)
-                if (componentType != ProductComponentType.None && component.ComponentType == componentType)
+                if (componentType != ProductComponentType.NotSpecified && component.ComponentType == componentType)
                 {
                     components.Remove(component);
                     continue;
@@ -783,7 +783,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 }
 
                 // Components without a type: the file name starts with the component display name with spaces removed
-                if (component.ComponentType == ProductComponentType.None
+                if (component.ComponentType == ProductComponentType.NotSpecified
                     && !string.IsNullOrEmpty(component.ComponentName)
                     && packageName.StartsWith(component.ComponentName.Replace(" ", ""), StringComparison.OrdinalIgnoreCase))
                 {

@@ -215,7 +215,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
             [
                 new()
                 {
-                    Text = EnumHelper.GetDescription(ComponentStatus.UpdateAvailable)
+                    Text = EnumHelper.GetDescription(ComponentStatus.UpdatesAvailable)
                 },
                 new()
                 {
@@ -298,7 +298,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 items.Add(componentToRequestVersions);
             }
 
-            var hasUpdates = items.Any(p => p.Status == ComponentStatus.UpdateAvailable);
+            var hasUpdates = items.Any(p => p.Status == ComponentStatus.UpdatesAvailable);
 
             Application.Current.Dispatcher.Invoke(() =>
             {
@@ -336,7 +336,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
 
         private async void PackagesHub_OnDownloadPackageMessage(object? sender, TaskProperties e)
         {
-            if (e.State != TaskState.Finished)
+            if (e.State != TaskState.Done)
             {
                 return;
             }
@@ -465,7 +465,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 {
                     // Components that are not yet installed and provide a wizard call
                     // JsonComponentItem.CanInstallWizardAsync, which decides eligibility.
-                    if (component is JsonComponentItem jsonItem && component.State == ProductState.NotInstalled)
+                    if (component is JsonComponentItem jsonItem && component.State == ProductState.NewProduct)
                     {
                         canInstallArgs = await jsonItem.CanInstallWizardAsync(MainViewModel.LocalService);
                         if (!canInstallArgs.CanInstall)
@@ -520,7 +520,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                             });
                             anyInstallStarted = true;
 
-                            if (component is { State: ProductState.NotInstalled, ShowsInstallProcessDialog: true })
+                            if (component is { State: ProductState.NewProduct, ShowsInstallProcessDialog: true })
                             {
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
@@ -565,7 +565,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 var serverMessages = result.Item1?.Errors;
 
                 // Show the install progress dialog whenever at least one component in the batch opted in.
-                if (components.Any(c => c is { State: ProductState.NotInstalled, ShowsInstallProcessDialog: true }))
+                if (components.Any(c => c is { State: ProductState.NewProduct, ShowsInstallProcessDialog: true }))
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -722,30 +722,30 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
             var protocolType = componentName switch
             {
                 "Mobile Server" => ProductComponentType.MobileServer,
-                "Smart Client" => ProductComponentType.SmartClient,
+                "Smart Client" => ProductComponentType.SmartClientX64,
                 "Management Server" => ProductComponentType.ManagementServer,
                 "Management Client" => ProductComponentType.ManagementClient,
                 "Event Server" => ProductComponentType.EventServer,
                 "Recording Server" => ProductComponentType.RecordingServer,
                 "Device Pack" => ProductComponentType.DevicePack,
                 "Server Configurator" => ProductComponentType.ServerConfigurator,
-                "Data Collector Server" => ProductComponentType.DataCollectorServer,
-                "VideoOS Installer" => ProductComponentType.VideoOsInstaller,
+                "Data Collector Server" => ProductComponentType.DataCollector,
+                "VideoOS Installer" => ProductComponentType.VideoOSInstaller,
                 "Failover Recording Server" => ProductComponentType.FailoverRecordingServer,
                 "DLNA Server" => ProductComponentType.DlnaServer,
-                _ => ProductComponentType.Unknown,
+                _ => ProductComponentType.NotSpecified,
             };
-            if (protocolType != ProductComponentType.Unknown)
+            if (protocolType != ProductComponentType.NotSpecified)
             {
                 return protocolType;
             }
             // Check if the component name matches the OEM Smart Client name
             if (!String.IsNullOrEmpty(OemManager.SmartClientProductName) && String.Equals(componentName, OemManager.SmartClientProductName, StringComparison.Ordinal))
             {
-                return ProductComponentType.SmartClient;
+                return ProductComponentType.SmartClientX64;
             }
 
-            return ProductComponentType.Unknown;
+            return ProductComponentType.NotSpecified;
         }
     }
 }

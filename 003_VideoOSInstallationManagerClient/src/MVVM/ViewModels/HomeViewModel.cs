@@ -38,14 +38,14 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
         /// <summary>
         /// Starts on Windows login to match the default value of _loginType.
         /// </summary>
-        private VideoOSDropDownItem _selectedLoginType = new VideoOSDropDownItem { Data = EnumHelper.GetDescription(LoginType.WindowsUser) };
+        private VideoOSDropDownItem _selectedLoginType = new VideoOSDropDownItem { Data = EnumHelper.GetDescription(LoginType.CurrentUser) };
         private RelayCommand<object> _connectToServerCommand;
         #endregion
 
         public ObservableCollection<VideoOSDropDownItem> LoginTypes { get; set; } = new ObservableCollection<VideoOSDropDownItem>
         {
-            new VideoOSDropDownItem { Data = EnumHelper.GetDescription(LoginType.WindowsUser) },
-            new VideoOSDropDownItem { Data = EnumHelper.GetDescription(LoginType.BasicUser) }
+            new VideoOSDropDownItem { Data = EnumHelper.GetDescription(LoginType.CurrentUser) },
+            new VideoOSDropDownItem { Data = EnumHelper.GetDescription(LoginType.WindowsAuthentication) }
         };
 
         #region Public Fields
@@ -104,7 +104,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 // EnumHelper.GetDescription for LoginType.
                 _loginType = EnumHelper.GetValueFromDescription<LoginType>((string)_selectedLoginType.Data);
 
-                if (_loginType == LoginType.WindowsUser)
+                if (_loginType == LoginType.CurrentUser)
                 {
                     IsDisconnectedOrCurrentUser = false;
                 }
@@ -155,7 +155,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 // connected it is always locked.
                 if (_isDisconnected)
                 {
-                    IsDisconnectedOrCurrentUser = _loginType != LoginType.WindowsUser;
+                    IsDisconnectedOrCurrentUser = _loginType != LoginType.CurrentUser;
                 }
                 else
                 {
@@ -259,8 +259,8 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
         private async Task ConnectToServer()
         {
             // User must enter an address (localhost allowed). Resolution happens inside connection logic with fallback.
-            if (string.IsNullOrEmpty(ServerAddress) && _loginType == LoginType.WindowsUser ||
-                _loginType == LoginType.BasicUser && string.IsNullOrEmpty(ServerAddress) && !string.IsNullOrEmpty(Username) && Password != null)
+            if (string.IsNullOrEmpty(ServerAddress) && _loginType == LoginType.CurrentUser ||
+                _loginType == LoginType.WindowsAuthentication && string.IsNullOrEmpty(ServerAddress) && !string.IsNullOrEmpty(Username) && Password != null)
             {
                 _mainVM.IsDialogOverlayShown = true;
 
@@ -272,7 +272,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 return;
             }
 
-            if (_loginType == LoginType.BasicUser)
+            if (_loginType == LoginType.WindowsAuthentication)
             {
                 if (string.IsNullOrEmpty(Username) || Password == null)
                 {

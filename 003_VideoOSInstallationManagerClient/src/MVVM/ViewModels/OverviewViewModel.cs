@@ -59,9 +59,9 @@ public class OverviewViewModel : ViewModelBase
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Unknown) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.NotManageable) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Login) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Pending_restart) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.PendingReboot) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Connected) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Offline) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.NotResponding) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Unauthorized) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Pending_agent_authorization) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Login_failed) },
@@ -71,13 +71,13 @@ public class OverviewViewModel : ViewModelBase
     [
         new VideoOSDropDownItem { Data = "AXIS Optimizer" },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.RecordingServer) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.Management) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.Smart) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.ManagementServer) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.SmartClientX64) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.LPR) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.FailoverRecorder) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.FailoverServer) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.FailoverRecordingServer) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.FailoverRecordingServer) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.AnalyticsEvents) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.Events) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.EventServer) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.DeviceDriver) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.MobileServer) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.IncidentManager) },
@@ -361,7 +361,7 @@ public class OverviewViewModel : ViewModelBase
                     hostItem.Status = hostStatus;
                     // The tooltip is set only for hosts already in the list. Newly added hosts
                     // keep the tooltip's default until a later update.
-                    hostItem.StatusTooltip = siteInfo.Status == HostStatus.Pending_restart ? Resources.PendingRestart : string.Empty;
+                    hostItem.StatusTooltip = siteInfo.Status == HostStatus.PendingReboot ? Resources.PendingRestart : string.Empty;
                     hostItem.Address = siteInfo.IpAddresses;
                     hostItem.ComponentNames = ListComponents(siteInfo);
                 }

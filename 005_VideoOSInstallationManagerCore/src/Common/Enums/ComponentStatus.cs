@@ -1,4 +1,3 @@
-using VideoOS.Installation.Manager.Core.Contracts;
 
 namespace VideoOS.Installation.Manager.Core.Common.Enums
 {

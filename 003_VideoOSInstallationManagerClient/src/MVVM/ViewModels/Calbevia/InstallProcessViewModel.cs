@@ -389,11 +389,11 @@ internal class InstallProcessViewModel : CalbeviaDialogViewModelBase {
 
         UiInvoker(() => {
             switch (task.State) {
-                case TaskState.Executing:
+                case TaskState.Running:
                     OverallProgress = task.Progress;
                     ProgressText = $"{string.Format(Resources.DownloadingProduct, ProductName)}...";
                     break;
-                case TaskState.Completed:
+                case TaskState.Done:
                     // Completion only fills the bar. Leaving the download phase happens through
                     // TransitionToInstalling.
                     OverallProgress = 100;
@@ -461,9 +461,9 @@ internal class InstallProcessViewModel : CalbeviaDialogViewModelBase {
                     : hostProgress.ErrorMessage;
 
                 switch (hostProgress.State) {
-                    case InstallOperationState.Pending:
+                    case InstallOperationState.Queued:
                         break;
-                    case InstallOperationState.Executing:
+                    case InstallOperationState.Running:
                         host.IsInstalling = true;
                         host.Outcome = InstallOutcome.Pending;
                         foreach (var component in host.Components) {
@@ -488,7 +488,7 @@ internal class InstallProcessViewModel : CalbeviaDialogViewModelBase {
                             component.IsInstalling = false;
                         }
                         break;
-                    case InstallOperationState.Error:
+                    case InstallOperationState.Failed:
                         host.IsInstalling = false;
                         host.Outcome = InstallOutcome.Error;
                         host.ErrorMessage = hostProgress.ErrorMessage ?? Resources.Error;
@@ -501,21 +501,21 @@ internal class InstallProcessViewModel : CalbeviaDialogViewModelBase {
 
             // Outside the executing state, the previous text is kept, for example a download
             // error.
-            ProgressText = progress.OverallState == InstallOperationState.Executing
+            ProgressText = progress.OverallState == InstallOperationState.Running
                 ? string.Format(Resources.InstallingProduct, ProductName)
                 : ProgressText;
 
             IsDownloading = false;
             // Pending counts as still installing, so the progress view stays up until the run
             // ends.
-            IsInstalling = progress.OverallState is InstallOperationState.Executing or InstallOperationState.Pending;
+            IsInstalling = progress.OverallState is InstallOperationState.Running or InstallOperationState.Queued;
 
             // The run counts as finished when a completion time is present or the overall state is
             // terminal, even if individual host states lag behind.
             if (progress.CompletedAtUtc is not null
                 || progress.OverallState == InstallOperationState.Completed
                 || progress.OverallState == InstallOperationState.Cancelled
-                || progress.OverallState == InstallOperationState.Error) {
+                || progress.OverallState == InstallOperationState.Failed) {
                 // Hosts still marked Pending are resolved from the overall state. They are treated
                 // as successful only if the whole run completed, and otherwise as not started.
                 // Unfinished hosts with other outcomes are left as they are.

@@ -195,11 +195,11 @@ public partial class PluginWizardDialog : VideoOSDialog
   {
     switch (action.Role)
     {
-      case WizardActionRole.Primary:
+      case WizardActionRole.Advance:
         _viewModel?.PrimaryCommand.Execute(null);
         break;
 
-      case WizardActionRole.Secondary:
+      case WizardActionRole.Back:
         _viewModel?.SecondaryCommand.Execute(null);
         break;
 

@@ -118,9 +118,9 @@ namespace VideoOS.Installation.Manager.Common
                 // Pending is counted as updating, so a host that is queued already shows the busy
                 // indicator.
                 return Status == HostStatus.Installing
-                    || Status == HostStatus.PatchApplying
+                    || Status == HostStatus.Updating
                     || Status == HostStatus.Validating
-                    || Status == HostStatus.Upgrading
+                    || Status == HostStatus.Updating
                     || Status == HostStatus.Pending;
             }
         }
@@ -146,9 +146,9 @@ namespace VideoOS.Installation.Manager.Common
             {
                 // RestartRequired is checked before Offline; every other status, busy ones
                 // included, counts as Online for filtering.
-                if (Status == HostStatus.RestartRequired)
+                if (Status == HostStatus.PendingReboot)
                     return HostAvailabilityStatus.PendingRestart;
-                if (Status == HostStatus.Offline)
+                if (Status == HostStatus.NotResponding)
                     return HostAvailabilityStatus.Offline;
                 return HostAvailabilityStatus.Online;
             }
