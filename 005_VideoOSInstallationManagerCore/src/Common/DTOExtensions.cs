@@ -40,7 +40,7 @@ namespace VideoOS.Installation.Manager.Core.Common
         /// SmartClient, SystemHealth, ManagementClient) rather than a standalone product
         /// component (e.g. VideoOSInstaller, DevicePack, etc.).
         /// </summary>
-        public static bool IsHotfixComponentType(ProductComponentType type) =>
+        public static bool IsHotfixComponentType(this ProductComponentType type) =>
                type != ProductComponentType.VideoOSInstaller
             && type != ProductComponentType.DevicePack
             && type != ProductComponentType.DlnaServer

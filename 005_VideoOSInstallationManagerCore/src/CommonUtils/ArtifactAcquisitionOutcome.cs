@@ -3,7 +3,7 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
     /// <summary>
     /// Only Success and Skipped count as success; everything else is a failure.
     /// </summary>
-    public enum AcquisitionOutcome
+    public enum ArtifactAcquisitionOutcome
     {
         /// <summary>
         /// Successfully acquired (downloaded or already present).
@@ -27,12 +27,12 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
         UnknownFailure
     }
 
-    public static class AcquisitionOutcomeExtensions
+    public static class ArtifactAcquisitionOutcomeExtensions
     {
         /// <summary>
         /// Indicates success including non-error skip scenarios.
         /// </summary>
-        public static bool IsSuccess(this AcquisitionOutcome outcome) =>
-            outcome is AcquisitionOutcome.Success or AcquisitionOutcome.Skipped;
+        public static bool IsSuccess(this ArtifactAcquisitionOutcome outcome) =>
+            outcome is ArtifactAcquisitionOutcome.Success or ArtifactAcquisitionOutcome.Skipped;
     }
 }

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 
 namespace VideoOS.Installation.Manager.Core.CommonUtils
 {
-    public class WindowsSecurityHelper
+    public static class WindowsSecurityHelper
     {
         /// <summary>
         /// Built once on first read from the OEM brand and product abbreviation plus the suffix,
@@ -42,7 +42,7 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
         /// directory lookup; any exception, including a missing user or group, is logged and yields
         /// false.
         /// </summary>
-        public static bool IsUserInGroup(WindowsIdentity identity, ILogger logger, string groupName = null)
+        public static bool IsUserInGroup(this WindowsIdentity identity, ILogger logger, string groupName = null)
         {
             // Null or empty falls back to the allowed-users group, so callers cannot check against
             // an empty group name.
