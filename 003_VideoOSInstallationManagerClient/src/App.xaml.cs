@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Threading;
 using VideoOS.Installation.Manager.Client.Controls;
 using VideoOS.Installation.Manager.Core;
-using VideoOS.Platform.Login;
 using VideoOS.Platform.UI.Controls;
 
 namespace VideoOS.Installation.Manager.Client

@@ -178,9 +178,9 @@ public class PluginWizardComponentItem : JsonComponentItem
                     ComponentName,
                     sdkCompatibility.RequiredVersion,
                     sdkCompatibility.HostVersion),
-                buttons: VideoOSMessageBox.Buttons.Ok,
-                resultButtons: VideoOSMessageBox.ResultButtons.OkButton,
-                titleIconSource: new VideoOSIconBuiltInSource { Icon = VideoOSIconBuiltInSource.Icons.Error }));
+                buttons: VideoOSMessageBox.Buttons.OK,
+                primaryResultButton: VideoOSMessageBox.ResultButtons.OK,
+                icon: new VideoOSIconBuiltInSource { Icon = VideoOSIconBuiltInSource.Icons.Error }));
             return new CanInstallArguments(false, string.Empty, false);
         }
 

@@ -484,7 +484,7 @@ namespace VideoOS.Installation.Manager.Plugins.VmsInstaller.ViewModels
                 Resources.Error,
                 ex.Message,
                 VideoOSMessageBox.Buttons.OK,
-                VideoOSMessageBox.ResultButtons.Button1,
+                VideoOSMessageBox.ResultButtons.OK,
                 new VideoOSIconBuiltInSource { Icon = VideoOSIconBuiltInSource.Icons.Error });
         }
 

@@ -16,7 +16,6 @@ using VideoOS.Installation.Manager.Core.Common.Enums;
 using VideoOS.Installation.Manager.Core.OperationLogic;
 using VideoOS.Installation.Manager.MVVM;
 using VideoOS.Platform.UI.Controls;
-using VideoOS.Platform.UI.Controls.Flyouts;
 
 namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
 {

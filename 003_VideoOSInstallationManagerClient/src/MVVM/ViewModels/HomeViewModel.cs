@@ -515,13 +515,13 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
 
             // This message box pops up when pressing the login button in edit mode.
             var result = VideoOSMessageBox.Show(Application.Current.MainWindow, "", Resources.LogOutConfirmTitle + " '" + ServerAddress + "'?", Resources.LogOutConfirmMessage,
-                VideoOSMessageBox.Buttons.YesNo, VideoOSMessageBox.ResultButtons.Button2, new VideoOSIconBuiltInSource() { Icon = VideoOSIconBuiltInSource.Icons.MessageboxQuestion });
+                VideoOSMessageBox.Buttons.YesNo, VideoOSMessageBox.ResultButtons.No, new VideoOSIconBuiltInSource() { Icon = VideoOSIconBuiltInSource.Icons.MessageboxQuestion });
 
             _mainVM.IsDialogOverlayShown = false;
 
-            // Button1 is the "Yes" choice, and Button2 is the default passed to Show, so an
+            // No is the default passed to Show, so an
             // accidental confirm keeps the session.
-            if (result.Button == VideoOSMessageBox.ResultButtons.Button1) // "YES"
+            if (result.Button == VideoOSMessageBox.ResultButtons.Yes)
             {
                 // Marks the logout as user-initiated before releasing the clients, so the
                 // disconnect that follows can be told apart from a lost connection.

@@ -252,7 +252,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
 
                             IsDialogOverlayShown = true;
                             VideoOSMessageBox.Show(Application.Current.MainWindow, Resources.ConnectionLostTitle, Resources.ConnectionLostToUpdateServer, Resources.ConnectionLostMessage,
-                                VideoOSMessageBox.Buttons.Ok, VideoOSMessageBox.ResultButtons.Ok,
+                                VideoOSMessageBox.Buttons.OK, VideoOSMessageBox.ResultButtons.OK,
                                 new VideoOSIconBuiltInSource() { Icon = VideoOSIconBuiltInSource.Icons.DialogWarning }
                             );
                             IsDialogOverlayShown = false;                           
@@ -637,7 +637,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     VideoOSMessageBox.Show(Application.Current.MainWindow, Resources.Error, Resources.InvalidAddress, ex.Message, 
-                    VideoOSMessageBox.Buttons.Ok, VideoOSMessageBox.ResultButtons.Ok,
+                    VideoOSMessageBox.Buttons.OK, VideoOSMessageBox.ResultButtons.OK,
                             new VideoOSIconBuiltInSource() { Icon = VideoOSIconBuiltInSource.Icons.DialogError }
                         );
                 });

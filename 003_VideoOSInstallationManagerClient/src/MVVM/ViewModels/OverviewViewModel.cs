@@ -571,7 +571,7 @@ public class OverviewViewModel : ViewModelBase
                 VideoOSMessageBox.Show(Application.Current.MainWindow, Resources.Error,
                     Resources.CantRemoveHost,
                     MainViewModel.LocalService.LastError,
-                    VideoOSMessageBox.Buttons.OK, VideoOSMessageBox.ResultButtons.Positive,
+                    VideoOSMessageBox.Buttons.OK, VideoOSMessageBox.ResultButtons.OK,
                     new VideoOSIconBuiltInSource
                     {
                         Icon = VideoOSIconBuiltInSource.Icons.Warning,
@@ -618,7 +618,7 @@ public class OverviewViewModel : ViewModelBase
                 VideoOSMessageBox.Show(Application.Current.MainWindow, Resources.Error,
                     Resources.CantRestartHost,
                     MainViewModel.LocalService.LastError,
-                    VideoOSMessageBox.Buttons.OK, VideoOSMessageBox.ResultButtons.Positive,
+                    VideoOSMessageBox.Buttons.OK, VideoOSMessageBox.ResultButtons.OK,
                     new VideoOSIconBuiltInSource
                     {
                         Icon = VideoOSIconBuiltInSource.Icons.Warning,

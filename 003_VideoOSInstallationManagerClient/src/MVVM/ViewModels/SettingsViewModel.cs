@@ -301,7 +301,7 @@ public class SettingsViewModel : ViewModelBase
         {
             App.Logger.LogError("Failed to set server settings");
             VideoOSMessageBox.Show(Application.Current.MainWindow, Resources.Error, Resources.CannotApplyChanges, MainViewModel.LocalService.LastError, VideoOSMessageBox.Buttons.OK,
-                primaryResultButton: VideoOSMessageBox.ResultButtons.Yes, icon: new VideoOSIconBuiltInSource { Icon = VideoOSIconBuiltInSource.Icons.Error });
+                primaryResultButton: VideoOSMessageBox.ResultButtons.OK, icon: new VideoOSIconBuiltInSource { Icon = VideoOSIconBuiltInSource.Icons.Error });
         }
         else
         {

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Markup;
 using VideoOS.Platform.UI.Controls;
-using VideoOS.Platform.UI.Resources;
 
 namespace VideoOS.Installation.Manager.Client.MVVM.Views
 {
