@@ -174,7 +174,7 @@ namespace VideoOS.Installation.Manager.Client.Plugins
 
                 // Old versions are removed only after a fresh download, and only when a version is
                 // known, because cleanup keeps the folder named after currentVersion.
-                if (acquisition == AcquisitionOutcome.Downloaded && !string.IsNullOrWhiteSpace(version))
+                if (acquisition == AcquisitionOutcome.Published && !string.IsNullOrWhiteSpace(version))
                 {
                     CleanupSupersededPluginVersions(clientPath, version, _logger);
                 }

@@ -1,7 +1,7 @@
 namespace VideoOS.Installation.Manager.Core.CommonUtils
 {
     /// <summary>
-    /// Terminal outcome of <see cref="AtomicCacheDownload.AcquireAsync"/>.
+    /// Terminal outcome of <see cref="ArtifactAcquisitionPipeline.AcquireAsync"/>.
     /// </summary>
     public enum AcquisitionOutcome
     {
