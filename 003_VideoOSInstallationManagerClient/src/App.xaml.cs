@@ -50,7 +50,7 @@ namespace VideoOS.Installation.Manager.Client
                     builder.AddProvider(new FileLoggerProvider(Path.Combine(PathHelper.ProgramDataClient, "Logs"), "InstallationManager.Client", LogLevel.Trace));
                 });
                 Logger = loggerFactory.CreateLogger("Client");
-                Logger.LogInformation("[Client] Version: {Version}", CommonUtils.ApplicationVersion.Get());
+                Logger.LogInformation("[Client] Version: {Version}", Core.CommonUtils.ApplicationVersion.Get());
 
                 // Hooked only after Logger is set, because the handler logs through it
                 // unconditionally.

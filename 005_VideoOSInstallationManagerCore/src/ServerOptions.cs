@@ -2,6 +2,13 @@ namespace VideoOS.Installation.Manager.Core;
 
 public class ServerOptions
 {
+    // Keys of the options dictionary the client sends to PUT /Options: the property names.
+    public const string PACKAGES_LOCAL_PATH = nameof(PackagesLocalPath);
+    public const string PACKAGES_ONLINE_CHECK_ENABLED = nameof(PackagesOnlineCheckEnabled);
+    public const string PACKAGES_ONLINE_CHECK_INTERVAL = nameof(PackagesOnlineCheckInterval);
+    public const string OFFLINE_TIMEOUT_INTERVAL = nameof(OfflineTimeoutInterval);
+    public const string REMOTE_SITES_UPDATE_BATCH_SIZE = nameof(RemoteSitesUpdateBatchSize);
+
     private const string DEFAULT_UPDATE_CHANNEL = "Production";
     private const string DEFAULT_FEED_BASE_PATH = "files/Update Manager/Feed";
     /// <summary>
@@ -9,9 +16,9 @@ public class ServerOptions
     /// </summary>
     private const int SITE_UPDATE_INTERVAL_MIN = 600;
     /// <summary>
-    /// The online check interval is in minutes; 43200 is 30 days × 24 × 60.
+    /// The online check interval is in seconds (the service adds it with AddSeconds); 43200 is 12 hours.
     /// </summary>
-    private const int PACKAGES_ONLINE_CHECK_INTERVAL_MIN = 43200; // 30 days in minutes
+    private const int PACKAGES_ONLINE_CHECK_INTERVAL_MIN = 43200; // 12 hours in seconds
 
     private bool _packagesOnlineCheckEnabled = false;
 
@@ -68,15 +75,15 @@ public class ServerOptions
 
     public DateTime PackagesOnlineCheckLastModified { get; private set; } = DateTime.UtcNow;
 
-    private int _packagesOnlineCheckInterval = PACKAGES_ONLINE_CHECK_INTERVAL_MIN; // Default to 30 days in minutes
+    private int _packagesOnlineCheckInterval = PACKAGES_ONLINE_CHECK_INTERVAL_MIN; // Default to 12 hours in seconds
 
     public int PackagesOnlineCheckInterval
     {
         get => _packagesOnlineCheckInterval;
-        // Values below 43200 are clamped up to 43200, so checks happen at most once every 30 days.
+        // Values below 43200 are clamped up to 43200, so checks happen at most once every 12 hours.
         set
         {
-            if (value < PACKAGES_ONLINE_CHECK_INTERVAL_MIN) // Enforce a minimum of 30 days
+            if (value < PACKAGES_ONLINE_CHECK_INTERVAL_MIN) // Enforce a minimum of 12 hours
                 _packagesOnlineCheckInterval = PACKAGES_ONLINE_CHECK_INTERVAL_MIN;
             else
                 _packagesOnlineCheckInterval = value;

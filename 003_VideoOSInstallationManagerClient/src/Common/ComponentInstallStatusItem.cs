@@ -1,4 +1,3 @@
-using VideoOS.Installation.Manager.Client.Plugins.ViewModels;
 using VideoOS.Installation.Manager.MVVM;
 
 namespace VideoOS.Installation.Manager.Client.Common

@@ -7,7 +7,6 @@ using VideoOS.Installation.Manager.Core;
 using VideoOS.Installation.Manager.Core.Common;
 using VideoOS.Installation.Manager.Core.Common.Enums;
 using VideoOS.Installation.Manager.Core.Oem;
-using VideoOS.Installation.Manager.Core.Upgrade;
 using VideoOS.Installation.Manager.MVVM;
 using VideoOS.Platform.UI.Controls;
 
@@ -261,8 +260,8 @@ namespace VideoOS.Installation.Manager.Client.Common
             {
                 return Status == ComponentStatus.UpdatesAvailable ||
                        Status == ComponentStatus.Installing ||
-                       Status == ComponentStatus.RequiredMissing ||
-                       Status == ComponentStatus.Downloading;
+                       Status == ComponentStatus.Queued ||
+                       Status == ComponentStatus.Updating;
             }
         }
         public override bool Equals(object other)

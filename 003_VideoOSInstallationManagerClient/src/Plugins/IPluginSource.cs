@@ -6,7 +6,7 @@ namespace VideoOS.Installation.Manager.Client.Plugins;
 /// Where wizard plugin assemblies come from: resolves the path of an existing assembly, and makes
 /// sure one is present (fetching it when the source can), returning its path or null.
 /// </summary>
-internal interface IPluginSource
+public interface IPluginSource
 {
     string? ResolveAssemblyPath(WizardPluginDescriptor? descriptor);
 

@@ -1,4 +1,5 @@
 using System.IO;
+using VideoOS.Installation.Manager.Core;
 using VideoOS.Installation.Manager.Core.Common;
 
 namespace VideoOS.Installation.Manager.Client.Plugins;

@@ -24,7 +24,7 @@ namespace VideoOS.Installation.Manager.Client.Controls.Buttons
                 Appearance = VideoOSIconBuiltInSource.Appearances.Normal,
             };
             // The tooltip comes from localized resources, so it follows the UI culture.
-            button.ToolTip = Resources.Restart;
+            button.ToolTip = Properties.Resources.Restart;
         }
     }
 }

@@ -13,7 +13,6 @@ using VideoOS.Installation.Manager.Client.Common;
 using VideoOS.Installation.Manager.Client.Controls.Tabs;
 using VideoOS.Installation.Manager.Client.MVVM.Views;
 using VideoOS.Installation.Manager.Core.Common.Enums;
-using VideoOS.Installation.Manager.Core.OperationLogic;
 using VideoOS.Installation.Manager.MVVM;
 using VideoOS.Platform.UI.Controls;
 
@@ -222,7 +221,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
             {
                 Header = VideoOS.Installation.Manager.Client.Properties.Resources.Component,
                 ItemDataPropertyName = nameof(ComponentItem.ComponentName),
-                CellTemplate = (DataTemplate)Common.ControlManager.ResourceHolderUserControl.FindResource("IconSearchTextBlockCellTemplate"),
+                CellTemplate = (DataTemplate)ControlManager.ResourceHolderUserControl.FindResource("IconSearchTextBlockCellTemplate"),
                 IsSortable = true,
                 PrimarySortDirection = VideoOSTable.SortDirections.Ascending,
                 Width = new DataGridLength(2, DataGridLengthUnitType.Star)
@@ -232,7 +231,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
             {
                 Header = VideoOS.Installation.Manager.Client.Properties.Resources.InstalledVersion,
                 ItemDataPropertyName = nameof(ComponentItem.CurrentVersion),
-                CellTemplate = (DataTemplate)Common.ControlManager.ResourceHolderUserControl.FindResource("VersionCellTemplate"),
+                CellTemplate = (DataTemplate)ControlManager.ResourceHolderUserControl.FindResource("VersionCellTemplate"),
                 IsSortable = true
             });
 
@@ -240,13 +239,13 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
             {
                 Header = VideoOS.Installation.Manager.Client.Properties.Resources.LatestVersion,
                 ItemDataPropertyName = nameof(ComponentItem.LatestVersion),
-                CellTemplate = (DataTemplate)Common.ControlManager.ResourceHolderUserControl.FindResource("VersionCellTemplate"),
+                CellTemplate = (DataTemplate)ControlManager.ResourceHolderUserControl.FindResource("VersionCellTemplate"),
                 IsSortable = true
             });
 
             availableComponentsColumns.Add(new VideoOSTableTemplateColumn
             {
-                CellTemplate = (DataTemplate)Common.ControlManager.ResourceHolderUserControl.FindResource("ComponentStatusWithSpinnerCellTemplate"),
+                CellTemplate = (DataTemplate)ControlManager.ResourceHolderUserControl.FindResource("ComponentStatusWithSpinnerCellTemplate"),
                 IsSortable = false
             });
 

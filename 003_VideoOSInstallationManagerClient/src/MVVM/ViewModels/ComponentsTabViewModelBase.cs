@@ -794,8 +794,8 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
 
         protected static bool IsComponentStatusInProgress(ComponentStatus status)
         {
-            return status == ComponentStatus.ExportingSettings || 
-                   status == ComponentStatus.Downloading || 
+            return status == ComponentStatus.Queued || 
+                   status == ComponentStatus.Installing || 
                    status == ComponentStatus.Updating ||
                    status == ComponentStatus.Uninstalling;
         }
@@ -829,10 +829,10 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
 
         private static bool IsHostInProgress(HostItem host)
         {
-            return host.Status == HostStatus.Unloading || 
+            return host.Status == HostStatus.RemovingPatch || 
                    host.Status == HostStatus.Uninstalling || 
-                   host.Status == HostStatus.Downloading ||
-                   host.Status == HostStatus.Loading;
+                   host.Status == HostStatus.Updating ||
+                   host.Status == HostStatus.Installing;
         }
 
         private static Version FormatVersion(Version version)

@@ -13,7 +13,6 @@ using VideoOS.Installation.Manager.Core;
 using VideoOS.Installation.Manager.Core.Common;
 using VideoOS.Installation.Manager.Core.Common.Enums;
 using VideoOS.Installation.Manager.Core.Oem;
-using VideoOS.Installation.Manager.Core.Primitives;
 using VideoOS.Installation.Manager.MVVM;
 using VideoOS.Platform.UI.Controls;
 
@@ -485,7 +484,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                     else
                     {
                         // Other components proceed without the CanInstall call — empty install args, no usage data.
-                        canInstallArgs = new CanInstallArguments(CanInstall: true, InstallArguments: string.Empty, ShareUsageData: false);
+                        canInstallArgs = new CanInstallArguments(canInstall: true, installArguments: string.Empty, shareUsageData: false);
                     }
                 }
 

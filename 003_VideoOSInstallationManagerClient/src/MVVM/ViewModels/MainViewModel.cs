@@ -7,7 +7,6 @@ using VideoOS.Installation.Manager.Client.Properties;
 using VideoOS.Installation.Manager.Client.SignalR;
 using VideoOS.Installation.Manager.MVVM;
 using VideoOS.Installation.Manager.Plugins.Sdk;
-using VideoOS.Installation.Manager.Utility;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -535,7 +534,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
         {
             get
             {
-                if (HomeViewModel.LoginType == LoginType.UnknownUser)
+                if (HomeViewModel.LoginType == LoginType.CurrentUser)
                 {
                     return Environment.UserName;
                 }

@@ -162,7 +162,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                         MainViewModel.MainWindowTitle,
                         Resources.CloseInstallationFlow, Resources.HostSelectionLost,
                         Resources.ConfirmCloseInstallationFlow,
-                        Resources.Cancel, Resources.CloseFlow);
+                        Resources.Cancel, Resources.CloseFlow, false, false);
                     // The confirmation appears only when some hosts are selected, since only that
                     // selection would be lost. With none selected the flow closes straight away.
                     if (SelectedHosts.Count == 0 || confirmationDialog.ShowDialog().Value)
@@ -437,7 +437,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
             var previousRadioSelection = RadioSelectedComponent;
             var stepIsHosts = IsOnHostsStep;
 
-            UpdateComponents(NewComponents, items, ProductState.Default);
+            UpdateComponents(NewComponents, items, ProductState.NewProduct);
 
             // The component is matched by ComponentName rather than by reference, so the user
             // keeps their choice and step after a refresh.

@@ -56,16 +56,16 @@ public class OverviewViewModel : ViewModelBase
     public ObservableCollection<HostItem> SelectedHosts { get; set; } = [];
     public ObservableCollection<VideoOSDropDownItem> StatusDropDownMenuItems { get; set; } =
     [
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Unknown) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.NotManageable) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Login) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Error) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.UpdatesAvailable) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Updating) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.PendingReboot) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Connected) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Rebooting) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.NotResponding) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Unauthorized) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Pending_agent_authorization) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Login_failed) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Installation) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.RemovingPatch) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Uninstalling) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Installing) },
     ];
     public ObservableCollection<VideoOSDropDownItem> ComponentDropDownMenuItems { get; set; } =
     [
@@ -73,15 +73,14 @@ public class OverviewViewModel : ViewModelBase
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.RecordingServer) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.ManagementServer) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.SmartClientX64) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.LPR) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.ManagementClient) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.FailoverRecordingServer) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.FailoverRecordingServer) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.AnalyticsEvents) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.LogServer) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.EventServer) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.DeviceDriver) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.DevicePack) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.MobileServer) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.IncidentManager) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.ApiGateway) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.DlnaServer) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.DataCollector) },
     ];
     /// <summary>
     /// Static, so every OverviewViewModel instance shares this one host list, and its default view

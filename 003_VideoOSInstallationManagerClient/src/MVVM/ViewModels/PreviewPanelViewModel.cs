@@ -273,7 +273,7 @@ public class PreviewPanelViewModel : ViewModelBase
             SelectedComponent!.UpdateHostsSelection();
             var viewModel = new ComponentManagementDialogViewModel(
                 new ObservableCollection<ComponentItem>{SelectedComponent},
-                targetPanelIndex: 0,
+                selectedTabIndex: 0,
                 action: ComponentManagementAction.Update);
             var dialog = new ComponentManagementDialog(viewModel);
             var result = dialog.ShowDialog();
@@ -395,7 +395,7 @@ public class PreviewPanelViewModel : ViewModelBase
             SelectedComponent!.UpdateHostsSelection();
             var viewModel = new ComponentManagementDialogViewModel(
                 new ObservableCollection<ComponentItem>{SelectedComponent},
-                targetPanelIndex: 0,
+                selectedTabIndex: 0,
                 action: action);
             var dialog = new ComponentManagementDialog(viewModel);
             var result = dialog.ShowDialog();

@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
-using VideoOS.Installation.Manager.Client.Assets;
 using VideoOS.Installation.Manager.Client.Common;
 using VideoOS.Installation.Manager.MVVM;
 using VideoOS.Installation.Manager.Core.Oem;

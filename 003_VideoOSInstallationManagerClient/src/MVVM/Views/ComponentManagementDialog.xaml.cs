@@ -97,11 +97,11 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Views
         {
             // An uninstall of a component that is not a patch needs extra confirmation because its
             // configuration is lost; patches and other actions close the dialog straight away.
-            if (((sender as VideoOSDialogActionButtonPrimary)?.Text == Resources.Uninstall) && 
+            if (((sender as VideoOSDialogActionButtonPrimary)?.Text == Properties.Resources.Uninstall) && 
                 (ComponentsTable.SelectedItem as PatchComponentItem == null) )
             {
                 var selectedItem = ComponentsTable.SelectedItem as ComponentItem;
-                var confirmDialog = new CommonConfirmDialog(this, this.Title, Resources.UninstallComponent2, Resources.ConfigurationLost, string.Format(Resources.UninstallConfirmation, selectedItem?.ComponentName), Resources.Cancel, Resources.Uninstall, true, true);
+                var confirmDialog = new CommonConfirmDialog(this, this.Title, Properties.Resources.UninstallComponent2, Properties.Resources.ConfigurationLost, string.Format(Properties.Resources.UninstallConfirmation, selectedItem?.ComponentName), Properties.Resources.Cancel, Properties.Resources.Uninstall, true, true);
                 // Cancelling the confirmation leaves the management dialog open with no result
                 // set.
                 if (confirmDialog.ShowDialog() == true)

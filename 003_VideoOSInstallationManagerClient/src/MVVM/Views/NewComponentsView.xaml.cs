@@ -43,9 +43,9 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Views
             // values at load time.
             _headerCheckboxSyncDisposable = HeaderCheckboxHelper.AttachHeaderCheckboxSync(
                 viewModel: ViewModel,
-                getSelectedItem: () => ViewModel?.SelectedComponentItem,
-                getTable: () => HostsTable,
-                isSelectedItemPropertyName: nameof(NewComponentsViewModel.SelectedComponentItem)
+                getSelectedComponentItem: () => ViewModel?.SelectedComponentItem,
+                getHostsTable: () => HostsTable,
+                selectedComponentPropertyName: nameof(NewComponentsViewModel.SelectedComponentItem)
             );
         }
 

@@ -480,7 +480,7 @@ internal class InstallProcessViewModel : CalbeviaDialogViewModelBase {
                             component.IsInstalling = false;
                         }
                         break;
-                    case InstallOperationState.Cancelled:
+                    case InstallOperationState.CompletedWithErrors:
                         host.IsInstalling = false;
                         host.Outcome = InstallOutcome.Error;
                         host.ErrorMessage = hostProgress.ErrorMessage ?? Resources.Error;
@@ -514,7 +514,7 @@ internal class InstallProcessViewModel : CalbeviaDialogViewModelBase {
             // terminal, even if individual host states lag behind.
             if (progress.CompletedAtUtc is not null
                 || progress.OverallState == InstallOperationState.Completed
-                || progress.OverallState == InstallOperationState.Cancelled
+                || progress.OverallState == InstallOperationState.CompletedWithErrors
                 || progress.OverallState == InstallOperationState.Failed) {
                 // Hosts still marked Pending are resolved from the overall state. They are treated
                 // as successful only if the whole run completed, and otherwise as not started.

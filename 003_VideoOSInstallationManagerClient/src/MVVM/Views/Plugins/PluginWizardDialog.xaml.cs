@@ -271,12 +271,12 @@ public partial class PluginWizardDialog : VideoOSDialog
     // front.
     var confirmDialog = new CommonConfirmDialog(
       Owner ?? this,
-      string.Format(Resources.InstallationWizardTitle, OemManager.BrandName),
-      string.Format(Resources.CloseWizardHeader, OemManager.BrandName),
-      string.Format(Resources.CloseWizardBody, OemManager.BrandName),
-      Resources.CloseWizardConfirm,
-      Resources.Cancel,
-      Resources.CloseWizard,
+      string.Format(Properties.Resources.InstallationWizardTitle, OemManager.BrandName),
+      string.Format(Properties.Resources.CloseWizardHeader, OemManager.BrandName),
+      string.Format(Properties.Resources.CloseWizardBody, OemManager.BrandName),
+      Properties.Resources.CloseWizardConfirm,
+      Properties.Resources.Cancel,
+      Properties.Resources.CloseWizard,
       false,
       false);
 

@@ -8,7 +8,7 @@ namespace VideoOS.Installation.Manager.Common
 {
     public class HostItem : ViewModelBase
     {
-        private HostStatus _status = HostStatus.Unknown;
+        private HostStatus _status = HostStatus.NotResponding;
         private string _statusTooltip = string.Empty;
         private string _address = string.Empty;
         private List<string> _componentNames = new List<string>();
@@ -115,13 +115,12 @@ namespace VideoOS.Installation.Manager.Common
         {
             get
             {
-                // Pending is counted as updating, so a host that is queued already shows the busy
-                // indicator.
+                // Every busy state the service reports (installing, updating, uninstalling, removing a
+                // patch) shows the busy indicator.
                 return Status == HostStatus.Installing
                     || Status == HostStatus.Updating
-                    || Status == HostStatus.Validating
-                    || Status == HostStatus.Updating
-                    || Status == HostStatus.Pending;
+                    || Status == HostStatus.Uninstalling
+                    || Status == HostStatus.RemovingPatch;
             }
         }
 
