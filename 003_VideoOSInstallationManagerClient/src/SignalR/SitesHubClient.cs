@@ -14,10 +14,6 @@ public class SitesHubClient : SignalRHubClientBase
 {
     public event EventHandler<string[]> OnDeleteHosts;
     public event EventHandler<List<SiteInfoDTO>> OnUpdateSitesInfo;
-    /// <summary>
-    /// No class shown here subscribes to this, so hostname updates go no further than this client.
-    /// </summary>
-    public event EventHandler<SiteInfoDTO> OnUpdatedSiteByHostname;
     public event EventHandler<List<SiteInfoDTO>> OnConfigurationUpdate;
 
     public override string HubName => "siteshub";
@@ -34,12 +30,11 @@ public class SitesHubClient : SignalRHubClientBase
 
         // Remove any handlers that might be registered and register event handlers
         HubConnection?.Remove("OnDeleteHosts");
-        HubConnection?.Remove("OnGetUpdatedSiteByHostname");
         HubConnection?.Remove("OnGetUpdatedSites");
         HubConnection?.Remove("OnConfigurationUpdated");
 
-        HubConnection.On<string[]>("OnDeleteHosts", Receive_DeleteMessage);
-        HubConnection.On<SiteInfoDTO>("OnGetUpdatedSiteByHostname", Receive_UpdatedSiteByHostnameMessage);
+        // The service sends the deleted site ids as Guid[]; they are passed on in Id.ToString() form.
+        HubConnection.On<Guid[]>("OnDeleteHosts", hostIds => Receive_DeleteMessage(Array.ConvertAll(hostIds, id => id.ToString())));
         HubConnection.On<List<SiteInfoDTO>>("OnGetUpdatedSites", Receive_UpdatedSitesMessage);
         HubConnection.On<List<SiteInfoDTO>>("OnConfigurationUpdated", Receive_ConfigurationUpdatedMessage);
     }
@@ -57,10 +52,5 @@ public class SitesHubClient : SignalRHubClientBase
     private void Receive_ConfigurationUpdatedMessage(List<SiteInfoDTO> siteInfos)
     {
         OnConfigurationUpdate?.Invoke(this, siteInfos);
-    }
-
-    private void Receive_UpdatedSiteByHostnameMessage(SiteInfoDTO siteInfo)
-    {
-        OnUpdatedSiteByHostname?.Invoke(this, siteInfo);
     }
 }

@@ -467,8 +467,8 @@ public class OverviewViewModel : ViewModelBase
         try
         {
             AuthorizeButtonEnabled = false;
-            // Only Unauthorized hosts are sent. The result list is read by index, so entry i must
-            // belong to unauthorizedHosts[i]. A shorter list throws, and the inner catch logs it.
+            // Only Unauthorized hosts are sent. The service answers one text per site naming its
+            // id (unknown ids come last), so each host's result is found by its id.
             var unauthorizedHosts = SelectedHosts.Where(h => h.Status == HostStatus.Unauthorized).ToList();
             var selectedHostIds = unauthorizedHosts.Select(h => h.Id).ToArray();
             try
@@ -482,10 +482,10 @@ public class OverviewViewModel : ViewModelBase
                         for (int i = 0; i < unauthorizedHosts.Count; i++)
                         {
                             var hostItem = unauthorizedHosts[i];
-                            var result = requestResult[i];
-                            // A host counts as failed only when its result text contains "not
-                            // authorized". Any other text is treated as authorized.
-                            if (result.Contains("not authorized"))
+                            var result = requestResult.FirstOrDefault(r => r.Contains(hostItem.Id.ToString(), StringComparison.OrdinalIgnoreCase)) ?? string.Empty;
+                            // A host counts as authorized only when its result text says it "is
+                            // authorized"; "could not be authorized", "no site" or no text is a failure.
+                            if (!result.Contains("is authorized"))
                             {
                                 App.Logger.LogError("Failed to authorize host {name}, with ID {id}. Result: {result}", hostItem.HostName, hostItem.Id, result);
                             }
