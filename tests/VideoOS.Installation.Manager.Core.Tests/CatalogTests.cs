@@ -17,7 +17,8 @@ public class CatalogTests
       "products": [
         { "name": "Recorder", "productId": "rec", "version": "1.0.0.0", "componentType": "recordingserver", "framework": "msi",
           "installCommand": "--own", "brands": ["ExampleView"], "dependencies": [{ "productId": "MGMT" }, { "productId": "gone" }, {}],
-          "wizardPlugin": { "use": "vendor", "minSdkVersion": "2.0" }, "requirements": { "ram": { "minRamGb": 16 } } },
+          "wizardPlugin": { "use": "vendor", "minSdkVersion": "2.0" }, "requirements": { "ram": { "minRamGb": 16 } },
+          "uninstallPath": { "type": "Registry", "scanRegexPattern": "^Recorder" } },
         { "metadata": { "name": "Management", "productId": "mgmt", "componentType": "ManagementServer", "installExperience": "calbevia" },
           "versions": { "2.0.0.0": { "fileName": "m2.exe" }, "2.1.0.0": { "fileName": "m21.exe", "isDemo": true } } },
         { "name": "Other brand", "productId": "ob", "version": "1.0", "brands": ["Else"], "componentType": "Nonsense" },
@@ -39,6 +40,7 @@ public class CatalogTests
         Assert.Equal(ProductComponentType.RecordingServer, recorder.GetKnownComponentType());
         var plugin = recorder.GetWizardPlugin()!.ToDescriptor();
         Assert.Equal(("vendor.wizard", "Vendor.Wizard", "2.0"), (plugin.PluginId, plugin.AssemblyFileName, plugin.MinSdkVersion));
+        Assert.Equal(UninstallPathType.Registry, recorder.UninstallPath!.Type);
         Assert.Null(catalog.Products[3].GetKnownComponentType());
 
         var managed = catalog.Products[1];

@@ -37,7 +37,7 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
                     dwUnionChoice = 1, // WTD_CHOICE_FILE
                     pFile = fileInfoPtr,
                     dwStateAction = 0,
-                    dwProvFlags = 0x80 // WTD_CACHE_ONLY_URL_RETRIEVAL
+                    dwProvFlags = 0x1000 // WTD_CACHE_ONLY_URL_RETRIEVAL
                 };
                 Guid action = WintrustActionGenericVerifyV2;
                 int result = WinVerifyTrust(new IntPtr(-1), ref action, ref data);

@@ -118,6 +118,7 @@ public class RegexFileMetadata
 /// </summary>
 public class UninstallPathMetadata
 {
+    [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
     public UninstallPathType Type { get; set; }
     public string? Path { get; set; }
     public string? ValueName { get; set; }
