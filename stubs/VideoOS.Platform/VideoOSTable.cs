@@ -57,6 +57,8 @@ public class VideoOSTable : DataGrid
         Items.SortDescriptions.Clear();
         foreach (var column in TableColumns ?? [])
         {
+            // A column list may be shared by tables shown one at a time: the column moves to this one.
+            column.Owner?.Columns.Remove(column);
             Columns.Add(column);
             if (column.PrimarySortDirection.HasValue && !string.IsNullOrEmpty(column.ItemDataPropertyName))
             {
@@ -79,6 +81,9 @@ public class VideoOSTable : DataGrid
 public abstract class VideoOSTableColumnBase : DataGridColumn
 {
     private string? _itemDataPropertyName;
+
+    /// <summary>The table the column is in, if any.</summary>
+    internal DataGrid? Owner => DataGridOwner;
 
     /// <summary>Name of the row item's property this column shows and sorts by.</summary>
     public string? ItemDataPropertyName

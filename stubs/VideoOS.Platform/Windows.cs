@@ -67,6 +67,21 @@ public class VideoOSDialogActionButtonPrimary : VideoOSDialogActionBase
         SetResourceReference(BackgroundProperty, "VideoOSResourceKeysInternalVideoOSButtonPrimaryNondestructiveBackgroundIdleBrush");
     }
 
+    /// <summary>When true, the button is drawn as a destructive action (one that removes or discards).</summary>
+    public bool IsDestructive
+    {
+        get => _isDestructive;
+        set
+        {
+            _isDestructive = value;
+            SetResourceReference(BackgroundProperty, value
+                ? "VideoOSResourceKeysInternalVideoOSButtonPrimaryDestructiveBackgroundIdleBrush"
+                : "VideoOSResourceKeysInternalVideoOSButtonPrimaryNondestructiveBackgroundIdleBrush");
+        }
+    }
+
+    private bool _isDestructive;
+
     /// <summary>When true, Enter in the dialog presses this button.</summary>
     public bool ActivateOnSubmit
     {
@@ -98,7 +113,7 @@ public class VideoOSDialogActionButtonText : VideoOSDialogActionBase
 public class VideoOSDialog : Window
 {
     public static readonly DependencyProperty DialogActionsProperty = DependencyProperty.Register(
-        nameof(DialogActions), typeof(IList<VideoOSDialogActionBase>), typeof(VideoOSDialog),
+        nameof(DialogActions), typeof(List<VideoOSDialogActionBase>), typeof(VideoOSDialog),
         new PropertyMetadata(null, (d, _) => ((VideoOSDialog)d).FillActionBar()));
 
     private readonly DockPanel _actionBar = new() { LastChildFill = false, Margin = new Thickness(8) };
@@ -127,9 +142,9 @@ public class VideoOSDialog : Window
         Loaded += (_, _) => FillActionBar();
     }
 
-    public IList<VideoOSDialogActionBase>? DialogActions
+    public List<VideoOSDialogActionBase>? DialogActions
     {
-        get => (IList<VideoOSDialogActionBase>?)GetValue(DialogActionsProperty);
+        get => (List<VideoOSDialogActionBase>?)GetValue(DialogActionsProperty);
         set => SetValue(DialogActionsProperty, value);
     }
 
