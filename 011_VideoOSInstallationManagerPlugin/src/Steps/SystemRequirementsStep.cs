@@ -27,9 +27,9 @@ internal sealed class SystemRequirementsStep : IWizardStep, IProgressAwareStep, 
     {
         _viewModel = new SystemRequirementsViewModel(
             hostServices: context.HostServices,
-            productName: context.ProductName,
-            productVersion: context.ProductVersion,
-            selectedHosts: context.SelectedHosts,
+            componentName: context.ProductName,
+            version: context.ProductVersion,
+            hosts: context.SelectedHosts,
             systemRequirements: context.SystemRequirements,
             logger: context.Logger);
 
