@@ -73,6 +73,7 @@ public class VideoOSButtonTransparentSmall : Button
         new PropertyMetadata(null, (d, _) => ((VideoOSButtonTransparentSmall)d).UpdateContent()));
 
     private object? _ownContent;
+    private bool _ownContentTaken;
 
     public VideoOSButtonTransparentSmall()
     {
@@ -88,7 +89,13 @@ public class VideoOSButtonTransparentSmall : Button
 
     private void UpdateContent()
     {
-        _ownContent ??= Content;
+        // The content set by the user is kept once and drawn after the icon on every change.
+        if (!_ownContentTaken)
+        {
+            _ownContent = Content;
+            _ownContentTaken = true;
+        }
+        Content = null;
         Content = IconContent.Compose(IconSource, _ownContent);
     }
 }
