@@ -56,6 +56,19 @@ public class FileLoggerTests
         Assert.Contains(current, l => l.Contains("Rolling-Overflow"));
         Assert.EndsWith("] e", current[^1]);
     }
+    [Fact]
+    public void Failed_writes_are_swallowed_and_reported_at_startup()
+    {
+        var notAFolder = Path.Combine(Fixtures.TempDir(), "file");
+        File.WriteAllText(notAFolder, "");
+        using (var provider = new FileLoggerProvider(notAFolder, "Agent", LogLevel.Information))
+            provider.CreateLogger("Test").LogError("lost");
+
+        var logger = new ListLogger();
+        BootupDiagnostics.ReportFileLoggingFailures(logger);
+        Assert.True(FileLoggerProvider.WriteFailureCount >= 1);
+        Assert.True(logger.Saw("Log file writing failed"));
+    }
 }
 
 public class PathsAndOemTests

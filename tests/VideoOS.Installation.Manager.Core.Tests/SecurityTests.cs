@@ -98,6 +98,8 @@ public class TokenTests
 
 public class IntegrityTests
 {
+    private static readonly RSA TestKey = RSA.Create(4096);
+
     /// <summary>
     /// Writes a sidecar in the integrity format, signed the way the metadata is signed, but with a
     /// key the test makes (not one the product trusts).
@@ -109,8 +111,7 @@ public class IntegrityTests
         using var formatted = new MemoryStream();
         using (var writer = XmlWriter.Create(formatted, new XmlWriterSettings { Indent = true, IndentChars = "\t", NewLineChars = Environment.NewLine, NewLineHandling = NewLineHandling.Replace, OmitXmlDeclaration = true, Encoding = Encoding.UTF8 }))
             doc.Save(writer);
-        using var rsa = RSA.Create(4096);
-        var signature = rsa.SignData(SHA512.HashData(formatted.ToArray()), HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
+        var signature = TestKey.SignData(SHA512.HashData(formatted.ToArray()), HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
         var integrity = doc.CreateElement("integrity");
         integrity.InnerText = Convert.ToBase64String(signature);
         doc.DocumentElement!.AppendChild(integrity);
