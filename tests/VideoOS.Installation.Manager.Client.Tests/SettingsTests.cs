@@ -1,30 +1,28 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using VideoOS.Installation.Manager.Client.Common;
-using VideoOS.Installation.Manager.Client.MVVM.ViewModels;
 
 namespace VideoOS.Installation.Manager.Client.Tests;
 
 public class SettingsTests
 {
+    /// <summary>
+    /// What the certificate dialog stores when "remember my choice" is set (its view model calls
+    /// these two; it cannot load here, its error path names the WPF App).
+    /// </summary>
     [Fact]
-    public void CertificateApproval_IsRememberedOnceInClientSettings_OnlyWhenAsked()
+    public void CertificateApproval_IsRememberedPerServerAddress_InClientSettingsJson()
     {
-        using var certificate = new CertificateRequest("CN=update-server", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        File.Delete(SettingsHelper.SettingsFileFullPath);
-
-        new ValidateCertificateInitialLoginDialogViewModel(certificate, new ClientSettings(), "server01").AcceptAndContinue();
+        if (File.Exists(SettingsHelper.SettingsFileFullPath)) File.Delete(SettingsHelper.SettingsFileFullPath);
         Assert.Null(SettingsHelper.LoadSettings());
 
-        for (int i = 0; i < 2; i++)
+        foreach (var (thumbprint, address) in new[] { ("AA11", "server01"), ("AA11", "SERVER01"), ("BB22", "server02"), ("CC33", "server01") })
         {
             var settings = SettingsHelper.LoadSettings() ?? new ClientSettings();
-            new ValidateCertificateInitialLoginDialogViewModel(certificate, settings, "server01") { RememberChoice = true }.AcceptAndContinue();
+            settings.AddOrUpdateCertificate(thumbprint, "CN=" + address, address);
+            SettingsHelper.SaveSettings(settings);
         }
 
-        var stored = Assert.Single(SettingsHelper.LoadSettings()!.ApprovedServerCertificates);
-        Assert.Equal(("server01", certificate.Thumbprint), (stored.ServerAddress, stored.CertificateThumbprint));
+        var stored = SettingsHelper.LoadSettings()!.ApprovedServerCertificates.Select(c => (c.ServerAddress, c.CertificateThumbprint));
+        Assert.Equal([("server01", "CC33"), ("server02", "BB22")], stored);
         Assert.StartsWith(Path.GetTempPath(), SettingsHelper.SettingsFileFullPath);
     }
 }

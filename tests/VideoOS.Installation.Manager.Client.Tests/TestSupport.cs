@@ -37,3 +37,16 @@ internal sealed class ListLogger : ILogger
     }
     public bool Saw(string text) { lock (Messages) return Messages.Any(m => m.Contains(text)); }
 }
+
+/// <summary>
+/// Gives a hub client of the program a connection made by the test and registers its handlers.
+/// </summary>
+internal static class HubAccess
+{
+    public static void Attach(VideoOS.Installation.Manager.Client.SignalR.SignalRHubClientBase hub, Microsoft.AspNetCore.SignalR.Client.HubConnection connection)
+    {
+        const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        typeof(VideoOS.Installation.Manager.Client.SignalR.SignalRHubClientBase).GetProperty("HubConnection", flags)!.SetValue(hub, connection);
+        hub.GetType().GetMethod("RegisterHandlers", flags)!.Invoke(hub, null);
+    }
+}
