@@ -155,7 +155,7 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
 
         /// <summary>
         /// Writes every config-dirty site still in the cache and returns those sites, including
-        /// sites whose status is Off.
+        /// sites whose status is NotResponding.
         /// </summary>
         public List<SiteInfoDTO> FlushConfigDirtySites(IDatabaseServiceSites dbServiceSites, ILogger? logger = null)
         {
@@ -180,7 +180,7 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
             }
 
             if (siteUpdates.Count > 0) {
-                // Sites with status Off are returned to the caller but not written; each tuple
+                // Sites with status NotResponding are returned to the caller but not written; each tuple
                 // carries default component values.
                 var siteStatuses = siteUpdates.Where(s => s.Status != HostStatus.NotResponding)
                                               .Select(s => (s, default(ProductComponentType), default(ComponentStatus)));

@@ -182,8 +182,8 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                              // insert new available update record
                              component.AvailableNewerPackages.Add(entity);
 
-                             // A component already ReadyForInstallation keeps that status. Only
-                             // other statuses move to UpgradeAvailable.
+                             // A component already Queued keeps that status. Only
+                             // other statuses move to UpdatesAvailable.
                              if (component.Status != ComponentStatus.Queued)
                              {
                                  // update status
@@ -364,7 +364,7 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                      }
 
                      // check site status
-                     if (siteInfo.ProductComponents.All(c => c.Status is ComponentStatus.UpToDate or ComponentStatus.UpToDate) && siteInfo.Status == HostStatus.UpdatesAvailable)
+                     if (siteInfo.ProductComponents.All(c => c.Status is ComponentStatus.UpToDate) && siteInfo.Status == HostStatus.UpdatesAvailable)
                      {
                          siteInfo.Status = HostStatus.UpToDate;
                          siteUpdated = true;
@@ -390,7 +390,7 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                              siteUpdated = true;
 
                              // check site status
-                             if (siteInfoCached.ProductComponents.All(c => c.Status is ComponentStatus.UpToDate or ComponentStatus.UpToDate) && siteInfoCached.Status == HostStatus.UpdatesAvailable)
+                             if (siteInfoCached.ProductComponents.All(c => c.Status is ComponentStatus.UpToDate) && siteInfoCached.Status == HostStatus.UpdatesAvailable)
                              {
                                  siteInfoCached.Status = HostStatus.UpToDate;
                                  siteUpdated = true;

@@ -21,7 +21,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         }
 
         return await Task.FromResult(
-            ed.ExecuteWriter(ctx => {
+            ed.ExecuteWriter((ServiceDataContext ctx) => {
                 // Check if site already exists
                 if (ctx.SiteInfo
                        .AsNoTracking()
@@ -63,7 +63,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         // The DTO is converted once, outside the writer, so the same entity graph is used for the
         // merge.
         var newEntity = DTOManager.SiteInfoFromDTO(siteInfo);
-        return await Task.FromResult(ed.ExecuteWriter(ctx => {
+        return await Task.FromResult(ed.ExecuteWriter((ServiceDataContext ctx) => {
             // Components, patch details and newer packages are loaded eagerly because
             // MergeSiteData compares and edits all three collections.
             var oldEntity = ctx.SiteInfo
@@ -195,7 +195,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         if (siteIds == null || !siteIds.Any()) {
             throw new ArgumentException("No site IDs provided.");
         }
-        var result = ed.ExecuteWriter(ctx => {
+        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
             var now = DateTime.UtcNow;
             // One set-based UPDATE; AuthorizationTime is stamped only when authorizing, so
             // revoking keeps the earlier time. The return value counts matched rows, and IDs that
@@ -225,7 +225,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
 
     public async Task<bool> UpdateSiteInfoStatusAsync(Core.SiteInfoDTO siteInfoDto) {
         var newSiteInfo = DTOManager.SiteInfoFromDTO(siteInfoDto);
-        var result = ed.ExecuteWriter(ctx => {
+        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
             var updateTime = DateTime.UtcNow;
             // LIKE with the hostname as the pattern: matching follows SQLite LIKE rules, and '%'
             // or '_' in a hostname act as wildcards, so several rows could be updated.
@@ -259,7 +259,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         Core.Common.Enums.ComponentStatus status) {
         var newSiteInfo = DTOManager.SiteInfoFromDTO(siteInfoDto);
 
-        var result = ed.ExecuteWriter(ctx => {
+        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
             var siteToUpdate = ctx.SiteInfo
                 .Include(x => x.ProductComponents)
                 .FirstOrDefault(x => x.Id == newSiteInfo.Id);
@@ -303,7 +303,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
             return false;
         }
 
-        var result = ed.ExecuteWriter(ctx => {
+        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
             // Use a transaction for better performance
             using var transaction = ctx.Database.BeginTransaction();
 
@@ -460,7 +460,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         return await Task.FromResult(result);
     }
 
-    public async Task<(string siteCertificate, bool isAuthorized)> FindSiteSecurityInfoByIdAsync(Guid id) {
+    public async Task<(string? SiteCertificate, bool IsAuthorized)> FindSiteSecurityInfoByIdAsync(Guid id) {
         if (DtoCache.TryGet(id, out Core.SiteInfoDTO? dtoSite)) {
             // Update LastReportedTime for controll
             dtoSite!.LastReportedTime = DateTime.UtcNow;
@@ -490,7 +490,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         // fails.
         DeleteSiteFromDtoCache(id);
 
-        var result = ed.ExecuteWriter(ctx => {
+        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
             var siteInfo = ctx.SiteInfo.FirstOrDefault(s => s.Id == id);
             if (siteInfo == null) {
                 return false;
@@ -514,7 +514,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
     public async Task<bool> DeleteSiteAsync(string hostname) {
         DeleteSiteFromDtoCache(hostname);
 
-        var result = ed.ExecuteWriter(ctx => {
+        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
             // AsNoTracking plus Remove attaches the entity as Deleted; the delete is keyed on the
             // primary key.
             var site = ctx.SiteInfo
@@ -542,7 +542,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
 
         // Unlike the Guid version, this also falls back to the database when the cache has no
         // entry.
-        var result = ed.ExecuteReader(ctx => {
+        var result = ed.ExecuteReader((ServiceDataContext ctx) => {
             return ctx.SiteInfo
                       .AsNoTracking()
                       .Any(i => string.Equals(i.Hostname.ToLower(), hostname.ToLower()));
@@ -556,23 +556,23 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
 
     private void DeleteSiteFromDtoCache(Guid siteId) {
         if (DtoCache.TryGet(siteId, out Core.SiteInfoDTO? dtoSite)) {
-            DtoCache.Remove(dtoSite!.Hostname.ToLower());
-            DtoCache.Remove(siteId);
+            DtoCache.Remove<string, Core.SiteInfoDTO>(dtoSite!.Hostname.ToLower());
+            DtoCache.Remove<Guid, Core.SiteInfoDTO>(siteId);
         }
     }
 
     private void DeleteSiteFromDtoCache(string hostname) {
         var hostnameLower = hostname.ToLower();
         if (DtoCache.TryGet(hostnameLower, out Core.SiteInfoDTO? dtoSite)) {
-            DtoCache.Remove(dtoSite!.Id);
-            DtoCache.Remove(hostnameLower);
+            DtoCache.Remove<Guid, Core.SiteInfoDTO>(dtoSite!.Id);
+            DtoCache.Remove<string, Core.SiteInfoDTO>(hostnameLower);
         }
     }
     #endregion // Utility methods
 
     #region Server monitor
     public Task<bool> UpdateSitesLastReportedState(IEnumerable<(Guid id, DateTime lastReportedTime)> sites) {
-        return Task.FromResult(ed.ExecuteWriter(ctx => {
+        return Task.FromResult(ed.ExecuteWriter((ServiceDataContext ctx) => {
             var now = DateTime.UtcNow;
             foreach (var (id, lastReportedTime) in sites) {
                 // Sends one UPDATE per site and always returns true, even if no row matched. The
@@ -598,7 +598,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         long tsStart = Environment.TickCount64;
         // The query runs with AsNoTracking and loads full graphs; it is read once and then cached
         // under both kinds of key.
-        var sitesDto = ed.ExecuteReader(ctx => DTOManager.SiteInfoListToDTO(ctx.SiteInfo
+        var sitesDto = ed.ExecuteReader((ServiceDataContext ctx) => DTOManager.SiteInfoListToDTO(ctx.SiteInfo
                 .AsNoTracking()
                     .Include(x => x.ProductComponents!)
                         .ThenInclude(p => p.PatchInstallProperties)

@@ -11,9 +11,9 @@ public interface IDatabaseServicePackages
     public Task<int> InsertPackageAsync(PackagePropertiesDTO entity);
 
     /// <summary>
-    /// Attempts to insert a local package. Returns (insertSucceeded, fileNameAlreadyExists).
+    /// Attempts to insert a local package. Returns (success, sitesUpdated).
     /// </summary>
-    public Task<(bool InsertSucceeded, bool FileAlreadyExists)> InsertLocalPackageAsync(PackagePropertiesDTO packageProperties);
+    public Task<(bool success, bool sitesUpdated)> InsertLocalPackageAsync(PackagePropertiesDTO packageProperties);
 
     /// <summary>
     /// Updates an existing package with the values from the provided DTO. Intended for changing only the mutable fields like "LastUsed".
@@ -32,9 +32,9 @@ public interface IDatabaseServicePackages
 
     /// <summary>
     /// Deletes a "Local" package by file name.
-    /// Returns (HadPackage, Succeeded).
+    /// Returns (success, sitesUpdated): whether a package row was deleted, and whether sites changed.
     /// </summary>
-    public Task<(bool HadPackage, bool Succeeded)> DeleteLocalPackageAsync(string fileName);
+    public Task<(bool success, bool sitesUpdated)> DeleteLocalPackageAsync(string fileName);
 
     /// <summary>
     /// Deletes an "Online" package by file name.

@@ -128,12 +128,12 @@ public interface IDatabaseServiceSites
     /// fields should be updated together with the site.
     /// </summary>
     /// <param name="updates">The collection of site-info / component-type pairs to persist.</param>
-    Task<bool> UpdateSitesAndComponentStatusesAsync(IEnumerable<(SiteInfoDTO SiteInfo, ProductComponentType ComponentType, ComponentStatus Status)> updates);
+    Task<bool> UpdateSitesAndComponentStatusesAsync(IEnumerable<(SiteInfoDTO siteInfoDto, ProductComponentType componentType, ComponentStatus status)> updates);
 
     /// <summary>
     /// Updates the <c>LastReportedTime</c> of multiple sites.
     /// Each tuple represents a site id and its new <c>LastReportedTime</c>.
     /// </summary>
     /// <param name="sites">Collection of (siteId, lastReportedTime) pairs.</param>
-    Task<bool> UpdateSitesLastReportedState(IEnumerable<(Guid SiteId, DateTime LastReportedTime)> sites);
+    Task<bool> UpdateSitesLastReportedState(IEnumerable<(Guid id, DateTime lastReportedTime)> sites);
 }
