@@ -13,8 +13,11 @@ public static class PathHelper
     /// </summary>
     static PathHelper()
     {
-        // Try standard API first
-        var commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        // Try standard API first. Off Windows the machine-wide folder (/usr/share) is not writable
+        // for a service user, so the user's data folder ($XDG_DATA_HOME or ~/.local/share) is used.
+        var commonAppData = OperatingSystem.IsWindows()
+            ? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
+            : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 
         // Fallback for service context
         if (string.IsNullOrEmpty(commonAppData))

@@ -112,7 +112,7 @@ internal class OnlinePackagesService : BackgroundService
                 }
 
                 // Calculate the next check time
-                timeToCheckForOnlineUpdates = DateTime.UtcNow.AddSeconds(serverOptionsCopy.PackagesOnlineCheckInterval);
+                timeToCheckForOnlineUpdates = DateTime.UtcNow.AddMinutes(serverOptionsCopy.PackagesOnlineCheckInterval);
             }
 
             await Task.Delay(TimeSpan.FromSeconds(5), stoppingToken);

@@ -481,7 +481,7 @@ public class PackageFolderManager : IPackageFolderManager
             // The known-package lookup is keyed by file name and version; a null version is still
             // passed when it could not be parsed.
             var knownPackage = _productsManager.TryGetKnownPackageVersionAndType(fileName, fileVersion);
-            var newPackage = await Package.GetProperties(packageFilePath, _logger, knownPackage?.type, knownPackage?.fileVersion);
+            var newPackage = await Package.GetProperties(packageFilePath, _logger, knownPackage?.ComponentType, knownPackage?.PackageVersion);
             if (newPackage == null)
             {
                 _logger.LogError("Failed to get package properties {filePath}.", packageFilePath);

@@ -13,7 +13,6 @@ using Microsoft.Extensions.Logging.EventLog;
 
 using VideoOS.Installation.Manager.Core;
 using VideoOS.Installation.Manager.Core.Identity;
-using VideoOS.Installation.Manager.Core.Identity.TokenStore;
 using VideoOS.Installation.Manager.Core.Oem;
 using VideoOS.Installation.Manager.LocalService.Bootup;
 using VideoOS.Installation.Manager.LocalService.HostedServices;
@@ -22,7 +21,6 @@ using VideoOS.Installation.Manager.LocalService.PackageManagers;
 using VideoOS.Installation.Manager.LocalService.Packages;
 using VideoOS.Installation.Manager.LocalService.ProductManager;
 using VideoOS.Installation.Manager.LocalService.SignalR;
-using VideoOS.Installation.Manager.LocalService.Topics;
 using VideoOS.Installation.Manager.LocalServiceData.DataAccess;
 
 namespace VideoOS.Installation.Manager.LocalService;
@@ -60,7 +58,7 @@ public class Program
     public static async Task Main(string[] args)
     {
         _bootLogger.LogInformation("Entered into application main function. ProcessID: {processId}", Environment.ProcessId);
-        _bootLogger.LogInformation("Version: {version}", CommonUtils.ApplicationVersion.Get());
+        _bootLogger.LogInformation("Version: {version}", Core.CommonUtils.ApplicationVersion.Get());
 
         var builderOptions = new WebApplicationOptions
         {
@@ -93,16 +91,16 @@ public class Program
             .Build();
         builder.Logging.SetupLogging(_fileLoggerProvider, configuration);
 
-        var serverConfiguration = new ConfigurationBuilder()
-            .AddJsonFile(serverSettingsPath, optional: false, reloadOnChange: true)
-            .Build();
+        // Added to the web builder's configuration, where OptionsController reloads it after a change.
+        builder.Configuration.AddJsonFile(serverSettingsPath, optional: false, reloadOnChange: true);
+        var serverConfiguration = builder.Configuration;
 
         builder.Services.Configure<DatabaseOptions>(configuration.GetSection("DatabaseOptions"));
         builder.Services.Configure<AgentsOptions>(configuration.GetSection("AgentsOptions"));
         builder.Services.Configure<JwtOptions>(configuration.GetSection("JwtOptions"));
         builder.Services.Configure<ServerOptions>(serverConfiguration.GetSection("ServerOptions"));
 
-        builder.Services.AddDbContextFactory<ServiceDataContext>(null, ServiceLifetime.Singleton);
+        builder.Services.AddDbContextFactory<ServiceDataContext>((Action<DbContextOptionsBuilder>)null, ServiceLifetime.Singleton);
         builder.Services.AddHttpClient();
         var tokenService = new TokenService();
         builder.Services.AddSingleton<ITokenService>(tokenService);
@@ -179,7 +177,13 @@ public class Program
 
         builder.Host.UseWindowsService();
 
-        builder.Services.AddControllers()
+        // The shared DTOs (005) leave unset strings null (e.g. SecurityInfo.SiteCertificate before
+        // registration), so non-nullable reference types must not make their fields required.
+        builder.Services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
+            // SignalRSwaggerGen 4.8.0 was built against an older Swashbuckle: its document filter type
+            // does not load with Swashbuckle 10, so its assembly is kept out of the controller scan.
+            .ConfigureApplicationPartManager(manager => manager.ApplicationParts.Remove(
+                manager.ApplicationParts.FirstOrDefault(part => part.Name == "SignalRSwaggerGen")))
             .AddJsonOptions(options =>
             {
                 options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter());

@@ -55,20 +55,20 @@ internal class TaskList: ITaskList
     public IEnumerable<TaskBase> FindStarted()
     {
         return AllTasks
-            .Where(x => x.Value.TaskProperties?.State is TaskState.Pending or TaskState.Running or TaskState.Running or TaskState.Running)
+            .Where(x => x.Value.TaskProperties?.State is TaskState.Pending or TaskState.Starting or TaskState.Running or TaskState.Uploading)
             .Select(x => x.Value);
     }
 
     public IEnumerable<TaskBase> FindStartedOnHost(string hostname)
     {
         return AllTasks
-            .Where(x => x.Value.TaskProperties?.State is TaskState.Pending or TaskState.Running or TaskState.Running or TaskState.Running &&
+            .Where(x => x.Value.TaskProperties?.State is TaskState.Pending or TaskState.Starting or TaskState.Running or TaskState.Uploading &&
                         string.Equals(x.Value.TaskProperties.HostName, hostname, StringComparison.InvariantCultureIgnoreCase))
             .Select(x => x.Value);
     }
 
     /// <summary>
-    /// Only Pending and Started count. A download the batch loop has claimed as Running is not
+    /// Only Pending and Started count. A download the batch loop has claimed as Starting is not
     /// reported by this check.
     /// </summary>
     public bool HasActiveDownloadTask()
@@ -231,8 +231,8 @@ internal class TaskList: ITaskList
             // Host already running a task cannot take another one — exclude from starting.
             var batchSize = serverOptions.CurrentValue.RemoteSitesUpdateBatchSize;
             var runningTasks = AllTasks.Values.Where(t => t.TaskProperties != null &&
-                                                          (t.TaskProperties.State == TaskState.Running || t.TaskProperties.State == TaskState.Running ||
-                                                           t.TaskProperties.State == TaskState.Running)).ToList();
+                                                          (t.TaskProperties.State == TaskState.Starting || t.TaskProperties.State == TaskState.Running ||
+                                                           t.TaskProperties.State == TaskState.Uploading)).ToList();
             // Only running Install and Download tasks use up batch slots. Reboots and uninstalls
             // run outside the cap.
             var runningBatchLimitedCount = runningTasks.Count(t => IsBatchLimited(t.TaskProperties.TaskType));
@@ -294,7 +294,7 @@ internal class TaskList: ITaskList
 
             _logger.LogDebug("Batch processing: Found {pendingCount} pending tasks to start.", selectedTasks.Count);
 
-            // Claim slots atomically within the lock so the next caller sees these as Running
+            // Claim slots atomically within the lock so the next caller sees these as Starting
             // (no phantom-slot window) and does not re-select the same tasks.
             foreach (var task in selectedTasks)
             {
@@ -302,9 +302,10 @@ internal class TaskList: ITaskList
                 {
                     _logger.LogDebug("Batch processing: Reserving slot for task {taskId} ({taskType}) for host {hostName}.",
                         task.TaskProperties.Id, task.TaskProperties.TaskType, task.TaskProperties.HostName);
-                    // Marking the task Running here means it leaves the Pending filter and counts
-                    // against the cap for the next caller before it has actually started.
-                    task.TaskProperties.State = TaskState.Running;
+                    // Marking the task Starting here hands it to the agent (which acts on Starting
+                    // tasks); it leaves the Pending filter and counts against the cap for the next
+                    // caller before it has actually started.
+                    task.TaskProperties.State = TaskState.Starting;
                 }
                 else
                 {

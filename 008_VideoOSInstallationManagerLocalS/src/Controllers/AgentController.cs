@@ -8,6 +8,7 @@ using System.Runtime.Versioning;
 using VideoOS.Installation.Manager.Core;
 using VideoOS.Installation.Manager.Core.Common.Enums;
 using VideoOS.Installation.Manager.LocalService.Authorization;
+using AuthorizationResult = VideoOS.Installation.Manager.LocalService.Authorization.AuthorizationResult;
 using VideoOS.Installation.Manager.LocalService.HostedServices;
 using VideoOS.Installation.Manager.LocalService.ProductManager;
 using VideoOS.Installation.Manager.LocalService.SignalR;
@@ -146,7 +147,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 return (AuthorizationResult.FailedCertMismatch, agentId);
             }
 
-            return (isAuthorized ? AuthorizationResult.Authorized : AuthorizationResult.PendingAuthorization, agentId);
+            return (isAuthorized ? AuthorizationResult.Success : AuthorizationResult.PendingAuthorization, agentId);
         }
 
         /// <summary>
@@ -160,7 +161,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
         public async Task<ActionResult<PackagePropertiesDTO>> GetPackage(Guid packageId)
         {
             var (result, agentId) = await CheckAuthorization();
-            if (result == AuthorizationResult.Authorized)
+            if (result == AuthorizationResult.Success)
             {
                 var package = await DbServicePackages.FindPackageByIdAsync(packageId);
                 if (package != null)
@@ -190,7 +191,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
         public async Task<IActionResult> DownloadPackage(Guid packageId)
         {
             (var result, var agentId) = await CheckAuthorization();
-            if (result == AuthorizationResult.Authorized)
+            if (result == AuthorizationResult.Success)
             {
                 var package = await DbServicePackages.FindPackageByIdAsync(packageId);
                 if (package == null)
@@ -228,7 +229,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
         public async Task<IActionResult> UpdateTaskStatus(string taskId, [FromBody] TaskProperties taskProperties)
         {
             var (result, agentId) = await CheckAuthorization();
-            if (result == AuthorizationResult.Authorized)
+            if (result == AuthorizationResult.Success)
             {
                 var task = Tasks.FindById(taskId);
                 if (task == null)
@@ -369,7 +370,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
         public async Task<ActionResult<IEnumerable<TaskBase>>> GetTasksForAgent()
         {
             var (result, agentId) = await CheckAuthorization();
-            if (result == AuthorizationResult.Authorized)
+            if (result == AuthorizationResult.Success)
             {
                 var taskResult = Tasks.FindBySiteId(agentId)
                     .Where(x => x.TaskProperties != null &&
@@ -504,7 +505,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
         public async Task<IActionResult> ReportShutDown([FromBody] string hostname)
         {
             var (result, agentId) = await CheckAuthorization();
-            if (result != AuthorizationResult.Authorized && result != AuthorizationResult.PendingAuthorization)
+            if (result != AuthorizationResult.Success && result != AuthorizationResult.PendingAuthorization)
             {
                 Logger.LogError("Agent authorization failed: Invalid certificate!");
                 return StatusCode(StatusCodes.Status403Forbidden, "Agent authorization failed: Invalid certificate!");
@@ -537,7 +538,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
         public async Task<IActionResult> GetLatestMetadata()
         {
             var (result, agentId) = await CheckAuthorization();
-            if (result == AuthorizationResult.Authorized)
+            if (result == AuthorizationResult.Success)
             {
                 // Return product metadata JSON content as a file (ZIP archive)
                 var zipBytes = ProductsManager.GetLatestMetadataBytes();
@@ -606,7 +607,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
             [FromBody] VideoOS.Installation.Manager.Core.ProductDetails.HostSystemRequirementsResult result)
         {
             var (authResult, agentId) = await CheckAuthorization();
-            if (authResult == AuthorizationResult.Authorized)
+            if (authResult == AuthorizationResult.Success)
             {
                 var completed = SystemRequirementsCoordinator.CompleteRequest(correlationId, result);
 

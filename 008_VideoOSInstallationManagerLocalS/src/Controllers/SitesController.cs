@@ -10,7 +10,6 @@ using System.Text.Json.Serialization;
 using VideoOS.Installation.Manager.Core;
 using VideoOS.Installation.Manager.Core.LocalServiceClient;
 using VideoOS.Installation.Manager.Core.ProductDetails;
-using VideoOS.Installation.Manager.LocalService.CustomAttributes;
 using VideoOS.Installation.Manager.LocalService.SignalR;
 using VideoOS.Installation.Manager.LocalServiceData.DataAccess;
 using Swashbuckle.AspNetCore.Annotations;

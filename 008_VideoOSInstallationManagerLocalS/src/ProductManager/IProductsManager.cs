@@ -25,9 +25,9 @@ public interface IProductsManager
 
     List<BlobPackageInfo> GetBlobPackageInfos();
 
-    (ProductComponentType, Version)? TryGetKnownPackageVersionAndType(string fileName);
+    (ProductComponentType ComponentType, Version PackageVersion)? TryGetKnownPackageVersionAndType(string fileName);
 
-    (ProductComponentType, Version)? TryGetKnownPackageVersionAndType(string fileName, Version actualFileVersion);
+    (ProductComponentType ComponentType, Version PackageVersion)? TryGetKnownPackageVersionAndType(string fileName, Version actualFileVersion);
 
     /// <summary>
     /// site defaults to null, so callers without a site may omit it.

@@ -187,7 +187,7 @@ public sealed class ProductMetadataResolver
     /// as a known product. Note: this will return the package type as defined in the metadata
     /// which may not match the actual file type if the file extension doesn't match.
     /// </summary>
-    public (ProductComponentType Type, Version Version)? TryGetKnownPackageVersionAndType(string fileName)
+    public (ProductComponentType ComponentType, Version PackageVersion)? TryGetKnownPackageVersionAndType(string fileName)
     {
         return TryGetKnownPackageVersionAndType(fileName, null);
     }
@@ -199,7 +199,7 @@ public sealed class ProductMetadataResolver
     /// </summary>
     /// <param name="fileName">The package file name to match</param>
     /// <param name="actualFileVersion">Optional: actual file version from PE header. If provided, matching prioritizes entries with this version.</param>
-    public (ProductComponentType Type, Version Version)? TryGetKnownPackageVersionAndType(string fileName, Version? actualFileVersion)
+    public (ProductComponentType ComponentType, Version PackageVersion)? TryGetKnownPackageVersionAndType(string fileName, Version? actualFileVersion)
     {
         // Find all metadata entries that match this fileName
         var matches = Metadata.Products

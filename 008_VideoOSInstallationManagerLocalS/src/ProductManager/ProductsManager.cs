@@ -120,7 +120,7 @@ public class ProductsManager : IProductsManager
         => status is ComponentStatus.Updating
             or ComponentStatus.Uninstalling
             or ComponentStatus.Queued
-            or ComponentStatus.Updating;
+            or ComponentStatus.Installing;
 
     /// <summary>
     /// Resolves an in-progress status against the active tasks of the host.
@@ -170,11 +170,11 @@ public class ProductsManager : IProductsManager
         var isRunning = (targetVersion != null && taskState!.RunningVersions.Contains(targetVersion))
             || (installedVersion != null && taskState!.RunningVersions.Contains(installedVersion));
         // Only a Queued status is promoted once its version is running: an installed component
-        // becomes Updating and a new one InProgress. Updating, InProgress and matched Uninstalling
+        // becomes Updating and a new one Installing. Updating, Installing and matched Uninstalling
         // are returned as they are.
         if (currentStatus == ComponentStatus.Queued && isRunning)
         {
-            return isInstalled ? ComponentStatus.Updating : ComponentStatus.Updating;
+            return isInstalled ? ComponentStatus.Updating : ComponentStatus.Installing;
         }
 
         return currentStatus;
@@ -642,7 +642,7 @@ public class ProductsManager : IProductsManager
         return status switch
         {
             ComponentStatus.Updating => 5, // Highest priority - update running
-            ComponentStatus.Updating => 5, // Equal to Updating - installation running
+            ComponentStatus.Installing => 5, // Equal to Updating - installation running
             ComponentStatus.Uninstalling => 5, // Equal to Updating - uninstall running
             ComponentStatus.Queued => 4, // Higher than NewVersionAvailable and Installed
             ComponentStatus.UpdatesAvailable => 3,

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging;
 
 using VideoOS.Installation.Manager.LocalService.Authorization;
-using VideoOS.Installation.Manager.LocalService.Hosting;
 using VideoOS.Installation.Manager.LocalService.HostedServices;
 using VideoOS.Installation.Manager.LocalServiceData.DataAccess;
 

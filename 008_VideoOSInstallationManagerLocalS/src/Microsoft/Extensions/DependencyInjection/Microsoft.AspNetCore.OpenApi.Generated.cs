@@ -27,6 +27,14 @@ namespace Microsoft.Extensions.DependencyInjection
             // operation in the document.
             services.AddSwaggerGen(options =>
             {
+                // The two documents the Swagger UI lists: controllers by their GroupName, hubs
+                // through their SignalRHub attributes. (SignalRSwaggerGen 4.8.0's document filter
+                // does not load with Swashbuckle 10, so the hubs document stays empty until a
+                // SignalRSwaggerGen built for it is available.)
+                var title = $"{VideoOS.Installation.Manager.Core.Oem.OemManager.BrandName} {VideoOS.Installation.Manager.Core.Oem.OemManager.ProductName}";
+                options.SwaggerDoc("controllers", new Microsoft.OpenApi.OpenApiInfo { Title = title + " - Web API", Version = "v1" });
+                options.SwaggerDoc("hubs", new Microsoft.OpenApi.OpenApiInfo { Title = title + " - SignalR", Version = "v1" });
+
                 //Let Swagger know how to handle our DateOnly type
                 options.MapType<DateOnly>(() => new Microsoft.OpenApi.OpenApiSchema
                 {
