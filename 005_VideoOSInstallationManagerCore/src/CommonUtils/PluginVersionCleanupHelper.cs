@@ -1,17 +1,17 @@
 namespace VideoOS.Installation.Manager.Core.CommonUtils
 {
     /// <summary>
-    /// Prunes a plugin cache laid out as &lt;pluginId&gt;/&lt;version&gt;/...: every version folder beside
-    /// the current one is deleted, or, when a predicate is given, only the siblings it marks as superseded.
+    /// Removes the version folders of a plugin (layout <c>&lt;pluginId&gt;/&lt;version&gt;</c>) that the current
+    /// version supersedes. Shared by the server's plugin cache and the client's plugin cache.
     /// </summary>
     public static class PluginVersionCleanupHelper
     {
-        public static void CleanupSupersededVersions(
-            string pluginIdDir,
-            string currentVersion,
-            Action<string> logInfo,
-            Action<string> logWarning,
-            Func<string, bool>? isSuperseded = null)
+        /// <summary>
+        /// Deletes every sibling version folder under <paramref name="pluginIdDir"/> other than
+        /// <paramref name="currentVersion"/>; when <paramref name="isSuperseded"/> is given, only the
+        /// folders it accepts. A folder that cannot be deleted is reported and skipped.
+        /// </summary>
+        public static void CleanupSupersededVersions(string pluginIdDir, string currentVersion, Action<string> logInfo, Action<string> logWarning, Func<string, bool>? isSuperseded = null)
         {
             if (!Directory.Exists(pluginIdDir))
             {
@@ -21,8 +21,7 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
             foreach (var versionDir in Directory.EnumerateDirectories(pluginIdDir))
             {
                 var name = Path.GetFileName(versionDir);
-                if (string.Equals(name, currentVersion, StringComparison.OrdinalIgnoreCase)
-                    || (isSuperseded != null && !isSuperseded(name)))
+                if (string.Equals(name, currentVersion, StringComparison.OrdinalIgnoreCase) || (isSuperseded != null && !isSuperseded(name)))
                 {
                     continue;
                 }
@@ -30,11 +29,11 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
                 try
                 {
                     Directory.Delete(versionDir, recursive: true);
-                    logInfo($"Removed superseded plugin version folder '{versionDir}' (current version '{currentVersion}').");
+                    logInfo?.Invoke($"Removed superseded version '{name}' from '{pluginIdDir}' (current '{currentVersion}').");
                 }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                catch (Exception ex)
                 {
-                    logWarning($"Could not remove superseded plugin version folder '{versionDir}': {ex.Message}");
+                    logWarning?.Invoke($"Failed to remove superseded version folder '{versionDir}': {ex.Message}");
                 }
             }
         }
