@@ -2,6 +2,10 @@ using System.Runtime.Caching;
 using System.Security;
 using System.Security.Claims;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Connections;
+using Microsoft.AspNetCore.Connections.Features;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -18,15 +22,47 @@ using VideoOS.Installation.Manager.LocalServiceData.DataAccess;
 namespace VideoOS.Installation.Manager.Client.Tests;
 
 /// <summary>
-/// The real local service in-process (its own Program through Mvc.Testing); the client reaches it
-/// through LocalServiceClient over the test server's handler.
+/// The real local service in-process (its own Program through Mvc.Testing, over a temp data folder);
+/// the client reaches it through LocalServiceClient over the test server's handler.
 /// </summary>
-public sealed class ServiceFixture : IDisposable
+public sealed class ServiceFixture : WebApplicationFactory<LocalService.Program>
 {
-    public WebApplicationFactory<LocalService.Program> Factory { get; } = new();
-    public TestServer Server => Factory.Server;
+    public ServiceFixture()
+    {
+        var repo = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(repo.FullName, "VideoOS.Installation.Manager.slnx")))
+            repo = repo.Parent!;
+        Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_VIDEOOS_INSTALLATION_MANAGER_LOCALSERVICE", Path.Combine(repo.FullName, "008_VideoOSInstallationManagerLocalS"));
+        Directory.SetCurrentDirectory(TestSetup.TempDir());
+        Directory.CreateDirectory(PathHelper.ProgramDataServer);
+        File.WriteAllText(Path.Combine(PathHelper.ProgramDataServer, "serversettings.json"), JsonSerializer.Serialize(new
+        {
+            ServerOptions = new { PackagesLocalPath = TestSetup.TempDir(), RemoteSitesUpdateBatchSize = 5, PackagesOnlineCheckEnabled = false }
+        }));
+        _ = Server;
+    }
 
-    public ServiceFixture() => _ = Factory.Server;
+    /// <summary>
+    /// Kestrel gives each connection an items bag, where Negotiate authentication keeps its state;
+    /// TestServer has none, so each request gets one.
+    /// </summary>
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.ConfigureTestServices(services => services.AddSingleton<IStartupFilter, ConnectionItemsFilter>());
+
+    private sealed class ConnectionItemsFilter : IStartupFilter, IConnectionItemsFeature
+    {
+        public IDictionary<object, object?> Items { get; set; } = new ConnectionItems();
+
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Use((context, nextMiddleware) =>
+            {
+                context.Features.Set<IConnectionItemsFeature>(new ConnectionItemsFilter());
+                return nextMiddleware(context);
+            });
+            next(app);
+        };
+    }
 
     /// <summary>
     /// Stands in for the Windows sign-in: a token minted by the service's own token service with the
@@ -34,8 +70,8 @@ public sealed class ServiceFixture : IDisposable
     /// </summary>
     public void SignIn()
     {
-        var tokens = Factory.Services.GetRequiredService<ITokenService>();
-        var options = Factory.Services.GetRequiredService<IOptions<JwtOptions>>().Value;
+        var tokens = Services.GetRequiredService<ITokenService>();
+        var options = Services.GetRequiredService<IOptions<JwtOptions>>().Value;
         var token = tokens.GenerateAccessToken([new("sub", "S-1-5-21-1"), new("jti", Guid.NewGuid().ToString()), new("role", "client")], options);
         MemoryCache.Default.Set("localhost", token, DateTimeOffset.UtcNow.AddMinutes(30));
     }
@@ -43,13 +79,13 @@ public sealed class ServiceFixture : IDisposable
     /// <summary>
     /// Port 1 has no listener: the handler's own token fetch from /login/token fails there.
     /// </summary>
-    public LocalServiceClient NewClient(ListLogger logger) =>
+    public LocalServiceClient NewClient(Microsoft.Extensions.Logging.ILogger logger) =>
         new(new ConnectionDetails("localhost", 1), logger, LoginType.CurrentUser, string.Empty, new SecureString(), Server.CreateHandler());
 
     public async Task<Guid> AddSite(string hostName)
     {
         var id = Guid.NewGuid();
-        Assert.True(await Factory.Services.GetRequiredService<IDatabaseServiceSites>().InsertSiteAsync(id, string.Empty, hostName));
+        Assert.True(await Services.GetRequiredService<IDatabaseServiceSites>().InsertSiteAsync(id, "-----BEGIN CERTIFICATE-----", hostName));
         return id;
     }
 
@@ -71,7 +107,6 @@ public sealed class ServiceFixture : IDisposable
         return hub;
     }
 
-    public void Dispose() => Factory.Dispose();
 }
 
 [CollectionDefinition("service")]
