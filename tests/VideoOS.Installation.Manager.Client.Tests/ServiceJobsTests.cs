@@ -17,6 +17,8 @@ using VideoOS.Installation.Manager.Client.SignalR;
 using VideoOS.Installation.Manager.Core;
 using VideoOS.Installation.Manager.Core.Common;
 using VideoOS.Installation.Manager.Core.Identity;
+using VideoOS.Installation.Manager.Core.ProductDetails;
+using VideoOS.Installation.Manager.LocalService.ProductManager;
 using VideoOS.Installation.Manager.LocalServiceData.DataAccess;
 
 namespace VideoOS.Installation.Manager.Client.Tests;
@@ -149,8 +151,13 @@ public class ServiceJobsTests(ServiceFixture service)
         var unknown = Guid.NewGuid();
         Assert.Contains(await client.GetSitesInfo(), s => s.Id == id);
 
+        var sites = await service.Connect(new SitesHubClient());
+        var updated = new TaskCompletionSource<List<SiteInfoDTO>>();
+        sites.OnUpdateSitesInfo += (_, list) => updated.TrySetResult(list);
+
         // The texts name each site's id; unknown ids come last, whatever their order in the request.
         var (json, ok) = await client.AuthorizeSites([unknown, id]);
+        Assert.True((await Next(updated)).Single(s => s.Id == id).SecurityInfo.IsAuthorized);
         Assert.True(ok);
         var results = JsonSerializer.Deserialize<List<string>>(json!)!;
         Assert.Contains("is authorized", results.Single(r => r.Contains(id.ToString())));
@@ -161,7 +168,6 @@ public class ServiceJobsTests(ServiceFixture service)
         Assert.False(restart.Item2);
         Assert.Contains("Site not found", client.LastError);
 
-        var sites = await service.Connect(new SitesHubClient());
         var deleted = new TaskCompletionSource<string[]>();
         sites.OnDeleteHosts += (_, ids) => deleted.TrySetResult(ids);
         var removal = await client.DeleteHosts([id, unknown]);
@@ -213,6 +219,12 @@ public class ServiceJobsTests(ServiceFixture service)
 
         Assert.Null(await client.GetEulaContentAsync("No Such Product", new Version(1, 0)));
         Assert.Contains("Product metadata not found.", client.LastError);
+        service.Services.GetRequiredService<IProductsManager>().UpdateProducts(ProductsMetadata.Deserialize(
+            """{"SchemaVersion":"2.0","ContentVersion":"1.0","Products":[{"Name":"Eula Product","Version":"1.0.0.0","FileName":"EulaProduct.exe","UsesSharedEula":true}]}""")!);
+        string? eula = null;
+        for (var i = 0; i < 150 && (eula = await client.GetEulaContentAsync("Eula Product", new Version(1, 0, 0, 0))) == null; i++)
+            await Task.Delay(100);
+        Assert.Contains("END-USER LICENSE AGREEMENT", eula);
 
         // Without known requirements every host is reported as satisfied, in request order.
         var requirements = await client.CheckSystemRequirementsAsync("No Such Product", "1.0", ["h1", "h2"]);
