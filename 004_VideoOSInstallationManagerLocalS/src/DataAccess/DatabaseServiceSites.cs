@@ -397,18 +397,18 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
                             // reused props remain IsUsed = true
                         } else {
                             // update product new -> ensure that only one PatchInstallProperties row is in use per product. But never remove it!
-                            var productComponentsId = productComponentOld.PatchInstallProperties?.ProductComponentId;
+                            var patchInstallPropertiesId = productComponentOld.PatchInstallProperties?.Id;
                             var patchInstallPropertiesNotUsed = context.PatchInstallProperties
-                                .FirstOrDefault(x => x.ProductComponentId == productComponentsId);
+                                .FirstOrDefault(x => x.Id == patchInstallPropertiesId);
                             if (patchInstallPropertiesNotUsed is not null) { // in the past new PatchInstallProperties object was created
                                 patchInstallPropertiesNotUsed.IsUsed = false;
                             }
                         }
                     } else {
                         // keep track that PatchInstallProperties are no longer used
-                        var productComponentsId = productComponentOld.PatchInstallProperties?.ProductComponentId;
+                        var patchInstallPropertiesId = productComponentOld.PatchInstallProperties?.Id;
                         var patchInstallPropertiesNotUsed = context.PatchInstallProperties
-                            .FirstOrDefault(x => x.ProductComponentId == productComponentsId);
+                            .FirstOrDefault(x => x.Id == patchInstallPropertiesId);
                         if (patchInstallPropertiesNotUsed is not null) { // in the past new PatchInstallProperties object was created
                             patchInstallPropertiesNotUsed.IsUsed = false;
                         }
