@@ -24,7 +24,7 @@ public class PackagesTests : TestDb
     public async Task InsertOnlineAndLocal_Find_Update_Delete()
     {
         Assert.Equal(1, await Packages.InsertPackageAsync(Package("Setup.exe", PackageLocation.Online, "1.0")));
-        Assert.Equal((true, true), await Packages.InsertLocalPackageAsync(Package("Setup.exe", PackageLocation.Local, "1.0")));
+        Assert.True((await Packages.InsertLocalPackageAsync(Package("Setup.exe", PackageLocation.Local, "1.0"))).success);
         var local = await Packages.FindLocalPackageByFileNameAsync("SETUP.EXE");
         var online = await Packages.FindOnlinePackageByFileNameAsync("setup.exe");
         Assert.NotEqual(local.Id, online.Id);
@@ -52,7 +52,7 @@ public class PackagesTests : TestDb
         var same = await AuthorizedSite(HostStatus.UpToDate, Component(ProductComponentType.DevicePack, "2.0"));
         var queued = await AuthorizedSite(HostStatus.UpToDate, Component(ProductComponentType.DevicePack, "1.0", ComponentStatus.Queued));
 
-        var (_, sitesUpdated) = await Packages.InsertLocalPackageAsync(Package("ms.exe", PackageLocation.Local, "2.0"));
+        var (_, sitesUpdated) = await Packages.InsertLocalPackageAsync(Package("dp.exe", PackageLocation.Local, "2.0"));
         Assert.True(sitesUpdated);
         Assert.Equal(new[] { older, queued }.Order(), Store.ConfigDirtyItems.Keys.Order());
 
@@ -76,7 +76,7 @@ public class PackagesTests : TestDb
         await Sites.LoadAllSites();
         Assert.Equal((HostStatus.UpdatesAvailable, ComponentStatus.UpdatesAvailable, 1), await State(older));
 
-        var (deleted, updated) = await Packages.DeleteLocalPackageAsync("MS.exe");
+        var (deleted, updated) = await Packages.DeleteLocalPackageAsync("DP.exe");
         Assert.True(deleted && updated);
         Assert.Equal((HostStatus.UpToDate, ComponentStatus.UpToDate, 0), await State(older));
         Reopen();
