@@ -56,16 +56,16 @@ public class OverviewViewModel : ViewModelBase
     public ObservableCollection<HostItem> SelectedHosts { get; set; } = [];
     public ObservableCollection<VideoOSDropDownItem> StatusDropDownMenuItems { get; set; } =
     [
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Unknown) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.NotManageable) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Login) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Error) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.UpdatesAvailable) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Updating) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.PendingReboot) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Connected) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Rebooting) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.NotResponding) },
         new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Unauthorized) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Pending_agent_authorization) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Login_failed) },
-        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Installation) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.RemovingPatch) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Uninstalling) },
+        new VideoOSDropDownItem { Data = EnumHelper.GetDescription(HostStatus.Installing) },
     ];
     public ObservableCollection<VideoOSDropDownItem> ComponentDropDownMenuItems { get; set; } =
     [
@@ -73,15 +73,14 @@ public class OverviewViewModel : ViewModelBase
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.RecordingServer) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.ManagementServer) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.SmartClientX64) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.LPR) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.ManagementClient) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.FailoverRecordingServer) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.FailoverRecordingServer) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.AnalyticsEvents) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.LogServer) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.EventServer) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.DeviceDriver) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.DevicePack) },
         new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.MobileServer) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.IncidentManager) },
-        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.ApiGateway) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.DlnaServer) },
+        new VideoOSDropDownItem { Data = InstalledComponentNamesHelper.GetComponentFromInstalled(ProductComponentType.DataCollector) },
     ];
     /// <summary>
     /// Static, so every OverviewViewModel instance shares this one host list, and its default view
@@ -468,8 +467,8 @@ public class OverviewViewModel : ViewModelBase
         try
         {
             AuthorizeButtonEnabled = false;
-            // Only Unauthorized hosts are sent. The result list is read by index, so entry i must
-            // belong to unauthorizedHosts[i]. A shorter list throws, and the inner catch logs it.
+            // Only Unauthorized hosts are sent. The service answers one text per site naming its
+            // id (unknown ids come last), so each host's result is found by its id.
             var unauthorizedHosts = SelectedHosts.Where(h => h.Status == HostStatus.Unauthorized).ToList();
             var selectedHostIds = unauthorizedHosts.Select(h => h.Id).ToArray();
             try
@@ -483,10 +482,10 @@ public class OverviewViewModel : ViewModelBase
                         for (int i = 0; i < unauthorizedHosts.Count; i++)
                         {
                             var hostItem = unauthorizedHosts[i];
-                            var result = requestResult[i];
-                            // A host counts as failed only when its result text contains "not
-                            // authorized". Any other text is treated as authorized.
-                            if (result.Contains("not authorized"))
+                            var result = requestResult.FirstOrDefault(r => r.Contains(hostItem.Id.ToString(), StringComparison.OrdinalIgnoreCase)) ?? string.Empty;
+                            // A host counts as authorized only when its result text says it "is
+                            // authorized"; "could not be authorized", "no site" or no text is a failure.
+                            if (!result.Contains("is authorized"))
                             {
                                 App.Logger.LogError("Failed to authorize host {name}, with ID {id}. Result: {result}", hostItem.HostName, hostItem.Id, result);
                             }
