@@ -235,8 +235,8 @@ internal static class ServiceHelper
                 {
                     case TaskType.Install:
                         // When the install targets a component that is missing or not installed,
-                        // the site shows UnInstalled.
-                        site.Status = component != null && component.IsInstalled ? HostStatus.Installing : HostStatus.Installing;
+                        // the site shows Installing; an installed one is Updating.
+                        site.Status = component != null && component.IsInstalled ? HostStatus.Updating : HostStatus.Installing;
                         break;
                     case TaskType.Patch:
                         if (component == null)

@@ -336,11 +336,11 @@ public class ProductsManager : IProductsManager
         var relevantTypes = new HashSet<ProductComponentType>(
             site.ProductComponents.Select(c => c.ComponentType));
 
-        // This scans tasks of every host, not just this one. A queued, paused or started install
-        // of the same version anywhere still counts as matching for this site, but only for
-        // component types installed here.
+        // This scans tasks of every host, not just this one. A pending, handed-over, downloading or
+        // running install of the same version anywhere still counts as matching for this site, but
+        // only for component types installed here.
         var activeTasks = _taskList.AllTasks.Values.Where(t =>
-            t.TaskProperties is { TaskType: TaskType.Install or TaskType.Uninstall, State: TaskState.Running or TaskState.Pending or TaskState.Pending });
+            t.TaskProperties is { TaskType: TaskType.Install or TaskType.Uninstall, State: TaskState.Running or TaskState.Pending or TaskState.Starting or TaskState.Uploading });
 
         foreach (var task in activeTasks)
         {
