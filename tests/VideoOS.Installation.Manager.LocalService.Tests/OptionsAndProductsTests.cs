@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using VideoOS.Installation.Manager.Core;
 using VideoOS.Installation.Manager.Core.Common;
 using VideoOS.Installation.Manager.LocalService.ProductManager;
+using VideoOS.Installation.Manager.LocalServiceData.DataAccess;
 
 namespace VideoOS.Installation.Manager.LocalService.Tests;
 
@@ -17,9 +18,15 @@ public class OptionsAndProductsTests(ServiceFixture service)
     public async Task Options_SetIsSavedReloadedAndAnnounced_AndSwitchingOnlineOnReadsTheFeed()
     {
         var agent = await service.RegisterAgentAsync();
-        service.LoadMetadata("""[{"Name":"Blob Product","Version":"4.0.0.0","FileName":"Blob.exe","ComponentType":"EventServer","BlobFolderPath":"Products/Blob"}]""");
+        service.LoadMetadata("""
+            [{"Name":"Blob Product","Version":"4.0.0.0","FileName":"Blob.exe","ComponentType":"EventServer","BlobFolderPath":"Products/Blob"},
+             {"Name":"Plugin Product","Version":"1.0.0.0","FileName":"PluginHost.exe","WizardPlugin":{"PluginId":"online-plugin","AssemblyFileName":"Online.Plugin.dll","Version":"2.0.0","BlobFolderPath":"ClientPlugins/Preview/online"}}]
+            """);
+        await service.Get<IDatabaseServicePackages>().InsertPackageAsync(new PackagePropertiesDTO { FileName = "Stale.exe", Location = PackageLocation.Online, Url = ServiceFixture.OnlineUrl + "/Stale.exe" });
         lock (service.Storage)
         {
+            service.Storage[$"{ServiceFixture.OnlineUrl}/files/ClientPlugins/Production/online/Online.Plugin.dll"] = [1];
+            service.Storage[$"{ServiceFixture.OnlineUrl}/files/ClientPlugins/Production/online/Online.Plugin.dll.integrity.xml"] = "<metadata/>"u8.ToArray();
             service.Storage[$"{ServiceFixture.OnlineUrl}/files/Update Manager/Feed/ProductsMetadata.json"] = """{"SchemaVersion":"2.0","ContentVersion":"9.0","Products":[]}"""u8.ToArray();
             service.Storage[$"{ServiceFixture.OnlineUrl}/files/Update Manager/Feed/ProductsMetadata.json.integrity.xml"] = "<metadata version=\"1.0\"><integrity></integrity></metadata>"u8.ToArray();
         }
@@ -41,6 +48,13 @@ public class OptionsAndProductsTests(ServiceFixture service)
             var latest = await service.Client().GetFromJsonAsync<List<PackagePropertiesDTO>>("/Packages/latest", ServiceFixture.Json);
             var online = Assert.Single(latest!, p => p.FileName == "Blob.exe");
             Assert.Equal((PackageLocation.Online, $"{ServiceFixture.OnlineUrl}/files/Products/Blob/Blob.exe"), (online.Location, online.Url));
+            Assert.Null(await service.Get<IDatabaseServicePackages>().FindOnlinePackageByFileNameAsync("Stale.exe"));
+
+            // Plug-in files missing from the cache are fetched from the update channel's folder; the assembly
+            // is still refused when it fails its integrity check.
+            Assert.Equal(HttpStatusCode.OK, (await service.Client().GetAsync("/Packages/plugin/online-plugin/Online.Plugin.dll.integrity.xml")).StatusCode);
+            Assert.True(File.Exists(Path.Combine(service.PackagesPath, "Plugins", "online-plugin", "2.0.0", "Online.Plugin.dll")));
+            Assert.Equal(HttpStatusCode.NotFound, (await service.Client().GetAsync("/Packages/plugin/online-plugin/Online.Plugin.dll")).StatusCode);
 
             // It also copied the feed's metadata (9.0) into the packages folder, where the watcher refuses it
             // unsigned: the catalogue stays the one loaded above and no metadata is served to agents.
@@ -66,7 +80,6 @@ public class OptionsAndProductsTests(ServiceFixture service)
         {
             DisplayName = "Catalog Server", ComponentType = ProductComponentType.RecordingServer, Version = new Version(1, 0, 0, 0), InstallDate = DateTime.UtcNow
         });
-        Assert.True((await agent.PostSiteInfoAsync()).IsSuccessStatusCode);
 
         var products = await service.Client().GetFromJsonAsync<List<ProductInfoDTO>>("/Products", ServiceFixture.Json);
         var product = Assert.Single(products!, p => p.Hosts.Any(h => h.Id == agent.Id));

@@ -66,6 +66,24 @@ public class TasksTests(ServiceFixture service)
     }
 
     [Fact]
+    public async Task TasksOfOneHost_AreHandedOverOneAtATime()
+    {
+        var agent = await service.RegisterAgentAsync(Installed("Queue Server"));
+        var request = new[] { new Dictionary<string, string> { ["hostname"] = agent.Host, ["component"] = "Queue Server" } };
+        var ids = new List<string>();
+        for (var i = 0; i < 2; i++)
+            ids.Add((await (await service.Client().PostAsJsonAsync("/Tasks/newuninstalltasks", request)).Content.ReadFromJsonAsync<BulkInstallResponse>(ServiceFixture.Json))!.CreatedTaskIds.Single());
+
+        var first = await ServiceFixture.Within(agent.Tasks.Reader.ReadAsync().AsTask());
+        Assert.Equal(ids[0], first.Id);
+        Assert.Equal(TaskState.Pending, (await AllTasksAsync()).Single(t => t.Id == ids[1]).State);
+        Assert.DoesNotContain((await agent.Http.GetFromJsonAsync<List<TaskProperties>>("agent/v1/tasks", ServiceFixture.Json))!, t => t.Id == ids[1]);
+
+        (await agent.ReportAsync(first, TaskState.Done, 100)).EnsureSuccessStatusCode();
+        Assert.Equal(ids[1], (await ServiceFixture.Within(agent.Tasks.Reader.ReadAsync().AsTask())).Id);
+    }
+
+    [Fact]
     public async Task DownloadTask_FetchesTheOnlinePackageIntoTheLocalFolder_OrFailsWhenStorageLacksIt()
     {
         var agent = await service.RegisterAgentAsync();
