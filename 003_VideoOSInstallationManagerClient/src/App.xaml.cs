@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Threading;
 using VideoOS.Installation.Manager.Client.Controls;
 using VideoOS.Installation.Manager.Core;
-using VideoOS.Platform.Login;
 using VideoOS.Platform.UI.Controls;
 
 namespace VideoOS.Installation.Manager.Client
@@ -51,7 +50,7 @@ namespace VideoOS.Installation.Manager.Client
                     builder.AddProvider(new FileLoggerProvider(Path.Combine(PathHelper.ProgramDataClient, "Logs"), "InstallationManager.Client", LogLevel.Trace));
                 });
                 Logger = loggerFactory.CreateLogger("Client");
-                Logger.LogInformation("[Client] Version: {Version}", CommonUtils.ApplicationVersion.Get());
+                Logger.LogInformation("[Client] Version: {Version}", Core.CommonUtils.ApplicationVersion.Get());
 
                 // Hooked only after Logger is set, because the handler logs through it
                 // unconditionally.

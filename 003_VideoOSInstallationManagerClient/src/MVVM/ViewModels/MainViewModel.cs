@@ -7,7 +7,6 @@ using VideoOS.Installation.Manager.Client.Properties;
 using VideoOS.Installation.Manager.Client.SignalR;
 using VideoOS.Installation.Manager.MVVM;
 using VideoOS.Installation.Manager.Plugins.Sdk;
-using VideoOS.Installation.Manager.Utility;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -252,7 +251,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
 
                             IsDialogOverlayShown = true;
                             VideoOSMessageBox.Show(Application.Current.MainWindow, Resources.ConnectionLostTitle, Resources.ConnectionLostToUpdateServer, Resources.ConnectionLostMessage,
-                                VideoOSMessageBox.Buttons.Ok, VideoOSMessageBox.ResultButtons.Ok,
+                                VideoOSMessageBox.Buttons.OK, VideoOSMessageBox.ResultButtons.OK,
                                 new VideoOSIconBuiltInSource() { Icon = VideoOSIconBuiltInSource.Icons.DialogWarning }
                             );
                             IsDialogOverlayShown = false;                           
@@ -535,7 +534,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
         {
             get
             {
-                if (HomeViewModel.LoginType == LoginType.UnknownUser)
+                if (HomeViewModel.LoginType == LoginType.CurrentUser)
                 {
                     return Environment.UserName;
                 }
@@ -637,7 +636,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     VideoOSMessageBox.Show(Application.Current.MainWindow, Resources.Error, Resources.InvalidAddress, ex.Message, 
-                    VideoOSMessageBox.Buttons.Ok, VideoOSMessageBox.ResultButtons.Ok,
+                    VideoOSMessageBox.Buttons.OK, VideoOSMessageBox.ResultButtons.OK,
                             new VideoOSIconBuiltInSource() { Icon = VideoOSIconBuiltInSource.Icons.DialogError }
                         );
                 });
