@@ -74,8 +74,12 @@ public class OptionsAndProductsTests(ServiceFixture service)
     }
 
     [Fact]
-    public async Task Products_CatalogueListsTheAgentsInstalledComponents()
+    public async Task Products_CatalogueListsTheAgentsInstalledComponents_AndTheProductsHubAnnouncesThem()
     {
+        var hub = service.Hub("productshub");
+        var announced = new List<ProductInfoDTO>();
+        hub.On<List<ProductInfoDTO>>("OnGetUpdatedProducts", products => { lock (announced) announced.AddRange(products); });
+        await hub.StartAsync();
         var agent = await service.RegisterAgentAsync(new ProductComponentDTO
         {
             DisplayName = "Catalog Server", ComponentType = ProductComponentType.RecordingServer, Version = new Version(1, 0, 0, 0), InstallDate = DateTime.UtcNow
@@ -84,5 +88,6 @@ public class OptionsAndProductsTests(ServiceFixture service)
         var products = await service.Client().GetFromJsonAsync<List<ProductInfoDTO>>("/Products", ServiceFixture.Json);
         var product = Assert.Single(products!, p => p.Hosts.Any(h => h.Id == agent.Id));
         Assert.Equal(new Version(1, 0, 0, 0), product.InstalledVersion);
+        await ServiceFixture.Until(() => { lock (announced) return Task.FromResult(announced.Any(p => p.Hosts.Any(h => h.Id == agent.Id))); });
     }
 }
