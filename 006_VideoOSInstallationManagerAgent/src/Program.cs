@@ -33,9 +33,13 @@ namespace VideoOS.Installation.Manager.Agent
             {
                 loggingBuilder
                     .SetMinimumLevel(LogLevel.Trace)
-                    .AddProvider(_fileLoggerProvider)
-                    .AddEventLog()
-                    .AddFilter<EventLogLoggerProvider>((level) => level >= LogLevel.Error);
+                    .AddProvider(_fileLoggerProvider);
+                if (OperatingSystem.IsWindows())
+                {
+                    loggingBuilder
+                        .AddEventLog()
+                        .AddFilter<EventLogLoggerProvider>((level) => level >= LogLevel.Error);
+                }
             })
             .CreateLogger(BOOT_LOGGER_CATEGORY);
 
@@ -50,7 +54,7 @@ namespace VideoOS.Installation.Manager.Agent
         public static void Main(string[] args)
         {
             _bootLogger.LogInformation("Entered into application main function. ProcessID: {processId}", Environment.ProcessId);
-            _bootLogger.LogInformation("Version: {version}", CommonUtils.ApplicationVersion.Get());
+            _bootLogger.LogInformation("Version: {version}", Core.CommonUtils.ApplicationVersion.Get());
 
             var programData = PathHelper.ProgramDataAgent;
             var serverSettingsPath = Path.Combine(programData, "serversettings.json");

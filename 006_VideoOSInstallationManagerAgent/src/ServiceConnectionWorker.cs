@@ -400,7 +400,7 @@ public class ServiceConnectionWorker : BackgroundService
 
                 var knownProductInfo = _productAndPatchDetailsManager.TryGetKnownPackageVersionAndType(fileName);
 
-                var fileProperties = await Package.GetProperties(filePath, _logger, knownProductInfo?.type, knownProductInfo?.version);
+                var fileProperties = await Package.GetProperties(filePath, _logger, knownProductInfo?.ProductComponentType, knownProductInfo?.Version);
                 if (fileProperties == null)
                 {
                     _logger.LogError("Unable to install package {name}: Failed to get package properties", fileName);
@@ -731,8 +731,12 @@ public class ServiceConnectionWorker : BackgroundService
 
                         _logger.LogInformation("Starting process shutdown/restart for task {taskId}", task.Id);
 
-                        // "/r" restarts the machine using the default shutdown delay.
-                        Process.Start("shutdown.exe", "/r");
+                        // "/r" restarts the machine using the default shutdown delay. Off Windows
+                        // only the agent stops; it completes the task when started again.
+                        if (OperatingSystem.IsWindows())
+                        {
+                            Process.Start("shutdown.exe", "/r");
+                        }
 
                         // The loop stops and the finally block reports the shutdown.
                         _cancellationTokenSource.Cancel();
@@ -782,11 +786,10 @@ public class ServiceConnectionWorker : BackgroundService
         }
 
         var processResult = SystemHelper.StartProcessAsCurrentUser(
-            fileName: fullPath,
+            processCommandLine: fullPath,
             arguments: args,
-            workingDirectory: _packagesSettings.LocalPath,
-            priorityClass: null, /* Explicitly passing null to keep the function flexible for other scenarios */
-            loggerFactory: logger);
+            processWorkingDirectory: _packagesSettings.LocalPath,
+            logger: logger);
 
         // Outcomes: 0 gives Done. 3010 gives Done and the file is added to ExpectingRebootFiles.
         // 350 gives Failed and the file is also added. Any other code gives Failed.

@@ -128,6 +128,11 @@ public class UninstallPathMetadata
 public class OsEdition
 {
     public string Name { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Lowest OS version (e.g. "10.0.17763") accepted for this edition; any version when empty.
+    /// </summary>
+    public string? MinVersion { get; set; }
 }
 
 public class GpuVendorRequirement
@@ -137,8 +142,20 @@ public class GpuVendorRequirement
     public string? Description { get; set; }
 }
 
+/// <summary>
+/// How a requirement's installed value is read on one platform: a registry value ("Registry",
+/// Windows) or a file's content ("File"), narrowed by Pattern (group 1 when it has one).
+/// </summary>
 public class PlatformDetectionMethod
 {
+    /// <summary>
+    /// Platform name as <see cref="OperatingSystem.IsOSPlatform"/> takes it, e.g. "Windows", "Linux".
+    /// </summary>
+    public string Platform { get; set; } = string.Empty;
+    public string Type { get; set; } = string.Empty;
+    public string Path { get; set; } = string.Empty;
+    public string? ValueName { get; set; }
+    public string? Pattern { get; set; }
 }
 
 /// <summary>

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using VideoOS.Installation.Manager.Core;
-using VideoOS.Installation.Manager.Core.Agent.API;
 using VideoOS.Installation.Manager.Core.ProductDetails;
 
 namespace VideoOS.Installation.Manager.Agent.ProductDetails;
@@ -258,7 +257,7 @@ public class JsonBasedProductDetailsProvider : IProductDetailsProvider
         return null;
     }
 
-    public (ProductComponentType ProductComponentType, Version Version)? TryGetKnownPackageVersionAndType(
+    public (ProductComponentType componentType, Version version)? TryGetKnownPackageVersionAndType(
         string packageFileName)
     {
         try

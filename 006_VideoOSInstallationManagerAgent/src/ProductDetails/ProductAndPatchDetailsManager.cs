@@ -1,5 +1,4 @@
 using VideoOS.Installation.Manager.Core;
-using VideoOS.Installation.Manager.Core.Agent.API;
 
 namespace VideoOS.Installation.Manager.Agent.ProductDetails;
 

@@ -46,9 +46,14 @@ public class RegistryBasedLegacyProvider : IProductDetailsProvider
     {
         // Patches are loaded first so each product found below can be linked to the patch whose
         // ParentDisplayName equals its DisplayName.
-        List<PatchInstallPropertiesDTO> patchInstallerProperties = LoadPatchInstallerProperties();
-
         List<ProductComponentDTO> installedProducts = new();
+        // Registry-based product information is Windows-specific; other platforms find none here.
+        if (!OperatingSystem.IsWindows())
+        {
+            return installedProducts;
+        }
+
+        List<PatchInstallPropertiesDTO> patchInstallerProperties = LoadPatchInstallerProperties();
         string upgradeCodesPath =
             @"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UpgradeCodes";
         using RegistryKey? upgradeCodesKey = RegistryHelper.LocalMachine.OpenSubKey(upgradeCodesPath);
@@ -223,6 +228,10 @@ public class RegistryBasedLegacyProvider : IProductDetailsProvider
     {
         // Stays empty when nothing matches, and then empty is returned rather than a full path.
         string bundleCachePath = string.Empty;
+        if (!OperatingSystem.IsWindows())
+        {
+            return bundleCachePath;
+        }
         // Search in the WOW6432Node Uninstall keys
         string uninstallPath = @"SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
         using (var key = Registry.LocalMachine.OpenSubKey(uninstallPath))

@@ -49,7 +49,7 @@ internal partial class ClientCertificateProvider : IClientCertificateProvider
         // The same IsSystem check decides both the key storage scope and the store location, so a
         // certificate created under SYSTEM lands in LocalMachine and is found there again by
         // LoadCertificate.
-        var isSystem = WindowsIdentity.GetCurrent().IsSystem;
+        var isSystem = OperatingSystem.IsWindows() && WindowsIdentity.GetCurrent().IsSystem;
 
         if (isSystem)
         {
@@ -60,7 +60,7 @@ internal partial class ClientCertificateProvider : IClientCertificateProvider
             Logger.LogWarning("Running as user, will use CurrentUser key storage provider");
         }
 
-        if (CngKey.Exists(keyName, keyStorageProvider, isSystem ? CngKeyOpenOptions.MachineKey | CngKeyOpenOptions.Silent : CngKeyOpenOptions.None))
+        if (OperatingSystem.IsWindows() && CngKey.Exists(keyName, keyStorageProvider, isSystem ? CngKeyOpenOptions.MachineKey | CngKeyOpenOptions.Silent : CngKeyOpenOptions.None))
         {
             Logger.LogWarning("Key with name {keyName} already exists, will be overwritten", keyName);
         }
@@ -75,9 +75,11 @@ internal partial class ClientCertificateProvider : IClientCertificateProvider
             KeyCreationOptions = CngKeyCreationOptions.OverwriteExistingKey | (isSystem ? CngKeyCreationOptions.MachineKey : CngKeyCreationOptions.None)
         };
 
-        using var cngKey = CngKey.Create(CngAlgorithm.ECDsaP256, keyName, keyParameters);
+        // Off Windows there is no CNG: the same P-256 key comes from the platform's ECDsa and is
+        // kept with the certificate in the store.
+        using var cngKey = OperatingSystem.IsWindows() ? CngKey.Create(CngAlgorithm.ECDsaP256, keyName, keyParameters) : null;
 
-        using var key = new ECDsaCng(cngKey);
+        using var key = OperatingSystem.IsWindows() ? new ECDsaCng(cngKey) : ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
         var request = new CertificateRequest(subjectName, key, HashAlgorithmName.SHA256);
 
@@ -112,7 +114,10 @@ internal partial class ClientCertificateProvider : IClientCertificateProvider
         // accept the certificate as already valid.
         var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(100));
 
-        certificate.FriendlyName = "XUM Agent Certificate";
+        if (OperatingSystem.IsWindows())
+        {
+            certificate.FriendlyName = "XUM Agent Certificate";
+        }
 
         Logger.LogInformation("Certificate generated : {Thumbprint}", certificate.Thumbprint);
 
@@ -138,7 +143,7 @@ internal partial class ClientCertificateProvider : IClientCertificateProvider
 
     private X509Certificate LoadCertificate()
     {
-        var isSystem = WindowsIdentity.GetCurrent().IsSystem;
+        var isSystem = OperatingSystem.IsWindows() && WindowsIdentity.GetCurrent().IsSystem;
 
         using X509Store certStore = new X509Store(StoreName.My, isSystem ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
 
