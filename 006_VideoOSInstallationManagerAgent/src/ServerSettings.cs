@@ -29,8 +29,9 @@ public class ServerSettings
 			if (!string.IsNullOrEmpty(value))
 			{
 				// The configured value is DPAPI-protected with machine scope, so only this host
-				// can decrypt it.
-				var decryptedKey = WindowsSecurityHelper.DecryptByWindowsApi(value, CertificateHelper.SelfSignedSubjectName, DataProtectionScope.LocalMachine, null);
+				// can decrypt it. Off Windows there is no DPAPI: the key (a public-key hash) is
+				// configured as plain text.
+				var decryptedKey = OperatingSystem.IsWindows() ? WindowsSecurityHelper.DecryptByWindowsApi(value, CertificateHelper.SelfSignedSubjectName, DataProtectionScope.LocalMachine, null) : value;
 				_trustedKey = WindowsSecurityHelper.ToSecureString(decryptedKey);
 			}
 		}

@@ -329,7 +329,7 @@ public class ServiceConnectionWorker : BackgroundService
             {
                 filePath = Path.GetFullPath(Path.Combine(_packagesSettings.LocalPath, fileName));
 
-                // InProgress is reported before the download, so the server sees activity during a
+                // Uploading is reported before the download, so the server sees activity during a
                 // long transfer.
                 task.TaskProperties.State = TaskState.Uploading;
                 task.TaskProperties.Progress = 0;
@@ -453,7 +453,7 @@ public class ServiceConnectionWorker : BackgroundService
             try
             {
                 // ExecuteNative already reports the final task state. This block only adds site
-                // info, with RebootRequired when the exit code is 350 or 3010.
+                // info, with PendingReboot when the exit code is 350 or 3010.
                 int exitCode = await ExecuteNative(filePath!, task, cancellationToken);
                 var siteInfo = SystemHelper.GetSiteInfo(_productAndPatchDetailsManager);
 
@@ -711,13 +711,13 @@ public class ServiceConnectionWorker : BackgroundService
                         break;
 
                     case TaskType.Reboot: // only when starting is it necessary to flag the task as done after sending the restart command
-                        // A Failed reboot task is neither rebooted again nor changed.
+                        // An Error reboot task is neither rebooted again nor changed.
                         if (task.State != TaskState.Starting)
                         {
                             break;
                         }
 
-                        // Initializing is stored on the server before shutting down. After the
+                        // Running is stored on the server before shutting down. After the
                         // restart, the branch below sees it and marks the task Done.
                         task.State = TaskState.Running;
                         task.Progress = 50;
@@ -792,7 +792,7 @@ public class ServiceConnectionWorker : BackgroundService
             logger: logger);
 
         // Outcomes: 0 gives Done. 3010 gives Done and the file is added to ExpectingRebootFiles.
-        // 350 gives Failed and the file is also added. Any other code gives Failed.
+        // 350 gives Error and the file is also added. Any other code gives Error.
         task.TaskProperties.PackageExecutionExitCode = processResult.ExitCode;
         // Error is always set. It is empty text for 0 and 3010 unless the process reported error
         // text.

@@ -14,7 +14,7 @@ namespace VideoOS.Installation.Manager.Agent;
 public static class SystemHelper
 {
     /// <summary>
-    /// A non-empty list makes GetSiteInfo report ExpectingReboot, whatever the installed products
+    /// A non-empty list makes GetSiteInfo report PendingReboot, whatever the installed products
     /// are.
     /// </summary>
     internal static List<string> ExpectingRebootFiles = new List<string>();
