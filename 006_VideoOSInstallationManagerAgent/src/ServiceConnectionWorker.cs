@@ -732,7 +732,7 @@ public class ServiceConnectionWorker : BackgroundService
                         _logger.LogInformation("Starting process shutdown/restart for task {taskId}", task.Id);
 
                         // "/r" restarts the machine using the default shutdown delay. Off Windows
-                        // only the agent stops; it completes the task when started again.
+                        // the machine is not restarted: only this worker stops.
                         if (OperatingSystem.IsWindows())
                         {
                             Process.Start("shutdown.exe", "/r");
