@@ -329,7 +329,7 @@ public class ServiceConnectionWorker : BackgroundService
             {
                 filePath = Path.GetFullPath(Path.Combine(_packagesSettings.LocalPath, fileName));
 
-                // InProgress is reported before the download, so the server sees activity during a
+                // Uploading is reported before the download, so the server sees activity during a
                 // long transfer.
                 task.TaskProperties.State = TaskState.Uploading;
                 task.TaskProperties.Progress = 0;
@@ -400,7 +400,7 @@ public class ServiceConnectionWorker : BackgroundService
 
                 var knownProductInfo = _productAndPatchDetailsManager.TryGetKnownPackageVersionAndType(fileName);
 
-                var fileProperties = await Package.GetProperties(filePath, _logger, knownProductInfo?.type, knownProductInfo?.version);
+                var fileProperties = await Package.GetProperties(filePath, _logger, knownProductInfo?.ProductComponentType, knownProductInfo?.Version);
                 if (fileProperties == null)
                 {
                     _logger.LogError("Unable to install package {name}: Failed to get package properties", fileName);
@@ -453,7 +453,7 @@ public class ServiceConnectionWorker : BackgroundService
             try
             {
                 // ExecuteNative already reports the final task state. This block only adds site
-                // info, with RebootRequired when the exit code is 350 or 3010.
+                // info, with PendingReboot when the exit code is 350 or 3010.
                 int exitCode = await ExecuteNative(filePath!, task, cancellationToken);
                 var siteInfo = SystemHelper.GetSiteInfo(_productAndPatchDetailsManager);
 
@@ -711,13 +711,13 @@ public class ServiceConnectionWorker : BackgroundService
                         break;
 
                     case TaskType.Reboot: // only when starting is it necessary to flag the task as done after sending the restart command
-                        // A Failed reboot task is neither rebooted again nor changed.
+                        // An Error reboot task is neither rebooted again nor changed.
                         if (task.State != TaskState.Starting)
                         {
                             break;
                         }
 
-                        // Initializing is stored on the server before shutting down. After the
+                        // Running is stored on the server before shutting down. After the
                         // restart, the branch below sees it and marks the task Done.
                         task.State = TaskState.Running;
                         task.Progress = 50;
@@ -731,8 +731,12 @@ public class ServiceConnectionWorker : BackgroundService
 
                         _logger.LogInformation("Starting process shutdown/restart for task {taskId}", task.Id);
 
-                        // "/r" restarts the machine using the default shutdown delay.
-                        Process.Start("shutdown.exe", "/r");
+                        // "/r" restarts the machine using the default shutdown delay. Off Windows
+                        // the machine is not restarted: only this worker stops.
+                        if (OperatingSystem.IsWindows())
+                        {
+                            Process.Start("shutdown.exe", "/r");
+                        }
 
                         // The loop stops and the finally block reports the shutdown.
                         _cancellationTokenSource.Cancel();
@@ -782,14 +786,13 @@ public class ServiceConnectionWorker : BackgroundService
         }
 
         var processResult = SystemHelper.StartProcessAsCurrentUser(
-            fileName: fullPath,
+            processCommandLine: fullPath,
             arguments: args,
-            workingDirectory: _packagesSettings.LocalPath,
-            priorityClass: null, /* Explicitly passing null to keep the function flexible for other scenarios */
-            loggerFactory: logger);
+            processWorkingDirectory: _packagesSettings.LocalPath,
+            logger: logger);
 
         // Outcomes: 0 gives Done. 3010 gives Done and the file is added to ExpectingRebootFiles.
-        // 350 gives Failed and the file is also added. Any other code gives Failed.
+        // 350 gives Error and the file is also added. Any other code gives Error.
         task.TaskProperties.PackageExecutionExitCode = processResult.ExitCode;
         // Error is always set. It is empty text for 0 and 3010 unless the process reported error
         // text.
