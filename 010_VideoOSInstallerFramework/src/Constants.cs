@@ -15,8 +15,10 @@ namespace VideoOS.Installer.Framework
     {
         Optional,
         Required,
+        AgentOnlySecureTransport,
+        RecordingServerSecureTransport,
         /// <summary>
-        /// None is -1, outside the ordinary values 0 and 1.
+        /// None is -1, below every other value, so Max() over a selection gives its strongest need.
         /// </summary>
         None = -1
     }
@@ -24,7 +26,8 @@ namespace VideoOS.Installer.Framework
     public enum InstallerType
     {
         Installer,
-        Update
+        Update,
+        Uninstaller
     }
 
     public enum CredentialType

@@ -52,6 +52,8 @@ public class Startup
         // GetCommand reads _isInBuilderMode, so it must run after that field is set. The command
         // name is passed to the file logger.
         var command = GetCommand(args, out string inputArgument);
+        // Started with the uninstall command (as the Control Panel entry does), it is the uninstaller.
+        InstallerType = command == Commands.Uninstall ? InstallerType.Uninstaller : InstallerType.Installer;
 
         Trace.Listeners.Add(new VideoOS.Installer.Framework.Logging.ConsoleLogger());
         Trace.Listeners.Add(new FileLogger(brandName, applicationName, command));
@@ -142,14 +144,14 @@ public class Startup
 
             // Handlers are removed before they are added, so repeated calls do not subscribe twice
             // and print each progress line twice.
-            ProductInstaller.Instance.OnDeploymentProgress -= ProductInstaller_OnDeploymentProgress;
-            ProductInstaller.Instance.OnDeployFinished -= ProductInstaller_OnDeployFinished;
+            Singleton<ProductInstaller>.Instance.OnDeploymentProgress -= ProductInstaller_OnDeploymentProgress;
+            Singleton<ProductInstaller>.Instance.OnDeployFinished -= ProductInstaller_OnDeployFinished;
 
-            ProductInstaller.Instance.OnDeploymentProgress += ProductInstaller_OnDeploymentProgress;
-            ProductInstaller.Instance.OnDeployFinished += ProductInstaller_OnDeployFinished;
+            Singleton<ProductInstaller>.Instance.OnDeploymentProgress += ProductInstaller_OnDeploymentProgress;
+            Singleton<ProductInstaller>.Instance.OnDeployFinished += ProductInstaller_OnDeployFinished;
 
-            ProductInstaller.Instance.OnDeploymentStateChange -= ProductInstaller_OnDeploymentStateChange;
-            ProductInstaller.Instance.OnDeploymentStateChange += ProductInstaller_OnDeploymentStateChange;
+            Singleton<ProductInstaller>.Instance.OnDeploymentStateChange -= ProductInstaller_OnDeploymentStateChange;
+            Singleton<ProductInstaller>.Instance.OnDeploymentStateChange += ProductInstaller_OnDeploymentStateChange;
 
             Console.WriteLine();
             ConsoleHelper.PrintHeader();
@@ -235,6 +237,7 @@ public class Startup
 
             default:
                 ConsoleHelper.PrintUsage(inputArgument);
+                ExitCode = ErrorCodes.ArgumentError;
                 break;
         }
 
@@ -404,7 +407,7 @@ public class Startup
         // reads the selection to size its column padding.
         foreach (var item in selectedProducts)
         {
-            ConfigurationHelper.Instance.ChangeProductSelection(item, true);
+            Singleton<ConfigurationHelper>.Instance.ChangeProductSelection(item, true);
         }
 
         var isRequirementOk = ConfigurationHelper.WatchDog.CheckProductsRequirements(selectedProducts, OnRequirementsCheck);
@@ -423,8 +426,8 @@ public class Startup
         // Every selected product is deployed to the same location, the one given on the command
         // line. Deployment options come from the JSON file.
         var installLocations = selectedProducts.Select((s) => new KeyValuePair<string, string>(s.ProductId, location));
-        ProductInstaller.Instance.AddToDeployQueue(installLocations, InstallState.Install);
-        ProductInstaller.Instance.WaitUntilFinished();
+        Singleton<ProductInstaller>.Instance.AddToDeployQueue(installLocations, InstallState.Install);
+        Singleton<ProductInstaller>.Instance.WaitUntilFinished();
     }
 
     private void OnValidationFailed(ProductDefinition definition, string errorMessage)
@@ -434,7 +437,7 @@ public class Startup
 
     private void OnRequirementsCheck(Requirement requirement, ProductDefinition productDefinition)
     {
-        var selectedProducts = ConfigurationHelper.Instance.SelectedProducts;
+        var selectedProducts = Singleton<ConfigurationHelper>.Instance.SelectedProducts;
         if (selectedProducts == null || !selectedProducts.Any())
         {
             selectedProducts = ResourceLoader.ProductDefinitions;
@@ -591,8 +594,8 @@ public class Startup
         // argument.
         var uninstallLocations = selectedProducts.Select((s) => new KeyValuePair<string, string>(s.ProductId, s.InstallLocation!));
 
-        ProductInstaller.Instance.AddToDeployQueue(uninstallLocations, InstallState.Uninstall);
-        ProductInstaller.Instance.WaitUntilFinished();
+        Singleton<ProductInstaller>.Instance.AddToDeployQueue(uninstallLocations, InstallState.Uninstall);
+        Singleton<ProductInstaller>.Instance.WaitUntilFinished();
     }
 
     private void ProcessSilentInstall(IEnumerable<string> arguments)
@@ -711,18 +714,18 @@ public class Startup
             return;
         }
 
-        ConfigurationHelper.Instance.ChangeProductSelection(selectedProduct, true);
+        Singleton<ConfigurationHelper>.Instance.ChangeProductSelection(selectedProduct, true);
 
         Console.WriteLine($"Code: {selectedProduct.UpgradeCode}, ProductID: {selectedProduct.ProductId}, Version: {selectedProduct.Version}");
 
         var installLocations = new List<KeyValuePair<string, string>>() { new KeyValuePair<string, string>(selectedProduct.ProductId, location) };
 
-        ProductInstaller.Instance.AddToDeployQueue(installLocations, InstallState.Install);
-        ProductInstaller.Instance.WaitUntilFinished();
+        Singleton<ProductInstaller>.Instance.AddToDeployQueue(installLocations, InstallState.Install);
+        Singleton<ProductInstaller>.Instance.WaitUntilFinished();
 
         // A TrustedKey entry in the deployment settings is printed only after the deployment queue
         // has finished.
-        if (ConfigurationHelper.Instance.DeploymentSettings.TryGetValue("TrustedKey", out string? trustedKey))
+        if (Singleton<ConfigurationHelper>.Instance.DeploymentSettings.TryGetValue("TrustedKey", out string? trustedKey))
         {
             Console.WriteLine();
             Console.WriteLine("You have used self-signed certificate for server installation!");

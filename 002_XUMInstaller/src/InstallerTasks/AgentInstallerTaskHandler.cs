@@ -15,8 +15,8 @@ using XUM.Installer.OEM;
 namespace XUM.Installer.InstallerTasks
 {
     /// <summary>
-    /// Agent setup step: in Default state it caches any existing ServerSettings.json text; in
-    /// Reinstall it rewrites the hostname and HTTPS trust settings and restarts the service.
+    /// Agent setup step: in BeforeInstall it caches any existing ServerSettings.json text; in
+    /// AfterInstall it rewrites the hostname and HTTPS trust settings and restarts the service.
     /// </summary>
     public class AgentInstallerTaskHandler : InstallerHandler
     {
@@ -35,16 +35,15 @@ namespace XUM.Installer.InstallerTasks
             ConfigurationHelper configurationHelper = Singleton<ConfigurationHelper>.Instance;
             switch (requestedInstallState)
             {
-                // Default runs before Reinstall in the flow this handler expects, so the cached
-                // JSON it stores is what the Reinstall steps edit instead of the freshly installed
-                // file.
-                case InstallState.Default:
+                // BeforeInstall runs before AfterInstall, so the cached JSON it stores is what the
+                // AfterInstall steps edit instead of the freshly installed file.
+                case InstallState.BeforeInstall:
                     foreach (Package package in productDefinition.Packages)
                     {
                         ProcessCertificateOptions(productDefinition, installLocation, package, configurationHelper);
                     }
                     break;
-                case InstallState.Reinstall:
+                case InstallState.AfterInstall:
                     string serviceAddress = productDefinition.GetOptions<AgentOptions>().ServerAddress;
                     foreach (Package package in productDefinition.Packages)
                     {

@@ -44,23 +44,23 @@ namespace XUM.Installer.InstallerTasks
             // progress.
             switch (requestedInstallState)
             {
-                case InstallState.Default:
+                case InstallState.BeforeInstall:
                     break;
                 case InstallState.Install:
                     break;
-                case InstallState.Repair:
+                case InstallState.AfterInstall:
                     break;
-                case InstallState.Reinstall:
+                case InstallState.BeforeUpgrade:
                     break;
                 case InstallState.Uninstall:
                     break;
-                case InstallState.CloseApp:
+                case InstallState.BeforeUninstall:
                     break;
                 case InstallState.Upgrade:
                     break;
-                case InstallState.UpdateComponents:
+                case InstallState.AfterUpgrade:
                     break;
-                case InstallState.ForceShutdown:
+                case InstallState.AfterUninstall:
                     break;
             }
 

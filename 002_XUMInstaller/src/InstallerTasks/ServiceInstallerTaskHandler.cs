@@ -24,8 +24,8 @@ using XUM.Installer.Service;
 namespace XUM.Installer.InstallerTasks
 {
     /// <summary>
-    /// Installer step that runs per install state: certificate choice in Ready, and plugin pruning,
-    /// group creation, folder rights and HTTPS settings in Installing. Other states do nothing.
+    /// Installer step that runs per install state: certificate choice in BeforeInstall, and plugin
+    /// pruning, group creation, folder rights and HTTPS settings in Install. Other states do nothing.
     /// </summary>
     public class ServiceInstallerTaskHandler : InstallerHandler
     {
@@ -46,12 +46,12 @@ namespace XUM.Installer.InstallerTasks
             ConfigurationHelper configurationHelper = Singleton<ConfigurationHelper>.Instance;
             switch (requestedInstallState)
             {
-                case InstallState.Ready:
+                case InstallState.BeforeInstall:
                     // Select the configured certificate or generate a self-signed one
                     ProcessCertificateOptions(productDefinition, installLocation, configurationHelper);
                     break;
-                case InstallState.Installing:
-                    // Clean up plugins removed in this release before the files are copied
+                case InstallState.Install:
+                    // Clean up plugins removed in this release
                     PruneObsoleteBundledPlugins(productDefinition, installLocation);
                     AddAllowedUserGroup();
                     AddDirectoryRights();
@@ -64,15 +64,15 @@ namespace XUM.Installer.InstallerTasks
                         ConfigureHttps(productDefinition, installLocation);
                     };
                     break;
-                case InstallState.Installed:
+                case InstallState.AfterInstall:
                     break;
-                case InstallState.UpdatingAdd:
-                case InstallState.UpdatingRemove:
+                case InstallState.BeforeUpgrade:
+                case InstallState.Upgrade:
                     break;
 
-                case InstallState.UpdatingAdded:
-                case InstallState.UpdatingRemoved:
-                case InstallState.Uninstalling:
+                case InstallState.AfterUpgrade:
+                case InstallState.BeforeUninstall:
+                case InstallState.Uninstall:
                     break;
             }
             // Always returns false, whichever state was handled; failures surface as exceptions
@@ -116,7 +116,7 @@ namespace XUM.Installer.InstallerTasks
         /// <param name="configurationHelper">The configuration helper used to access and modify deployment settings.</param>
         private static void ProcessCertificateOptions(ProductDefinition productDefinition, string installLocation, ConfigurationHelper configurationHelper)
         {
-            // Returns early once a certificate is chosen, so running Ready again neither
+            // Returns early once a certificate is chosen, so running BeforeInstall again neither
             // regenerates a self-signed certificate nor overwrites TrustedKey.
             if (configurationHelper.SelectedCertificate != null)
             {
@@ -313,7 +313,7 @@ if ($memberExists -eq $false)
         public static void ConfigureHttps(ProductDefinition productDefinition, string installLocation, bool useHttps = false)
         {
             X509Certificate2? configCert = Singleton<ConfigurationHelper>.Instance.SelectedCertificate;
-            // A null SelectedCertificate reaches this check when Ready was skipped; the
+            // A null SelectedCertificate reaches this check when BeforeInstall was skipped; the
             // self-signed branch then dereferences it.
             bool isSelfSigned = CertificateHelper.CheckIfSelfSigned(configCert, SecurityHelper.MyCertificateCustomOid, throwOnError: false);
             string pfxFileName = SecurityHelper.SelfSignedCertSubject + ".pfx";

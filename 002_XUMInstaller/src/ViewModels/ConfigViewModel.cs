@@ -375,13 +375,13 @@ namespace XUM.Installer.ViewModels {
                 ProductDefinition pAgent = _agentDefinition;
                 // For a built-in account type the username shows the type's name. When no
                 // definition is found, the username is cleared to null.
-                if (pAgent == null || pAgent.SecurityDefinition.CredentialType != CredentialType.AuthenticatedUser) 
+                if (pAgent == null || pAgent.SecurityDefinition.CredentialType != CredentialType.UserAccount) 
                     AgentUsername = _agentDefinition?.SecurityDefinition.CredentialType.ToString();
             }
             if (_serverDefinition == null) {
                 _serverDefinition = componentsVM.Products.Where(p => p.ProductName == _serverResourceNames.ProductName).Select(s => s.ProductDefinition).FirstOrDefault();
                 ProductDefinition pService = _serverDefinition;
-                if (pService == null || pService.SecurityDefinition.CredentialType != CredentialType.AuthenticatedUser) 
+                if (pService == null || pService.SecurityDefinition.CredentialType != CredentialType.UserAccount) 
                     ServerUsername = _serverDefinition?.SecurityDefinition.CredentialType.ToString();
             }
             if(_clientDefinition == null) {

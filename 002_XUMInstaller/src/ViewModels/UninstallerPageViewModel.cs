@@ -150,6 +150,6 @@ public class UninstallerPageViewModel : BaseViewModel
                                          .Select(s => new KeyValuePair<string, string>
                                              (s.Id, s.ProductDefinition.InstallLocation));
 
-        Singleton<ProductInstaller>.Instance.AddToDeployQueue(productsDictionary, InstallState.Remove);
+        Singleton<ProductInstaller>.Instance.AddToDeployQueue(productsDictionary, InstallState.Uninstall);
     }
 }

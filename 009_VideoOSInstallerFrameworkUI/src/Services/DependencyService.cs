@@ -120,9 +120,7 @@ namespace VideoOS.Installer.Framework.UI.Services
             // building indexes; any other state throws.
             switch (currentDeploymentState)
             {
-                case InstallState.Begin:
-                case InstallState.WelcomeView:
-                case InstallState.EulaView:
+                case InstallState.Install:
                     nodeMap.AddNavigationPath<WelcomeViewModel, EulaViewModel>();
                     // An uninstaller never registers ComponentsViewModel, so its EULA page leads
                     // straight to the requirements page.
@@ -136,16 +134,13 @@ namespace VideoOS.Installer.Framework.UI.Services
                         nodeMap.AddNavigationPath<ComponentsViewModel, RequirementsViewModel>();
                     }
                     nodeMap.AddNavigationPath<InstallViewModel, SummaryViewModel>();
-                    goto case InstallState.SummaryView;
-                case InstallState.UninstallComponentsView:
-                case InstallState.Uninstalling:
-                case InstallState.UninstallView:
+                    goto case InstallState.AfterInstall;
+                case InstallState.Uninstall:
                     nodeMap.AddNavigationPath<UninstallComponentsViewModel, InstallViewModel>();
                     nodeMap.AddNavigationPath<InstallViewModel, SummaryViewModel>();
-                    goto case InstallState.SummaryView;
-                case InstallState.Failed:
-                case InstallState.Finished:
-                case InstallState.SummaryView:
+                    goto case InstallState.AfterInstall;
+                case InstallState.AfterInstall:
+                case InstallState.AfterUninstall:
                     if (commonPathsAction is not null)
                     {
                         commonPathsAction(currentDeploymentState, _serviceProvider, nodeMap);
@@ -168,9 +163,9 @@ namespace VideoOS.Installer.Framework.UI.Services
                     }
                     else
                     {
-                        // A run resuming in the Uninstalling state starts at the component removal
+                        // A run in the Uninstall state starts at the component removal
                         // page instead of the welcome page.
-                        if (currentDeploymentState == InstallState.Uninstalling)
+                        if (currentDeploymentState == InstallState.Uninstall)
                         {
                             navStore.SetFirstViewModel<UninstallComponentsViewModel>();
                         }

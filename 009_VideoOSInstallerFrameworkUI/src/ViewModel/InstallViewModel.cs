@@ -202,14 +202,10 @@ namespace VideoOS.Installer.Framework.UI.ViewModel
             // still raised.
             switch (Singleton<ProductInstaller>.Instance.DeploymentState)
             {
-                case InstallState.INSTALLING_PREPARE:
-                case InstallState.INSTALLING:
-                case InstallState.INSTALLING_REPAIR:
+                case InstallState.Install:
                     GlobalDetails = $"{Resources.Installing} {products.Count()} {Resources.ProductsLowCase}, {Resources.Files}: {totalFiles}, {Resources.TotalSize}: {totalSize} {Resources.BytesLowCase}";
                     break;
-                case InstallState.UNINSTALLING_PREPARE:
-                case InstallState.UNINSTALLING:
-                case InstallState.UNINSTALLING_REPAIR:
+                case InstallState.Uninstall:
                     GlobalDetails = $"{Resources.Removing} {products.Count()} {Resources.ProductsLowCase},  {Resources.Files}:  {totalFiles}, {Resources.TotalSize}: {totalSize} {Resources.BytesLowCase}";
                     break;
             }
@@ -226,12 +222,11 @@ namespace VideoOS.Installer.Framework.UI.ViewModel
             base.OnNavigatedTo();
             StartDeployment();
 
-            // Only the plain INSTALLING and UNINSTALLING states get a title; the PREPARE and
-            // REPAIR states leave it empty.
+            // Only the Install and Uninstall states get a title; any other state leaves it empty.
             Title = Singleton<ProductInstaller>.Instance.DeploymentState switch
             {
-                InstallState.INSTALLING => $"{Resources.Installing} {InstallerResources.BrandName} {InstallerResources.ProductName}",
-                InstallState.UNINSTALLING => $"{Resources.Removing} {InstallerResources.BrandName} {InstallerResources.ProductName}",
+                InstallState.Install => $"{Resources.Installing} {InstallerResources.BrandName} {InstallerResources.ProductName}",
+                InstallState.Uninstall => $"{Resources.Removing} {InstallerResources.BrandName} {InstallerResources.ProductName}",
                 _ => string.Empty,
             };
         }

@@ -213,7 +213,7 @@ public abstract class BaseProductOptions
                 {
                     identityValue = prop.GetValue(this)?.ToString();
                 }
-                else if (att.Info == EncryptedOptionInfo.Password)
+                else if (att.Info == EncryptedOptionInfo.ServicePassword)
                 {
                     userValue = prop.GetValue(this)?.ToString();
                 }

@@ -113,7 +113,7 @@ public class ConfigurationHelper
             productVault.Add(new VaultRecord
             {
                 Info = info,
-                EncryptedData = info == EncryptedOptionInfo.Password ? encryptedContent : value
+                EncryptedData = info == EncryptedOptionInfo.ServicePassword ? encryptedContent : value
             });
         }
 

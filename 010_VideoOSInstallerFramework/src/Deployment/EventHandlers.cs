@@ -1,3 +1,5 @@
+using VideoOS.Installer.Framework.Utilities;
+
 namespace VideoOS.Installer.Framework.Deployment
 {
     /// <summary>

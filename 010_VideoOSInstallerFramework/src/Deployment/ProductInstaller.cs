@@ -75,8 +75,12 @@ namespace VideoOS.Installer.Framework.Deployment
 
         #region Public methods
 
+        /// <summary>
+        /// Sets the state the wizard starts in: removal for the uninstaller, else installation.
+        /// </summary>
         public void DetectStage()
         {
+            DeploymentState = Singleton<Startup>.Instance.InstallerType == InstallerType.Uninstaller ? InstallState.Uninstall : InstallState.Install;
         }
         /// <summary>
         /// Enqueues the product while managing progress counters.
@@ -90,7 +94,7 @@ namespace VideoOS.Installer.Framework.Deployment
 
             // The total covers all selected products, not only the ones just queued. Summing three
             // packages with 10, 20 and 5 entries gives 35.
-            _globalTotalProgress = ConfigurationHelper.Instance.SelectedProducts
+            _globalTotalProgress = Singleton<ConfigurationHelper>.Instance.SelectedProducts
                 .Sum(pd =>  pd.Packages
                     .Sum(p => p.Archive.ContentInfo.Count));
 
@@ -375,10 +379,10 @@ namespace VideoOS.Installer.Framework.Deployment
             {
                 if (package.ApplicationType == ApplicationType.WindowsService)
                 {
-                    var prod = ConfigurationHelper.Instance.SelectedProducts.Where(p => p.Packages.Contains(package)).FirstOrDefault();
+                    var prod = Singleton<ConfigurationHelper>.Instance.SelectedProducts.Where(p => p.Packages.Contains(package)).FirstOrDefault();
                     if (prod != null)
                     {
-                        var secret = ConfigurationHelper.Instance.GetProductSecrets(prod);
+                        var secret = Singleton<ConfigurationHelper>.Instance.GetProductSecrets(prod);
                         if (secret != null)
                         {
                             var srvName = secret.Where(vr => vr.Info == EncryptedOptionInfo.ServiceName).FirstOrDefault();

@@ -40,9 +40,9 @@ namespace VideoOS.Installer.Framework.Serialization
                         if (!string.IsNullOrEmpty(value))
                         {
                             var encryptionAttribute = property.GetCustomAttribute<EncryptedOptionAttribute>();
-                            // A string marked NotEncrypted is encrypted as it is read, so it is
+                            // A password string is encrypted as it is read, so it is
                             // held encrypted in memory. Null or empty strings are skipped.
-                            if (encryptionAttribute != null && encryptionAttribute.Info == EncryptionInfo.NotEncrypted)
+                            if (encryptionAttribute != null && encryptionAttribute.Info == EncryptedOptionInfo.ServicePassword)
                             {
                                 value = EncryptionHelper.Encrypt(value);
                             }
