@@ -194,7 +194,8 @@ namespace XUM.Installer.InstallerTasks
                         {
                             value = agentOptions.TrustedKey;
                         }
-                        if (!string.IsNullOrEmpty(value))
+                        // The key is stored DPAPI-encrypted, which only Windows has.
+                        if (!string.IsNullOrEmpty(value) && OperatingSystem.IsWindows())
                             serverOptions[key] = EncryptionHelper.EncryptByWindowsApi(value,
                                 SecurityHelper.SelfSignedCertSubject);
                     }

@@ -16,10 +16,7 @@ using VideoOS.Installer.Framework;
 using VideoOS.Installer.Framework.Deployment;
 using VideoOS.Installer.Framework.Interop;
 using VideoOS.Installer.Framework.Utilities;
-using XUM.Installer.ActiveDirectory;
-using XUM.Installer.Models;
 using XUM.Installer.OEM;
-using XUM.Installer.Service;
 
 namespace XUM.Installer.InstallerTasks
 {
@@ -175,7 +172,7 @@ namespace XUM.Installer.InstallerTasks
                     }
 
                     // If the cert was self signed by us, reject it
-                    if (CertificateHelper.CheckIfSelfSigned(selectedCert, SecurityHelper.MyCertificateCustomOid, throwOnError: false))
+                    if (CertificateHelper.CheckIfSelfSigned(selectedCert, SecurityHelper.MyCertificateCustomOid))
                     {
                         throw new InvalidOperationException("Selected certificate is self-signed created by the installer, not a CA certificate!");
                     }
@@ -191,6 +188,10 @@ namespace XUM.Installer.InstallerTasks
 
         private static void AddDirectoryRights()
         {
+            // Folder rights are Windows ACLs.
+            if (!OperatingSystem.IsWindows())
+                return;
+
             // The folder is ProgramData\Company\"Brand Product"\Server, built from OEM values; the
             // same path is built again in ConfigureHttps.
             var productFolder = Path.Combine((Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)), OemManager.Instance.CompanyName, $"{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}", "Server");
@@ -315,7 +316,7 @@ if ($memberExists -eq $false)
             X509Certificate2? configCert = Singleton<ConfigurationHelper>.Instance.SelectedCertificate;
             // A null SelectedCertificate reaches this check when BeforeInstall was skipped; the
             // self-signed branch then dereferences it.
-            bool isSelfSigned = CertificateHelper.CheckIfSelfSigned(configCert, SecurityHelper.MyCertificateCustomOid, throwOnError: false);
+            bool isSelfSigned = CertificateHelper.CheckIfSelfSigned(configCert, SecurityHelper.MyCertificateCustomOid);
             string pfxFileName = SecurityHelper.SelfSignedCertSubject + ".pfx";
             var appsettingsFilePath = Path.Combine(installLocation, productDefinition.RootFolder, APP_SETTINGS_FILE);
             // A missing appsettings.json is treated as an empty object, and the file is created on
@@ -338,7 +339,8 @@ if ($memberExists -eq $false)
                 // settings.
                 var path = Path.Combine(Path.Combine(programDataFolder, $"{OemManager.Instance.CompanyName}\\{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}\\Server"), pfxFileName);
                 var password = SecurityHelper.GeneratePassword();
-                var encryptedPass = EncryptionHelper.EncryptByWindowsApi(SecurityHelper.FromSecureString(password), SecurityHelper.SelfSignedCertSubject, DataProtectionScope.LocalMachine);
+                // DPAPI exists on Windows only; elsewhere the password is left out.
+                var encryptedPass = !OperatingSystem.IsWindows() ? null : EncryptionHelper.EncryptByWindowsApi(SecurityHelper.FromSecureString(password), SecurityHelper.SelfSignedCertSubject, DataProtectionScope.LocalMachine);
 
                 // Export certificate + private key
                 CertificateHelper.ExportCertificateToFile(configCert!, path, password);

@@ -165,7 +165,7 @@ public class AddKeyOnAgentViewModel : BaseViewModel
         {
             configHelper.DeploymentSettings.Remove("REINSTALL_CHANGE_SETTINGS_MODE");
             configHelper.DeploymentSettings["KEY_TO_BE_ADDED"] = true.ToString();
-            DependencyService.Instance.GetRequiredService<INavigationService>()
+            Singleton<DependencyService>.Instance.GetRequiredService<INavigationService>()
                 .NavigateTo<ReinstallSettingsViewModel>();
             // Returning false stops normal forward navigation because NavigateTo has already moved
             // to the reinstall settings screen.

@@ -129,7 +129,7 @@ public class SelectCertificateViewModel : BaseViewModel
                     var serverHost = options.ServerAddress;
                     // Warns when the certificate does not match the server address configured for
                     // the agent, counting wildcard and fully qualified names as matches.
-                    ShowCertificateWarning = !cert.MatchesHostname(serverHost, includeWildcardDomain: true, includeFqdn: true);
+                    ShowCertificateWarning = !cert.MatchesHostname(serverHost, allowWildcards: true, allowCommonName: true);
                 }
                 OnPropertyChanged(nameof(SelectedCertificate));
                 // The dependent properties are computed from SelectedCertificate, so they are

@@ -256,7 +256,7 @@ namespace VideoOS.Installer.Framework.Build
             // Only direct or indirect subclasses with this exact short name match, so T itself and
             // types from other assemblies never resolve. The type needs a public parameterless
             // constructor, or Activator throws.
-            var typeInEntryAssembly = Assembly.GetEntryAssembly()?.GetTypes().FirstOrDefault(t => t.IsSubclassOf(typeof(T)) && t.Name == typeName);
+            var typeInEntryAssembly = Assembly.GetEntryAssembly()?.GetLoadableTypes().FirstOrDefault(t => t.IsSubclassOf(typeof(T)) && t.Name == typeName);
 
             if (typeInEntryAssembly == null)
             {

@@ -25,7 +25,7 @@ public class InstallerHandlerConverter : JsonConverter<InstallerHandler>
     {
         // Only subclasses defined in the entry assembly can be resolved; handlers from other
         // assemblies come back as null.
-        var types = ResourceLoader.EntryAssembly.GetTypes().Where(ih => ih.IsSubclassOf(typeof(InstallerHandler)));
+        var types = ResourceLoader.EntryAssembly.GetLoadableTypes().Where(ih => ih.IsSubclassOf(typeof(InstallerHandler)));
         using var jsonDoc = JsonDocument.ParseValue(ref reader);
 
         // A missing TypeName property throws a KeyNotFoundException.

@@ -21,7 +21,7 @@ namespace VideoOS.Installer.Framework.Serialization
         {
             // Types outside ResourceLoader.EntryAssembly are never matched, even if they derive
             // from BaseProductOptions.
-            var classes = ResourceLoader.EntryAssembly.GetTypes().Where(ih => ih.IsSubclassOf(typeof(BaseProductOptions)));
+            var classes = ResourceLoader.EntryAssembly.GetLoadableTypes().Where(ih => ih.IsSubclassOf(typeof(BaseProductOptions)));
             using (var jsonDcoument = JsonDocument.ParseValue(ref reader))
             {
                 // GetProperty throws KeyNotFoundException when "TypeName" is absent, so every

@@ -15,7 +15,7 @@ public class RequirementHandlerConverter : JsonConverter<RequirementHandler>
     /// <inheritdoc/>
     public override RequirementHandler? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
-        var classes = ResourceLoader.EntryAssembly.GetTypes().Where(ih => ih.IsSubclassOf(typeof(RequirementHandler)));
+        var classes = ResourceLoader.EntryAssembly.GetLoadableTypes().Where(ih => ih.IsSubclassOf(typeof(RequirementHandler)));
         using (var jsonDcoument = JsonDocument.ParseValue(ref reader))
         {
             JsonElement typeProp = jsonDcoument.RootElement.GetProperty("TypeName");

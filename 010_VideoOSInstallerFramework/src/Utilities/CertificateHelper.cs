@@ -60,6 +60,12 @@ namespace VideoOS.Installer.Framework.Utilities
 
             var certificatesResult = new List<X509Certificate2>();
 
+            // The machine's personal store exists on Windows only; elsewhere it holds nothing.
+            if (storeName == StoreName.My && storeLocation == StoreLocation.LocalMachine && !OperatingSystem.IsWindows())
+            {
+                return certificatesResult;
+            }
+
             using (var store = new X509Store(storeName, storeLocation))
             {
                 // OpenExistingOnly gives an exception rather than an empty store being created
@@ -241,9 +247,9 @@ namespace VideoOS.Installer.Framework.Utilities
             if (!string.IsNullOrEmpty(friendlyName))
             {
                 var sanBuilder = new SubjectAlternativeNameBuilder();
-                // The friendly name also goes in as the DNS SAN, so it must be a valid DNS name or
-                // Build throws.
-                sanBuilder.AddDnsName(friendlyName);
+                // The host name of the subject goes in as the DNS SAN, which is what clients match
+                // the server's name against.
+                sanBuilder.AddDnsName(subjectName.Substring("CN=".Length));
                 req.CertificateExtensions.Add(sanBuilder.Build(false));
             }
 

@@ -58,6 +58,22 @@ public static class Extensions
     }
 
     /// <summary>
+    ///   The types of an assembly that load here: a windowed entry assembly started without its
+    ///   desktop runtime (the console commands) still gives its handler and option types.
+    /// </summary>
+    public static IEnumerable<Type> GetLoadableTypes(this System.Reflection.Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (System.Reflection.ReflectionTypeLoadException ex)
+        {
+            return ex.Types.Where(t => t != null).Select(t => t!);
+        }
+    }
+
+    /// <summary>
     ///   Convert string data to a <see cref="SecureString"/>.
     /// </summary>
     /// <param name="data">String data.</param>
