@@ -11,7 +11,7 @@ public static class ConsoleHelper
 {
     public static void PrintHeader()
     {
-        Console.WriteLine($"{InstallerResources.CompanyName} {InstallerResources.BrandName} {InstallerResources.ProductName} Installer {InstallerResources.ProductVersion}");
+        Console.WriteLine($"{InstallerResources.BrandName} {InstallerResources.ProductName} Installer {InstallerResources.ProductVersion}");
         Console.WriteLine(ResourceLoader.GetCompileTimeStamp());
         Console.WriteLine();
     }
@@ -34,7 +34,7 @@ public static class ConsoleHelper
             PrintError($"Unknown command: {invalidArgument}");
         }
 
-        var exe = Path.GetFileName(Environment.ProcessPath) ?? "installer";
+        var exe = ResourceLoader.EntryAssembly?.GetName().Name ?? "installer";
         Console.WriteLine($"Usage: {exe} <command> [arguments]");
         Console.WriteLine();
         Console.WriteLine("Commands:");
@@ -57,7 +57,7 @@ public static class ConsoleHelper
 
     public static void PrintExamples()
     {
-        var exe = Path.GetFileName(Environment.ProcessPath) ?? "installer";
+        var exe = ResourceLoader.EntryAssembly?.GetName().Name ?? "installer";
         Console.WriteLine("Examples:");
         Console.WriteLine($"  {exe} install Index=1 Location=\"C:\\Program Files\\Product\" Option=Value");
         Console.WriteLine($"  {exe} install ID=<product id> Location=/opt/product");

@@ -11,13 +11,28 @@ public abstract class ErrorHandlingBase
 
     public void Initialize()
     {
-        AppDomain.CurrentDomain.UnhandledException += (_, e) => SetError((Exception)e.ExceptionObject, "AppDomain.CurrentDomain.UnhandledException");
-        TaskScheduler.UnobservedTaskException += (_, e) =>
-        {
-            SetError(e.Exception, "TaskScheduler.UnobservedTaskException");
-            e.SetObserved();
-        };
+        AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+        TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
         GetCustomErrorAttachment()?.Invoke();
+    }
+
+    /// <summary>
+    /// Forgets the last error and stops catching errors, as the installer ends.
+    /// </summary>
+    public void ReleaseError()
+    {
+        LastError = null;
+        AppDomain.CurrentDomain.UnhandledException -= OnUnhandledException;
+        TaskScheduler.UnobservedTaskException -= OnUnobservedTaskException;
+    }
+
+    private void OnUnhandledException(object sender, UnhandledExceptionEventArgs e) =>
+        SetError((Exception)e.ExceptionObject, "AppDomain.CurrentDomain.UnhandledException");
+
+    private void OnUnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
+    {
+        SetError(e.Exception, "TaskScheduler.UnobservedTaskException");
+        e.SetObserved();
     }
 
     public void SetError(Exception error, string source)

@@ -95,7 +95,7 @@ public class AddKeyOnAgentViewModel : BaseViewModel
     {
         // Shown only when the setting exists and parses as true; absent or unparsable values hide
         // the step.
-        if (!ConfigurationHelper.Instance.DeploymentSettings.TryGetValue("ADD_KEY_SCREEN", out var redirectValue))
+        if (!Singleton<ConfigurationHelper>.Instance.DeploymentSettings.TryGetValue("ADD_KEY_SCREEN", out var redirectValue))
         {
             return false;
         }
@@ -118,7 +118,7 @@ public class AddKeyOnAgentViewModel : BaseViewModel
 
         HasError = false;
 
-        var configHelper = ConfigurationHelper.Instance;
+        var configHelper = Singleton<ConfigurationHelper>.Instance;
         // The key is stored before the connection test, so it stays in the settings even when
         // validation fails.
         configHelper.DeploymentSettings["TrustedKey"] = TrustedKey;

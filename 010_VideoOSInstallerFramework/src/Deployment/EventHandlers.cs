@@ -1,5 +1,3 @@
-using VideoOS.Installer.Framework.Utilities;
-
 namespace VideoOS.Installer.Framework.Deployment
 {
     /// <summary>

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using VideoOS.Installer.Framework.Build;
+using VideoOS.Installer.Framework.Deployment;
 using VideoOS.Installer.Framework.Oem;
 using VideoOS.Installer.Framework.Serialization;
 

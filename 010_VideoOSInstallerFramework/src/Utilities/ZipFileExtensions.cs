@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Threading;
+using VideoOS.Installer.Framework.Deployment;
 using VideoOS.Installer.Framework.Interop;
 
 namespace VideoOS.Installer.Framework.Utilities;

@@ -1,9 +1,9 @@
 using System.Security;
 using System.Text.Json.Serialization;
-using VideoOS.Installer.Framework.Deployment;
 using VideoOS.Installer.Framework.Oem;
+using VideoOS.Installer.Framework.Utilities;
 
-namespace VideoOS.Installer.Framework.Utilities;
+namespace VideoOS.Installer.Framework.Deployment;
 
 /// <summary>
 /// One installable product: its packages, options, handlers and security needs.
