@@ -23,6 +23,8 @@ namespace VideoOS.Installer.Framework.UI.View
         {
             if (ResourceLoader.EulaFileStream != null)
             {
+                // The page is built anew on each visit, and the stream is read from its start.
+                ResourceLoader.EulaFileStream.Position = 0;
                 RtbControl.Selection.Load(ResourceLoader.EulaFileStream, DataFormats.Rtf);
             }
         }
