@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using XUM.Installer.ViewModels;
 
 namespace XUM.Installer.Views;
 
@@ -10,5 +12,18 @@ public partial class ConfigView : UserControl
     public ConfigView()
     {
         InitializeComponent();
+    }
+
+    // A PasswordBox's password cannot be bound: each change hands the view model a new copy.
+    private void ServerPassword_PasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is ConfigViewModel viewModel)
+            viewModel.ServerPassword = ((PasswordBox)sender).SecurePassword;
+    }
+
+    private void AgentPassword_PasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is ConfigViewModel viewModel)
+            viewModel.AgentPassword = ((PasswordBox)sender).SecurePassword;
     }
 }
