@@ -16,9 +16,9 @@ public class AgentOptions : BaseProductOptions
 
     public string ServerAddress { get; set; } = string.Empty;
     /// <summary>
-    /// The allowed values are taken from CertificateHelper.
+    /// The allowed values are the members of CertificateModeEnum.
     /// </summary>
-    [EnumAllowedValues(typeof(CertificateHelper))]
+    [EnumAllowedValues(typeof(CertificateModeEnum))]
     public string CertificateMode { get; set; } = string.Empty;
     /// <summary>
     /// TrustedKey is tied to CertificateMode through the SelfSigned value.

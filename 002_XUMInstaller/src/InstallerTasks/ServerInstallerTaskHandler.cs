@@ -17,10 +17,10 @@ namespace XUM.Installer.InstallerTasks
     public class ServerOptions : BaseProductOptions
     { 
         /// <summary>
-        /// The allowed values come from CertificateHelper, while ValidateSetValue checks against
-        /// CertificateModeEnum, so a value must pass both checks.
+        /// The allowed values are the members of CertificateModeEnum, which ValidateSetValue
+        /// checks against.
         /// </summary>
-        [EnumAllowedValues(typeof(CertificateHelper))]
+        [EnumAllowedValues(typeof(CertificateModeEnum))]
         public string CertificateMode { get; set; } = string.Empty;
         public enum CertificateModeEnum
         {

@@ -156,9 +156,10 @@ public class ConfigurationHelper
             jsonArray.Add(
                 new
                 {
-                    CertificateSubject = RemoveLeadingRdnType(SelectedCertificate.Subject),
-                    StoreName = "My",
-                    StoreLocation = "LocalMachine",
+                    // Kestrel's store-certificate keys, which the service reads.
+                    Subject = RemoveLeadingRdnType(SelectedCertificate.Subject),
+                    Store = "My",
+                    Location = "LocalMachine",
                     ChangePrivateKeyACL = "false"
                 }
             );
