@@ -108,6 +108,15 @@ public class InstallerCommandsTests : IDisposable
     }
 
     [Fact]
+    public void Install_ServiceWithSelfSignedCertificate_PrintsTheTrustedKey()
+    {
+        var install = Run("install", "Index=2", $"Location={Path.Combine(_temp, "server")}", "CertificateMode=SelfSigned");
+        Assert.True(install.ExitCode == 0, install.Output + install.Error);
+        Assert.Matches("Trusted Key: [0-9A-F]{128}", install.Output);
+        Assert.Equal(0, Run("uninstall", "Index=2").ExitCode);
+    }
+
+    [Fact]
     public void Install_RefusesBadArguments()
     {
         var location = $"Location={Path.Combine(_temp, "refused")}";

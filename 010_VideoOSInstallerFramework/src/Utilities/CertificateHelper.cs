@@ -257,7 +257,7 @@ namespace VideoOS.Installer.Framework.Utilities
             // now until now plus two years.
             var certificate = req.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddYears(validityPeriodInYears));
 
-            if (!string.IsNullOrEmpty(friendlyName))
+            if (!string.IsNullOrEmpty(friendlyName) && OperatingSystem.IsWindows()) // friendly names are Windows-only
             {
                 certificate.FriendlyName = friendlyName;
             }
@@ -269,7 +269,7 @@ namespace VideoOS.Installer.Framework.Utilities
             var certificate2 = X509CertificateLoader.LoadPkcs12(bytes, EncryptionHelper.DecryptFromSecureString(password), X509KeyStorageFlags.Exportable);
 
             // The PFX round-trip drops FriendlyName, so it is set again on the reloaded object.
-            if (!string.IsNullOrEmpty(friendlyName))
+            if (!string.IsNullOrEmpty(friendlyName) && OperatingSystem.IsWindows())
             {
                 certificate2.FriendlyName = friendlyName;
             }
