@@ -60,9 +60,9 @@ public class InstallerCommandsTests : IDisposable
     {
         var list = Run("list");
         Assert.Equal(0, list.ExitCode);
-        Assert.Contains("[1] Examplesoft Installation Manager Agent", list.Output);
-        Assert.Contains("[2] Examplesoft Installation Manager Service", list.Output);
-        Assert.Contains("[3] Examplesoft Installation Manager Client", list.Output);
+        Assert.Contains("[1] ExampleView Installation Manager Agent", list.Output);
+        Assert.Contains("[2] ExampleView Installation Manager Service", list.Output);
+        Assert.Contains("[3] ExampleView Installation Manager Client", list.Output);
         Assert.Contains($"ID={AgentId}", list.Output);
         Assert.Contains("Options: ServerAddress, CertificateMode, TrustedKey", list.Output);
     }
@@ -71,7 +71,7 @@ public class InstallerCommandsTests : IDisposable
     public void Requirements_CheckTheSharedFrameworks()
     {
         var result = Run("requirements");
-        Assert.Contains("Examplesoft Installation Manager Agent   Requirement: [Microsoft.AspNetCore.App 8] - [Ok]", result.Output);
+        Assert.Contains("ExampleView Installation Manager Agent   Requirement: [Microsoft.AspNetCore.App 8] - [Ok]", result.Output);
         if (!OperatingSystem.IsWindows())
             Assert.Contains("Missing: Microsoft.WindowsDesktop.App 8!", result.Error);
     }
@@ -97,7 +97,7 @@ public class InstallerCommandsTests : IDisposable
         Assert.True(Directory.Exists(Path.Combine(location, "Agent")));
 
         var deployed = Run("deployed");
-        Assert.Contains($"Examplesoft Installation Manager Agent: ID={AgentId}", deployed.Output);
+        Assert.Contains($"ExampleView Installation Manager Agent: ID={AgentId}", deployed.Output);
         Assert.Contains($"Location={location}", deployed.Output);
 
         var uninstall = Run("uninstall", $"ID={AgentId}");
