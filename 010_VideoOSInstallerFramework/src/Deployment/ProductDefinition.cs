@@ -58,6 +58,14 @@ public class ProductDefinition
     }
 
     public T GetOptions<T>() where T : BaseProductOptions => Options?.As<T>()!;
+
+    /// <summary>
+    /// The same product whether read from the products config or from its installed record
+    /// (the components page looks the one up among the others): compared by its id.
+    /// </summary>
+    public override bool Equals(object? obj) => obj is ProductDefinition other && string.Equals(ProductId, other.ProductId, StringComparison.OrdinalIgnoreCase);
+
+    public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(ProductId);
 }
 
 /// <summary>
