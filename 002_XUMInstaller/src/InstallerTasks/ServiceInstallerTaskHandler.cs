@@ -337,7 +337,7 @@ if ($memberExists -eq $false)
                 // A new random password is generated for each run. The PFX is re-exported with it,
                 // and only the DPAPI-encrypted copy, bound to the local machine, is stored in
                 // settings.
-                var path = Path.Combine(Path.Combine(programDataFolder, $"{OemManager.Instance.CompanyName}\\{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}\\Server"), pfxFileName);
+                var path = Path.Combine(programDataFolder, OemManager.Instance.CompanyName, $"{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}", "Server", pfxFileName);
                 var password = SecurityHelper.GeneratePassword();
                 // DPAPI exists on Windows only; elsewhere the password is left out.
                 var encryptedPass = !OperatingSystem.IsWindows() ? null : EncryptionHelper.EncryptByWindowsApi(SecurityHelper.FromSecureString(password), SecurityHelper.SelfSignedCertSubject, DataProtectionScope.LocalMachine);
