@@ -91,13 +91,21 @@ public class InstallerTasksTests : IDisposable
     }
 
     [Fact]
-    public void Server_BeforeInstall_CertificateModes()
+    public void Server_SelfSigned_BeforeInstallMakesTheCertificate_InstallPointsKestrelAtItsFile_OtherModesNeedOne()
     {
-        var selfSigned = Product("Server", new ServerOptions { CertificateMode = "SelfSigned" });
+        var selfSigned = Product("Server", new ServerOptions { CertificateMode = "SelfSigned" }, "ServerSettings.json");
         new ServiceInstallerTaskHandler().ProcessTask(selfSigned, _temp, InstallState.BeforeInstall, null!);
         var certificate = Configuration.SelectedCertificate!;
         Assert.True(CertificateHelper.CheckIfSelfSigned(certificate, SecurityHelper.MyCertificateCustomOid));
         Assert.Equal(CertificateHelper.ToHashHexString(CertificateHelper.GetCertificatePublicKeyBytes(certificate)), Configuration.DeploymentSettings["TrustedKey"]);
+
+        var appSettings = Write("Server/appsettings.json", "{}");
+        new ServiceInstallerTaskHandler().ProcessTask(selfSigned, _temp, InstallState.Install, null!);
+        var endpoint = JsonNode.Parse(File.ReadAllText(appSettings))!["Kestrel"]!["Endpoints"]!["HttpsInlineCertFile"]!;
+        Assert.Equal("https://*:8443", (string)endpoint["Url"]!);
+        var pfx = (string)endpoint["Certificate"]!["Path"]!;
+        Assert.True(File.Exists(pfx));
+        File.Delete(pfx);
 
         // A chosen certificate is kept; without one, the other modes need one that exists.
         new ServiceInstallerTaskHandler().ProcessTask(Product("Server", new ServerOptions { CertificateMode = "Current" }), _temp, InstallState.BeforeInstall, null!);
