@@ -40,7 +40,7 @@ public class InstallerTasksTests : IDisposable
         new("id", rootFolder, options)
         {
             RootFolder = rootFolder,
-            SecurityDefinition = { FirewallInfo = new FirewallInfo { PortDefinition = "8443" } },
+            SecurityDefinition = { FirewallInfo = new FirewallInfo { PortDefinition = "5109" } },
             Packages = { new Package(rootFolder, ApplicationType.WindowsService) { Archive = new ArchiveInfo("a.zip", entries.ToDictionary(e => e, _ => new FileDetails()), "a.exe") } }
         };
 
@@ -80,7 +80,7 @@ public class InstallerTasksTests : IDisposable
         // Kestrel's own store-certificate keys, which the service reads; other settings are kept.
         var settings = JsonNode.Parse(File.ReadAllText(appSettings))!;
         var endpoint = settings["Kestrel"]!["Endpoints"]!["HttpsInlineCertStore"]!;
-        Assert.Equal("https://*:8443", (string)endpoint["Url"]!);
+        Assert.Equal("https://*:5109", (string)endpoint["Url"]!);
         Assert.Equal("server.example", (string)endpoint["Certificate"]!["Subject"]!);
         Assert.Equal("My", (string)endpoint["Certificate"]!["Store"]!);
         Assert.Equal("LocalMachine", (string)endpoint["Certificate"]!["Location"]!);
@@ -102,7 +102,7 @@ public class InstallerTasksTests : IDisposable
         var appSettings = Write("Server/appsettings.json", "{}");
         new ServiceInstallerTaskHandler().ProcessTask(selfSigned, _temp, InstallState.Install, null!);
         var endpoint = JsonNode.Parse(File.ReadAllText(appSettings))!["Kestrel"]!["Endpoints"]!["HttpsInlineCertFile"]!;
-        Assert.Equal("https://*:8443", (string)endpoint["Url"]!);
+        Assert.Equal("https://*:5109", (string)endpoint["Url"]!);
         var pfx = (string)endpoint["Certificate"]!["Path"]!;
         Assert.True(File.Exists(pfx));
         File.Delete(pfx);
