@@ -16,16 +16,13 @@ using VideoOS.Installer.Framework;
 using VideoOS.Installer.Framework.Deployment;
 using VideoOS.Installer.Framework.Interop;
 using VideoOS.Installer.Framework.Utilities;
-using XUM.Installer.ActiveDirectory;
-using XUM.Installer.Models;
 using XUM.Installer.OEM;
-using XUM.Installer.Service;
 
 namespace XUM.Installer.InstallerTasks
 {
     /// <summary>
-    /// Installer step that runs per install state: certificate choice in Ready, and plugin pruning,
-    /// group creation, folder rights and HTTPS settings in Installing. Other states do nothing.
+    /// Installer step that runs per install state: certificate choice in BeforeInstall, and plugin
+    /// pruning, group creation, folder rights and HTTPS settings in Install. Other states do nothing.
     /// </summary>
     public class ServiceInstallerTaskHandler : InstallerHandler
     {
@@ -46,12 +43,12 @@ namespace XUM.Installer.InstallerTasks
             ConfigurationHelper configurationHelper = Singleton<ConfigurationHelper>.Instance;
             switch (requestedInstallState)
             {
-                case InstallState.Ready:
+                case InstallState.BeforeInstall:
                     // Select the configured certificate or generate a self-signed one
                     ProcessCertificateOptions(productDefinition, installLocation, configurationHelper);
                     break;
-                case InstallState.Installing:
-                    // Clean up plugins removed in this release before the files are copied
+                case InstallState.Install:
+                    // Clean up plugins removed in this release
                     PruneObsoleteBundledPlugins(productDefinition, installLocation);
                     AddAllowedUserGroup();
                     AddDirectoryRights();
@@ -64,15 +61,15 @@ namespace XUM.Installer.InstallerTasks
                         ConfigureHttps(productDefinition, installLocation);
                     };
                     break;
-                case InstallState.Installed:
+                case InstallState.AfterInstall:
                     break;
-                case InstallState.UpdatingAdd:
-                case InstallState.UpdatingRemove:
+                case InstallState.BeforeUpgrade:
+                case InstallState.Upgrade:
                     break;
 
-                case InstallState.UpdatingAdded:
-                case InstallState.UpdatingRemoved:
-                case InstallState.Uninstalling:
+                case InstallState.AfterUpgrade:
+                case InstallState.BeforeUninstall:
+                case InstallState.Uninstall:
                     break;
             }
             // Always returns false, whichever state was handled; failures surface as exceptions
@@ -116,7 +113,7 @@ namespace XUM.Installer.InstallerTasks
         /// <param name="configurationHelper">The configuration helper used to access and modify deployment settings.</param>
         private static void ProcessCertificateOptions(ProductDefinition productDefinition, string installLocation, ConfigurationHelper configurationHelper)
         {
-            // Returns early once a certificate is chosen, so running Ready again neither
+            // Returns early once a certificate is chosen, so running BeforeInstall again neither
             // regenerates a self-signed certificate nor overwrites TrustedKey.
             if (configurationHelper.SelectedCertificate != null)
             {
@@ -175,7 +172,7 @@ namespace XUM.Installer.InstallerTasks
                     }
 
                     // If the cert was self signed by us, reject it
-                    if (CertificateHelper.CheckIfSelfSigned(selectedCert, SecurityHelper.MyCertificateCustomOid, throwOnError: false))
+                    if (CertificateHelper.CheckIfSelfSigned(selectedCert, SecurityHelper.MyCertificateCustomOid))
                     {
                         throw new InvalidOperationException("Selected certificate is self-signed created by the installer, not a CA certificate!");
                     }
@@ -191,6 +188,10 @@ namespace XUM.Installer.InstallerTasks
 
         private static void AddDirectoryRights()
         {
+            // Folder rights are Windows ACLs.
+            if (!OperatingSystem.IsWindows())
+                return;
+
             // The folder is ProgramData\Company\"Brand Product"\Server, built from OEM values; the
             // same path is built again in ConfigureHttps.
             var productFolder = Path.Combine((Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)), OemManager.Instance.CompanyName, $"{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}", "Server");
@@ -313,9 +314,9 @@ if ($memberExists -eq $false)
         public static void ConfigureHttps(ProductDefinition productDefinition, string installLocation, bool useHttps = false)
         {
             X509Certificate2? configCert = Singleton<ConfigurationHelper>.Instance.SelectedCertificate;
-            // A null SelectedCertificate reaches this check when Ready was skipped; the
+            // A null SelectedCertificate reaches this check when BeforeInstall was skipped; the
             // self-signed branch then dereferences it.
-            bool isSelfSigned = CertificateHelper.CheckIfSelfSigned(configCert, SecurityHelper.MyCertificateCustomOid, throwOnError: false);
+            bool isSelfSigned = CertificateHelper.CheckIfSelfSigned(configCert, SecurityHelper.MyCertificateCustomOid);
             string pfxFileName = SecurityHelper.SelfSignedCertSubject + ".pfx";
             var appsettingsFilePath = Path.Combine(installLocation, productDefinition.RootFolder, APP_SETTINGS_FILE);
             // A missing appsettings.json is treated as an empty object, and the file is created on
@@ -336,9 +337,10 @@ if ($memberExists -eq $false)
                 // A new random password is generated for each run. The PFX is re-exported with it,
                 // and only the DPAPI-encrypted copy, bound to the local machine, is stored in
                 // settings.
-                var path = Path.Combine(Path.Combine(programDataFolder, $"{OemManager.Instance.CompanyName}\\{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}\\Server"), pfxFileName);
+                var path = Path.Combine(programDataFolder, OemManager.Instance.CompanyName, $"{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}", "Server", pfxFileName);
                 var password = SecurityHelper.GeneratePassword();
-                var encryptedPass = EncryptionHelper.EncryptByWindowsApi(SecurityHelper.FromSecureString(password), SecurityHelper.SelfSignedCertSubject, DataProtectionScope.LocalMachine);
+                // DPAPI exists on Windows only; elsewhere the password is left out.
+                var encryptedPass = !OperatingSystem.IsWindows() ? null : EncryptionHelper.EncryptByWindowsApi(SecurityHelper.FromSecureString(password), SecurityHelper.SelfSignedCertSubject, DataProtectionScope.LocalMachine);
 
                 // Export certificate + private key
                 CertificateHelper.ExportCertificateToFile(configCert!, path, password);

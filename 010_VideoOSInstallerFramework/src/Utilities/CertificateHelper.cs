@@ -60,6 +60,12 @@ namespace VideoOS.Installer.Framework.Utilities
 
             var certificatesResult = new List<X509Certificate2>();
 
+            // The machine's personal store exists on Windows only; elsewhere it holds nothing.
+            if (storeName == StoreName.My && storeLocation == StoreLocation.LocalMachine && !OperatingSystem.IsWindows())
+            {
+                return certificatesResult;
+            }
+
             using (var store = new X509Store(storeName, storeLocation))
             {
                 // OpenExistingOnly gives an exception rather than an empty store being created
@@ -241,9 +247,9 @@ namespace VideoOS.Installer.Framework.Utilities
             if (!string.IsNullOrEmpty(friendlyName))
             {
                 var sanBuilder = new SubjectAlternativeNameBuilder();
-                // The friendly name also goes in as the DNS SAN, so it must be a valid DNS name or
-                // Build throws.
-                sanBuilder.AddDnsName(friendlyName);
+                // The host name of the subject goes in as the DNS SAN, which is what clients match
+                // the server's name against.
+                sanBuilder.AddDnsName(subjectName.Substring("CN=".Length));
                 req.CertificateExtensions.Add(sanBuilder.Build(false));
             }
 
@@ -251,7 +257,7 @@ namespace VideoOS.Installer.Framework.Utilities
             // now until now plus two years.
             var certificate = req.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddYears(validityPeriodInYears));
 
-            if (!string.IsNullOrEmpty(friendlyName))
+            if (!string.IsNullOrEmpty(friendlyName) && OperatingSystem.IsWindows()) // friendly names are Windows-only
             {
                 certificate.FriendlyName = friendlyName;
             }
@@ -263,7 +269,7 @@ namespace VideoOS.Installer.Framework.Utilities
             var certificate2 = X509CertificateLoader.LoadPkcs12(bytes, EncryptionHelper.DecryptFromSecureString(password), X509KeyStorageFlags.Exportable);
 
             // The PFX round-trip drops FriendlyName, so it is set again on the reloaded object.
-            if (!string.IsNullOrEmpty(friendlyName))
+            if (!string.IsNullOrEmpty(friendlyName) && OperatingSystem.IsWindows())
             {
                 certificate2.FriendlyName = friendlyName;
             }
