@@ -20,7 +20,7 @@ namespace XUM.Installer.InstallerTasks
     /// </summary>
     public class AgentInstallerTaskHandler : InstallerHandler
     {
-        private const string SETTINGS_FILE         = "ServerSettings.json";
+        private const string SETTINGS_FILE         = "serversettings.json"; // the name the agent ships and reads
         private const string JSON_DATA_KEY         = "JSON_DATA_KEY";
 
         public AgentInstallerTaskHandler()

@@ -27,7 +27,7 @@ namespace XUM.Installer.InstallerTasks
     public class ServiceInstallerTaskHandler : InstallerHandler
     {
         private const string APP_SETTINGS_FILE = "appsettings.json";
-        private const string SETTINGS_FILE = "ServerSettings.json";
+        private const string SETTINGS_FILE = "serversettings.json"; // the name the service ships and reads
 
         public ServiceInstallerTaskHandler() {}
 
