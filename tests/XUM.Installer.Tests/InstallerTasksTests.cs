@@ -65,7 +65,7 @@ public class InstallerTasksTests : IDisposable
     {
         Configuration.SelectedCertificate = CaIssuedCertificate("server.example");
         var server = Product("Server", new ServerOptions { CertificateMode = "CertificateAuthority" },
-            "ServerSettings.json", @"BundledPlugins\Kept\2.0\p.dll", "BundledPlugins/Flat/plugin.json");
+            "serversettings.json", @"BundledPlugins\Kept\2.0\p.dll", "BundledPlugins/Flat/plugin.json");
         var appSettings = Write(@"Server/appsettings.json", """{ "Logging": { "LogLevel": { "Default": "Information" } }, "Kestrel": { "Old": 1 } }""");
         foreach (var file in new[] { "Kept/1.0/x.dll", "Kept/2.0/p.dll", "Flat/sub/x.dll", "Gone/1.0/x.dll" })
             Write(Path.Combine("Server/BundledPlugins", file));
@@ -93,7 +93,7 @@ public class InstallerTasksTests : IDisposable
     [Fact]
     public void Server_SelfSigned_BeforeInstallMakesTheCertificate_InstallPointsKestrelAtItsFile_OtherModesNeedOne()
     {
-        var selfSigned = Product("Server", new ServerOptions { CertificateMode = "SelfSigned" }, "ServerSettings.json");
+        var selfSigned = Product("Server", new ServerOptions { CertificateMode = "SelfSigned" }, "serversettings.json");
         new ServiceInstallerTaskHandler().ProcessTask(selfSigned, _temp, InstallState.BeforeInstall, null!);
         var certificate = Configuration.SelectedCertificate!;
         Assert.True(CertificateHelper.CheckIfSelfSigned(certificate, SecurityHelper.MyCertificateCustomOid));
@@ -136,14 +136,14 @@ public class InstallerTasksTests : IDisposable
     public void Agent_AfterInstall_WritesServerHostName_AndDropsTheKeyForACertificateAuthority()
     {
         var agentData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            OemManager.Instance.CompanyName, $"{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}", "Agent", "ServerSettings.json");
+            OemManager.Instance.CompanyName, $"{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}", "Agent", "serversettings.json");
         var saved = File.Exists(agentData) ? File.ReadAllText(agentData) : null;
         if (saved != null)
             File.Delete(agentData);
         try
         {
-            Write("Agent/ServerSettings.json", """{ "ServerOptions": { "Hostname": "localhost", "TrustedKey": "OLD" }, "Other": 1 }""");
-            var agent = Product("Agent", new AgentOptions { ServerAddress = "server.example", CertificateMode = "CertificateAuthority" }, "ServerSettings.json");
+            Write("Agent/serversettings.json", """{ "ServerOptions": { "Hostname": "localhost", "TrustedKey": "OLD" }, "Other": 1 }""");
+            var agent = Product("Agent", new AgentOptions { ServerAddress = "server.example", CertificateMode = "CertificateAuthority" }, "serversettings.json");
             var handler = new AgentInstallerTaskHandler();
             handler.ProcessTask(agent, _temp, InstallState.BeforeInstall, null!);
             handler.ProcessTask(agent, _temp, InstallState.AfterInstall, null!);

@@ -15,7 +15,7 @@ using XUM.Installer.OEM;
 namespace XUM.Installer.InstallerTasks
 {
     /// <summary>
-    /// Agent setup step: in BeforeInstall it caches any existing ServerSettings.json text; in
+    /// Agent setup step: in BeforeInstall it caches any existing serversettings.json text; in
     /// AfterInstall it rewrites the hostname and HTTPS trust settings and restarts the service.
     /// </summary>
     public class AgentInstallerTaskHandler : InstallerHandler
@@ -47,7 +47,7 @@ namespace XUM.Installer.InstallerTasks
                     string serviceAddress = productDefinition.GetOptions<AgentOptions>().ServerAddress;
                     foreach (Package package in productDefinition.Packages)
                     {
-                        // Only packages whose archive ships ServerSettings.json (case-insensitive
+                        // Only packages whose archive ships serversettings.json (case-insensitive
                         // match) are configured and restarted; others are skipped.
                         if(package.Archive?.ContentInfo.Keys.FirstOrDefault(f => f.Equals(SETTINGS_FILE, StringComparison.OrdinalIgnoreCase)) != null)
                         {

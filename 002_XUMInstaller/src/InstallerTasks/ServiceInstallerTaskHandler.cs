@@ -53,7 +53,7 @@ namespace XUM.Installer.InstallerTasks
                     AddAllowedUserGroup();
                     AddDirectoryRights();
                     // Kestrel settings are only written when some package archive carries
-                    // ServerSettings.json, matched case-insensitively, so packages without it
+                    // serversettings.json, matched case-insensitively, so packages without it
                     // leave appsettings.json untouched.
                     if (productDefinition.Packages.Any(p => p.Archive?.ContentInfo.Keys.Any(f => f.Equals(SETTINGS_FILE, StringComparison.OrdinalIgnoreCase)) == true))
                     {
@@ -205,7 +205,7 @@ namespace XUM.Installer.InstallerTasks
             }
 
             var settingsFileName = Path.Combine(productFolder, SETTINGS_FILE);
-            // The default package folder applies only when ServerSettings.json is absent. When the
+            // The default package folder applies only when serversettings.json is absent. When the
             // file exists, ServerOptions.PackagesLocalPath must be present, or a null reference is
             // thrown.
             string packageFolder = @"C:\Packages";
