@@ -375,6 +375,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 var taskResult = Tasks.FindBySiteId(agentId)
                     .Where(x => x.TaskProperties != null &&
                         (x.TaskProperties.State == TaskState.Starting ||
+                        (x.TaskProperties.State == TaskState.Running && x.TaskProperties.TaskType == TaskType.Reboot) ||
                         (x.TaskProperties.State == TaskState.Error &&
                          x.TaskProperties.Error?.ErrorType == TaskErrorType.NoConnection) ||
                         (x.TaskProperties.State == TaskState.Done &&
