@@ -3,8 +3,6 @@ using System.Security;
 using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Connections;
-using Microsoft.AspNetCore.Connections.Features;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -50,21 +48,6 @@ public sealed class ServiceFixture : WebApplicationFactory<LocalService.Program>
     /// </summary>
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
         builder.ConfigureTestServices(services => services.AddSingleton<IStartupFilter, ConnectionItemsFilter>());
-
-    private sealed class ConnectionItemsFilter : IStartupFilter, IConnectionItemsFeature
-    {
-        public IDictionary<object, object?> Items { get; set; } = new ConnectionItems();
-
-        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
-        {
-            app.Use((context, nextMiddleware) =>
-            {
-                context.Features.Set<IConnectionItemsFeature>(new ConnectionItemsFilter());
-                return nextMiddleware(context);
-            });
-            next(app);
-        };
-    }
 
     /// <summary>
     /// Stands in for the Windows sign-in: a token minted by the service's own token service with the
