@@ -76,31 +76,15 @@ public class ProductDependencyMetadata
 }
 
 /// <summary>
-/// The wizard plug-in block of a product ("wizardPlugin"), after catalog resolution.
+/// The wizard plug-in block of a product ("wizardPlugin"), after catalog resolution: the fields of
+/// the descriptor the service hands to clients.
 /// </summary>
-public class WizardPluginMetadata
+public class WizardPluginMetadata : WizardPluginDescriptor
 {
-    public string? PluginId { get; set; }
-    public string AssemblyFileName { get; set; } = string.Empty;
-    public string? EntryPointType { get; set; }
-    public string? MinSdkVersion { get; set; }
-    public string? IconData { get; set; }
-    public string? BlobFolderPath { get; set; }
-    public string? Version { get; set; }
-
-    public WizardPluginDescriptor ToDescriptor()
-    {
-        return new WizardPluginDescriptor
-        {
-            PluginId = PluginId,
-            AssemblyFileName = AssemblyFileName,
-            EntryPointType = EntryPointType,
-            MinSdkVersion = MinSdkVersion,
-            IconData = IconData,
-            BlobFolderPath = BlobFolderPath,
-            Version = Version
-        };
-    }
+    /// <summary>
+    /// A copy, so that a caller changing the descriptor leaves the catalogue as it is.
+    /// </summary>
+    public WizardPluginDescriptor ToDescriptor() => (WizardPluginDescriptor)MemberwiseClone();
 }
 
 /// <summary>
