@@ -48,22 +48,22 @@ public static class PathHelper
     /// <summary>
     /// Gets the machine-wide Management Server data root.
     /// </summary>
-    public static string ProgramDataServer => Path.Combine(CommonAppData, $"{OemManager.CompanyName}\\{OemManager.BrandName} {OemManager.ProductName}\\Server");
+    public static string ProgramDataServer => Path.Combine(CommonAppData, OemManager.CompanyName, $"{OemManager.BrandName} {OemManager.ProductName}", "Server");
 
     /// <summary>
     /// Gets the machine-wide Agent data root.
     /// </summary>
-    public static string ProgramDataAgent => Path.Combine(CommonAppData, $"{OemManager.CompanyName}\\{OemManager.BrandName} {OemManager.ProductName}\\Agent");
+    public static string ProgramDataAgent => Path.Combine(CommonAppData, OemManager.CompanyName, $"{OemManager.BrandName} {OemManager.ProductName}", "Agent");
     
     /// <summary>
     /// Gets the Management Client data root under Program Data.
     /// </summary>
-    public static string ProgramDataClient => Path.Combine(CommonAppData, $"{OemManager.CompanyName}\\{OemManager.BrandName} {OemManager.ProductName}\\Client");
+    public static string ProgramDataClient => Path.Combine(CommonAppData, OemManager.CompanyName, $"{OemManager.BrandName} {OemManager.ProductName}", "Client");
 
     /// <summary>
     /// Gets the Management Client data root under Local AppData.
     /// </summary>
-    public static string LocalAppDataClient => Path.Combine(LocalAppData, $"{OemManager.CompanyName}\\{OemManager.BrandName} {OemManager.ProductName}\\Client");
+    public static string LocalAppDataClient => Path.Combine(LocalAppData, OemManager.CompanyName, $"{OemManager.BrandName} {OemManager.ProductName}", "Client");
 
     /// <summary>
     /// Determines whether a single path segment is safe to join.

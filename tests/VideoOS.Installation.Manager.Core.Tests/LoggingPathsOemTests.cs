@@ -98,10 +98,11 @@ public class PathsAndOemTests
     [Fact]
     public void Data_roots_are_branded_per_program()
     {
-        var brandFolder = "Examplesoft\\ExampleView Installation Manager\\";
-        Assert.EndsWith(brandFolder + "Server", PathHelper.ProgramDataServer);
-        Assert.EndsWith(brandFolder + "Agent", PathHelper.ProgramDataAgent);
-        Assert.EndsWith(brandFolder + "Client", PathHelper.ProgramDataClient);
+        // Nested folders, as the installer writes them on every system.
+        var brandFolder = Path.Combine("Examplesoft", "ExampleView Installation Manager");
+        Assert.EndsWith(Path.Combine(brandFolder, "Server"), PathHelper.ProgramDataServer);
+        Assert.EndsWith(Path.Combine(brandFolder, "Agent"), PathHelper.ProgramDataAgent);
+        Assert.EndsWith(Path.Combine(brandFolder, "Client"), PathHelper.ProgramDataClient);
         Assert.StartsWith(PathHelper.LocalAppData, PathHelper.LocalAppDataClient);
     }
 

@@ -104,7 +104,8 @@ public class InstallerTasksTests : IDisposable
         var endpoint = JsonNode.Parse(File.ReadAllText(appSettings))!["Kestrel"]!["Endpoints"]!["HttpsInlineCertFile"]!;
         Assert.Equal("https://*:5109", (string)endpoint["Url"]!);
         var pfx = (string)endpoint["Certificate"]!["Path"]!;
-        Assert.True(File.Exists(pfx));
+        // Kestrel opens the file with the password the settings hold.
+        Assert.Equal(certificate.Thumbprint, X509CertificateLoader.LoadPkcs12FromFile(pfx, (string?)endpoint["Certificate"]!["Password"]).Thumbprint);
         File.Delete(pfx);
 
         // A chosen certificate is kept; without one, the other modes need one that exists.
@@ -133,7 +134,7 @@ public class InstallerTasksTests : IDisposable
     }
 
     [Fact]
-    public void Agent_AfterInstall_WritesServerHostName_AndDropsTheKeyForACertificateAuthority()
+    public void Agent_AfterInstall_WritesServerHostName_AndTrustedKey_AndDropsTheKeyForACertificateAuthority()
     {
         var agentData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             OemManager.Instance.CompanyName, $"{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}", "Agent", "serversettings.json");
@@ -143,8 +144,16 @@ public class InstallerTasksTests : IDisposable
         try
         {
             Write("Agent/serversettings.json", """{ "ServerOptions": { "Hostname": "localhost", "TrustedKey": "OLD" }, "Other": 1 }""");
-            var agent = Product("Agent", new AgentOptions { ServerAddress = "server.example", CertificateMode = "CertificateAuthority" }, "serversettings.json");
             var handler = new AgentInstallerTaskHandler();
+            var selfSigned = Product("Agent", new AgentOptions { ServerAddress = "localhost", CertificateMode = "SelfSigned", TrustedKey = "AB12" }, "serversettings.json");
+            handler.ProcessTask(selfSigned, _temp, InstallState.BeforeInstall, null!);
+            handler.ProcessTask(selfSigned, _temp, InstallState.AfterInstall, null!);
+            // The key the user gave, as the agent reads it here (plain; DPAPI-protected on Windows).
+            var key = (string)JsonNode.Parse(File.ReadAllText(agentData))!["ServerOptions"]!["TrustedKey"]!;
+            Assert.Equal("AB12", OperatingSystem.IsWindows() ? EncryptionHelper.DecryptByWindowsApi(key, SecurityHelper.SelfSignedCertSubject) : key);
+
+            Configuration.DeploymentSettings.Clear();
+            var agent = Product("Agent", new AgentOptions { ServerAddress = "server.example", CertificateMode = "CertificateAuthority" }, "serversettings.json");
             handler.ProcessTask(agent, _temp, InstallState.BeforeInstall, null!);
             handler.ProcessTask(agent, _temp, InstallState.AfterInstall, null!);
 

@@ -194,9 +194,10 @@ namespace XUM.Installer.InstallerTasks
                         {
                             value = agentOptions.TrustedKey;
                         }
-                        // The key is stored DPAPI-encrypted, which only Windows has.
-                        if (!string.IsNullOrEmpty(value) && OperatingSystem.IsWindows())
-                            serverOptions[key] = EncryptionHelper.EncryptByWindowsApi(value,
+                        // The key is stored DPAPI-encrypted on Windows; elsewhere, where there is
+                        // no DPAPI, as the plain hex that the agent reads there.
+                        if (!string.IsNullOrEmpty(value))
+                            serverOptions[key] = !OperatingSystem.IsWindows() ? value : EncryptionHelper.EncryptByWindowsApi(value,
                                 SecurityHelper.SelfSignedCertSubject);
                     }
                     break;

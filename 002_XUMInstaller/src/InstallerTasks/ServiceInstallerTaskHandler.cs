@@ -338,8 +338,9 @@ if ($memberExists -eq $false)
                 // and only the DPAPI-encrypted copy, bound to the local machine, is stored in
                 // settings.
                 var path = Path.Combine(programDataFolder, OemManager.Instance.CompanyName, $"{OemManager.Instance.BrandName} {OemManager.Instance.ProductName}", "Server", pfxFileName);
-                var password = SecurityHelper.GeneratePassword();
-                // DPAPI exists on Windows only; elsewhere the password is left out.
+                // DPAPI exists on Windows only; elsewhere no password could be kept, so the PFX is
+                // exported without one and Kestrel opens it from the settings' empty password.
+                var password = OperatingSystem.IsWindows() ? SecurityHelper.GeneratePassword() : null;
                 var encryptedPass = !OperatingSystem.IsWindows() ? null : EncryptionHelper.EncryptByWindowsApi(SecurityHelper.FromSecureString(password), SecurityHelper.SelfSignedCertSubject, DataProtectionScope.LocalMachine);
 
                 // Export certificate + private key
