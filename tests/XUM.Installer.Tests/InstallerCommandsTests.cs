@@ -2,6 +2,9 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
 using System.Text.Json.Nodes;
+using VideoOS.Installer.Framework.Deployment;
+using VideoOS.Installer.Framework.Interop;
+using VideoOS.Installer.Framework.UI.ViewModel;
 
 namespace XUM.Installer.Tests;
 
@@ -15,6 +18,9 @@ public class InstallerCommandsTests : IDisposable
     private const string AgentId = "5B0F6D0E-3C7A-4E55-9C1B-7D0A1E2F3A41";
     private static readonly string[] AgentOptions = { "ServerAddress=localhost", "CertificateMode=CertificateAuthority" };
     private readonly string _temp = Directory.CreateTempSubdirectory("xum-tests").FullName;
+
+    // The product records are also read in process, where they are kept under the installer's name.
+    static InstallerCommandsTests() => InstallerTasksTests.LoadInstallerResources();
 
     public void Dispose()
     {
@@ -99,6 +105,9 @@ public class InstallerCommandsTests : IDisposable
         var deployed = Run("deployed");
         Assert.Contains($"ExampleView Installation Manager Agent: ID={AgentId}", deployed.Output);
         Assert.Contains($"Location={location}", deployed.Output);
+        // The UI's uninstall queues each installed product at its recorded location, as this command does.
+        Assert.Contains(new KeyValuePair<string, string>(AgentId, location),
+            InstallViewModel.GetDeployLocations(WindowsHelper.GetInstalledProductsDefinitions(), InstallState.Uninstall));
 
         var uninstall = Run("uninstall", $"ID={AgentId}");
         Assert.Equal(0, uninstall.ExitCode);

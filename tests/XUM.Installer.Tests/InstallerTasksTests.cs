@@ -23,10 +23,14 @@ public class InstallerTasksTests : IDisposable
     private readonly string _temp = Directory.CreateTempSubdirectory("xum-tasks").FullName;
     private static readonly ConfigurationHelper Configuration = Singleton<ConfigurationHelper>.Instance;
 
-    static InstallerTasksTests()
+    static InstallerTasksTests() => LoadInstallerResources();
+
+    /// <summary>The installer's OEM values, set in process as its start sets them.</summary>
+    internal static void LoadInstallerResources()
     {
         using var oem = typeof(SecurityHelper).Assembly.GetManifestResourceStream("XUM.Installer.Resources.Resources.xml")!;
         OemResourceManager.LoadFromXml(oem);
+        InstallerResourceSetter.Set();
     }
 
     public void Dispose()

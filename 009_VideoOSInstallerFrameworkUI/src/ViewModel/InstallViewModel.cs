@@ -191,8 +191,7 @@ namespace VideoOS.Installer.Framework.UI.ViewModel
         {
             var products = Singleton<ConfigurationHelper>.Instance.SelectedProducts;
 
-            // Every product gets the same install location, keyed by its product id.
-            var productIds = products.Select(s => new KeyValuePair<string, string>(s.ProductId, Singleton<ConfigurationHelper>.Instance.InstallLocation)).ToList();
+            var productIds = GetDeployLocations(products, Singleton<ProductInstaller>.Instance.DeploymentState);
             Singleton<ProductInstaller>.Instance.AddToDeployQueue(productIds, Singleton<ProductInstaller>.Instance.DeploymentState);
 
             var totalFiles = products.Sum(pd => pd.Packages.Sum(a => a.Archive?.ContentInfo.Count));
@@ -216,6 +215,14 @@ namespace VideoOS.Installer.Framework.UI.ViewModel
             NavigationState.CanMoveBack = false;
             NavigationState.CanMoveNext = false;
         }
+
+        /// <summary>
+        /// The location each product is deployed at, keyed by its product id: an install puts every
+        /// product in the same location; an uninstall removes each installed product from the
+        /// location recorded for it, as the console's uninstall does.
+        /// </summary>
+        public static List<KeyValuePair<string, string>> GetDeployLocations(IEnumerable<ProductDefinition> products, InstallState state) =>
+            products.Select(s => new KeyValuePair<string, string>(s.ProductId, state == InstallState.Uninstall ? s.InstallLocation! : Singleton<ConfigurationHelper>.Instance.InstallLocation)).ToList();
 
         public override void OnNavigatedTo()
         {
