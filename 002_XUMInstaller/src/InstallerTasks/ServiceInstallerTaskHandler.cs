@@ -341,7 +341,7 @@ if ($memberExists -eq $false)
                 // DPAPI exists on Windows only; elsewhere no password could be kept, so the PFX is
                 // exported without one and Kestrel opens it from the settings' empty password.
                 var password = OperatingSystem.IsWindows() ? SecurityHelper.GeneratePassword() : null;
-                var encryptedPass = !OperatingSystem.IsWindows() ? null : EncryptionHelper.EncryptByWindowsApi(SecurityHelper.FromSecureString(password), SecurityHelper.SelfSignedCertSubject, DataProtectionScope.LocalMachine);
+                var encryptedPass = password == null ? null : EncryptionHelper.EncryptByWindowsApi(SecurityHelper.FromSecureString(password), SecurityHelper.SelfSignedCertSubject, DataProtectionScope.LocalMachine);
 
                 // Export certificate + private key
                 CertificateHelper.ExportCertificateToFile(configCert!, path, password);
