@@ -256,7 +256,13 @@ namespace XUM.Installer.ViewModels {
 
             // The request authenticates with the agent account; null username or password just
             // gives a credential with empty parts.
-            using var handler = new HttpClientHandler() { Credentials = new NetworkCredential(AgentUsername, AgentPassword) };
+            // Credentials are offered only for Negotiate and NTLM on this address.
+            var uri = new UriBuilder("http", ManagerServerAddress, 5009, "/login/token").Uri;
+            var credential = new NetworkCredential(AgentUsername, AgentPassword);
+            var credentials = new CredentialCache();
+            credentials.Add(uri, "Negotiate", credential);
+            credentials.Add(uri, "NTLM", credential);
+            using var handler = new HttpClientHandler() { Credentials = credentials };
             using var client = new HttpClient(handler);
 
             try {
@@ -264,7 +270,7 @@ namespace XUM.Installer.ViewModels {
                 // rejects changes to it afterwards. Three seconds keeps the page from hanging on
                 // an unreachable host; a timeout surfaces as an exception and is reported below.
                 client.Timeout = TimeSpan.FromSeconds(3);
-                using var response = await client.PostAsync(new UriBuilder("http", ManagerServerAddress, 5009, "/login/token").Uri, null);
+                using var response = await client.PostAsync(uri, null);
                 //Check if success (200 OK) or fail (404 NOT FOUND)
                 if (response != null) {
                     // Any 2xx counts as valid; every other status shows the server's reason phrase
