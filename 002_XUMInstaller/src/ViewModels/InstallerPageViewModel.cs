@@ -69,6 +69,10 @@ namespace XUM.Installer.ViewModels
             }
             IsReadyToStart = true;
             OnPropertyChanged(nameof(IsReadyToStart));
+            if (!success || exitCode != 0)
+            {
+                return;
+            }
             VideoOSMessageBox.Show(Application.Current.MainWindow, "", Properties.Resources.ComponentsInstalled, "", VideoOSMessageBox.Buttons.OK, VideoOSMessageBox.ResultButtons.OK,
                 new VideoOSIconBuiltInSource
                 {
