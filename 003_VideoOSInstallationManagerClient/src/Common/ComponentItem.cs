@@ -276,13 +276,13 @@ namespace VideoOS.Installation.Manager.Client.Common
                 return false;
             }
 
-            // GetHashCode is not overridden to match, so two items that compare equal can still
-            // land in different hash buckets.
+            // GetHashCode is overridden to match, so two items that compare equal land in the
+            // same hash bucket.
             return ComponentType == safeOther.ComponentType && ComponentName == safeOther.ComponentName && CurrentVersion == safeOther.CurrentVersion && LatestVersion == safeOther.LatestVersion;
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(ComponentType, ComponentName, CurrentVersion, LatestVersion);
         }
         /// <summary>
         /// Adds a host to this component. If a host with the same ID already exists, this method does nothing.
@@ -327,7 +327,10 @@ namespace VideoOS.Installation.Manager.Client.Common
                 return;
             }
             // if there is only one host, it is always selected, because there is nothing else to select.
-            HostItems[0].IsSelected = HostItems.Count == 1;
+            if (HostItems.Count == 1)
+            {
+                HostItems[0].IsSelected = true;
+            }
         }
 
         public void ClearHostSelection()
