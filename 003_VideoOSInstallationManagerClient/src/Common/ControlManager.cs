@@ -64,13 +64,17 @@ namespace VideoOS.Installation.Manager.Client.Common
 
                     e.Handled = true;
                 }
+                else
+                {
+                    return;
+                }
             }
             else
             {
                 return;
             }
-            // Clicks on a checkbox or a row end up marked handled even when the checkbox is
-            // outside the table bounds; only clicks outside any row go through unhandled.
+            // Clicks on a checkbox, or on a row whose checkbox lies inside the table bounds, end up
+            // marked handled; other clicks go through unhandled.
             e.Handled = true;
         }
     }
