@@ -31,7 +31,7 @@ namespace VideoOS.Installation.Manager.Client.Controls.DataGrid
             DependencyProperty.Register("HighLightText", typeof(string), typeof(VideoOSTextBlockHighlightMedium), new PropertyMetadata(null, new PropertyChangedCallback(OnChangeHighLightText)));
 
         public static readonly DependencyProperty HighLightTextBackgroundProperty =
-            DependencyProperty.Register("HighLightTextBackground", typeof(Brush), typeof(VideoOSTextBlockHighlightMedium), new PropertyMetadata(null));
+            DependencyProperty.Register("HighLightTextBackground", typeof(Brush), typeof(VideoOSTextBlockHighlightMedium), new PropertyMetadata(null, new PropertyChangedCallback(OnChangeHighLightTextBackground)));
 
         public VideoOSTextBlockHighlightMedium()
         {
@@ -91,6 +91,13 @@ namespace VideoOS.Installation.Manager.Client.Controls.DataGrid
         {
             UpdateContent((string)e.NewValue);
         }
+
+        private static void OnChangeHighLightTextBackground(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (!(d is VideoOSTextBlockHighlightMedium textBlock))
+                return;
+            textBlock.UpdateContent(textBlock.HighLightText);
+        }
         
         private static void OnChangeText(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -101,9 +108,9 @@ namespace VideoOS.Installation.Manager.Client.Controls.DataGrid
 
         private void OnChangeText(DependencyPropertyChangedEventArgs e)
         {
-            // Only a non-null changed value triggers a rebuild, so clearing Text to null keeps the
-            // last rendered content.
-            if (e.NewValue != null && !e.NewValue.Equals(e.OldValue))
+            // Any changed value triggers a rebuild, so clearing Text to null clears the rendered
+            // content.
+            if (!Equals(e.NewValue, e.OldValue))
             {
                 UpdateContent(HighLightText);
             }
@@ -117,9 +124,14 @@ namespace VideoOS.Installation.Manager.Client.Controls.DataGrid
         public void UpdateContent(string highLightText)
         {
             var text = Text;
-            // Nothing is rendered until both Text and a background brush are set, so a null brush
-            // leaves the previous content as it was.
-            if (string.IsNullOrEmpty(text) || HighLightTextBackground == null)
+            // An empty Text clears the content; otherwise nothing is rendered until a background
+            // brush is set, so a null brush leaves the previous content as it was.
+            if (string.IsNullOrEmpty(text))
+            {
+                MainTextBlock.Text = string.Empty;
+                return;
+            }
+            if (HighLightTextBackground == null)
                 return;
 
             if (string.IsNullOrEmpty(highLightText))
