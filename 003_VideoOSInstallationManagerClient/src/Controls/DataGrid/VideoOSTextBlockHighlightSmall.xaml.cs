@@ -31,7 +31,7 @@ namespace VideoOS.Installation.Manager.Client.Controls.DataGrid
             DependencyProperty.Register("HighLightText", typeof(string), typeof(VideoOSTextBlockHighlightSmall), new PropertyMetadata(null, new PropertyChangedCallback(OnChangeHighLightText)));
 
         public static readonly DependencyProperty HighLightTextBackgroundProperty =
-            DependencyProperty.Register("HighLightTextBackground", typeof(Brush), typeof(VideoOSTextBlockHighlightSmall), new PropertyMetadata(null));
+            DependencyProperty.Register("HighLightTextBackground", typeof(Brush), typeof(VideoOSTextBlockHighlightSmall), new PropertyMetadata(null, (d, e) => { if (d is VideoOSTextBlockHighlightSmall t) t.UpdateContent(t.HighLightText); }));
 
         public VideoOSTextBlockHighlightSmall()
         {
@@ -101,8 +101,8 @@ namespace VideoOS.Installation.Manager.Client.Controls.DataGrid
 
         private void OnChangeText(DependencyPropertyChangedEventArgs e)
         {
-            // Null is ignored, so setting Text to null leaves the old runs visible.
-            if (e.NewValue != null && !e.NewValue.Equals(e.OldValue))
+            // Any actual change of Text, including to null, rebuilds the content.
+            if (!Equals(e.NewValue, e.OldValue))
             {
                 UpdateContent(HighLightText);
             }
@@ -115,9 +115,14 @@ namespace VideoOS.Installation.Manager.Client.Controls.DataGrid
         public void UpdateContent(string highLightText)
         {
             var text = Text;
-            // With no text or no brush the method returns at once and the content already shown is
-            // kept.
-            if (string.IsNullOrEmpty(text) || HighLightTextBackground == null)
+            // With no text the content is cleared; with no brush the method returns at once and the
+            // content already shown is kept.
+            if (string.IsNullOrEmpty(text))
+            {
+                MainTextBlock.Text = string.Empty;
+                return;
+            }
+            if (HighLightTextBackground == null)
                 return;
 
             if (string.IsNullOrEmpty(highLightText))
