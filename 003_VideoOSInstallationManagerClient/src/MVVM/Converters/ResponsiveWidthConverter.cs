@@ -35,12 +35,12 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Converters
                 if (parts.Length >= 2)
                 {
                     // A failed parse sets the value to 0, not back to the default.
-                    double.TryParse(parts[0], out minWidth);
-                    double.TryParse(parts[1], out maxWidth);
+                    double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out minWidth);
+                    double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out maxWidth);
                 }
                 if (parts.Length >= 3)
                 {
-                    double.TryParse(parts[2], out referenceWidth);
+                    double.TryParse(parts[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out referenceWidth);
                 }
             }
 
