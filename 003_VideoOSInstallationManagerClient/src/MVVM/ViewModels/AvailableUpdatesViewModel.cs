@@ -285,11 +285,11 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
         }
 
         /// <summary>
-        /// This field is static, so the command is created once and reused by every instance. Its
-        /// lambda captures the instance that first read the property, and that instance's _mainVM
-        /// and SelectedComponents are used from then on.
+        /// This field is per instance, so each instance creates its own command on first read. Its
+        /// lambda captures that instance, and that instance's _mainVM and SelectedComponents are
+        /// used from then on.
         /// </summary>
-        private static RelayCommand<object> _updateCommand;
+        private RelayCommand<object> _updateCommand;
         /// <summary>Relay command for UpdateCommand defined in MainView.</summary>
         public RelayCommand<object> UpdateCommand
         {
