@@ -323,7 +323,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
             RemoveDeletedHosts(hostIds);
         }
 
-        private static void RemoveDeletedHosts(string[] hostIds)
+        private void RemoveDeletedHosts(string[] hostIds)
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
