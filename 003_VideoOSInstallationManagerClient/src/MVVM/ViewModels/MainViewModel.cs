@@ -642,6 +642,11 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 });
                 IsDialogOverlayShown = false;
             }
+            catch (Exception)
+            {
+                IsPageLoadingVisible = false;
+                throw;
+            }
         }
 
         /// <summary>
