@@ -57,6 +57,7 @@ public sealed class PluginWizardViewModel : ViewModelBase
     private ImageSource? _secondaryButtonIcon;
     private string _primaryButtonText = string.Empty;
     private bool _isAdvancing;
+    private bool _isClosed;
     private INotifyWizardActionsChanged? _actionsChangedSource;
 
     public PluginWizardViewModel(
@@ -227,12 +228,18 @@ public sealed class PluginWizardViewModel : ViewModelBase
         }
 
         var current = _steps[_currentIndex];
+        var index = _currentIndex;
         _isAdvancing = true;
         try
         {
             // Validation runs before OnLeaving. A failed check keeps the user on the step and
             // shows the message without leaving it.
             var validation = await current.ValidateAsync();
+            if (_isClosed || _currentIndex != index)
+            {
+                return;
+            }
+
             if (!validation.IsValid)
             {
                 ValidationMessage = validation.Message;
@@ -298,6 +305,7 @@ public sealed class PluginWizardViewModel : ViewModelBase
     private void Cancel()
     {
         // Result is set before the event fires so that listeners see Cancelled.
+        _isClosed = true;
         Result = PluginWizardResult.Cancelled;
         RequestClose?.Invoke(this, false);
     }
