@@ -300,6 +300,8 @@ public class SettingsViewModel : ViewModelBase
         if (!serverError)
         {
             App.Logger.LogError("Failed to set server settings");
+            _waitServerScanningChangedFolder = false;
+            _mainVM.IsPageLoadingVisible = false;
             VideoOSMessageBox.Show(Application.Current.MainWindow, Resources.Error, Resources.CannotApplyChanges, MainViewModel.LocalService.LastError, VideoOSMessageBox.Buttons.OK,
                 primaryResultButton: VideoOSMessageBox.ResultButtons.OK, icon: new VideoOSIconBuiltInSource { Icon = VideoOSIconBuiltInSource.Icons.Error });
         }
