@@ -20,6 +20,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Views
 
             // set owner and datacontext
             Owner = owner;
+            HasIcon = hasIcon;
             // The dialog binds to itself, so XAML bindings such as HasIcon and WarningIcon resolve
             // against this instance.
             DataContext = this;
@@ -38,9 +39,6 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Views
 
             // set whether the confirm button is a destructive action
             ConfirmButton.IsDestructive = isConfirmDestructive;
-
-            // set whether to show the icon next to the DialogHeader
-            HasIcon = hasIcon;
 
             if (hideCancelButton)
             {
