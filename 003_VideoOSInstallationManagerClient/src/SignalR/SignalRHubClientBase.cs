@@ -218,6 +218,15 @@ namespace VideoOS.Installation.Manager.Client.SignalR
                         options.HttpMessageHandlerFactory = _ =>
                         {
                             _.Dispose();
+                            // Each transport disposes its handler, so a fresh one is made per call.
+                            _httpClientHandler?.Dispose();
+                            _httpClientHandler = new HttpClientHandler
+                            {
+                                ServerCertificateCustomValidationCallback = (message, certificate, chain, errors) =>
+                                {
+                                    return CustomHttpClient.CustomCertificateValidation(message, certificate, chain, errors, App.Logger);
+                                }
+                            };
                             return _httpClientHandler;
                         };
                     })
