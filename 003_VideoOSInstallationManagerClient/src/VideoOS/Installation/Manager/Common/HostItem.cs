@@ -52,6 +52,8 @@ namespace VideoOS.Installation.Manager.Common
                 // the old values.
                 NotifyPropertyChanged("IsUpdating");
                 NotifyPropertyChanged("AvailabilityStatus");
+                NotifyPropertyChanged("UpdatingVisibility");
+                NotifyPropertyChanged("StatusDescription");
             }
         }
 
