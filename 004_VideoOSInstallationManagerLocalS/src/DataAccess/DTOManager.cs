@@ -177,15 +177,16 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                 SignatureExpires = packageProperties.SignatureExpires,
                 ReleaseNotes = packageProperties.ReleaseNotes,
                 ComponentType = packageProperties.ComponentType,
+                InstallParameters = packageProperties.InstallParameters,
+                UninstallParameters = packageProperties.UninstallParameters,
                 LastModified = packageProperties.LastModified
             };
         }
 
         /// <summary>
         /// Unlike the ToDTO direction, this method has no null guard, so a null argument throws
-        /// NullReferenceException. It copies InstallParameters and UninstallParameters, which
-        /// PackagePropertiesToDTO does not set, so the single-item DTO never carries them while the
-        /// list DTO does.
+        /// NullReferenceException. It copies InstallParameters and UninstallParameters, as
+        /// PackagePropertiesToDTO and the list DTO mapping do.
         /// </summary>
         internal static PackageProperties PackagePropertiesFromDTO(PackagePropertiesDTO packageProperties)
         {
@@ -214,7 +215,7 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
         /// <summary>
         /// The result is ordered by the enum's name text, not its numeric value, and then by
         /// Location. Renaming an enum member can therefore change the order. The list mapping also
-        /// copies the install and uninstall parameters, unlike PackagePropertiesToDTO.
+        /// copies the install and uninstall parameters, as PackagePropertiesToDTO does.
         /// </summary>
         internal static List<PackagePropertiesDTO> PackagePropertiesListToDTO(List<PackageProperties> packageProperties)
         {
