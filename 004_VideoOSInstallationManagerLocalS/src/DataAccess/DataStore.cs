@@ -167,12 +167,19 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                 return [];
             }
 
+            // Only the snapshotted ids are cleared, and before the write, so an id marked again
+            // during the flush stays dirty for the next pass.
+            foreach (var id in itemsToFlush)
+            {
+                ConfigDirtyItems.TryRemove(id, out _);
+            }
+
             var siteUpdates = new List<SiteInfoDTO>();
 
             foreach (var id in itemsToFlush)
             {
-                // Ids whose site has since left the cache are skipped, yet their flags are still
-                // cleared below.
+                // Ids whose site has since left the cache are skipped, yet their flags were still
+                // cleared above.
                 if (TryGetSiteById(id, out var siteToFlush))
                 {
                     siteUpdates.Add(siteToFlush);
@@ -186,25 +193,29 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                                               .Select(s => (s, default(ProductComponentType), default(ComponentStatus)));
 
                 if (siteStatuses.Any()) {
-                    dbServiceSites.UpdateSitesAndComponentStatusesAsync(siteStatuses).GetAwaiter().GetResult();
+                    try
+                    {
+                        dbServiceSites.UpdateSitesAndComponentStatusesAsync(siteStatuses).GetAwaiter().GetResult();
+                    }
+                    catch
+                    {
+                        // A failed write leaves the snapshotted ids dirty for the next pass.
+                        foreach (var id in itemsToFlush)
+                        {
+                            ConfigDirtyItems.TryAdd(id, true);
+                        }
+                        throw;
+                    }
                     logger?.LogDebug("Flushed {count} config dirty site(s) to database.", siteUpdates.Count);
                 }
             }            
-
-            // We don't concern ourselves with entries being added at this point
-            foreach (var id in itemsToFlush)
-            {
-                // Only the snapshotted ids are cleared, so an id marked again during the flush
-                // stays dirty for the next pass.
-                ConfigDirtyItems.TryRemove(id, out _);
-            }
 
             return siteUpdates;
         }
 
 
         /// <summary>
-        /// Same snapshot, write, clear sequence as the config flush, but only id and last reported
+        /// Same snapshot, clear, write sequence as the config flush, but only id and last reported
         /// time are written.
         /// </summary>
         public List<SiteInfoDTO> FlushHeartbeatDirtySites(IDatabaseServiceSites dbServiceSites, ILogger? logger = null)
@@ -214,6 +225,11 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
             if (itemsToFlush.Count == 0)
             {
                 return [];
+            }
+
+            foreach (var id in itemsToFlush)
+            {
+                HeartbeatDirtyItems.TryRemove(id, out _);
             }
 
             var siteUpdates = new List<SiteInfoDTO>();
@@ -232,15 +248,20 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                 var siteHeartbeats = siteUpdates.Select(s => (s.Id, s.LastReportedTime));
 
                 // Blocks the calling thread until the database write completes.
-                dbServiceSites.UpdateSitesLastReportedState(siteHeartbeats).GetAwaiter().GetResult();
+                try
+                {
+                    dbServiceSites.UpdateSitesLastReportedState(siteHeartbeats).GetAwaiter().GetResult();
+                }
+                catch
+                {
+                    foreach (var id in itemsToFlush)
+                    {
+                        HeartbeatDirtyItems.TryAdd(id, true);
+                    }
+                    throw;
+                }
                 logger?.LogDebug("Flushed {count} heartbeat dirty site(s) to database.", siteUpdates.Count);
 
-            }
-
-            // We don't concern ourselves with entries being added at this point
-            foreach (var id in itemsToFlush)
-            {
-                HeartbeatDirtyItems.TryRemove(id, out _);
             }
 
             return siteUpdates;
