@@ -155,6 +155,15 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
 
                      var entity = DTOManager.PackagePropertiesFromDTO(packageProperties);
 
+                     // check whether the package is already in the database
+                     var fileNameLower = packageProperties.FileName.ToLower();
+                     // Matches on local location and file name with case ignored. The same file
+                     // name may also exist as an online package.
+                     var packageInDb = ctx.PackageProperties.FirstOrDefaultAsync(p =>
+                         p.Location == PackageLocation.Local && p.FileName.ToLower() == fileNameLower)
+                         .GetAwaiter()
+                         .GetResult();
+
                      foreach (var siteInfo in sitesListWithComponents)
                      {
                          var siteUpdated = false;
@@ -180,7 +189,7 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                              component.AvailableNewerPackages.RemoveAll(p => p.Location == PackageLocation.Local);
 
                              // insert new available update record
-                             component.AvailableNewerPackages.Add(entity);
+                             component.AvailableNewerPackages.Add(packageInDb ?? entity);
 
                              // A component already Queued keeps that status. Only
                              // other statuses move to UpdatesAvailable.
@@ -248,14 +257,6 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                      // set the entityChanged flag in case there is updated site info to save to database
                      var entityChanged = ctx.SaveChanges() > 0;
 
-                     // check whether the package is already in the database
-                     var fileNameLower = packageProperties.FileName.ToLower();
-                     // Matches on local location and file name with case ignored. The same file
-                     // name may also exist as an online package.
-                     var packageInDb = ctx.PackageProperties.AsNoTracking().FirstOrDefaultAsync(p =>
-                         p.Location == PackageLocation.Local && p.FileName.ToLower() == fileNameLower)
-                         .GetAwaiter()
-                         .GetResult();
                      // A local package with this file name already exists. No second row is added;
                      // the DTO takes the existing Id and the cache is refreshed. The first value
                      // in the result is false so the caller can tell nothing was inserted.
@@ -271,9 +272,10 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                          return (false, entityChanged);
                      }
 
-                     var packProps = DTOManager.PackagePropertiesFromDTO(packageProperties);
-                     ctx.PackageProperties.Add(packProps);
-                     var retVal = ctx.SaveChanges() > 0;
+                     var packProps = entity;
+                     if (ctx.Entry(packProps).State == EntityState.Detached)
+                         ctx.PackageProperties.Add(packProps);
+                     var retVal = ctx.SaveChanges() > 0 || entityChanged;
 
                      // lookup id from the database for the inserted record
                      var packageInDb1 = ctx.PackageProperties.AsNoTracking().FirstOrDefaultAsync(p =>
