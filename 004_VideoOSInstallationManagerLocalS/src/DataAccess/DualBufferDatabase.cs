@@ -24,7 +24,7 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
         private readonly ConcurrentDictionary<Type, object> _optionsCache = new();
 
         /// <summary>
-        /// When false, readers use the shared reader connection with no lock, so a read can overlap
+        /// When false, readers open their own reader connection with no lock, so a read can overlap
         /// a writer-to-reader backup.
         /// </summary>
         public bool UseReaderLock { get; set; } = true;
@@ -287,7 +287,9 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
             {
                 if (!useLock)
                 {
-                    var options = new DbContextOptionsBuilder<TContext>().UseSqlite(_readerConn!).Options;
+                    using var connNoLock = new SqliteConnection(_readerConn!.ConnectionString);
+                    connNoLock.Open();
+                    var options = new DbContextOptionsBuilder<TContext>().UseSqlite(connNoLock).Options;
                     TContext contextNoLock = contextFactory != null
                         ? contextFactory(options)
                         : CtorCache<TContext>.Create(options);
@@ -395,7 +397,14 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                 // waiting a full interval.
                 if (token.WaitHandle.WaitOne(_syncInterval))
                     break;
-                SyncWriterToReader();
+                try
+                {
+                    SyncWriterToReader();
+                }
+                catch (Exception ex)
+                {
+                    Debug.WriteLine($"{TYPE_NAME}: sync to reader failed: {ex.Message}");
+                }
             }
             // One last sync after cancellation, so writes from the final interval still reach the
             // reader.
@@ -408,7 +417,14 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
             {
                 if (token.WaitHandle.WaitOne(_flushInterval))
                     break;
-                FlushToDisk();
+                try
+                {
+                    FlushToDisk();
+                }
+                catch (Exception ex)
+                {
+                    Debug.WriteLine($"{TYPE_NAME}: flush to disk failed: {ex.Message}");
+                }
             }
             // The final flush on shutdown writes any dirty data to disk.
             FlushToDisk();
