@@ -187,9 +187,8 @@ namespace VideoOS.Installation.Manager.Core
         public static IEnumerable<X509Certificate2> GetCertificates(StoreName storeName, StoreLocation storeLocation, bool allowInvalid,
             ILogger logger = null)
         {
-            // With allowInvalid false, a certificate outside its validity window is still added,
-            // because the date test only gates the Verify step. Only certificates inside the
-            // window that fail Verify are skipped.
+            // With allowInvalid false, a certificate is added only when it is inside its validity
+            // window and passes Verify.
             var list = new List<X509Certificate2>();
             using var store = new X509Store(storeName, storeLocation);
             // OpenExistingOnly throws if the store does not exist rather than creating it.
@@ -199,12 +198,12 @@ namespace VideoOS.Installation.Manager.Core
             DateTime now = DateTime.Now;
             foreach (var certificate in store.Certificates)
             {
-                if (!allowInvalid  && now > certificate.NotBefore && now < certificate.NotAfter)
+                if (!allowInvalid)
                 {
                     var validAndVerifiable = false;
                     try
                     {
-                        validAndVerifiable = certificate.Verify();
+                        validAndVerifiable = now > certificate.NotBefore && now < certificate.NotAfter && certificate.Verify();
                     }
                     catch(Exception e)
                     {
