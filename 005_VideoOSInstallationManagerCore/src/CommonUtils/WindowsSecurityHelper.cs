@@ -153,14 +153,14 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
 
                 DirectorySecurity directorySecurity = directoryInfoBySid.GetAccessControl();
 
-                // InheritOnly means the entry does not apply to the directory itself, only to
-                // children created later; existing files need the recursive option.
+                // The entry applies to the directory itself and to children created later;
+                // existing files need the recursive option.
                 directorySecurity.AddAccessRule(
                     new FileSystemAccessRule(
                         sid,
                         fileSystemRights,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
-                        PropagationFlags.InheritOnly,
+                        PropagationFlags.None,
                         accessControlType));
 
                 // Set the new ACL
@@ -172,9 +172,24 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
                     // Top-level files only, subdirectories are not visited.
                     foreach (var file in directoryInfoBySid.GetFiles())
                     {
-                        // File rules are always Allow, whatever accessControlType was given for
-                        // the folder.
-                        SetAccessToFile(file.FullName, fileSystemRights, sid);
+                        // File rules use the same accessControlType as the folder.
+                        if (accessControlType == AccessControlType.Allow)
+                        {
+                            SetAccessToFile(file.FullName, fileSystemRights, sid);
+                        }
+                        else
+                        {
+                            try
+                            {
+                                FileSecurity fileSecurity = file.GetAccessControl();
+                                fileSecurity.AddAccessRule(new FileSystemAccessRule(sid, fileSystemRights, accessControlType));
+                                file.SetAccessControl(fileSecurity);
+                            }
+                            catch (Exception fileEx)
+                            {
+                                System.Diagnostics.Trace.TraceError($"Can't set access to '{file.FullName}'. Exception: {fileEx}");
+                            }
+                        }
                     }
                 }
 
@@ -232,7 +247,7 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
                 // entries.
                 if (!HasExplicitInheritableReadAndExecuteAce(directorySecurity, usersSid))
                 {
-                    // PropagationFlags.None, unlike GrantAccessToFolder, so the grant also covers
+                    // PropagationFlags.None, as in GrantAccessToFolder, so the grant also covers
                     // the directory itself.
                     directorySecurity.AddAccessRule(new FileSystemAccessRule(
                         usersSid,
