@@ -171,12 +171,17 @@ namespace VideoOS.Installation.Manager.Core
                 string rolledFileName = Path.Combine(_logFolder!, $"{_fileNamePattern} - {_lastDateTime} - {DateTime.Now:HHmmss}.log");
                 // The suffix has second resolution; two rolls in the same second collide and
                 // File.Move throws, which lands in the swallowed-failure path.
-                File.Move(_fileName!, rolledFileName);
-
-                _fileStream = new FileStream(_fileName!, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
-                _fileStream.Seek(0, SeekOrigin.End);
-                _writer = new StreamWriter(_fileStream);
-                _reader = new StreamReader(_fileStream);
+                try
+                {
+                    File.Move(_fileName!, rolledFileName);
+                }
+                finally
+                {
+                    _fileStream = new FileStream(_fileName!, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    _fileStream.Seek(0, SeekOrigin.End);
+                    _writer = new StreamWriter(_fileStream);
+                    _reader = new StreamReader(_fileStream);
+                }
 
                 WriteRollingHeader();
 
