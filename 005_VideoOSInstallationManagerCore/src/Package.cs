@@ -254,8 +254,8 @@ public class Package
             var versionString = Path.GetFileNameWithoutExtension(packageName).Replace("AxisOptimizer_", string.Empty);
             
             // Any name containing "AxisOptimizer" overrides earlier results. The rest of the file
-            // name must be a valid version, or new Version throws.
-            version = new Version(versionString);
+            // name must be a valid version, or no version is returned.
+            Version.TryParse(versionString, out version);
         }
 
         return version != null;
