@@ -461,18 +461,24 @@ public static class IntegrityHelper
             {
                 var tempDir = Path.GetTempPath();
                 // Only entries whose full path stays under the temp folder are written to disk.
-                metadataFile = Path.GetFullPath(Path.Combine(tempDir, entry.FullName));
+                var candidateFile = Path.GetFullPath(Path.Combine(tempDir, entry.FullName));
                 //path traversal attack
-                if(metadataFile.StartsWith(tempDir, StringComparison.Ordinal))
+                if(candidateFile.StartsWith(tempDir, StringComparison.Ordinal))
+                {
+                    metadataFile = candidateFile;
                     entry.ExtractToFile(metadataFile, true);
+                }
             }
             else if (entry.FullName.EndsWith(metadataIntegrityFileName, StringComparison.OrdinalIgnoreCase))
             {
                 var tempDir = Path.GetTempPath();
-                metadataIntegrityFileName = Path.GetFullPath(Path.Combine(tempDir, entry.FullName));
+                var candidateIntegrityFile = Path.GetFullPath(Path.Combine(tempDir, entry.FullName));
                 //path traversal attack
-                if(metadataIntegrityFileName.StartsWith(tempDir, StringComparison.Ordinal))
+                if(candidateIntegrityFile.StartsWith(tempDir, StringComparison.Ordinal))
+                {
+                    metadataIntegrityFileName = candidateIntegrityFile;
                     entry.ExtractToFile(metadataIntegrityFileName, true);
+                }
             }
         }
 
