@@ -179,8 +179,8 @@ class ServerServiceClient : IServerServiceClient
     {
         try
         {
-            // Because GetRequest substitutes new PackagePropertiesDTO() on failure, this usually
-            // yields a default object rather than null. Null appears only for a JSON null body.
+            // GetRequest throws on failure, which is caught below and yields null. Null also
+            // appears for a JSON null body.
             var package = await GetRequest<PackagePropertiesDTO>($"agent/v1/packages/{packageId}", cancellationToken);
             return package;
         }
@@ -313,9 +313,10 @@ class ServerServiceClient : IServerServiceClient
     }
 
     /// <summary>
-    /// Never returns null and never throws, except when the body deserializes to JSON null. A
-    /// non-success status, an exception or a cancellation all yield new T(). Callers therefore
-    /// cannot tell "server unreachable" apart from "empty result".
+    /// Returns null when the body deserializes to JSON null, and quietly for an agent that is not
+    /// (yet) authorised, as GetLatestMetadataJsonAsync does. Another non-success status, an
+    /// exception or a cancellation is logged and then thrown to the caller, so callers can tell
+    /// "server unreachable" apart from "empty result".
     /// </summary>
     private async Task<T> GetRequest<T>(string relativeUri, CancellationToken cancellationToken) where T : new()
     {
@@ -325,6 +326,11 @@ class ServerServiceClient : IServerServiceClient
             // This is set whenever any HTTP response arrives, including error statuses, because it
             // marks reachability rather than success.
             _lastConnectedTime = DateTime.Now;
+            if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            {
+                return default!;
+            }
+            response.EnsureSuccessStatusCode();
             if (response.IsSuccessStatusCode)
             {
                 var contentAsString = await response.Content.ReadAsStringAsync(cancellationToken);
@@ -343,6 +349,7 @@ class ServerServiceClient : IServerServiceClient
             {
                 _lastConnectionRefusedTime = DateTime.Now;
             }
+            throw;
         }
         return new T();
     }
