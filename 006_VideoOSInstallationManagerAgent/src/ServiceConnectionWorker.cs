@@ -229,7 +229,14 @@ public class ServiceConnectionWorker : BackgroundService
     /// </summary>
     private async void AgentsHubClient_OnAgentTaskAdded(object? sender, HubTaskArgs e)
     {
-        await ProcessPendingTasks(e.CancellationToken);
+        try
+        {
+            await ProcessPendingTasks(e.CancellationToken);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error processing pending tasks after hub task notification");
+        }
     }
 
     private async void AgentsHubClient_OnSiteInfoRequested(object? sender, HubTaskArgs e)
@@ -357,7 +364,12 @@ public class ServiceConnectionWorker : BackgroundService
                     {
                         _logger.LogInformation("Downloading package {name} from server to {path}", fileName, filePath);
                     }
-                    await _serverService.DownloadPackageAsync(task.TaskProperties.PackageId, filePath, cancellationToken);
+                    if (!await _serverService.DownloadPackageAsync(task.TaskProperties.PackageId, filePath, cancellationToken))
+                    {
+                        _logger.LogError("Unable to install package {name}: Download failed", fileName);
+                        await TaskSetError(task.TaskProperties, "Download failed", cancellationToken);
+                        return;
+                    }
                 }
                 else
                 {
