@@ -57,11 +57,14 @@ namespace VideoOS.Installation.Manager.Agent.SignalR
                         {
 	                        if (hasTrustKey)
 	                        {
-		                        // The factory returns the prepared handler, which keeps the custom
+		                        // The factory returns a new handler built from the prepared one, which keeps the custom
 		                        // validation callback and the client certificate together.
 		                        options.HttpMessageHandlerFactory = (_) =>
 		                        {
-			                        return handler;
+			                        var connectionHandler = new HttpClientHandler();
+			                        connectionHandler.ServerCertificateCustomValidationCallback = handler.ServerCertificateCustomValidationCallback;
+			                        connectionHandler.ClientCertificates.AddRange(handler.ClientCertificates);
+			                        return connectionHandler;
 		                        };
 
 		                        handler.ClientCertificates.Add(_certificateProvider.GetClientCertificate());
