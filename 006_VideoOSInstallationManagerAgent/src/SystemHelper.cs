@@ -33,10 +33,10 @@ public static class SystemHelper
 			string[] regArrayValue2 = rk.GetValue("PendingFileRenameOperations2") as string[];
 			if (regArrayValue != null)
 			{
-				// Contains on a string array matches whole entries only, not substrings of a path.
-				if (regArrayValue.Contains("VideoOS") ||
-					regArrayValue.Contains(OemManager.BrandName) ||
-					regArrayValue.Contains(OemManager.CompanyName))
+				// Each entry is a full path, so the names are searched for inside every entry.
+				if (regArrayValue.Any(v => v.Contains("VideoOS", StringComparison.OrdinalIgnoreCase)) ||
+					regArrayValue.Any(v => v.Contains(OemManager.BrandName, StringComparison.OrdinalIgnoreCase)) ||
+					regArrayValue.Any(v => v.Contains(OemManager.CompanyName, StringComparison.OrdinalIgnoreCase)))
 				{
 					return true;
 				}
@@ -44,9 +44,9 @@ public static class SystemHelper
 
 			if (regArrayValue2 != null)
             {
-                if (regArrayValue2.Contains("VideoOS") ||
-                    regArrayValue2.Contains(OemManager.BrandName) ||
-                    regArrayValue2.Contains(OemManager.CompanyName))
+                if (regArrayValue2.Any(v => v.Contains("VideoOS", StringComparison.OrdinalIgnoreCase)) ||
+                    regArrayValue2.Any(v => v.Contains(OemManager.BrandName, StringComparison.OrdinalIgnoreCase)) ||
+                    regArrayValue2.Any(v => v.Contains(OemManager.CompanyName, StringComparison.OrdinalIgnoreCase)))
                 {
                     return true;
                 }
