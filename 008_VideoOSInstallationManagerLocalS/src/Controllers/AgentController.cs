@@ -417,6 +417,13 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
             var existsInMemory = jr.TryGetSiteById(agentId, out var existingSite);
             var existsInMemoryAgentId = jr.TryGetSiteByHostname(agentHostName, out var existingSiteByHostName);
 
+            if (existsInMemory &&
+                !string.Equals(Convert.ToBase64String(cert!.RawData), existingSite.SecurityInfo.SiteCertificate, StringComparison.Ordinal))
+            {
+                Logger.LogError("Agent authorization: Certificate mismatch for agent: {agentHostName}, ID: {agentId}", agentHostName, agentId);
+                return StatusCode(StatusCodes.Status403Forbidden, "Agent authorization failed: Certificate mismatch!");
+            }
+
             if (existsInMemoryAgentId)
             {
                 jr.UpdateHostHeartbeat(agentHostName);
