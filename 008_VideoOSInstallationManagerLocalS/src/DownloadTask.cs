@@ -58,8 +58,8 @@ namespace VideoOS.Installation.Manager.LocalService
                             TaskProperties.State = TaskState.Error;
                             TaskProperties.ProgressText = "Finished with error";
                         }
-                        // Subscribers are told only when DownloadPackage returns, not when it
-                        // throws, so a download that throws is not broadcast.
+                        // Subscribers are told here when DownloadPackage returns; a download that
+                        // throws is broadcast from the catch block.
                         await _packagesHubContext.Clients.All.OnDownloadPackage(TaskProperties);
                     }
                     catch (Exception ex) {
@@ -76,6 +76,11 @@ namespace VideoOS.Installation.Manager.LocalService
                             cancellationToken.IsCancellationRequested,
                             TaskProperties.ProgressText,
                             TaskProperties.Progress);
+                        try {
+                            await _packagesHubContext.Clients.All.OnDownloadPackage(TaskProperties);
+                        } catch (Exception broadcastEx) {
+                            Logger.LogError(broadcastEx, "Task {TaskId} (downloading package) failure broadcast failed.", TaskProperties.Id);
+                        }
                     }
                     finally {
                         // The callback runs in finally so success, failure and exceptions all
