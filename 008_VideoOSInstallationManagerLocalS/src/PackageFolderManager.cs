@@ -26,6 +26,7 @@ public class PackageFolderManager : IPackageFolderManager
     private readonly string _productsMetadataFilePath = "ProductsMetadata.json";
     private readonly string _productsMetadataIntegrityFilePath = IntegrityHelper.GetIntegrityFilePath("ProductsMetadata.json");
     private bool _stopWorkingPool;
+    private Task? _workingPoolTask;
 
     public PackageFolderManager(ILogger<PackageFolderManager> logger, IDatabaseServicePackages database, IDatabaseServiceSites sitesDb, IHubContext<SitesHub, ISitesHub> sitesHub, IProductsManager productsManager, IHubContext<PackagesHub, IPackagesHub> packagesHub, IPackageReplacementTracker replacementTracker)
     {
@@ -176,13 +177,14 @@ public class PackageFolderManager : IPackageFolderManager
     public void InitializeWatcher(string folderName)
     {
         DisposeWatcher();
+        // The older loop is awaited until it has seen the stop flag, so only one loop runs.
+        _workingPoolTask?.Wait();
         // Resetting the event and clearing the stop flag right after DisposeWatcher set them lets
-        // the new loop wait. An older loop that has not yet seen the flag may keep running
-        // alongside it.
+        // the new loop wait.
         _watchDog.Reset();
         _stopWorkingPool = false;
         
-        Task.Run(async () =>
+        _workingPoolTask = Task.Run(async () =>
         {
             try
             {
@@ -352,8 +354,7 @@ public class PackageFolderManager : IPackageFolderManager
     /// <summary>
     /// A rename into or out of .exe counts. Only the new path is read and recorded; a rename away
     /// from .exe can fail at GetProperties and leaves the old record in place. Unlike the other
-    /// handlers, this one does not refresh sites or notify clients, and the first two calls sit
-    /// outside any try.
+    /// handlers, this one does not refresh sites or notify clients.
     /// </summary>
     private async void Watcher_OnRenamed(object sender, RenamedEventArgs e)
     {
@@ -363,38 +364,45 @@ public class PackageFolderManager : IPackageFolderManager
             return;
         }
 
-        var existingPackage = await _database.FindLocalPackageByFileNameAsync(Path.GetFileName(e.OldFullPath) ?? "");
-        var newPackage = Package.GetProperties(e.FullPath, _logger).GetAwaiter().GetResult();
-        if (newPackage == null)
+        try
         {
-            _logger.LogError("Failed to get package properties on watcher rename event '{file}'.", e.Name);
-            return;
+            var existingPackage = await _database.FindLocalPackageByFileNameAsync(Path.GetFileName(e.OldFullPath) ?? "");
+            var newPackage = Package.GetProperties(e.FullPath, _logger).GetAwaiter().GetResult();
+            if (newPackage == null)
+            {
+                _logger.LogError("Failed to get package properties on watcher rename event '{file}'.", e.Name);
+                return;
+            }
+            _productsManager.UpdatePackageProperties(newPackage);
+            if (existingPackage != null)
+            {
+                newPackage.Id = existingPackage.Id;
+                try
+                {
+                    var updated = await _database.UpdatePackageAsync(newPackage);
+                    _logger.LogDebug("Package updated in DB: '{fileName}'; updated: {updated}", newPackage.FileName, updated);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError("Failed to update package on watcher rename event '{fileName}'. Error: {error}", e.Name, ex.Message);
+                }
+            }
+            else
+            {
+                try
+                {
+                    var (_, siteInfoUpdated) = await _database.InsertLocalPackageAsync(newPackage);
+                    _logger.LogDebug("Local package inserted into DB: '{fileName}', site info updated: {siteInfoUpdated}", newPackage.FileName, siteInfoUpdated);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError("Failed to insert package on watcher rename event '{fileName}'. Error: {error}", e.Name, ex.Message);
+                }
+            }
         }
-        _productsManager.UpdatePackageProperties(newPackage);
-        if (existingPackage != null)
+        catch (Exception ex)
         {
-            newPackage.Id = existingPackage.Id;
-            try
-            {
-                var updated = await _database.UpdatePackageAsync(newPackage);
-                _logger.LogDebug("Package updated in DB: '{fileName}'; updated: {updated}", newPackage.FileName, updated);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError("Failed to update package on watcher rename event '{fileName}'. Error: {error}", e.Name, ex.Message);
-            }
-        }
-        else
-        {
-            try
-            {
-                var (_, siteInfoUpdated) = await _database.InsertLocalPackageAsync(newPackage);
-                _logger.LogDebug("Local package inserted into DB: '{fileName}', site info updated: {siteInfoUpdated}", newPackage.FileName, siteInfoUpdated);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError("Failed to insert package on watcher rename event '{fileName}'. Error: {error}", e.Name, ex.Message);
-            }
+            _logger.LogError("Failed to handle watcher rename event '{fileName}'. Error: {error}", e.Name, ex.Message);
         }
     }
 
