@@ -23,7 +23,9 @@ public sealed class ProductMetadataResolver
         _productsByFileName = new Dictionary<string, ProductMetadata>(StringComparer.OrdinalIgnoreCase);
 
         // Group by fileName to detect duplicates across version branches.
-        var fileNameGroups = metadata.Products.GroupBy(p => p.FileName, StringComparer.OrdinalIgnoreCase);
+        var fileNameGroups = metadata.Products
+            .Where(p => p.FileName != null)
+            .GroupBy(p => p.FileName, StringComparer.OrdinalIgnoreCase);
         foreach (var group in fileNameGroups)
         {
             // Keep the entry with the highest version for the fileName-based lookup
