@@ -227,7 +227,7 @@ internal static class ServiceHelper
         {
             var task = activeTasksOnHost.First();
             // Picks the first component of the task's component type; there may be none.
-            var component = site.ProductComponents.FirstOrDefault(c => c.ComponentType == task.TaskProperties!.ComponentType);
+            var component = site.ProductComponents.FirstOrDefault(c => c.ComponentType == task.TaskProperties?.ComponentType);
 
             if (task.TaskProperties?.State is TaskState.Pending or TaskState.Running or TaskState.Done)
             {
