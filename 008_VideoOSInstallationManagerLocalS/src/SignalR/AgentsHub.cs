@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
@@ -42,7 +43,10 @@ namespace VideoOS.Installation.Manager.LocalService.SignalR
                 {
                     if (!string.IsNullOrEmpty(hostName))
                     {
-                        bool success = AgentsCommunicator.Connections.TryAdd(hostName, connectionId);
+                        if (authResult == AuthorizationResult.Success)
+                            AgentsCommunicator.Connections[hostName] = connectionId;
+                        else
+                            AgentsCommunicator.Connections.TryAdd(hostName, connectionId);
                     }
 
                     await base.OnConnectedAsync();
@@ -68,9 +72,10 @@ namespace VideoOS.Installation.Manager.LocalService.SignalR
 
             if (!string.IsNullOrEmpty(hostName))
             {
-                bool success = AgentsCommunicator.Connections.TryRemove(hostName, out _);
+                bool success = AgentsCommunicator.Connections.TryRemove(new KeyValuePair<string, string>(hostName, Context.ConnectionId));
 
-                await _agentDisconnectHandler.HandleAgentDisconnectAsync(hostName);
+                if (success)
+                    await _agentDisconnectHandler.HandleAgentDisconnectAsync(hostName);
             }
 
             await base.OnDisconnectedAsync(exception);
