@@ -67,11 +67,13 @@ public class SitesDataFlushService : BackgroundService
         }
     }
 
-    public override Task StopAsync(CancellationToken cancellationToken)
+    public override async Task StopAsync(CancellationToken cancellationToken)
     {
-        // Buffered data is written to disk before the base stop cancels the loop, so it is
-        // persisted even when the loop does not run again.
+        // The base stop cancels the loop and waits for it; the remaining dirty sites are then
+        // flushed and buffered data is written to disk, so it is persisted after the loop ends.
+        await base.StopAsync(cancellationToken);
+        _dataStore.FlushConfigDirtySites(_dbServiceSites, _logger);
+        _dataStore.FlushHeartbeatDirtySites(_dbServiceSites, _logger);
         _bufferedDatabase.FlushToDisk();
-        return base.StopAsync(cancellationToken);
     }
 }
