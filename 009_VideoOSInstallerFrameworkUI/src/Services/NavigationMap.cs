@@ -252,11 +252,11 @@ namespace VideoOS.Installer.Framework.UI.Services
                 // or First throws.
                 var firstProductNode = _productNodes.Values.First().First().Key;
                 AddNavigationPath(previousNode.Key, firstProductNode);
-                // Each product's chain ends without a link to the next product; the next product's
-                // first node is not yet joined here.
+                // Each product's chain is joined from the previous tail to its first node.
                 foreach (var productNodes in _productNodes.Values)
                 {
                     var firstProductDefinitionNode = productNodes.First();
+                    AddNavigationPath(previousNode.Key, firstProductDefinitionNode.Key);
 
                     previousNode = BuildPathNew(productNodes);
                 }
