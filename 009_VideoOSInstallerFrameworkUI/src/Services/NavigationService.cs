@@ -147,9 +147,9 @@ namespace VideoOS.Installer.Framework.UI.Services
                             canNavigationTo = _navigationGraph.CanNavigateTo(node, destination);
                         }catch(Exception e)
                         {
-                            // The loop keeps going after the error page is shown, so the step
-                            // after the failing node is still tried.
-                            NavigateToErrorViewModel(e); 
+                            // The error page is shown and no later step is tried.
+                            NavigateToErrorViewModel(e);
+                            return;
                         }
                     } while (!canNavigationTo);
 
