@@ -28,9 +28,8 @@ public class UninstallComponentsViewModel : BaseViewModel
             OnPropertyChanged(nameof(Products));
         }
 
-        // Next is always disabled on arrival, even when rows from an earlier visit are still
-        // selected.
-        NavigationState.CanMoveNext = false;
+        // Next reflects whether any rows, including those from an earlier visit, are selected.
+        NavigationState.CanMoveNext = Products.Any(p => p.IsSelected);
     }
 
     private void OnSelectionChanged(ProductDefinition definition, bool isSelected)
