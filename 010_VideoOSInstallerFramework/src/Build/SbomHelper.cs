@@ -48,8 +48,10 @@ namespace VideoOS.Installer.Framework.Build
                 Trace.WriteLine($"[SBOMHelper]: {e.Data}");
             });
             process.OutputDataReceived += sbomDataReceivedEventHandler;
+            process.ErrorDataReceived += sbomDataReceivedEventHandler;
 
             process.Start();
+            process.BeginErrorReadLine();
 
             // Drain standard output while the script runs, so that a full pipe cannot stall it;
             // each line goes to the trace log.
@@ -74,6 +76,7 @@ namespace VideoOS.Installer.Framework.Build
 
             process.WaitForExit();
             process.OutputDataReceived -= sbomDataReceivedEventHandler;
+            process.ErrorDataReceived -= sbomDataReceivedEventHandler;
         }
 
         private static string QuoteForPowerShell(string value)
