@@ -87,8 +87,9 @@ namespace VideoOS.Installer.Framework.Build
                         return false;
                     }
                     // Output is replaced on each attempt, so the report shows only the latest run.
+                    var errorTask = proc.StandardError.ReadToEndAsync();
                     output = proc.StandardOutput.ReadToEnd();
-                    output += Environment.NewLine + proc.StandardError.ReadToEnd();
+                    output += Environment.NewLine + errorTask.Result;
                     proc.WaitForExit();
                     exitCode = proc.ExitCode;
                 }
