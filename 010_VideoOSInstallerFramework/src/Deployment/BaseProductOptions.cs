@@ -160,15 +160,33 @@ public abstract class BaseProductOptions
 
             if (ValidateSetValue(prop, value))
             {
-                // SetValue takes the string as is, so only string-typed properties can be set this
-                // way.
-                prop.SetValue(this, value);
+                // The string is converted to the property type before assignment; an empty string
+                // sets the type's default value.
+                prop.SetValue(this, ConvertOptionValue(prop.PropertyType, value));
             }
             else
             {
                 throw new ArgumentException("Invalid value [" + value + "] for property " + propertyName);
             }
         }
+    }
+
+    private static object? ConvertOptionValue(Type propertyType, string value)
+    {
+        if (propertyType == typeof(string) || propertyType == typeof(object))
+        {
+            return value;
+        }
+
+        if (string.IsNullOrEmpty(value))
+        {
+            return propertyType.IsValueType ? Activator.CreateInstance(propertyType) : null;
+        }
+
+        var target = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
+        return target.IsEnum
+            ? Enum.Parse(target, value, true)
+            : Convert.ChangeType(value, target, System.Globalization.CultureInfo.InvariantCulture);
     }
 
     /// <summary>
