@@ -25,6 +25,7 @@ public class CommandLineHelper
             process.StartInfo = startInfo;
 
             process.Start();
+            process.BeginErrorReadLine(); // Drain errors so the child cannot block on a full pipe
 
             // ReadToEnd blocks until stdout closes, so the one-minute wait applies only
             // afterwards. The split is on "\r\n" only, and trailing output leaves an empty last
