@@ -18,7 +18,7 @@ public class InstallerHandlerConverter : JsonConverter<InstallerHandler>
 {
     /// <inheritdoc />
     public override bool CanConvert(Type typeToConvert) =>
-        typeof(InstallerHandler).IsAssignableFrom(typeToConvert);
+        typeToConvert == typeof(InstallerHandler);
 
     /// <inheritdoc />
     public override InstallerHandler? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
