@@ -62,6 +62,16 @@ namespace VideoOS.Installer.Framework.Serialization
 
         /// <inheritdoc/>
         public override void Write(Utf8JsonWriter writer, BaseProductOptions productOptions, JsonSerializerOptions serializerOptions)
-            => JsonSerializer.Serialize(writer, (object)productOptions, serializerOptions);
+        {
+            var options = new JsonSerializerOptions(serializerOptions);
+            for (int i = options.Converters.Count - 1; i >= 0; i--)
+            {
+                if (options.Converters[i] is ProductOptionsConverter)
+                {
+                    options.Converters.RemoveAt(i);
+                }
+            }
+            JsonSerializer.Serialize(writer, (object)productOptions, options);
+        }
     }
 }
