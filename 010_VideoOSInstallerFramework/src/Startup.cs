@@ -626,15 +626,12 @@ public class Startup
                 // Each argument is split on '=' and matched by its first piece against the option
                 // name, ignoring case, so "Port=80" matches an option named "port". The first
                 // matching argument wins and later duplicates are ignored.
-                var parameters = args.Select(a => a.Split('=')).Where(a => a.First().Equals(item.Name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                var parameters = args.Select(a => a.Split('=', 2)).Where(a => a.First().Equals(item.Name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                 if (parameters != null && parameters.Length > 0)
                 {
                     string? value = parameters.Skip(1).FirstOrDefault();
-                    // An argument such as "Key=abc=" splits into three pieces, "Key", "abc" and
-                    // "", so value is "abc" and one "=" is appended to give "abc=". Only the
-                    // second piece is kept as the value.
-                    if (parameters.Length > 2)
-                        value += "=";
+                    // An argument such as "Key=abc=" splits into two pieces, "Key" and "abc=",
+                    // so value is "abc=". Everything after the first "=" is kept as the value.
                     if (value != null)
                         selectedProduct.Options.SetOption(item.Name, value, selectedProduct, false);
                 }
