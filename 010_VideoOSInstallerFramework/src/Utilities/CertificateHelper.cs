@@ -217,9 +217,8 @@ namespace VideoOS.Installer.Framework.Utilities
 
             if (friendlyName != null)
             {
-                // The friendly name text is passed as the subject key identifier, so this
-                // constructor needs it to be a valid hex string.
-                req.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(friendlyName, false));
+                // The subject key identifier is derived from the request's public key.
+                req.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(req.PublicKey, false));
             }
 
             req.CertificateExtensions.Add(
