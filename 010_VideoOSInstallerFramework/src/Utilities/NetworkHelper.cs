@@ -36,12 +36,31 @@ public class NetworkHelper
 
             string? hostIP = ResolveHostnameToIP(hostname);
             string? localHostname = GetFullMachineName();
-            // Both sides are compared as the full comma-joined IPv4 list, so a host with any
-            // different address set compares unequal.
+            // Both sides are comma-joined IPv4 lists; the host is local if any of its
+            // addresses is one of the local addresses.
             string? myIP = ResolveHostnameToIP(localHostname);
 
             // If both lookups fail, null equals null and the host counts as local.
-            return hostIP == myIP;
+            if (hostIP == myIP)
+            {
+                return true;
+            }
+
+            if (hostIP == null || myIP == null)
+            {
+                return false;
+            }
+
+            var myIPs = myIP.Split(", ");
+            foreach (var ip in hostIP.Split(", "))
+            {
+                if (Array.IndexOf(myIPs, ip) >= 0)
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
         catch (Exception ex)
         {
