@@ -52,13 +52,14 @@ public sealed class RequirementResultItemViewModel : VmsViewModelBase
         set
         {
             // IsComplete and StatusText derive from IsChecking and must be notified with it.
-            // IsWarning also reads IsComplete but is not raised here.
+            // IsWarning also reads IsComplete and is raised here too.
             if (_isChecking != value)
             {
                 _isChecking = value;
                 NotifyPropertyChanged(nameof(IsChecking));
                 NotifyPropertyChanged(nameof(IsComplete));
                 NotifyPropertyChanged(nameof(StatusText));
+                NotifyPropertyChanged(nameof(IsWarning));
             }
         }
     }
