@@ -112,7 +112,8 @@ public sealed class InstallLocationAndLanguageViewModel : VmsViewModelBase
             return string.Empty;
 
         // Produces e.g. --parameters=TARGETDIR:["C:\Program Files\Examplesoft"] --language=en-US.
-        string targetDir = $"--parameters=TARGETDIR:[\"{_installLocation}\"]";
+        string quotedLocation = Regex.Replace(_installLocation, @"(\\+)$", "$1$1");
+        string targetDir = $"--parameters=TARGETDIR:[\"{quotedLocation}\"]";
         string language = $"--language={_selectedLanguage.Code}";
         return $"{targetDir} {language}";
     }
