@@ -87,7 +87,9 @@ namespace VideoOS.Installation.Manager.Client
             }
             else
             {
-                handler.Credentials = new NetworkCredential(_username, _password);
+                // Credentials are offered only for Negotiate and NTLM on the login address.
+                var credential = new NetworkCredential(_username, _password);
+                handler.Credentials = new CredentialCache { { _loginUri, "Negotiate", credential }, { _loginUri, "NTLM", credential } };
             }
 
             handler.ServerCertificateCustomValidationCallback = (message, certificate, chain, errors) =>
