@@ -94,6 +94,10 @@ public class UninstallerPageViewModel : BaseViewModel
         }
         IsReadyToStart = true;
         OnPropertyChanged(nameof(IsReadyToStart));
+        if (!success || exitCode != 0)
+        {
+            return;
+        }
 
         VideoOSMessageBox.Show(Application.Current.MainWindow,
                                string.Empty,
