@@ -38,29 +38,29 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Converters
                 if (parts.Length >= 2)
                 {
                     // TryParse writes zero into the out variable when parsing fails, so a
-                    // malformed entry becomes 0 rather than keeping the default. Parsing uses the
-                    // current culture.
-                    double.TryParse(parts[0], out maxLeftRight);
-                    double.TryParse(parts[1], out minLeftRight);
+                    // malformed entry becomes 0 rather than keeping the default. Parsing uses the invariant
+                    // culture.
+                    double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out maxLeftRight);
+                    double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out minLeftRight);
                 }
                 if (parts.Length >= 4)
                 {
-                    double.TryParse(parts[2], out maxTopBottom);
-                    double.TryParse(parts[3], out minTopBottom);
+                    double.TryParse(parts[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out maxTopBottom);
+                    double.TryParse(parts[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out minTopBottom);
                 }
                 if (parts.Length >= 6)
                 {
-                    double.TryParse(parts[4], out maxContentLeftRight);
-                    double.TryParse(parts[5], out minContentLeftRight);
+                    double.TryParse(parts[4], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out maxContentLeftRight);
+                    double.TryParse(parts[5], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out minContentLeftRight);
                 }
                 if (parts.Length >= 8)
                 {
-                    double.TryParse(parts[6], out maxLayoutLeftRight);
-                    double.TryParse(parts[7], out minLayoutLeftRight);
+                    double.TryParse(parts[6], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out maxLayoutLeftRight);
+                    double.TryParse(parts[7], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out minLayoutLeftRight);
                 }
                 if (parts.Length >= 9)
                 {
-                    double.TryParse(parts[8], out referenceWidth);
+                    double.TryParse(parts[8], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out referenceWidth);
                 }
             }
 
