@@ -17,6 +17,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Views
             this.InitializeComponent();
 
             this.Owner = owner;
+            HasIcon = hasIcon;
             this.DataContext = this;
             this.Title = title;
             DialogHeader.Text = header;
@@ -26,7 +27,6 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Views
             ConfirmButton.Text = confirmButtonText;
             // With isConfirmDestructive set, the confirm button is shown in the destructive style.
             ConfirmButton.IsDestructive = isConfirmDestructive;
-            HasIcon = hasIcon;
         }
 
         public VideoOSIconSourceBase WarningIcon
