@@ -257,10 +257,10 @@ namespace VideoOS.Installation.Manager.Agent
                 }
 
                 process.Start();
-                // Stdout is read fully before stderr and before WaitForExit. If stderr filled its
-                // pipe buffer while stdout was still open, this could block.
+                // Stderr is read alongside stdout, so neither pipe can fill and block the tool.
+                var errorTask = process.StandardError.ReadToEndAsync();
                 output = process.StandardOutput.ReadToEnd();
-                error = process.StandardError.ReadToEnd();
+                error = errorTask.Result;
                 process.WaitForExit();
                 exitCode = process.ExitCode;
 
