@@ -100,11 +100,11 @@ namespace VideoOS.Installation.Manager.Core
                     {
                         return true;
                     }
-                    // A local non-loopback name is recognised when its resolved IPv4 list string
-                    // matches the machine's, including order.
+                    // A local non-loopback name is recognised when any address of its resolved
+                    // IPv4 list is one of the machine's.
                     string ipAddress1 = ResolveHostnameToIP(hostname);
                     string ipAddress2 = ResolveHostnameToIP(GetFullMachineName());
-                    if (ipAddress1 == ipAddress2)
+                    if (ipAddress1 == ipAddress2 || ipAddress1.Split(", ").Intersect(ipAddress2.Split(", ")).Any())
                     {
                         return true;
                     }
