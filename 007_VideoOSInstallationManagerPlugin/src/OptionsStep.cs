@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 
 using VideoOS.Installation.Manager.Plugins.SampleWizard.Properties;
 using VideoOS.Installation.Manager.Plugins.Sdk;
@@ -53,8 +54,10 @@ namespace VideoOS.Installation.Manager.Plugins.SampleWizard
             }
 
             // Double quotes are stripped so the folder cannot close the quoted value early; e.g. "
-            // C:\A"b " becomes /INSTALLFOLDER="C:\Ab".
-            context.Arguments.Append($"/INSTALLFOLDER=\"{_viewModel.InstallFolder.Trim().Replace("\"", string.Empty)}\"");
+            // C:\A"b " becomes /INSTALLFOLDER="C:\Ab". Trailing backslashes are doubled so they
+            // cannot escape the closing quote.
+            string folder = Regex.Replace(_viewModel.InstallFolder.Trim().Replace("\"", string.Empty), @"(\\+)$", "$1$1");
+            context.Arguments.Append($"/INSTALLFOLDER=\"{folder}\"");
             context.Arguments.ShareUsageData = _viewModel.ShareUsageData;
         }
     }
