@@ -52,9 +52,11 @@ public class PackagesTests : TestDb
         var same = await AuthorizedSite(HostStatus.UpToDate, Component(ProductComponentType.DevicePack, "2.0"));
         var queued = await AuthorizedSite(HostStatus.UpToDate, Component(ProductComponentType.DevicePack, "1.0", ComponentStatus.Queued));
 
-        var (_, sitesUpdated) = await Packages.InsertLocalPackageAsync(Package("dp.exe", PackageLocation.Local, "2.0"));
-        Assert.True(sitesUpdated);
+        var (inserted, sitesUpdated) = await Packages.InsertLocalPackageAsync(Package("dp.exe", PackageLocation.Local, "2.0"));
+        Assert.True(inserted && sitesUpdated);
         Assert.Equal(new[] { older, queued }.Order(), Store.ConfigDirtyItems.Keys.Order());
+        await Packages.InsertLocalPackageAsync(Package("DP.EXE", PackageLocation.Local, "2.0")); // the same file again adds no row
+        Assert.Single(await Packages.FindAllPackagesAsync());
 
         async Task<(HostStatus, ComponentStatus, int)> State(Guid id)
         {
