@@ -29,6 +29,6 @@ public class HostRulesTests
         Assert.Equal(HostAvailabilityStatus.Offline, availability[HostStatus.NotResponding]);
         Assert.Equal(HostAvailabilityStatus.PendingRestart, availability[HostStatus.PendingReboot]);
         Assert.All(availability.Where(a => a.Key is not (HostStatus.NotResponding or HostStatus.PendingReboot)), a => Assert.Equal(HostAvailabilityStatus.Online, a.Value));
-        Assert.Equal(["Status", "IsUpdating", "AvailabilityStatus"], raised.Take(3));
+        Assert.Equal(["Status", "IsUpdating", "AvailabilityStatus", "UpdatingVisibility", "StatusDescription"], raised.Take(5));
     }
 }
