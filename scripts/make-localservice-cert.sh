@@ -3,7 +3,7 @@
 # Kestrel loads it through its own configuration: appsettings.json, Kestrel:Endpoints:HttpsInlineCertFile:Certificate:Path
 # = certs/localservice.pfx (relative to the service's content root, the 008 folder under `dotnet run --project`).
 set -euo pipefail
-dir="$(cd "$(dirname "$0")/.." && pwd)/008_VideoOSInstallationManagerLocalS/certs"
+dir="$(cd "$(dirname "$0")/.." && pwd)/VideoOS.Installation.Manager.LocalService/certs"
 mkdir -p "$dir"
 tmp="$(mktemp -d)"
 trap 'rm -rf "$tmp"' EXIT
