@@ -215,9 +215,9 @@ namespace VideoOS.Installation.Manager.Client.SignalR
                     {
                         // Discards the handler the SignalR client supplies and uses this class's
                         // handler, which carries the certificate check.
-                        options.HttpMessageHandlerFactory = _ =>
+                        options.HttpMessageHandlerFactory = defaultHandler =>
                         {
-                            _.Dispose();
+                            defaultHandler.Dispose();
                             // Each transport disposes its handler, so a fresh one is made per call.
                             _httpClientHandler?.Dispose();
                             _httpClientHandler = new HttpClientHandler
