@@ -262,7 +262,7 @@ public class SettingsViewModel : ViewModelBase
 
     private async Task<bool> SetOptions(Dictionary<string, string> serverOptions)
     {
-        bool serverError;
+        bool optionsApplied;
 
         try
         {
@@ -282,7 +282,7 @@ public class SettingsViewModel : ViewModelBase
             // Delay for waiting finishing ScanLocalPackages method in the server
             await Task.Delay(TimeSpan.FromSeconds(1));
 
-            serverError = await MainViewModel.LocalService.SetServerOptions(serverOptions);
+            optionsApplied = await MainViewModel.LocalService.SetServerOptions(serverOptions);
         }
         finally
         {
@@ -295,9 +295,8 @@ public class SettingsViewModel : ViewModelBase
             }
         }
 
-        // SetServerOptions returns true on success, so this variable is true when there was no
-        // error despite its name.
-        if (!serverError)
+        // SetServerOptions returns true on success.
+        if (!optionsApplied)
         {
             App.Logger.LogError("Failed to set server settings");
             _waitServerScanningChangedFolder = false;
@@ -310,7 +309,7 @@ public class SettingsViewModel : ViewModelBase
             App.Logger.LogInformation("New server settings applied successfully");
         }
 
-        return serverError;
+        return optionsApplied;
     }
 
     internal void UnsubscribeFromSignalREvents()
