@@ -41,9 +41,9 @@ internal class InstallProcessViewModel : CalbeviaDialogViewModelBase {
     /// supply their own marshalling.
     /// </summary>
     internal Action<Action> UiInvoker { get; set; } = action => {
-        var dispatcher = Application.Current;
-        if (dispatcher is not null)
-            dispatcher.Dispatcher.Invoke(action);
+        var application = Application.Current;
+        if (application is not null)
+            application.Dispatcher.Invoke(action);
         else
             action();
     };
