@@ -270,17 +270,17 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
             foreach (var product in products)
             {
                 var componentType = GetComponentTypeFromName(product.Name);
-                var componentToRequestVersions = ResolveComponentItem(product, componentType, PluginSource, App.Logger);
-                componentToRequestVersions.ComponentName = product.Name;
-                componentToRequestVersions.CurrentVersion = product.InstalledVersion;
-                componentToRequestVersions.LatestVersion = product.LatestVersion;
-                componentToRequestVersions.Status = product.Status;
-                componentToRequestVersions.CanUninstall = product.CanUninstall;
-                componentToRequestVersions.IsLatestVersionOnline = product.IsLatestVersionOnline;
-                componentToRequestVersions.State = product.State;
-                componentToRequestVersions.SystemRequirements = product.SystemRequirements;
-                componentToRequestVersions.RequiresManagementServer = product.RequiresManagementServer;
-                componentToRequestVersions.Category = product.Category;
+                var componentItem = ResolveComponentItem(product, componentType, PluginSource, App.Logger);
+                componentItem.ComponentName = product.Name;
+                componentItem.CurrentVersion = product.InstalledVersion;
+                componentItem.LatestVersion = product.LatestVersion;
+                componentItem.Status = product.Status;
+                componentItem.CanUninstall = product.CanUninstall;
+                componentItem.IsLatestVersionOnline = product.IsLatestVersionOnline;
+                componentItem.State = product.State;
+                componentItem.SystemRequirements = product.SystemRequirements;
+                componentItem.RequiresManagementServer = product.RequiresManagementServer;
+                componentItem.Category = product.Category;
 
                 foreach (var host in product.Hosts)
                 {
@@ -291,10 +291,10 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                         Address = host.IpAddress,
                         Status = host.Status
                     };
-                    componentToRequestVersions.AddHost(hostItem);
+                    componentItem.AddHost(hostItem);
                 }
 
-                items.Add(componentToRequestVersions);
+                items.Add(componentItem);
             }
 
             var hasUpdates = items.Any(p => p.Status == ComponentStatus.UpdatesAvailable);
@@ -718,7 +718,7 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
 
         internal static ProductComponentType GetComponentTypeFromName(string componentName)
         {
-            var protocolType = componentName switch
+            var componentType = componentName switch
             {
                 "Mobile Server" => ProductComponentType.MobileServer,
                 "Smart Client" => ProductComponentType.SmartClientX64,
@@ -734,9 +734,9 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                 "DLNA Server" => ProductComponentType.DlnaServer,
                 _ => ProductComponentType.NotSpecified,
             };
-            if (protocolType != ProductComponentType.NotSpecified)
+            if (componentType != ProductComponentType.NotSpecified)
             {
-                return protocolType;
+                return componentType;
             }
             // Check if the component name matches the OEM Smart Client name
             if (!String.IsNullOrEmpty(OemManager.SmartClientProductName) && String.Equals(componentName, OemManager.SmartClientProductName, StringComparison.Ordinal))
