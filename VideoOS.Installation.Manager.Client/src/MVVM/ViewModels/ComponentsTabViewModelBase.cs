@@ -44,19 +44,19 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
         /// Gets the icon shown on the "Filter" button.
         /// </summary>
         public static VideoOSIconSourceBase FilterIcon => new VideoOSIconBuiltInSource{Icon =  VideoOSIconBuiltInSource.Icons.Filter_Small, Appearance = VideoOSIconBuiltInSource.Appearances.Normal};
-        private string _filteredTest = string.Empty;
+        private string _filteredText = string.Empty;
         /// <summary>
         /// Gets or sets the text that is currently applied as a filter.
         /// Updating this value triggers a refreshes the collection view.
         /// </summary>
         public string FilteredText
         {
-            get => _filteredTest;
+            get => _filteredText;
             set
             {
-                if (_filteredTest != value)
+                if (_filteredText != value)
                 {
-                    _filteredTest = value;
+                    _filteredText = value;
                     NotifyPropertyChanged(nameof(FilteredText));
                     RefreshCollectionViews();
                 }
@@ -562,8 +562,8 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                         }
 
                         // Remove the stale hosts from the component
-                        var staleHost = existingComponent.HostItems.Where(h => hostIdsToRemove.Contains(h.Id)).ToList();
-                        foreach (HostItem host in staleHost)
+                        var staleHosts = existingComponent.HostItems.Where(h => hostIdsToRemove.Contains(h.Id)).ToList();
+                        foreach (HostItem host in staleHosts)
                         {
                             existingComponent.RemoveHost(host.Id);
                         }
@@ -646,14 +646,14 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
                     // Same cleanup as for a new component, but the component being updated is
                     // skipped, because it shares the incoming hosts and would otherwise remove
                     // them from itself.
-                    var staleEmptyHostNamesWithMatchingNames = components.Where(
+                    var staleComponents = components.Where(
                             c => c != existingComponent
                             && c.ComponentType == item.ComponentType
                             && !activeKeys.Contains((c.ComponentName, c.ComponentType, c.CurrentVersion, c.LatestVersion))
                             && c.HostItems.Any(h => incomingHostIds.Contains(h.Id)))
                         .ToList();
 
-                    foreach (var staleComponent in staleEmptyHostNamesWithMatchingNames)
+                    foreach (var staleComponent in staleComponents)
                     {
                         // remove stale hosts
                         foreach (var staleHost in staleComponent.HostItems.Where(h => incomingHostIds.Contains(h.Id)).ToList())
@@ -745,12 +745,12 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
         {
             foreach (var component in components.ToList())
             {
-                var hostIdToComponentHostIdMap = component.HostItems.ToDictionary(h => h.Id);
+                var hostsById = component.HostItems.ToDictionary(h => h.Id);
                 foreach (var hostId in hostIds)
                 {
                     // Each id must be a Guid string; any other text makes new Guid throw, and the
                     // components handled so far stay changed.
-                    if (hostIdToComponentHostIdMap.TryGetValue(new Guid(hostId), out var hostItem))
+                    if (hostsById.TryGetValue(new Guid(hostId), out var hostItem))
                     {
                         component.RemoveHost(hostItem.Id);
                     }
@@ -802,12 +802,12 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
 
         private static bool HasMoreHostsInProgress(ComponentItem existingComponent, ComponentItem item)
         {
-            var hostIdToComponentHostIdMap = item.HostItems.ToDictionary(h => h.Id);
+            var hostsById = item.HostItems.ToDictionary(h => h.Id);
             // Only hosts absent from the incoming item count. A host that the item reports is
             // about to get the item's own status.
             foreach (var existingHost in existingComponent.HostItems)
             {
-                if (IsHostInProgress(existingHost) && !hostIdToComponentHostIdMap.ContainsKey(existingHost.Id))
+                if (IsHostInProgress(existingHost) && !hostsById.ContainsKey(existingHost.Id))
                 { 
                     return true;
                 }

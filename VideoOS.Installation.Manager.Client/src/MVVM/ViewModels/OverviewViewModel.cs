@@ -39,7 +39,7 @@ public class OverviewViewModel : ViewModelBase
     private RelayCommand<object>? _authorizeCommand;
     private string _searchText = string.Empty;
     private RelayCommand<object>? _hostSelectionChangedCommand;
-    private string _filteredTest = string.Empty;
+    private string _filteredText = string.Empty;
     private VideoOSTable? _hostsTable;
     private bool _actionsButtonEnabled;
     private RelayCommand<object>? _restartHostsCommand;
@@ -128,12 +128,12 @@ public class OverviewViewModel : ViewModelBase
 
     public string FilteredText
     {
-        get { return _filteredTest; }
+        get { return _filteredText; }
         set
         {
-            if (_filteredTest != value)
+            if (_filteredText != value)
             {
-                _filteredTest = value;
+                _filteredText = value;
                 NotifyPropertyChanged(nameof(FilteredText));
                 // Typing triggers one refresh per 300 ms burst. Each call replaces the pending
                 // action through _filterCts, so only the last text in the burst refreshes the
@@ -610,8 +610,8 @@ public class OverviewViewModel : ViewModelBase
             var selectedHostIds = hostsToBeRestarted.Select(h => h.Id).ToArray();
             // Only Item2 decides success. On failure, LastError from the local service is the
             // detail shown to the user.
-            var success = await MainViewModel.LocalService.RestartHosts(selectedHostIds);
-            if (!success.Item2)
+            var restartResult = await MainViewModel.LocalService.RestartHosts(selectedHostIds);
+            if (!restartResult.Item2)
             {
                 App.Logger.LogError("Failed to reboot remote host(s).");
                 VideoOSMessageBox.Show(Application.Current.MainWindow, Resources.Error,
