@@ -25,11 +25,11 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Converters
                 _ => string.Empty
             } : string.Empty);
 
-            var imageBrush = new VideoOSIconBitmapSource();
+            var iconSource = new VideoOSIconBitmapSource();
             // Each call creates a new BitmapImage; an empty path leaves BitmapSource null so the
             // binding still receives a VideoOSIconBitmapSource.
-            imageBrush.BitmapSource = iconPath != string.Empty ? new System.Windows.Media.Imaging.BitmapImage(new Uri(iconPath, UriKind.Absolute)) : null;
-            return imageBrush;
+            iconSource.BitmapSource = iconPath != string.Empty ? new System.Windows.Media.Imaging.BitmapImage(new Uri(iconPath, UriKind.Absolute)) : null;
+            return iconSource;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
@@ -55,9 +55,9 @@ namespace VideoOS.Installation.Manager.Client.MVVM.Converters
                 _ => string.Empty
             });
 
-            var imageBrush = new VideoOSIconBitmapSource();
-            imageBrush.BitmapSource = iconPath != string.Empty ? new System.Windows.Media.Imaging.BitmapImage(new Uri(iconPath, UriKind.Absolute)) : null;
-            return imageBrush;
+            var iconSource = new VideoOSIconBitmapSource();
+            iconSource.BitmapSource = iconPath != string.Empty ? new System.Windows.Media.Imaging.BitmapImage(new Uri(iconPath, UriKind.Absolute)) : null;
+            return iconSource;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
