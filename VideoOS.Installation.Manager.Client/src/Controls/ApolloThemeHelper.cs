@@ -87,17 +87,17 @@ namespace VideoOS.Installation.Manager.Client.Controls
             /// </summary>
             public HSLColor UpdateLuminosity(double luminosityDiff)
             {
-                var temp = _l + luminosityDiff;
-                if (temp < 0)
+                var lightness = _l + luminosityDiff;
+                if (lightness < 0)
                 {
-                    temp = 0;
+                    lightness = 0;
                 }
 
-                if (temp > 1)
+                if (lightness > 1)
                 {
-                    temp = 1;
+                    lightness = 1;
                 }
-                return new HSLColor(this) { L = temp };
+                return new HSLColor(this) { L = lightness };
             }
 
 
@@ -225,11 +225,11 @@ namespace VideoOS.Installation.Manager.Client.Controls
             Color brushColor = Color.FromArgb((byte)(opacity * 255), baseColor.R, baseColor.G, baseColor.B);
             // The key has the form "#AARRGGBB". Two requests for the same colour and opacity
             // therefore get back the same brush.
-            string unqiueKey = brushColor.ToString();
-            if (!_brushCache.TryGetValue(unqiueKey, out SolidColorBrush newBrush))
+            string uniqueKey = brushColor.ToString();
+            if (!_brushCache.TryGetValue(uniqueKey, out SolidColorBrush newBrush))
             {
                 newBrush = new SolidColorBrush(brushColor);
-                _brushCache[unqiueKey] =  newBrush;
+                _brushCache[uniqueKey] =  newBrush;
             }
 
             return newBrush;
