@@ -19,7 +19,7 @@ namespace VideoOS.Installation.Manager.Client
     /// </summary>
     internal class SecurityTokenHandler : DelegatingHandler
     {
-        private const int SECURITY_TOKEN_EXPIRATION_TIME = (int)(3600);  // in seconds
+        private const int SECURITY_TOKEN_EXPIRATION_TIME = 3600;  // in seconds
         private readonly ObjectCache _cache;
         private readonly Uri _loginUri;
         public SecurityTokenHandler(Uri loginUrl, 
@@ -104,8 +104,7 @@ namespace VideoOS.Installation.Manager.Client
                 if (response != null && response.IsSuccessStatusCode)
                 {
            
-                    string content = await response.Content.ReadAsStringAsync();
-                    return content;
+                    return await response.Content.ReadAsStringAsync();
                 }
 
             }catch(Exception e)
