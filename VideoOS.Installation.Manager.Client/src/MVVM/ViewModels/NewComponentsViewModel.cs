@@ -192,13 +192,12 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
         {
             get
             {
-                VideoOSIconSourceBase iconSourceBase = new VideoOSIconBitmapSource()
+                return new VideoOSIconBitmapSource()
                 {
                     BitmapSource = new BitmapImage(new
                         Uri("pack://application:,,,/Resources/Icons/close_icon.png",
                             UriKind.Absolute))
                 };
-                return iconSourceBase;
             }
         }
 
