@@ -604,8 +604,6 @@ namespace VideoOS.Installation.Manager.Client.MVVM.ViewModels
             MainWindowTitle = $"{OemManager.BrandName} {OemManager.ProductName} {Resources.Client}";
 
             //SetCompanyLogo
-            var _ = OemManager.CompanyLogoWithNameBase64;
-
             CompanyLogoWithName = (BitmapImage)OemExtensionsHelper.GetBitmapFromResourceObject(OemManager.CompanyLogoWithNameBase64);
         }
 
