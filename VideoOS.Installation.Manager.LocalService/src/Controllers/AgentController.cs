@@ -33,8 +33,8 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
     [SwaggerResponse(StatusCodes.Status403Forbidden, "Agent authorization failed.")]
     public class AgentController : Controller
     {
-        private readonly DataStore jr;
-        private readonly IAgentDisconnectHandler js;
+        private readonly DataStore _dataStore;
+        private readonly IAgentDisconnectHandler _agentDisconnectHandler;
         /// <summary>
         /// Constructor
         /// </summary>
@@ -49,8 +49,8 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
             IAgentDisconnectHandler agentDisconnectHandler,
             IInstallOperationProgressService operationProgressService)
         {
-            jr = dataStore;
-            js = agentDisconnectHandler;
+            _dataStore = dataStore;
+            _agentDisconnectHandler = agentDisconnectHandler;
             ServerOptions = serverOptions;
             DbServiceSites = dbServiceSites;
             DbServicePackages = dbServicePackages;
@@ -121,8 +121,8 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                     var siteByHostName = await DbServiceSites.FindSiteByHostnameAsync(agentHostName);
                     if (siteByHostName != null)
                     {
-                        var agentHostExists = await DbServiceSites.DeleteSiteAsync(siteByHostName.Id);
-                        Logger.LogInformation("Deleting outdated site info from DB for {hostName}, result: {result}", agentHostName, agentHostExists);
+                        var siteDeleted = await DbServiceSites.DeleteSiteAsync(siteByHostName.Id);
+                        Logger.LogInformation("Deleting outdated site info from DB for {hostName}, result: {result}", agentHostName, siteDeleted);
                     }
 
                     // Register new Site
@@ -132,7 +132,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
 
                     if (!Tasks.FindStarted().Any())
                     {
-                        jr.TryGetSiteById(agentId, out var siteInfo);
+                        _dataStore.TryGetSiteById(agentId, out var siteInfo);
                         await SitesHubContext.Clients.All.OnConfigurationUpdated([siteInfo]);
                     }
                     return (AuthorizationResult.PendingAuthorization, agentId);
@@ -414,8 +414,8 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
 
             var agentHostName = agentSiteInfo.Hostname;
 
-            var existsInMemory = jr.TryGetSiteById(agentId, out var existingSite);
-            var existsInMemoryAgentId = jr.TryGetSiteByHostname(agentHostName, out var existingSiteByHostName);
+            var existsInMemory = _dataStore.TryGetSiteById(agentId, out var existingSite);
+            var existsInMemoryByHostName = _dataStore.TryGetSiteByHostname(agentHostName, out var existingSiteByHostName);
 
             if (existsInMemory &&
                 !string.Equals(Convert.ToBase64String(cert!.RawData), existingSite.SecurityInfo.SiteCertificate, StringComparison.Ordinal))
@@ -424,9 +424,9 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 return StatusCode(StatusCodes.Status403Forbidden, "Agent authorization failed: Certificate mismatch!");
             }
 
-            if (existsInMemoryAgentId)
+            if (existsInMemoryByHostName)
             {
-                jr.UpdateHostHeartbeat(agentHostName);
+                _dataStore.UpdateHostHeartbeat(agentHostName);
             }
 
             if (existsInMemory)
@@ -436,7 +436,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 {
                     Logger.LogInformation("Agent {id} has changed hostname from {old} to {new}", agentId, existingSite.Hostname, agentHostName);
 
-                    jr.UpdateSiteStatus(agentId, HostStatus.Unauthorized);
+                    _dataStore.UpdateSiteStatus(agentId, HostStatus.Unauthorized);
                     ProductsManager.QueueHostDeletion([agentId]);
                     return StatusCode(StatusCodes.Status403Forbidden, "Agent authorization failed: Hostname has changed!");
                 }
@@ -446,7 +446,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                     if(existingSite.Status == HostStatus.NotResponding)
                     {
                         existingSite.Status = HostStatus.Unauthorized;
-                        jr.MarkConfigDirty(agentId);
+                        _dataStore.MarkConfigDirty(agentId);
                     }
                     return StatusCode(StatusCodes.Status401Unauthorized,
                         "Agent authorization failed: Site is unauthorized!");
@@ -465,7 +465,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 // otherwise they only send SiteInfo as a heartbeat. New packages/components on host (installed manually) are also
                 // mostly harmless, as they will just give more options on Online Services, they won't break anything if available.
                 // However, we need to sync back to SiteInfo prev state (if something was changed)
-                var hasBeenUpdated = jr.SyncSiteInfoProperties(existingSite, agentSiteInfo);
+                var hasBeenUpdated = _dataStore.SyncSiteInfoProperties(existingSite, agentSiteInfo);
                 if (!hasBeenUpdated)
                 {
                     // If agent metadata and versions have not been changed, do not notify server and only send result in HTTP response.
@@ -483,12 +483,12 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
             var siteCert = Convert.ToBase64String(cert.RawData);
             agentSiteInfo.SecurityInfo.SiteCertificate = siteCert;
 
-            if (existsInMemoryAgentId)
+            if (existsInMemoryByHostName)
             {
                 // Site with the same hostname exists
                 Logger.LogWarning("New agent with {id} is using existing hostname {host}, need to be authorized. Old siteID: {oldId}.", agentId, agentHostName, existingSiteByHostName.Id);
 
-                jr.TransitionToUnauthorizedSite(DbServiceSites, existingSiteByHostName.Id, agentId,
+                _dataStore.TransitionToUnauthorizedSite(DbServiceSites, existingSiteByHostName.Id, agentId,
                     agentHostName, agentSiteInfo, Logger);
 
                 ProductsManager.QueueHostDeletion([existingSiteByHostName.Id]);
@@ -497,7 +497,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
             }
 
             // Site is new and hostname does not exists (rename product which is deleted), register new unauthorized site.
-            jr.CreateNewSite(DbServiceSites, agentId, agentSiteInfo, Logger);
+            _dataStore.CreateNewSite(DbServiceSites, agentId, agentSiteInfo, Logger);
 
             Logger.LogInformation("New site created for agent with ID {id} and hostname {host}, return forbidden.", agentId, agentHostName);
             return StatusCode(StatusCodes.Status403Forbidden, "Agent authorization failed: New site added as unauthorized!");
@@ -519,17 +519,17 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 return StatusCode(StatusCodes.Status403Forbidden, "Agent authorization failed: Invalid certificate!");
             }
 
-            if (!jr.TryGetSiteById(agentId, out var site) ||
+            if (!_dataStore.TryGetSiteById(agentId, out var site) ||
                 !string.Equals(site.Hostname, hostname, StringComparison.OrdinalIgnoreCase))
             {
                 Logger.LogError("Agent {id} reported shut down for hostname {host} which does not belong to it", agentId, hostname);
                 return StatusCode(StatusCodes.Status403Forbidden, "Agent authorization failed: Hostname does not match!");
             }
 
-            jr.UpdateHostHeartbeat(hostname);
+            _dataStore.UpdateHostHeartbeat(hostname);
 
             // Disconnect host and abort all tasks
-            await js.HandleAgentDisconnectAsync(hostname);
+            await _agentDisconnectHandler.HandleAgentDisconnectAsync(hostname);
 
             return Ok();
         }
