@@ -4,10 +4,10 @@ using Microsoft.Extensions.Logging;
 namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess;
 
 public class DatabaseServiceSites : IDatabaseServiceSites {
-    private DualBufferDatabase ed;
+    private DualBufferDatabase _bufferedDatabase;
 
     public DatabaseServiceSites(DualBufferDatabase dataBase) {
-        ed = dataBase;
+        _bufferedDatabase = dataBase;
     }
 
     #region Sites
@@ -21,7 +21,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         }
 
         return await Task.FromResult(
-            ed.ExecuteWriter((ServiceDataContext ctx) => {
+            _bufferedDatabase.ExecuteWriter((ServiceDataContext ctx) => {
                 // Check if site already exists
                 if (ctx.SiteInfo
                        .AsNoTracking()
@@ -63,7 +63,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         // The DTO is converted once, outside the writer, so the same entity graph is used for the
         // merge.
         var newEntity = DTOManager.SiteInfoFromDTO(siteInfo);
-        return await Task.FromResult(ed.ExecuteWriter((ServiceDataContext ctx) => {
+        return await Task.FromResult(_bufferedDatabase.ExecuteWriter((ServiceDataContext ctx) => {
             // Components, patch details and newer packages are loaded eagerly because
             // MergeSiteData compares and edits all three collections.
             var oldEntity = ctx.SiteInfo
@@ -195,18 +195,17 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         if (siteIds == null || !siteIds.Any()) {
             throw new ArgumentException("No site IDs provided.");
         }
-        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
+        var result = _bufferedDatabase.ExecuteWriter((ServiceDataContext ctx) => {
             var now = DateTime.UtcNow;
             // One set-based UPDATE; AuthorizationTime is stamped only when authorizing, so
             // revoking keeps the earlier time. The return value counts matched rows, and IDs that
             // are not in the table add nothing to it.
-            var result = ctx.SiteInfo
+            return ctx.SiteInfo
                  .Where(s => siteIds.Contains(s.Id))
                  .ExecuteUpdate(setters => setters
                      .SetProperty(s => s.IsAuthorized, value)
                      .SetProperty(s => s.AuthorizationTime, s => value ? now : s.AuthorizationTime)
                      .SetProperty(s => s.LastModified, now));
-            return result;
         });
 
         // Update the DTO cache accordingly
@@ -225,7 +224,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
 
     public async Task<bool> UpdateSiteInfoStatusAsync(Core.SiteInfoDTO siteInfoDto) {
         var newSiteInfo = DTOManager.SiteInfoFromDTO(siteInfoDto);
-        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
+        var result = _bufferedDatabase.ExecuteWriter((ServiceDataContext ctx) => {
             var updateTime = DateTime.UtcNow;
             // LIKE with the hostname as the pattern: matching follows SQLite LIKE rules, and '%'
             // or '_' in a hostname act as wildcards, so several rows could be updated.
@@ -239,7 +238,6 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         });
 
         // Also update the DTO cache
-        var dtoSite = DTOManager.SiteInfoToDTO(newSiteInfo);
         // The cache entry is found by the DTO's Id, but the database row was matched by hostname,
         // so the two can refer to different sites.
         if (DtoCache.TryGet(newSiteInfo.Id, out Core.SiteInfoDTO? cachedSiteInfo)) {
@@ -259,7 +257,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         Core.Common.Enums.ComponentStatus status) {
         var newSiteInfo = DTOManager.SiteInfoFromDTO(siteInfoDto);
 
-        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
+        var result = _bufferedDatabase.ExecuteWriter((ServiceDataContext ctx) => {
             var siteToUpdate = ctx.SiteInfo
                 .Include(x => x.ProductComponents)
                 .FirstOrDefault(x => x.Id == newSiteInfo.Id);
@@ -303,7 +301,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
             return false;
         }
 
-        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
+        var result = _bufferedDatabase.ExecuteWriter((ServiceDataContext ctx) => {
             // Use a transaction for better performance
             using var transaction = ctx.Database.BeginTransaction();
 
@@ -490,7 +488,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         // fails.
         DeleteSiteFromDtoCache(id);
 
-        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
+        var result = _bufferedDatabase.ExecuteWriter((ServiceDataContext ctx) => {
             var siteInfo = ctx.SiteInfo.FirstOrDefault(s => s.Id == id);
             if (siteInfo == null) {
                 return false;
@@ -514,7 +512,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
     public async Task<bool> DeleteSiteAsync(string hostname) {
         DeleteSiteFromDtoCache(hostname);
 
-        var result = ed.ExecuteWriter((ServiceDataContext ctx) => {
+        var result = _bufferedDatabase.ExecuteWriter((ServiceDataContext ctx) => {
             // AsNoTracking plus Remove attaches the entity as Deleted; the delete is keyed on the
             // primary key.
             var site = ctx.SiteInfo
@@ -542,7 +540,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
 
         // Unlike the Guid version, this also falls back to the database when the cache has no
         // entry.
-        var result = ed.ExecuteReader((ServiceDataContext ctx) => {
+        var result = _bufferedDatabase.ExecuteReader((ServiceDataContext ctx) => {
             return ctx.SiteInfo
                       .AsNoTracking()
                       .Any(i => string.Equals(i.Hostname.ToLower(), hostname.ToLower()));
@@ -572,7 +570,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
 
     #region Server monitor
     public Task<bool> UpdateSitesLastReportedState(IEnumerable<(Guid id, DateTime lastReportedTime)> sites) {
-        return Task.FromResult(ed.ExecuteWriter((ServiceDataContext ctx) => {
+        return Task.FromResult(_bufferedDatabase.ExecuteWriter((ServiceDataContext ctx) => {
             var now = DateTime.UtcNow;
             foreach (var (id, lastReportedTime) in sites) {
                 // Sends one UPDATE per site and always returns true, even if no row matched. The
@@ -598,7 +596,7 @@ public class DatabaseServiceSites : IDatabaseServiceSites {
         long tsStart = Environment.TickCount64;
         // The query runs with AsNoTracking and loads full graphs; it is read once and then cached
         // under both kinds of key.
-        var sitesDto = ed.ExecuteReader((ServiceDataContext ctx) => DTOManager.SiteInfoListToDTO(ctx.SiteInfo
+        var sitesDto = _bufferedDatabase.ExecuteReader((ServiceDataContext ctx) => DTOManager.SiteInfoListToDTO(ctx.SiteInfo
                 .AsNoTracking()
                     .Include(x => x.ProductComponents!)
                         .ThenInclude(p => p.PatchInstallProperties)
