@@ -272,19 +272,18 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                          return (false, entityChanged);
                      }
 
-                     var packProps = entity;
-                     if (ctx.Entry(packProps).State == EntityState.Detached)
-                         ctx.PackageProperties.Add(packProps);
+                     if (ctx.Entry(entity).State == EntityState.Detached)
+                         ctx.PackageProperties.Add(entity);
                      var retVal = ctx.SaveChanges() > 0 || entityChanged;
 
                      // lookup id from the database for the inserted record
-                     var packageInDb1 = ctx.PackageProperties.AsNoTracking().FirstOrDefaultAsync(p =>
+                     var insertedPackageInDb = ctx.PackageProperties.AsNoTracking().FirstOrDefaultAsync(p =>
                          p.Location == PackageLocation.Local && p.FileName.ToLower() == fileNameLower)
                          .GetAwaiter()
                          .GetResult();
-                     if (packageInDb1 != null)
+                     if (insertedPackageInDb != null)
                      {
-                         packageProperties.Id = packageInDb1.Id;
+                         packageProperties.Id = insertedPackageInDb.Id;
                      }
                      DtoCache.Set(packageProperties.Id, packageProperties);
                      DtoCache.Set(fileNameLower + LOCAL_PACKAGE, packageProperties);
