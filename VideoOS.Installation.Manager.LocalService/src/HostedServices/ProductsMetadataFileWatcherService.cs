@@ -129,8 +129,8 @@ public class ProductsMetadataFileWatcherService : BackgroundService
                     {
                         var jsonContent = File.ReadAllText(tempMetadataJsonFile);
                         var metadata = ProductsMetadata.Deserialize(jsonContent);
-                        var combinedJsonString = File.ReadAllText(tempIntegrityFile);
-                        result = new MetadataIntegrityPair(metadata, jsonContent, combinedJsonString);
+                        var integrityContent = File.ReadAllText(tempIntegrityFile);
+                        result = new MetadataIntegrityPair(metadata, jsonContent, integrityContent);
                     }
                 }
                 finally
@@ -397,7 +397,7 @@ public class ProductsMetadataFileWatcherService : BackgroundService
                 // On the initial load the package scan (and thus product detection) has not run yet,
                 // so the availability state would be computed against credentials only and read
                 // MissingNetwork for every product. Defer the client site notification until the
-                // package scan completes; FilePackageService re-broadcasts once products are detected.
+                // package scan completes; LocalPackagesService re-broadcasts once products are detected.
                 if (isInitialProcessing)
                 {
                     _logger.LogInformation("Deferring initial client product notification until the package scan completes.");
@@ -459,13 +459,13 @@ public class ProductsMetadataFileWatcherService : BackgroundService
             return;
         }
 
-        bool meta = false;
-        bool inte = false;
+        bool isFirstMetadataChange = false;
+        bool isFirstIntegrityChange = false;
         
-        bool max;
+        bool bothFilesChanged;
         bool takeActionNow;
-        bool m2;
-        bool m1;
+        bool metadataIntegrityChanged;
+        bool metadataJsonChanged;
 
         lock (_processingStateLock)
         {
@@ -475,36 +475,36 @@ public class ProductsMetadataFileWatcherService : BackgroundService
             {
                 // True only on the first event for this file since the flags were last cleared, so
                 // repeated change events for the same write log once.
-                meta = !_fileMetadataJsonChanged;
+                isFirstMetadataChange = !_fileMetadataJsonChanged;
                 _fileMetadataJsonChanged = true;
             }
             if (isIntegrityFile)
             {
-                inte = !_fileMetadataIntegrityChanged;
+                isFirstIntegrityChange = !_fileMetadataIntegrityChanged;
                 _fileMetadataIntegrityChanged = true;
             }
-            m1 = _fileMetadataJsonChanged;
-            m2 = _fileMetadataIntegrityChanged;
+            metadataJsonChanged = _fileMetadataJsonChanged;
+            metadataIntegrityChanged = _fileMetadataIntegrityChanged;
             
-            max = m1 && m2;
+            bothFilesChanged = metadataJsonChanged && metadataIntegrityChanged;
             // True only on the event that completes the pair, so the "both changed" message is
             // logged once per pair, while every later event still restarts the timer.
-            takeActionNow = !wasAlreadySeen && max;
+            takeActionNow = !wasAlreadySeen && bothFilesChanged;
         }
 
-        if (meta)
+        if (isFirstMetadataChange)
         {
             _logger.LogInformation("Detected change in ProductsData.json file: {path}", e.FullPath);
         }
 
-        if (inte)
+        if (isFirstIntegrityChange)
         {
             _logger.LogInformation("Detected change in integrity file for ProductsData.json: {path}", e.FullPath);
         }
 
         // Processing is scheduled only after both files have been touched; a lone JSON or
         // integrity write never starts a cycle on its own.
-        if (max)
+        if (bothFilesChanged)
         {
             if (takeActionNow)
             {
@@ -516,10 +516,10 @@ public class ProductsMetadataFileWatcherService : BackgroundService
             // timer callback can run again with no change events and can no-op without broadcasting.
             _debounceTimer.Change(DEBOUNCE_INTERVAL, Timeout.Infinite);
         }
-        else if (meta || inte)
+        else if (isFirstMetadataChange || isFirstIntegrityChange)
         {
             _logger.LogDebug("Waiting for both ProductsData.json and its integrity file to change before processing. Current state - JSON changed: {jsonChanged}, Integrity changed: {integrityChanged}", 
-                m1, m2);
+                metadataJsonChanged, metadataIntegrityChanged);
         }
     }
 
