@@ -64,11 +64,11 @@ public sealed class ProductMetadataResolver
         // Only entries without a known component type are candidates. The match is on exact string
         // equality with Version.ToString(), so "13.3" in metadata never matches a version parsed
         // as 13.3.0.0.
-        var ps = Metadata.Products.FirstOrDefault(p =>
+        var product = Metadata.Products.FirstOrDefault(p =>
             !p.GetKnownComponentType().HasValue
             && p.Version == version.ToString());
         // When nothing matches, the original empty or null name is returned unchanged.
-        return ps?.Name ?? name;
+        return product?.Name ?? name;
     }
 
     /// <summary>
