@@ -105,8 +105,7 @@ public class ProductsManager : IProductsManager
     {
         var sites = await _sitesDb.FindAllSitesAsync();
         // Get the latest products from all hosts
-        var allProducts = await GetProductsOfSitesAsync(sites);
-        return allProducts;
+        return await GetProductsOfSitesAsync(sites);
     }
 
     #endregion
@@ -944,7 +943,7 @@ public class ProductsManager : IProductsManager
                 .Select(g => $"  {g.Key}: {string.Join(", ", g
                     .Select(p => p.Version)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
-                    .OrderBy(v => (Version.TryParse(v, out var parsedVersion) ? (Version?)parsedVersion : null))
+                    .OrderBy(v => (Version.TryParse(v, out var parsedVersion) ? parsedVersion : null))
                     .ThenBy(v => v, StringComparer.OrdinalIgnoreCase))}"));
 
         _logger.LogDebug("Loading ProductsMetadata {contentVersion} contents:{newLine}{inventory}", metadata.ContentVersion, Environment.NewLine, productInventory);
@@ -1236,14 +1235,14 @@ public class ProductsManager : IProductsManager
                 }
             }
             
-            var productName = product.FileName;
+            var productFileName = product.FileName;
             
             // Check both sources upfront for availability
-            var localPackage = FindMaxVersionPackage(localPackages, productName);
+            var localPackage = FindMaxVersionPackage(localPackages, productFileName);
             // Optionally we can check the online source
             if (onlineCheckEnabled)
             {
-                var onlinePackage = FindMaxVersionPackage(onlinePackages, productName);
+                var onlinePackage = FindMaxVersionPackage(onlinePackages, productFileName);
                 // Prefer online package if it's greater version than local package
                 localPackage = onlinePackage != null && (localPackage == null || onlinePackage.Version > localPackage.Version)
                     ? onlinePackage
