@@ -343,8 +343,7 @@ namespace VideoOS.Installation.Manager.LocalService.Controllers
                 var (hostName, correlationId, pendingTask) = pt;
                 try
                 {
-                    var result = await pendingTask.WaitAsync(timeout);
-                    return result;
+                    return await pendingTask.WaitAsync(timeout);
                 }
                 catch (TimeoutException)
                 {
