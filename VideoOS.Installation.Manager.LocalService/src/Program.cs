@@ -177,7 +177,7 @@ public class Program
 
         builder.Host.UseWindowsService();
 
-        // The shared DTOs (005) leave unset strings null (e.g. SecurityInfo.SiteCertificate before
+        // The shared DTOs leave unset strings null (e.g. SecurityInfo.SiteCertificate before
         // registration), so non-nullable reference types must not make their fields required.
         builder.Services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
             // SignalRSwaggerGen 4.8.0 was built against an older Swashbuckle: its document filter type
