@@ -26,7 +26,7 @@ public static class IntegrityHelper
     /// <returns>The integrity file path.</returns>
     static public string GetIntegrityFilePath(string filePath)
     {
-        return filePath + ".integrity.xml";
+        return filePath + Package.INTEGRITY_DATA_FILE_EXTENSION;
     }
 
 
@@ -190,7 +190,7 @@ public static class IntegrityHelper
 
         // The hash of the re-serialized XML is passed to VerifyData as the data to sign, so it is
         // hashed once more with SHA-512 inside the check.
-        byte[] hash = ComputeSHA512HashForStream(GetFormattedXmlDocumentStream(xmlDoc)); ;
+        byte[] hash = ComputeSHA512HashForStream(GetFormattedXmlDocumentStream(xmlDoc));
 
         if(!rsa.VerifyData(hash, signature, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1))
         {
@@ -308,8 +308,8 @@ public static class IntegrityHelper
 
         // Only .json files may match after their line endings are rewritten.
         if (CanNormalizeLineEndings(fileName) &&
-            (HashMatches(NormalizeLineEndingBytes(fileBytes, pernitCrlf: true), metadataFileHash) ||
-             HashMatches(NormalizeLineEndingBytes(fileBytes, pernitCrlf: false), metadataFileHash)))
+            (HashMatches(NormalizeLineEndingBytes(fileBytes, useCrlf: true), metadataFileHash) ||
+             HashMatches(NormalizeLineEndingBytes(fileBytes, useCrlf: false), metadataFileHash)))
         {
             logger?.LogDebug("File integrity check passed: File hash validation successful after normalizing line endings.");
             return true;
@@ -329,12 +329,12 @@ public static class IntegrityHelper
         try
         {
             var originalBytes = File.ReadAllBytes(filePath);
-            if (HashMatches(NormalizeLineEndingBytes(originalBytes, pernitCrlf: true), metadataFileHash))
+            if (HashMatches(NormalizeLineEndingBytes(originalBytes, useCrlf: true), metadataFileHash))
             {
                 logger?.LogDebug("File integrity check: Hash matches after normalizing line endings to CRLF.");
                 return true;
             }
-            else if (HashMatches(NormalizeLineEndingBytes(originalBytes, pernitCrlf: false), metadataFileHash))
+            else if (HashMatches(NormalizeLineEndingBytes(originalBytes, useCrlf: false), metadataFileHash))
             {
                 logger?.LogDebug("File integrity check: Hash matches after normalizing line endings to LF.");
                 return true;
@@ -354,10 +354,10 @@ public static class IntegrityHelper
     }
 
     /// <summary>
-    /// Every CRLF, lone CR and lone LF becomes a single line break, written as CRLF when pernitCrlf
+    /// Every CRLF, lone CR and lone LF becomes a single line break, written as CRLF when useCrlf
     /// is true and LF otherwise. Example: "a\r\nb\rc\n" becomes "a\nb\nc\n" with LF.
     /// </summary>
-    private static byte[] NormalizeLineEndingBytes(byte[] content, bool pernitCrlf)
+    private static byte[] NormalizeLineEndingBytes(byte[] content, bool useCrlf)
     {
         using var normalizedContent = new MemoryStream(content.Length);
         for (var i = 0; i < content.Length; i++)
@@ -375,7 +375,7 @@ public static class IntegrityHelper
                 continue;
             }
 
-            if (pernitCrlf)
+            if (useCrlf)
                 normalizedContent.WriteByte((byte)'\r');
             normalizedContent.WriteByte((byte)'\n');
         }
@@ -449,15 +449,15 @@ public static class IntegrityHelper
 
     public static string ExtractAndValidateMetadata(Stream zipStream, ILogger logger)
     {
-        string integrityFileName = "ProductsMetadata.json";
-        string metadataIntegrityFileName = GetIntegrityFilePath(integrityFileName);
+        string metadataFileName = "ProductsMetadata.json";
+        string metadataIntegrityFileName = GetIntegrityFilePath(metadataFileName);
         var archive = new System.IO.Compression.ZipArchive(zipStream, System.IO.Compression.ZipArchiveMode.Read);
         string metadataFile = string.Empty;
         foreach (var entry in archive.Entries)
         {
             // Matching is by name ending, so an entry in any folder counts, and a later matching
             // entry replaces an earlier one.
-            if (entry.FullName.EndsWith(integrityFileName, StringComparison.OrdinalIgnoreCase))
+            if (entry.FullName.EndsWith(metadataFileName, StringComparison.OrdinalIgnoreCase))
             {
                 var tempDir = Path.GetTempPath();
                 // Only entries whose full path stays under the temp folder are written to disk.
