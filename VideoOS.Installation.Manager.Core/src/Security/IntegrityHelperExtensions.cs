@@ -10,8 +10,6 @@ public static class IntegrityHelperExtensions
     /// </summary>
     public static bool CheckFileIntegrity(this PackagePropertiesDTO package, string filePath, ILogger logger = null)
     {
-        var integrityData = package.IntegrityData;
-        var packageFileName = package.FileName;
-        return IntegrityHelper.CheckFileIntegrity(filePath, integrityData, logger);
+        return IntegrityHelper.CheckFileIntegrity(filePath, package.IntegrityData, logger);
     }
 }
