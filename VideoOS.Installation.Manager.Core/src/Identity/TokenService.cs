@@ -26,7 +26,6 @@ namespace VideoOS.Installation.Manager.Core.Identity
         // Generate the single access token used across the workload.
         public string GenerateAccessToken(IEnumerable<Claim> claims, JwtOptions options)
         {
-            var jwtOptions = options;
             // The key material is the UTF-8 bytes of the base64 text, not the 32 raw random bytes.
             // That gives 44 ASCII bytes for HMAC-SHA256.
             var signingKey = new SymmetricSecurityKey(_encoder.GetBytes(_secretKey.DecryptSecureString()));
@@ -35,8 +34,8 @@ namespace VideoOS.Installation.Manager.Core.Identity
             {
                 Subject = new ClaimsIdentity(claims),
                 Expires = DateTime.UtcNow.AddHours(1),
-                Audience = jwtOptions.Audience,
-                Issuer = jwtOptions.Issuer,
+                Audience = options.Audience,
+                Issuer = options.Issuer,
                 SigningCredentials = signingCredential
             };
 
