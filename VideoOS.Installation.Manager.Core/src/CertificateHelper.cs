@@ -113,14 +113,14 @@ namespace VideoOS.Installation.Manager.Core
             {
                 if (logger != null)
                 {
-                    logger.LogDebug("Self-signed certificate [{subject}, {thumbprint}] is trusted", certificate?.Subject, certificate?.Thumbprint);;
+                    logger.LogDebug("Self-signed certificate [{subject}, {thumbprint}] is trusted", certificate?.Subject, certificate?.Thumbprint);
                 }
                 return true;
             }
 
             if (logger != null)
             {
-                logger.LogError("Self-signed certificate [{subject}, {thumbprint}] is not trusted", certificate?.Subject, certificate?.Thumbprint);;
+                logger.LogError("Self-signed certificate [{subject}, {thumbprint}] is not trusted", certificate?.Subject, certificate?.Thumbprint);
             }
             return false;
         }
@@ -132,8 +132,7 @@ namespace VideoOS.Installation.Manager.Core
         {
             ArgumentNullException.ThrowIfNull(certificate);
 
-            var any = certificate.Extensions.Any(ex => ex.Oid?.Value == MyCertificateCustomOid);
-            if (any)
+            if (certificate.Extensions.Any(ex => ex.Oid?.Value == MyCertificateCustomOid))
                 return true;
 
             return certificate.Issuer == certificate.Subject;
