@@ -90,7 +90,6 @@ namespace VideoOS.Installation.Manager.Core
 
         public static bool IsLocalhost(string hostname)
         {
-            bool result = false;
             if (hostname != null)
             {
                 var uri = new UriBuilder("http", hostname).Uri;
@@ -102,16 +101,16 @@ namespace VideoOS.Installation.Manager.Core
                     }
                     // A local non-loopback name is recognised when any address of its resolved
                     // IPv4 list is one of the machine's.
-                    string ipAddress1 = ResolveHostnameToIP(hostname);
-                    string ipAddress2 = ResolveHostnameToIP(GetFullMachineName());
-                    if (ipAddress1 == ipAddress2 || ipAddress1.Split(", ").Intersect(ipAddress2.Split(", ")).Any())
+                    string hostAddresses = ResolveHostnameToIP(hostname);
+                    string machineAddresses = ResolveHostnameToIP(GetFullMachineName());
+                    if (hostAddresses == machineAddresses || hostAddresses.Split(", ").Intersect(machineAddresses.Split(", ")).Any())
                     {
                         return true;
                     }
                 }
             }
 
-            return result;
+            return false;
         }
 
         public static async Task<ConnectionDetails?> GetConnectionDetailsRecord(string address, string username, SecureString password, int port, LoginType loginType,
@@ -143,7 +142,7 @@ namespace VideoOS.Installation.Manager.Core
                 addresses.Add("localhost");
             }
 
-            string url = string.Empty;    // debug info
+            string lastError = string.Empty;    // debug info
 
             string domain = string.Empty;
             string userName = username;
@@ -156,7 +155,7 @@ namespace VideoOS.Installation.Manager.Core
             }
             try
             {
-                url = string.Empty;
+                lastError = string.Empty;
                 do
                 {
                     var lookupAddress = addresses.ElementAt(0);
@@ -167,7 +166,7 @@ namespace VideoOS.Installation.Manager.Core
                     connectionAddress = new ConnectionDetails(lookupAddress, port, statusCode: System.Net.HttpStatusCode.Unused);
                     using (HttpClientHandler httpClientHandler = new HttpClientHandler())
                     {
-                        httpClientHandler.AllowAutoRedirect = true;;
+                        httpClientHandler.AllowAutoRedirect = true;
                         
                         UriBuilder uriBuilder = new UriBuilder("https", lookupAddress, port, "/login/token");
 
@@ -195,7 +194,7 @@ namespace VideoOS.Installation.Manager.Core
                             var uriAddress = uriBuilder.ToString();
                             logger.LogInformation("Post request to '{uriAddress}'", uriAddress);
 
-                            url = string.Empty;
+                            lastError = string.Empty;
 
                             // HttpContent not used in this case. valid URL ensures probable HttpStatus feedback 
                             using var response = await httpClient.PostAsync(uriAddress, null);
@@ -211,11 +210,11 @@ namespace VideoOS.Installation.Manager.Core
                             // Secondary request required if protocol changed when requesting
                             if (!string.Equals(uriAddress, response.RequestMessage!.RequestUri!.ToString(), StringComparison.OrdinalIgnoreCase))
                             {
-                                var response2 = await httpClient.PostAsync(response.RequestMessage!.RequestUri, null);
+                                var redirectedResponse = await httpClient.PostAsync(response.RequestMessage!.RequestUri, null);
 
-                                if (response2 != null && response2.StatusCode == System.Net.HttpStatusCode.OK)
+                                if (redirectedResponse != null && redirectedResponse.StatusCode == System.Net.HttpStatusCode.OK)
                                 {
-                                    connectionAddress.HttpStatusCode = response2.StatusCode;
+                                    connectionAddress.HttpStatusCode = redirectedResponse.StatusCode;
                                     connectionAddress.Scheme = response.RequestMessage!.RequestUri!.Scheme;
 
                                     return connectionAddress;
@@ -230,7 +229,7 @@ namespace VideoOS.Installation.Manager.Core
                         }
                         catch (TaskCanceledException e)
                         {
-                            url = e.InnerException?.Message + " " + e.Message;
+                            lastError = e.InnerException?.Message + " " + e.Message;
                             connectionAddress.HttpStatusCode = HttpStatusCode.UnprocessableEntity;
                             Trace.WriteLine(e.ToString());
                             logger.LogWarning("Task canceled exception '{message}'", e.Message);
@@ -244,9 +243,9 @@ namespace VideoOS.Installation.Manager.Core
                         }
                         catch(Exception e)
                         {
-                            url = e.InnerException != null ? e.InnerException.Message : e.Message;
+                            lastError = e.InnerException != null ? e.InnerException.Message : e.Message;
                             connectionAddress.HttpStatusCode = HttpStatusCode.InternalServerError;
-                            connectionAddress.ConnectionError = url;
+                            connectionAddress.ConnectionError = lastError;
                             Trace.WriteLine(e.ToString());
                             logger.LogWarning("Exception '{message}'", e.Message);
                             if (e.InnerException != null)
@@ -260,9 +259,9 @@ namespace VideoOS.Installation.Manager.Core
             catch (Exception e)
             {
                 Trace.WriteLine(e.ToString());
-                url = e.InnerException != null ? e.InnerException.Message : e.Message;
+                lastError = e.InnerException != null ? e.InnerException.Message : e.Message;
             }
-            return connectionAddress ??=  new ConnectionDetails(address, port, statusCode: System.Net.HttpStatusCode.Unused, error: url); ;
+            return connectionAddress ??=  new ConnectionDetails(address, port, statusCode: System.Net.HttpStatusCode.Unused, error: lastError);
         }
 
         private static string[] ParseUsernameDomain(string userName)
