@@ -67,7 +67,7 @@ public class Package
 
             // The integrity file must sit beside the package with ".integrity.xml" appended to the
             // full file name; if it is missing, ReadAllText throws and the method returns null.
-            var identityFileName = filePath + INTEGRITY_DATA_FILE_EXTENSION;
+            var integrityFileName = filePath + INTEGRITY_DATA_FILE_EXTENSION;
 
             using var sha256Hash = SHA256.Create();
 
@@ -82,7 +82,7 @@ public class Package
                 FileName = Path.GetFileName(filePath),
                 HasDigitalSignature = true,
                 Hash = BitConverter.ToString(bytes).Replace("-", ""),
-                IntegrityData = File.ReadAllText(identityFileName),
+                IntegrityData = File.ReadAllText(integrityFileName),
                 IsPackageSignatureValid = true,
                 Signer = signer,
                 SignatureExpires = expires,
@@ -131,14 +131,14 @@ public class Package
             var fileDescription = info.FileDescription.Remove(info.FileDescription.IndexOf("." + regex.Match(info.FileDescription).Value, StringComparison.Ordinal)).Split(".").Last();
 
             // get version number
-            var reformattedVersion = info.ProductVersion;
+            var productVersion = info.ProductVersion;
 
             // parse into System.Version
-            if (!string.IsNullOrEmpty(reformattedVersion) && !string.IsNullOrEmpty(fileDescription))
+            if (!string.IsNullOrEmpty(productVersion) && !string.IsNullOrEmpty(fileDescription))
             {
                 // The version comes from ProductVersion rather than from the description; new
                 // Version throws on a malformed string.
-                version = new Version(reformattedVersion);
+                version = new Version(productVersion);
 
                 // install components based on package provider filename
                 componentType = fileDescription switch
@@ -237,15 +237,15 @@ public class Package
 
         //version number from device pack
         var pattern = @"^.*VMSDriverInstaller(?<major>[0-9]{2,3})(?<minor>[0-9]{1})(?<build>[a-z]{1})(?<revision>[0-9]{1,6})";
-        var regex2 = new Regex(pattern);
-        var match2 = regex2.Match(packageName);
+        var devicePackRegex = new Regex(pattern);
+        var devicePackMatch = devicePackRegex.Match(packageName);
 
-        if (match2.Success)
+        if (devicePackMatch.Success)
         {
             // get build number from letter
-            var build = (1 + (match2.Groups["build"].ToString()[0] - 'a')).ToString();
+            var build = (1 + (devicePackMatch.Groups["build"].ToString()[0] - 'a')).ToString();
 
-            Version.TryParse($"{match2.Groups["major"]}.{match2.Groups["minor"]}.{match2.Groups["revision"]}.{build}", out version);
+            Version.TryParse($"{devicePackMatch.Groups["major"]}.{devicePackMatch.Groups["minor"]}.{devicePackMatch.Groups["revision"]}.{build}", out version);
         }
 
         // axis optimizer
