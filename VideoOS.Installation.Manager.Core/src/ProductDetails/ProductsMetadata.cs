@@ -35,14 +35,12 @@ public class ProductsMetadata
         }
 
         // Top level keys are resolved case-insensitively.
-        var catalog = new ProductsMetadata
+        return new ProductsMetadata
         {
             SchemaVersion = ParseVersion(root, nameof(SchemaVersion)) ?? DefaultSchemaVersion,
             ContentVersion = ParseVersion(root, nameof(ContentVersion)) ?? new Version(),
             Products = ReadProducts(root)
         };
-
-        return catalog;
     }
 
     /// <summary>
@@ -74,7 +72,7 @@ public class ProductsMetadata
             if (ProductMetadataGrouping.IsGroupedEntry(entry))
             {
                 var metadata = ProductMetadataGrouping.GetProperty(entry, ProductMetadataGrouping.METADATA_PROPERTY) as JsonObject ?? new JsonObject();
-                var versions = ProductMetadataGrouping.GetProperty(entry, "versions") as JsonObject ?? new JsonObject();
+                var versions = ProductMetadataGrouping.GetProperty(entry, ProductMetadataGrouping.VERSIONS_PROPERTY) as JsonObject ?? new JsonObject();
 
                 // Only the shared metadata is resolved; version bodies are merged in afterwards
                 // and are not passed through the resolver.
