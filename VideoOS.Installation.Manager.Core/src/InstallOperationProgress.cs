@@ -109,9 +109,9 @@ public static class InstallOperationProgressBuilder
 
     private static string ResolveComponentName(TaskProperties props)
     {
-        var informName = InstalledComponentNamesHelper.GetComponentFromInstalled(props.ComponentType);
-        if (!string.IsNullOrEmpty(informName))
-            return informName;
+        var displayName = InstalledComponentNamesHelper.GetComponentFromInstalled(props.ComponentType);
+        if (!string.IsNullOrEmpty(displayName))
+            return displayName;
         return props.PackageFileName;
     }
 
