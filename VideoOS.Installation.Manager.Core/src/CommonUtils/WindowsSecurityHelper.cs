@@ -141,7 +141,7 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
             // SetAccessToFile and does not stop the loop.
             try
             {
-                // 3. Ensure the directory exists
+                // Ensure the directory exists
                 if (!Directory.Exists(directoryPath))
                 {
                     Directory.CreateDirectory(directoryPath);
@@ -149,9 +149,9 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
                 }
 
                 System.Diagnostics.Trace.WriteLine($"Setting directory: [{directoryPath}], SID: {sid.AccountDomainSid}");
-                DirectoryInfo directoryInfoBySid = new DirectoryInfo(directoryPath);
+                DirectoryInfo directoryInfo = new DirectoryInfo(directoryPath);
 
-                DirectorySecurity directorySecurity = directoryInfoBySid.GetAccessControl();
+                DirectorySecurity directorySecurity = directoryInfo.GetAccessControl();
 
                 // The entry applies to the directory itself and to children created later;
                 // existing files need the recursive option.
@@ -164,13 +164,13 @@ namespace VideoOS.Installation.Manager.Core.CommonUtils
                         accessControlType));
 
                 // Set the new ACL
-                directoryInfoBySid.SetAccessControl(directorySecurity);
+                directoryInfo.SetAccessControl(directorySecurity);
 
-                // 4. Recursively apply to existing files if requested
+                // Recursively apply to existing files if requested
                 if (recursive)
                 {
                     // Top-level files only, subdirectories are not visited.
-                    foreach (var file in directoryInfoBySid.GetFiles())
+                    foreach (var file in directoryInfo.GetFiles())
                     {
                         // File rules use the same accessControlType as the folder.
                         if (accessControlType == AccessControlType.Allow)
