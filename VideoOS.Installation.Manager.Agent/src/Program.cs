@@ -100,9 +100,9 @@ namespace VideoOS.Installation.Manager.Agent
             });
 
             builder.Services.AddSingleton<IPackageExecutionQueue, PackageExecutionQueue>();
-            builder.Services.Configure<ServerSettings>(serverSettingsConfig.GetSection("ServerOptions"));
+            builder.Services.Configure<ServerSettings>(serverSettingsConfig.GetSection(ServerSettings.SECTION_NAME));
             builder.Services.AddSingleton<IServerServiceClient, ServerServiceClient.ServerServiceClient>();
-            builder.Services.Configure<PackagesSettings>(appSetting.GetSection("Packages"));
+            builder.Services.Configure<PackagesSettings>(appSetting.GetSection(PackagesSettings.SECTION_NAME));
 
             var localPackagesPath = appSetting.GetValue<string>("Packages:LocalPath");
             // An empty or missing LocalPath creates no folder.
