@@ -58,7 +58,7 @@ public class ServiceConnectionWorker : BackgroundService
         _serverOptions = _serverSettings.Value;
         _cancellationTokenSource = new CancellationTokenSource();
         _productAndPatchDetailsManager = new ProductAndPatchDetailsManager(packageSettings.Value.LocalPath);
-        _productsMetadataFilePath = Path.Combine(packageSettings.Value.LocalPath, "ProductsMetadata.json");
+        _productsMetadataFilePath = Path.Combine(packageSettings.Value.LocalPath, ProductsMetadata.FILE_NAME);
     }
 
     protected override async Task ExecuteAsync(CancellationToken cancellationToken)
@@ -206,7 +206,7 @@ public class ServiceConnectionWorker : BackgroundService
         _agentsHubClient = new(cancellationToken, _certificateProvider, _serverSettings, _logger);
         // The hub starts here only when a host name is available. Otherwise the loop starts it
         // later once it sees a Disconnected state.
-        if (hostName != null!)
+        if (hostName != null)
         {
             _agentsHubClient.StartHub(_serverOptions.Hostname, _serverOptions.Port, hostName);
         }
@@ -347,7 +347,7 @@ public class ServiceConnectionWorker : BackgroundService
                 // version (checked before the server IntegrityData is materialized as the sidecar file).
                 var packageAlreadyPresent = File.Exists(filePath);
                 var onDiskVersionMatches = packageAlreadyPresent && OnDiskFileMatchesExpectedVersion(filePath, task.PackageProperties?.Version);
-                var cachedIntegrityFile = filePath + ".integrity.xml";
+                var cachedIntegrityFile = filePath + Package.INTEGRITY_DATA_FILE_EXTENSION;
                 // Example: a package is present but its version differs. Then needsDownload is
                 // true and useExistingIntegrityFile is false, so the server IntegrityData is
                 // rewritten for the fresh file. A missing sidecar for a matching package also
@@ -469,7 +469,7 @@ public class ServiceConnectionWorker : BackgroundService
                 int exitCode = await ExecuteNative(filePath!, task, cancellationToken);
                 var siteInfo = SystemHelper.GetSiteInfo(_productAndPatchDetailsManager);
 
-                // INST-479: Report reboot required status to server
+                // Report reboot required status to server
                 if (IsRebootRequired(exitCode))
                 {
                     siteInfo.Status = HostStatus.PendingReboot;
@@ -825,7 +825,7 @@ public class ServiceConnectionWorker : BackgroundService
         }
         else if (processResult.ExitCode == SUCCESS_REBOOT_REQUIRED_EXIT_CODE)
         {
-            // INST-479: Successful execution but reboot required - treat as Done
+            // Successful execution but reboot required - treat as Done
             _logger.LogInformation("Executing package '{fullPath}' has finished successfully but requires a reboot to complete. Exit code: {exitCode}.", fullPath, processResult.ExitCode);
             task.TaskProperties.State = TaskState.Done;
             SystemHelper.ExpectingRebootFiles.Add(fullPath);
@@ -1015,7 +1015,7 @@ public class ServiceConnectionWorker : BackgroundService
                 throw new ArgumentNullException("Package properties or integrity data is null");
             }
 
-            string filePathForIntegrityData = filePath + ".integrity.xml";
+            string filePathForIntegrityData = filePath + Package.INTEGRITY_DATA_FILE_EXTENSION;
             // Always write the server-provided integrity data; remove any stale sidecar first.
             if (File.Exists(filePathForIntegrityData))
             {
