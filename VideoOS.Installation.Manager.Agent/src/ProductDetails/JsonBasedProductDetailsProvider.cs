@@ -21,7 +21,7 @@ public class JsonBasedProductDetailsProvider : IProductDetailsProvider
     
     public JsonBasedProductDetailsProvider(string packagesLocalPath)
     {
-        _productsJsonPath = Path.Combine(packagesLocalPath, "ProductsMetadata.json");
+        _productsJsonPath = Path.Combine(packagesLocalPath, ProductsMetadata.FILE_NAME);
     }
     
     /// <summary>
