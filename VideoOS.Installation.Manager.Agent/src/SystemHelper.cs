@@ -29,24 +29,24 @@ public static class SystemHelper
 		RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager");
 		if (rk != null)
 		{
-			string[] regArrayValue = rk.GetValue("PendingFileRenameOperations") as string[];
-			string[] regArrayValue2 = rk.GetValue("PendingFileRenameOperations2") as string[];
-			if (regArrayValue != null)
+			string[] pendingFileRenameOperations = rk.GetValue("PendingFileRenameOperations") as string[];
+			string[] pendingFileRenameOperations2 = rk.GetValue("PendingFileRenameOperations2") as string[];
+			if (pendingFileRenameOperations != null)
 			{
 				// Each entry is a full path, so the names are searched for inside every entry.
-				if (regArrayValue.Any(v => v.Contains("VideoOS", StringComparison.OrdinalIgnoreCase)) ||
-					regArrayValue.Any(v => v.Contains(OemManager.BrandName, StringComparison.OrdinalIgnoreCase)) ||
-					regArrayValue.Any(v => v.Contains(OemManager.CompanyName, StringComparison.OrdinalIgnoreCase)))
+				if (pendingFileRenameOperations.Any(v => v.Contains("VideoOS", StringComparison.OrdinalIgnoreCase)) ||
+					pendingFileRenameOperations.Any(v => v.Contains(OemManager.BrandName, StringComparison.OrdinalIgnoreCase)) ||
+					pendingFileRenameOperations.Any(v => v.Contains(OemManager.CompanyName, StringComparison.OrdinalIgnoreCase)))
 				{
 					return true;
 				}
 			}
 
-			if (regArrayValue2 != null)
+			if (pendingFileRenameOperations2 != null)
             {
-                if (regArrayValue2.Any(v => v.Contains("VideoOS", StringComparison.OrdinalIgnoreCase)) ||
-                    regArrayValue2.Any(v => v.Contains(OemManager.BrandName, StringComparison.OrdinalIgnoreCase)) ||
-                    regArrayValue2.Any(v => v.Contains(OemManager.CompanyName, StringComparison.OrdinalIgnoreCase)))
+                if (pendingFileRenameOperations2.Any(v => v.Contains("VideoOS", StringComparison.OrdinalIgnoreCase)) ||
+                    pendingFileRenameOperations2.Any(v => v.Contains(OemManager.BrandName, StringComparison.OrdinalIgnoreCase)) ||
+                    pendingFileRenameOperations2.Any(v => v.Contains(OemManager.CompanyName, StringComparison.OrdinalIgnoreCase)))
                 {
                     return true;
                 }
@@ -56,9 +56,9 @@ public static class SystemHelper
 		rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Netlogon");
 		if (rk != null)
 		{
-			object regValue1 = rk.GetValue("JoinDomain");
-			object regValue2 = rk.GetValue("AvoidSpnSet");
-			if (regValue1 != null || regValue2 != null)
+			object joinDomain = rk.GetValue("JoinDomain");
+			object avoidSpnSet = rk.GetValue("AvoidSpnSet");
+			if (joinDomain != null || avoidSpnSet != null)
 			{
 				return true;
 			}
@@ -75,9 +75,9 @@ public static class SystemHelper
 		rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Updates");
 		if (rk != null)
 		{
-			Object MyValue = rk.GetValue("UpdateExeVolatile");
+			Object updateExeVolatile = rk.GetValue("UpdateExeVolatile");
 			// A value of "0" means no pending update, so only a non-zero value counts.
-			if (MyValue != null && MyValue.ToString() != "0")
+			if (updateExeVolatile != null && updateExeVolatile.ToString() != "0")
 			{
 				return true;
 			}
@@ -104,17 +104,17 @@ public static class SystemHelper
 		}
 
 		{
-			// Despite the variable names, the ComputerName key holds the name set for after reboot
-			// and ActiveComputerName holds the current one; a case-insensitive mismatch means a
-			// rename is waiting on a reboot.
-			RegistryKey activeCompNameKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\ComputerName\ComputerName");
-			RegistryKey pendingCompNameKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\ComputerName\ActiveComputerName");
-			if (activeCompNameKey != null && pendingCompNameKey != null)
+			// The ComputerName key holds the name set for after reboot and ActiveComputerName
+			// holds the current one; a case-insensitive mismatch means a rename is waiting on a
+			// reboot.
+			RegistryKey pendingCompNameKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\ComputerName\ComputerName");
+			RegistryKey activeCompNameKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\ComputerName\ActiveComputerName");
+			if (pendingCompNameKey != null && activeCompNameKey != null)
 			{
-				object activeComputerName = activeCompNameKey.GetValue("ComputerName");
 				object pendingComputerName = pendingCompNameKey.GetValue("ComputerName");
-				if (activeComputerName != null && pendingComputerName != null &&
-				    !string.Equals(activeComputerName.ToString(), pendingComputerName.ToString(),
+				object activeComputerName = activeCompNameKey.GetValue("ComputerName");
+				if (pendingComputerName != null && activeComputerName != null &&
+				    !string.Equals(pendingComputerName.ToString(), activeComputerName.ToString(),
 					    StringComparison.InvariantCultureIgnoreCase))
 				{
 					return true;
@@ -132,10 +132,9 @@ public static class SystemHelper
 	[SupportedOSPlatform("windows")]
 	public static SiteInfoDTO GetSiteInfo (ProductAndPatchDetailsManager productsManager)
 	{
-		var hostName = NetworkHelper.MachineName; 
 		SiteInfoDTO siteInfo = new SiteInfoDTO
 		{
-			Hostname = hostName,
+			Hostname = NetworkHelper.MachineName,
 			IpAddresses = NetworkHelper.ResolveHostnameToIP(NetworkHelper.MachineName)
 		};
 
@@ -162,8 +161,7 @@ public static class SystemHelper
 	public static ProcessResult StartProcessAsCurrentUser(string processCommandLine, string arguments = null, string processWorkingDirectory = null, Process userProcess = null, ILogger<ProcessServices> logger = null)
 	{
 		ProcessServices processServices = new ProcessServices(logger);
-		var result = processServices.StartProcessAsCurrentUser(processCommandLine, arguments, processWorkingDirectory, userProcess);
-		return result;
+		return processServices.StartProcessAsCurrentUser(processCommandLine, arguments, processWorkingDirectory, userProcess);
 	}
 
 	/// <summary>
