@@ -104,7 +104,7 @@ class ServerServiceClient : IServerServiceClient
     /// reported in policyErrors are ignored for it. Any other certificate must come with no policy
     /// errors at all.
     /// </summary>
-    private bool ServerCertificateCustomValidationCallback(HttpRequestMessage httpRequestMessage, X509Certificate2 cert, X509Chain cetChain, System.Net.Security.SslPolicyErrors policyErrors)
+    private bool ServerCertificateCustomValidationCallback(HttpRequestMessage httpRequestMessage, X509Certificate2 cert, X509Chain chain, System.Net.Security.SslPolicyErrors policyErrors)
     {
         // Custom validation for self-signed server certificates issued by ManagementServer
         if (cert is not null && cert.Extensions.Any(e => e.Oid?.Value == CertificateHelper.MyCertificateCustomOid))
@@ -124,8 +124,8 @@ class ServerServiceClient : IServerServiceClient
             return validationResult;
         }
 
-        var policyErrorsResult = policyErrors != 0;
-        if (!policyErrorsResult)
+        var hasPolicyErrors = policyErrors != 0;
+        if (!hasPolicyErrors)
             return true;
 
         // True only when RemoteCertificateNameMismatch is the single flag set. For example,
@@ -181,8 +181,7 @@ class ServerServiceClient : IServerServiceClient
         {
             // GetRequest throws on failure, which is caught below and yields null. Null also
             // appears for a JSON null body.
-            var package = await GetRequest<PackagePropertiesDTO>($"agent/v1/packages/{packageId}", cancellationToken);
-            return package;
+            return await GetRequest<PackagePropertiesDTO>($"agent/v1/packages/{packageId}", cancellationToken);
         }
         catch (Exception ex)
         {
@@ -238,8 +237,7 @@ class ServerServiceClient : IServerServiceClient
         try
         {
             var relativePath = $"agent/v1/tasks/{task.Id}";
-            var success = await PutRequest(relativePath, task, cancellationToken);
-            return success;
+            return await PutRequest(relativePath, task, cancellationToken);
         }
         catch (Exception ex)
         {
@@ -301,7 +299,7 @@ class ServerServiceClient : IServerServiceClient
             // No cancellation token is passed, so the default HttpClient timeout bounds how long
             // shutdown can block. The status code is not checked: the log line appears for any
             // response.
-            var response = await HttpClient.PostAsJsonAsync("agent/v1/shut-down", NetworkHelper.MachineName);
+            await HttpClient.PostAsJsonAsync("agent/v1/shut-down", NetworkHelper.MachineName);
             Logger.LogInformation("Reported shutdown to server.");
         }
         catch (Exception ex)
