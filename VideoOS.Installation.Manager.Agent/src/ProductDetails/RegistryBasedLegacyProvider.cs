@@ -151,12 +151,12 @@ public class RegistryBasedLegacyProvider : IProductDetailsProvider
 
                             if (failoverRecServerService != null)
                             {
-                                ProductComponentDTO failverServer = new ProductComponentDTO
+                                ProductComponentDTO failoverServer = new ProductComponentDTO
                                 {
                                     ComponentType = ProductComponentType.FailoverRecordingServer,
                                     Version = product.Version,
                                 };
-                                installedProducts.Add(failverServer);
+                                installedProducts.Add(failoverServer);
                             }
                         }
                     }
@@ -184,13 +184,13 @@ public class RegistryBasedLegacyProvider : IProductDetailsProvider
 
                 // check if this is a patch
                 string? bundleTag = product.GetValue("BundleTag") as string;
-                string? parenDisplayName = product.GetValue("ParentDisplayName") as string;
+                string? parentDisplayName = product.GetValue("ParentDisplayName") as string;
                 string? displayVersion = product.GetValue("DisplayVersion") as string;
                 string? displayName = product.GetValue("DisplayName") as string;
                 string? cachePath = product.GetValue("BundleCachePath") as string;
 
                 // Entries missing any of these four values are not treated as patches.
-                if (!string.IsNullOrEmpty(bundleTag) && !string.IsNullOrEmpty(parenDisplayName) &&
+                if (!string.IsNullOrEmpty(bundleTag) && !string.IsNullOrEmpty(parentDisplayName) &&
                     !string.IsNullOrEmpty(displayVersion) && !string.IsNullOrEmpty(displayName))
                 {
                     // new Version throws on a malformed DisplayVersion; the entry is traced and
@@ -203,7 +203,7 @@ public class RegistryBasedLegacyProvider : IProductDetailsProvider
                         {
                             patchInstallProperties.Add(new PatchInstallPropertiesDTO
                             {
-                                ParentDisplayName = parenDisplayName,
+                                ParentDisplayName = parentDisplayName,
                                 Version = new Version(displayVersion),
                                 DisplayName = displayName,
                                 FilePath = cachePath ?? string.Empty
