@@ -39,6 +39,6 @@ public class InstallerHandlerConverter : JsonConverter<InstallerHandler>
     }
 
     /// <inheritdoc />
-    public override void Write(Utf8JsonWriter writer, InstallerHandler person, JsonSerializerOptions options) =>
-        JsonSerializer.Serialize(writer, (object)person, options);
+    public override void Write(Utf8JsonWriter writer, InstallerHandler value, JsonSerializerOptions options) =>
+        JsonSerializer.Serialize(writer, (object)value, options);
 }
