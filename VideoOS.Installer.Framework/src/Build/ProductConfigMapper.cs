@@ -16,13 +16,13 @@ namespace VideoOS.Installer.Framework.Build
         /// Parses product definitions from JSON configuration and maps them to strongly-typed objects.
         /// Supports compact arrays: Options, SilentModeInstructions, BuildInfo.
         /// </summary>
-        /// <param name="configPath">The JSON configuration text.</param>
+        /// <param name="configJson">The JSON configuration text.</param>
         /// <returns>List of ProductDefinition objects.</returns>
-        public static List<ProductDefinition> LoadProductDefinitions(string configPath)
+        public static List<ProductDefinition> LoadProductDefinitions(string configJson)
         {
-            // Despite the parameter name, the argument is parsed as JSON text, not read as a file
-            // path. Property lookups ignore case.
-            var root = JsonNode.Parse(configPath,
+            // The argument is parsed as JSON text, not read as a file path. Property lookups ignore
+            // case.
+            var root = JsonNode.Parse(configJson,
                 new JsonNodeOptions { PropertyNameCaseInsensitive = true },
                 default);
             var products = root?["Product"]?.AsArray();
@@ -56,11 +56,11 @@ namespace VideoOS.Installer.Framework.Build
                 // With "Version" absent, the raw value is "1.0.0". A value that still fails to
                 // parse after substitution also becomes 1.0.0.
                 var parsedVersion = Version.TryParse(productVersionStr, out Version ver) ? ver : new Version(1, 0, 0);
-                var deploymentHandlerTypeNmme = prod?["DeploymentHandler"]?.GetValue<string>() ?? null;
-                var requirementHandlerTypeNmme = prod?["RequirementHandler"]?.GetValue<string>() ?? null;
+                var deploymentHandlerTypeName = prod?["DeploymentHandler"]?.GetValue<string>() ?? null;
+                var requirementHandlerTypeName = prod?["RequirementHandler"]?.GetValue<string>() ?? null;
 
-                var optionsNode = prod?["Options"]?.GetValue<string>() ?? null;
-                var productOptions = CreateInstanceByTypeName<BaseProductOptions>(optionsNode);
+                var optionsTypeName = prod?["Options"]?.GetValue<string>() ?? null;
+                var productOptions = CreateInstanceByTypeName<BaseProductOptions>(optionsTypeName);
                 var productDefinition = new ProductDefinition(productId, productName, productOptions)
                 {
                     Version = parsedVersion,
@@ -68,8 +68,8 @@ namespace VideoOS.Installer.Framework.Build
                     Packages = new(),
                     UpgradeCode = Guid.NewGuid(),
                     InstallLocation = string.Empty,
-                    DeployHandler = CreateInstanceByTypeName<InstallerHandler>(deploymentHandlerTypeNmme),
-                    RequirementHandler = CreateInstanceByTypeName<RequirementHandler>(requirementHandlerTypeNmme),
+                    DeployHandler = CreateInstanceByTypeName<InstallerHandler>(deploymentHandlerTypeName),
+                    RequirementHandler = CreateInstanceByTypeName<RequirementHandler>(requirementHandlerTypeName),
 
                     ArchiveName = prod?["ArchiveName"]?.GetValue<string>() ?? null,
 
