@@ -69,7 +69,7 @@ public abstract class BaseProductOptions
         {
             // Maps each property to the property it depends on, only for properties whose
             // OptionalProperty attribute names a non-empty DependsOn.
-            var dependecies = options.Where(p => !string.IsNullOrEmpty(p.GetCustomAttribute<OptionalPropertyAttribute>()?.DependsOn))
+            var dependencies = options.Where(p => !string.IsNullOrEmpty(p.GetCustomAttribute<OptionalPropertyAttribute>()?.DependsOn))
                .ToDictionary(p => p.Name, p => p.GetCustomAttribute<OptionalPropertyAttribute>()!.DependsOn);
 
             foreach (var property in options)
@@ -77,7 +77,7 @@ public abstract class BaseProductOptions
                 var value = property.GetValue(this);
                 // A bool becomes "True" when set and an empty string when false; null values of
                 // other types also become an empty string.
-                var valueStr = value switch
+                var pair = value switch
                 {
                     string str => new OptionNameValue(property.Name, str),
                     bool boolean => new OptionNameValue(property.Name, boolean ? "True" : string.Empty),
@@ -85,7 +85,7 @@ public abstract class BaseProductOptions
                 };
 
                 // the dependencies check
-                if (dependecies.TryGetValue(property.Name, out var dependencyValue))
+                if (dependencies.TryGetValue(property.Name, out var dependencyValue))
                 {
                     // When the named dependency does not exist, the pair is kept with IsOptional
                     // left false.
@@ -97,8 +97,8 @@ public abstract class BaseProductOptions
                         // The property counts as optional unless the dependency's current ToString
                         // text exactly matches DependentValue, compared case-sensitively; a null
                         // dependency always makes it optional.
-                        valueStr.IsOptional = dependencyCurrentValue == null || dependencyCurrentValue.ToString() != optionalAtt?.DependentValue;
-                        if (valueStr.IsOptional)
+                        pair.IsOptional = dependencyCurrentValue == null || dependencyCurrentValue.ToString() != optionalAtt?.DependentValue;
+                        if (pair.IsOptional)
                         {
                             // Optional dependent properties are left out of the result entirely,
                             // so callers see only options that currently apply.
@@ -109,10 +109,10 @@ public abstract class BaseProductOptions
                 else
                 {
                     // no dependency: optional when marked with the attribute
-                    valueStr.IsOptional = property.CustomAttributes.Any(a => a.AttributeType == typeof(OptionalPropertyAttribute));
+                    pair.IsOptional = property.CustomAttributes.Any(a => a.AttributeType == typeof(OptionalPropertyAttribute));
                 }
 
-                pairs.Add(valueStr);
+                pairs.Add(pair);
             }
         }
 
@@ -215,7 +215,7 @@ public abstract class BaseProductOptions
     public virtual bool IsValid(out string errorMessage)
     {
         string? identityValue = null;
-        string? userValue = null;
+        string? passwordValue = null;
 
         var encryptedProperties = GetType()
             .GetProperties()
@@ -233,14 +233,14 @@ public abstract class BaseProductOptions
                 }
                 else if (att.Info == EncryptedOptionInfo.ServicePassword)
                 {
-                    userValue = prop.GetValue(this)?.ToString();
+                    passwordValue = prop.GetValue(this)?.ToString();
                 }
             }
         }
 
         // The account checks run only when both the service account and the password are
         // non-empty; otherwise validation passes.
-        if (!string.IsNullOrEmpty(identityValue) && !string.IsNullOrEmpty(userValue))
+        if (!string.IsNullOrEmpty(identityValue) && !string.IsNullOrEmpty(passwordValue))
         {
             errorMessage = string.Empty;
             System.Security.SecureString password;
@@ -248,11 +248,11 @@ public abstract class BaseProductOptions
             {
                 // Stored passwords may be encrypted or plain text; a failed decrypt falls back to
                 // treating the value as plain text.
-                password = EncryptionHelper.DecryptToSecureString(userValue);
+                password = EncryptionHelper.DecryptToSecureString(passwordValue);
             }
             catch
             {
-                password = userValue.AsSecureString();
+                password = passwordValue.AsSecureString();
             }
 
             var user = CredentialsHelper.TransformCredentials(identityValue, password);
