@@ -297,9 +297,9 @@ public class Startup
         }
     }
 
-    private void ProcessGetOptionsFile(IEnumerable<string> enumerable)
+    private void ProcessGetOptionsFile(IEnumerable<string> arguments)
     {
-        var fileName = enumerable.FirstOrDefault<string>();
+        var fileName = arguments.FirstOrDefault<string>();
         if (string.IsNullOrEmpty(fileName))
         {
             ConsoleHelper.PrintError("Required file name is missing!");
@@ -322,13 +322,13 @@ public class Startup
             var productsList = ResourceLoader.ProductDefinitions.ToList<ProductDefinition>();
             var productsConfig = productsList.Select((p) => new ProductConfig() { ProductName = p.Name, Options = p.Options?.GetPairs()}).ToList();
 
-            var sslSettings = new JsonSerializerOptions()
+            var jsonOptions = new JsonSerializerOptions()
             {
                 WriteIndented = true,
                 DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
             };
 
-            var jsonData = JsonSerializer.Serialize(productsConfig, sslSettings);
+            var jsonData = JsonSerializer.Serialize(productsConfig, jsonOptions);
             File.WriteAllText(fileName, jsonData);
         }
     }
@@ -446,7 +446,7 @@ public class Startup
         // Padding every name to the longest name keeps the requirement lines aligned. For names of
         // 6 and 11 characters, both are padded to 11. If nothing is selected, the width falls back
         // to all known definitions, and 0 is used when there are none.
-        var maxLenBrandName = selectedProducts?.Max(p => p.Name.Length) ?? 0;
+        var maxNameLength = selectedProducts?.Max(p => p.Name.Length) ?? 0;
 
         // A status line is printed only when the product has a requirement handler with a
         // requirement list. Otherwise the callback prints nothing.
@@ -456,19 +456,19 @@ public class Startup
             var status = requirement.GetStatus();
             if (status == RequirementStatus.Missing)
             {
-                ConsoleHelper.PrintError($"Missing product requirement for {productDefinition.Name.PadRight(maxLenBrandName)}!{Environment.NewLine}Missing: {requirement.Name}!");
+                ConsoleHelper.PrintError($"Missing product requirement for {productDefinition.Name.PadRight(maxNameLength)}!{Environment.NewLine}Missing: {requirement.Name}!");
             }
             else
             {
-                Console.WriteLine($"{productDefinition.Name.PadRight(maxLenBrandName)} Requirement: [{requirement.Name}] - [{status}]");
+                Console.WriteLine($"{productDefinition.Name.PadRight(maxNameLength)} Requirement: [{requirement.Name}] - [{status}]");
             }
         }
     }
 
-    private void ProcessEncryptOptionsFile(IEnumerable<string> enumerable)
+    private void ProcessEncryptOptionsFile(IEnumerable<string> arguments)
     {
-        var fileName = enumerable.FirstOrDefault<string>();
-        var outputFilename = enumerable.Skip(1).FirstOrDefault<string>();
+        var fileName = arguments.FirstOrDefault<string>();
+        var outputFilename = arguments.Skip(1).FirstOrDefault<string>();
         if (string.IsNullOrEmpty(fileName))
         {
             ConsoleHelper.PrintError("Required file name is missing!");
@@ -821,9 +821,9 @@ public class Startup
             // that is not a valid GUID.
             sCodes.AddRange(strippedText.Split(new[] { ',', ';' }));
 
-            foreach (var selectedProduct in sCodes)
+            foreach (var code in sCodes)
             {
-                var guid = new Guid(selectedProduct);
+                var guid = new Guid(code);
                 var filteredProducts = ResourceLoader.ProductDefinitions?.Where((pd) => pd.UpgradeCode.Equals(guid)).Distinct().ToList();
                 if (filteredProducts != null)
                 {
