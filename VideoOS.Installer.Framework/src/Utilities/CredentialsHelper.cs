@@ -194,9 +194,8 @@ namespace VideoOS.Installer.Framework.Utilities
                     }
 
                     SecurityIdentifier identifier = (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier));
-                    string returnValue = identifier.ToString();
 
-                    return returnValue;
+                    return identifier.ToString();
                 }
                 catch (Exception ex)
                 {
@@ -220,9 +219,7 @@ namespace VideoOS.Installer.Framework.Utilities
 
                     var administrators = GetLocalGroupMembersSids("Administrators");
 
-                    bool returnValue = administrators.Any(a => string.Equals(a, sid, StringComparison.OrdinalIgnoreCase));
-
-                    return returnValue;
+                    return administrators.Any(a => string.Equals(a, sid, StringComparison.OrdinalIgnoreCase));
                 }
                 catch (Exception ex)
                 {
@@ -242,8 +239,8 @@ namespace VideoOS.Installer.Framework.Utilities
         {
             try
             {
-                string un = string.Empty;
-                string ud = string.Empty;
+                string accountName = string.Empty;
+                string domainName = string.Empty;
 
                 Regex domainRegEx = new Regex(@"^[a-zA-Z0-9\-\.]{0,61}[a-zA-Z0-9]@\w[\w\.\-]+$");
                 Regex localRegEx = new Regex(@"^[a-zA-Z0-9\-\.]{0,61}[a-zA-Z0-9]\\\w[\w\.\-]+$");
@@ -251,51 +248,51 @@ namespace VideoOS.Installer.Framework.Utilities
                 if (domainRegEx.IsMatch(username))
                 {
                     string[] splitString = username.Split('@');
-                    un = splitString[0];
-                    ud = splitString[1];
+                    accountName = splitString[0];
+                    domainName = splitString[1];
                 }
                 else if (localRegEx.IsMatch(username))
                 {
                     string[] splitString = username.Split('\\');
-                    un = splitString[1];
-                    ud = splitString[0];
+                    accountName = splitString[1];
+                    domainName = splitString[0];
                 }
                 else if (username.StartsWith(".\\"))
                 {
-                    un = username.Substring(2);
-                    ud = Environment.MachineName;
+                    accountName = username.Substring(2);
+                    domainName = Environment.MachineName;
                 }
                 else
                 {
-                    un = username;
-                    ud = IsInDomain() ? Domain.GetComputerDomain().Name : Environment.MachineName;
+                    accountName = username;
+                    domainName = IsInDomain() ? Domain.GetComputerDomain().Name : Environment.MachineName;
                 }
 
-                var sid = Credentials.GetUserSID(un, ud);
+                var sid = Credentials.GetUserSID(accountName, domainName);
 
                 if (IsInDomain())
                 {
                     return new Credentials
                     {
-                        Username = un,
+                        Username = accountName,
                         Password = password,
                         Sid = sid,
                         UPN = GetUserPrincipleNameFromSid(sid),
                         IsAdministrator = Credentials.IsInAdminRole(sid),
-                        Domain = ud,
-                        UserType = string.Compare(ud, Environment.MachineName, StringComparison.OrdinalIgnoreCase) == 0 ? UserType.Local : UserType.Domain
+                        Domain = domainName,
+                        UserType = string.Compare(domainName, Environment.MachineName, StringComparison.OrdinalIgnoreCase) == 0 ? UserType.Local : UserType.Domain
                     };
                 }
 
                 return new Credentials
                 {
-                    Username = un,
+                    Username = accountName,
                     Password = password,
                     Sid = sid,
                     UPN = null,
                     IsAdministrator = Credentials.IsInAdminRole(sid),
-                    Domain = ud,
-                    UserType = string.Compare(ud, Environment.MachineName, StringComparison.OrdinalIgnoreCase) == 0 ? UserType.Local : UserType.Domain
+                    Domain = domainName,
+                    UserType = string.Compare(domainName, Environment.MachineName, StringComparison.OrdinalIgnoreCase) == 0 ? UserType.Local : UserType.Domain
                 };
             }
             catch (Exception ex)
