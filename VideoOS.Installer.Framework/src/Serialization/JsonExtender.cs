@@ -21,13 +21,12 @@ public static class JsonExtender
     /// <summary>
     ///  Extension method to serialize to json.
     /// </summary>
-    /// <param name="typeToSerialize">Type to serialize.</param>
+    /// <param name="value">Value to serialize.</param>
     /// <typeparam name="T">Type to convert.</typeparam>
     /// <returns>Json string.</returns>
-    public static string ToJson<T>(this T typeToSerialize)
+    public static string ToJson<T>(this T value)
     {
-        var jsonData = JsonSerializer.Serialize(typeToSerialize, _defaultSerializer);
-        return jsonData;
+        return JsonSerializer.Serialize(value, _defaultSerializer);
     }
 
     /// <summary>
@@ -40,7 +39,6 @@ public static class JsonExtender
     {
         // Matching is case-sensitive because no naming policy is set, and literal null input
         // returns default.
-        var typeToDeser = JsonSerializer.Deserialize<T>(jsonData, _defaultSerializer);
-        return typeToDeser;
+        return JsonSerializer.Deserialize<T>(jsonData, _defaultSerializer);
     }
 }

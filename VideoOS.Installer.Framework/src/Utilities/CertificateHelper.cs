@@ -31,8 +31,7 @@ namespace VideoOS.Installer.Framework.Utilities
 
                 var foundCertificates = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
 
-                var certificate = foundCertificates.FirstOrDefault();
-                return certificate;
+                return foundCertificates.FirstOrDefault();
             }
         }
 
@@ -188,8 +187,7 @@ namespace VideoOS.Installer.Framework.Utilities
         {
             try
             {
-                var cert = X509CertificateLoader.LoadPkcs12FromFile(filePath, EncryptionHelper.DecryptFromSecureString(password), x509KeyStorageFlags);
-                return cert;
+                return X509CertificateLoader.LoadPkcs12FromFile(filePath, EncryptionHelper.DecryptFromSecureString(password), x509KeyStorageFlags);
             }
             catch (Exception ex)
             {
@@ -325,8 +323,7 @@ namespace VideoOS.Installer.Framework.Utilities
                     throw new InvalidOperationException("The certificate does not have a public key!");
                 }
 
-                var publicKeyBytes = publicKey.ExportRSAPublicKey();
-                return publicKeyBytes;
+                return publicKey.ExportRSAPublicKey();
             }
         }
 

@@ -213,8 +213,7 @@ public static class ResourceLoader
         {
             var content = sr.ReadToEnd();
             // A JSON literal null yields default, so callers must handle a null result.
-            var typeToSerialize = content.FromJson<T>();
-            return typeToSerialize;
+            return content.FromJson<T>();
         }
     }
 
