@@ -202,7 +202,7 @@ public class ConfigurationHelper
     {
         public static bool CheckProductsRequirements(IEnumerable<ProductDefinition> productDefinitions, Action<Requirement, ProductDefinition>? onRequirementStatus = null, int mainThreadID = -1)
         {
-            bool checSuccessStatus = true;
+            bool checkSuccessStatus = true;
             foreach (ProductDefinition productDefinition in productDefinitions)
             {
                 if (productDefinition.RequirementHandler != null && productDefinition.RequirementHandler.Requirements != null)
@@ -224,7 +224,7 @@ public class ConfigurationHelper
                             requirement.Check();
                             if (requirement.LastStatus != RequirementStatus.Ok)
                             {
-                                checSuccessStatus = false;
+                                checkSuccessStatus = false;
                             }
 
                             if (onRequirementStatus != null)
@@ -236,12 +236,12 @@ public class ConfigurationHelper
                 }
             }
 
-            return checSuccessStatus;
+            return checkSuccessStatus;
         }
 
         public static bool CheckProductsValidation(IEnumerable<ProductDefinition> productDefinitions, Action<ProductDefinition, string>? onProductValidationFailed = null)
         {
-            bool checSuccessStatus = true;
+            bool checkSuccessStatus = true;
             foreach (ProductDefinition productDefinition in productDefinitions.Where(pd => pd.Options != null))
             {
                 Trace.Write($"Checking validations for [{productDefinition.Name}]: ");
@@ -249,7 +249,7 @@ public class ConfigurationHelper
                 // remaining products.
                 if (productDefinition.Options is { } options && !options.IsValid(out var errorMsg))
                 {
-                    checSuccessStatus = false;
+                    checkSuccessStatus = false;
                     if (onProductValidationFailed != null)
                     {
                         onProductValidationFailed(productDefinition, errorMsg);
@@ -261,7 +261,7 @@ public class ConfigurationHelper
                 }
             }
 
-            return checSuccessStatus;
+            return checkSuccessStatus;
         }
     }
 }

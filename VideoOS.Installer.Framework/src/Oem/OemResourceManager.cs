@@ -10,7 +10,7 @@ namespace VideoOS.Installer.Framework.Oem;
 /// </summary>
 public static class OemResourceManager
 {
-    private static readonly string OEM_RECOURCE_KEY_NAME = "Resources.xml";
+    private static readonly string OEM_RESOURCE_KEY_NAME = "Resources.xml";
     private static readonly ConcurrentDictionary<string, object> _resources = new ConcurrentDictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
     private static List<ResourceResolver> _resolvers = new List<ResourceResolver>();
@@ -150,7 +150,7 @@ public static class OemResourceManager
 
             // Find resource names that target this assembly (case-insensitive suffix)
             var resourceName = asm.GetManifestResourceNames()
-                                  .FirstOrDefault(r => r.EndsWith(OEM_RECOURCE_KEY_NAME, StringComparison.OrdinalIgnoreCase));
+                                  .FirstOrDefault(r => r.EndsWith(OEM_RESOURCE_KEY_NAME, StringComparison.OrdinalIgnoreCase));
 
             // Only the first manifest resource ending in "Resources.xml" is read from each
             // assembly.

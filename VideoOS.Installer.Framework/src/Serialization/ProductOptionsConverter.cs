@@ -22,17 +22,17 @@ namespace VideoOS.Installer.Framework.Serialization
             // Types outside ResourceLoader.EntryAssembly are never matched, even if they derive
             // from BaseProductOptions.
             var classes = ResourceLoader.EntryAssembly.GetLoadableTypes().Where(ih => ih.IsSubclassOf(typeof(BaseProductOptions)));
-            using (var jsonDcoument = JsonDocument.ParseValue(ref reader))
+            using (var jsonDocument = JsonDocument.ParseValue(ref reader))
             {
                 // GetProperty throws KeyNotFoundException when "TypeName" is absent, so every
                 // options object must carry it.
-                JsonElement typeProp = jsonDcoument.RootElement.GetProperty("TypeName");
+                JsonElement typeProp = jsonDocument.RootElement.GetProperty("TypeName");
                 // Matches on the simple class name, so two subclasses with the same name in
                 // different namespaces resolve to whichever comes first.
                 var type = classes.Where(ih => ih.Name == typeProp.GetString()).FirstOrDefault();
                 if (type != null)
                 {
-                    var result = JsonSerializer.Deserialize(jsonDcoument.RootElement, type) as BaseProductOptions;
+                    var result = JsonSerializer.Deserialize(jsonDocument.RootElement, type) as BaseProductOptions;
                     var properties = type.GetProperties();
                     foreach (var property in properties)
                     {

@@ -16,14 +16,14 @@ public class RequirementHandlerConverter : JsonConverter<RequirementHandler>
     public override RequirementHandler? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         var classes = ResourceLoader.EntryAssembly.GetLoadableTypes().Where(ih => ih.IsSubclassOf(typeof(RequirementHandler)));
-        using (var jsonDcoument = JsonDocument.ParseValue(ref reader))
+        using (var jsonDocument = JsonDocument.ParseValue(ref reader))
         {
-            JsonElement typeProp = jsonDcoument.RootElement.GetProperty("TypeName");
+            JsonElement typeProp = jsonDocument.RootElement.GetProperty("TypeName");
             var type = classes.Where(ih => ih.Name == typeProp.GetString()).FirstOrDefault();
             if (type != null)
             {
                 // Deserializes as the concrete type, so subclass-only properties are filled.
-                return JsonSerializer.Deserialize(jsonDcoument.RootElement, type) as RequirementHandler;
+                return JsonSerializer.Deserialize(jsonDocument.RootElement, type) as RequirementHandler;
             }
         }
         return null;
