@@ -13,7 +13,7 @@ namespace VideoOS.Installer.Framework.UI.Core
 
         void NavigateTo<T>() where T : BaseViewModel;
 
-        void NavigateTo<T>(Action<T> viewModel) where T : BaseViewModel;
+        void NavigateTo<T>(Action<T> action) where T : BaseViewModel;
         
         void MoveNext();
 

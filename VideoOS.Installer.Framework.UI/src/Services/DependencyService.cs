@@ -188,13 +188,13 @@ namespace VideoOS.Installer.Framework.UI.Services
             // Keyed by the view model type so WPF renders the given view wherever that view model
             // is shown; adding a second template for the same type throws because the key already
             // exists.
-            var uninstallSummaryViewTemplate = new DataTemplate { DataType = typeof(TViewModel) };
+            var viewTemplate = new DataTemplate { DataType = typeof(TViewModel) };
 
-            uninstallSummaryViewTemplate.VisualTree = new FrameworkElementFactory(typeof(TView));
+            viewTemplate.VisualTree = new FrameworkElementFactory(typeof(TView));
 
             var key = new DataTemplateKey(typeof(TViewModel));
 
-            Application.Current.Resources.Add(key, uninstallSummaryViewTemplate);
+            Application.Current.Resources.Add(key, viewTemplate);
         }
 
         /// <summary>

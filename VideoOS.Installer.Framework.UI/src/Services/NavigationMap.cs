@@ -42,9 +42,9 @@ namespace VideoOS.Installer.Framework.UI.Services
             var nodeProductDefinition = GetProductDefinitionByNode(node);
             if (nodeProductDefinition is not null)
             {
-                var options = Singleton<ConfigurationHelper>.Instance;
+                var configurationHelper = Singleton<ConfigurationHelper>.Instance;
 
-                if (options.SelectedProducts.Any(p => p.Equals(nodeProductDefinition)))
+                if (configurationHelper.SelectedProducts.Any(p => p.Equals(nodeProductDefinition)))
                 {
                     return true;
                 }
@@ -276,11 +276,11 @@ namespace VideoOS.Installer.Framework.UI.Services
 
             if (_productNodes.Count > 0)
             {
-                var productSelectionsToRemove = _productNodes.Keys.ToArray();
+                var productDefinitions = _productNodes.Keys.ToArray();
 
-                foreach (var productSelectionToRemove in productSelectionsToRemove)
+                foreach (var productDefinition in productDefinitions)
                 {
-                    BuildPath(_productNodes[productSelectionToRemove]);
+                    BuildPath(_productNodes[productDefinition]);
                 }
             }
         }

@@ -174,8 +174,6 @@ namespace VideoOS.Installer.Framework.UI.Services
                 Trace.WriteLine($"[NavigationService]::{nameof(MovePrevious)} From:[" +
                     $"{_currentViewModel?.GetType().Name ?? string.Empty}] => To:[{node.Key.Name}]");
 
-                var viewModel = CurrentViewModel;
-
                 var destination = _viewModelFactory(node.Key);
 
                 CurrentViewModel = destination;
