@@ -191,8 +191,8 @@ namespace VideoOS.Installer.Framework.UI.ViewModel
         {
             var products = Singleton<ConfigurationHelper>.Instance.SelectedProducts;
 
-            var productIds = GetDeployLocations(products, Singleton<ProductInstaller>.Instance.DeploymentState);
-            Singleton<ProductInstaller>.Instance.AddToDeployQueue(productIds, Singleton<ProductInstaller>.Instance.DeploymentState);
+            var deployLocations = GetDeployLocations(products, Singleton<ProductInstaller>.Instance.DeploymentState);
+            Singleton<ProductInstaller>.Instance.AddToDeployQueue(deployLocations, Singleton<ProductInstaller>.Instance.DeploymentState);
 
             var totalFiles = products.Sum(pd => pd.Packages.Sum(a => a.Archive?.ContentInfo.Count));
             var totalSize = products.Sum(pd => pd.Packages.Sum(a => a.PackageSize));

@@ -36,11 +36,7 @@ public class RequirementsViewModel : BaseViewModel
         /// </summary>
         public RequirementStatusViewItem GetStatusViewItem(Requirement requirement)
         {
-            RequirementStatusViewItem requirementStatusViewItem =
-                RequirementStatuses.Where(r => r.Requirement == requirement).FirstOrDefault();
-
-
-            return requirementStatusViewItem;
+            return RequirementStatuses.Where(r => r.Requirement == requirement).FirstOrDefault();
         }
     }
 
@@ -149,8 +145,8 @@ public class RequirementsViewModel : BaseViewModel
     {
         RequirementViewItem reqViewItem =
             RequirementViewItems.Where(r => r.ProductDefinition == productDefinition).FirstOrDefault();
-        var rd = reqViewItem?.GetStatusViewItem(requirement);
-        rd?.Update(requirement);
+        var statusViewItem = reqViewItem?.GetStatusViewItem(requirement);
+        statusViewItem?.Update(requirement);
         NavigationState.CanMoveNext = RequirementViewItems.All(r =>
             r.RequirementStatuses.All(rs => rs.Requirement.LastStatus == RequirementStatus.Ok));
     }
@@ -161,7 +157,7 @@ public class RequirementsViewModel : BaseViewModel
     /// </summary>
     public override bool CanNavigateTo()
     {
-        System.Collections.Generic.IEnumerable<ProductDefinition> _ = LoadRequirements();
+        LoadRequirements();
         if (RequirementViewItems != null)
         {
             if (RequirementViewItems.Any(rvi => rvi.ProductDefinition.RequirementHandler != null &&

@@ -22,9 +22,8 @@ public class UninstallComponentsViewModel : BaseViewModel
         if (Products.Count == 0)
         {
             var installedProducts = Singleton<ConfigurationHelper>.Instance.InstalledProducts;
-            var prod = installedProducts
+            Products = installedProducts
                 .Select(pd => new UninstallProductViewItem(pd, OnSelectionChanged) { IsSelected = false }).ToList();
-            Products = prod;
             OnPropertyChanged(nameof(Products));
         }
 
