@@ -38,7 +38,7 @@ public class MainWindowViewModel : BaseViewModel
         {
             return new VideoOS.Platform.UI.Controls.VideoOSIconBitmapSource
             {
-                BitmapSource = (System.Windows.Media.Imaging.BitmapSource)VideoOS.Installer.Framework.UI.Oem.OemResourceExtensions.GetBitmapFromResourceObject(VideoOS.Installer.Framework.Oem.OemResourceManager.GetResource<string>("Company_Logo_With_Name", false))
+                BitmapSource = VideoOS.Installer.Framework.UI.Oem.OemResourceExtensions.GetBitmapFromResourceObject(VideoOS.Installer.Framework.Oem.OemResourceManager.GetResource<string>("Company_Logo_With_Name", false))
             };
         }
     }

@@ -1,4 +1,3 @@
-using System.Windows.Media.Imaging;
 using VideoOS.Installer.Framework.Deployment;
 using VideoOS.Installer.Framework.Oem;
 using VideoOS.Installer.Framework.UI.Core;
@@ -61,7 +60,7 @@ public class WelcomeViewModel : BaseViewModel
     {
         get
         {
-            var image = (BitmapImage)OemResourceExtensions.GetBitmapFromResourceObject(OemResourceManager.GetResource<string>("Welcome_Page", false));
+            var image = OemResourceExtensions.GetBitmapFromResourceObject(OemResourceManager.GetResource<string>("Welcome_Page", false));
             return image == null
                 ? null
                 : new VideoOSIconBitmapSource()
