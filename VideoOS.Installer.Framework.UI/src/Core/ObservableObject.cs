@@ -29,7 +29,7 @@ namespace VideoOS.Installer.Framework.UI.Core
         /// Returns false and raises nothing when the value is equal according to the default
         /// comparer, which means reference equality for classes that do not override Equals.
         /// </summary>
-        protected bool SetFiled<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)
+        protected bool SetField<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)
         {
             if (EqualityComparer<T>.Default.Equals(field, value))
             {
