@@ -197,7 +197,7 @@ public class AddKeyOnAgentViewModel : BaseViewModel
     }
 
     private bool ServerCertificateCustomValidationCallback(HttpRequestMessage httpRequestMessage, X509Certificate2 cert,
-        X509Chain cetChain, SslPolicyErrors policyErrors)
+        X509Chain certChain, SslPolicyErrors policyErrors)
     {
         ArgumentNullException.ThrowIfNull(cert, nameof(cert));
 

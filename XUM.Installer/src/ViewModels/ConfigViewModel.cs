@@ -342,28 +342,28 @@ namespace XUM.Installer.ViewModels {
         /// null on cancel or no selection, which clears the bound username.
         /// </summary>
         private string GetUserFromWindowsObject() {
-            var DirectoryObjectPickerDialog = new DirectoryObjectPickerDialog();
+            var pickerDialog = new DirectoryObjectPickerDialog();
             if (CredentialsHelper.IsInDomain()) {
-                DirectoryObjectPickerDialog = new DirectoryObjectPickerDialog() {
+                pickerDialog = new DirectoryObjectPickerDialog() {
                     MultiSelect = false,
                     DefaultLocations = Locations.All,
                     AllowedObjectTypes = ObjectTypes.Users,
                     AllowedLocations = Locations.All,
                 };
             } else {
-                DirectoryObjectPickerDialog = new DirectoryObjectPickerDialog() {
+                pickerDialog = new DirectoryObjectPickerDialog() {
                     MultiSelect = false,
                     DefaultLocations = Locations.LocalComputer,
                     AllowedObjectTypes = ObjectTypes.Users,
                     AllowedLocations = Locations.All,
                 };
             }
-            var result = DirectoryObjectPickerDialog.ShowDialog();
-            if (result == System.Windows.Forms.DialogResult.OK && (DirectoryObjectPickerDialog.SelectedObject != null)) {
-                if (string.IsNullOrEmpty(DirectoryObjectPickerDialog.SelectedObject.Upn)) {
-                    return DirectoryObjectPickerDialog.SelectedObject.Name;
+            var result = pickerDialog.ShowDialog();
+            if (result == System.Windows.Forms.DialogResult.OK && (pickerDialog.SelectedObject != null)) {
+                if (string.IsNullOrEmpty(pickerDialog.SelectedObject.Upn)) {
+                    return pickerDialog.SelectedObject.Name;
                 } else {
-                    return DirectoryObjectPickerDialog.SelectedObject.Upn;
+                    return pickerDialog.SelectedObject.Upn;
                 }
             }
             return null;
@@ -378,16 +378,14 @@ namespace XUM.Installer.ViewModels {
             // navigating back and forth.
             if (_agentDefinition == null) {
                 _agentDefinition = componentsVM.Products.Where(p => p.ProductName == _agentResourceNames.ProductName).Select(s => s.ProductDefinition).FirstOrDefault();
-                ProductDefinition pAgent = _agentDefinition;
                 // For a built-in account type the username shows the type's name. When no
                 // definition is found, the username is cleared to null.
-                if (pAgent == null || pAgent.SecurityDefinition.CredentialType != CredentialType.UserAccount) 
+                if (_agentDefinition == null || _agentDefinition.SecurityDefinition.CredentialType != CredentialType.UserAccount) 
                     AgentUsername = _agentDefinition?.SecurityDefinition.CredentialType.ToString();
             }
             if (_serverDefinition == null) {
                 _serverDefinition = componentsVM.Products.Where(p => p.ProductName == _serverResourceNames.ProductName).Select(s => s.ProductDefinition).FirstOrDefault();
-                ProductDefinition pService = _serverDefinition;
-                if (pService == null || pService.SecurityDefinition.CredentialType != CredentialType.UserAccount) 
+                if (_serverDefinition == null || _serverDefinition.SecurityDefinition.CredentialType != CredentialType.UserAccount) 
                     ServerUsername = _serverDefinition?.SecurityDefinition.CredentialType.ToString();
             }
             if(_clientDefinition == null) {
@@ -468,10 +466,10 @@ namespace XUM.Installer.ViewModels {
         /// are installed, it is skipped. Names are compared with exact, case-sensitive Equals.
         /// </summary>
         public override bool CanNavigateTo() {
-            var products = Singleton<ConfigurationHelper>.Instance.InstalledProducts;
+            var installedProducts = Singleton<ConfigurationHelper>.Instance.InstalledProducts;
             foreach (var product in Singleton<ConfigurationHelper>.Instance.SelectedProducts)
             {
-                if (products.FirstOrDefault(p => p.Name.Equals(product.Name)) == null)
+                if (installedProducts.FirstOrDefault(p => p.Name.Equals(product.Name)) == null)
                     return true;
             }
             return false;

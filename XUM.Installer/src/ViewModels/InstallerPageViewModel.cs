@@ -115,13 +115,12 @@ namespace XUM.Installer.ViewModels
         {
             ResourceLoader.Initialize();
             // Every product starts unselected, so nothing is installed until the user picks it.
-            List<ProductViewItem> products = ResourceLoader.ProductDefinitions.Select(pi =>
+            Products = ResourceLoader.ProductDefinitions.Select(pi =>
                 new ProductViewItem
                 {
                     IsSelected = false,
                     ProductName = pi.Name
                 }).ToList();
-            Products = products;
             OnPropertyChanged(nameof(Products));
         }
 

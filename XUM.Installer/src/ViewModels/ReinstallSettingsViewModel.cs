@@ -78,10 +78,10 @@ namespace XUM.Installer.ViewModels
             {
                 if (Singleton<ConfigurationHelper>.Instance.DeploymentSettings.TryGetValue(KEY_TO_BE_ADDED, out string keyAdded))
                 {
-                    bool ok = bool.TryParse(keyAdded, out var showButton);
+                    bool ok = bool.TryParse(keyAdded, out var isKeyAdded);
                     // A value that cannot be parsed counts as no key, and the later checks are not
                     // tried.
-                    return ok && showButton;
+                    return ok && isKeyAdded;
                 }
 
                 if (_installedCertificate != null)

@@ -112,10 +112,10 @@ public class UninstallerPageViewModel : BaseViewModel
     {
         // Shows per-task progress, not global progress. For example, 3 of 12 gives 25, shown as
         // "25.00%".
-        float totalProgressValue = (currentProgress * 100f / currentTotalProgress);
+        float progressValue = (currentProgress * 100f / currentTotalProgress);
 
-        ProgressValue = (int)totalProgressValue;
-        ProgressValueText = $"{totalProgressValue:F2}%";
+        ProgressValue = (int)progressValue;
+        ProgressValueText = $"{progressValue:F2}%";
         ProgressDetails = taskDescription;
         // All three properties are raised together so the bar, the percentage and the task text
         // stay in step.
