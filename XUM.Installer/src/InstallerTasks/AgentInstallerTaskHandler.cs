@@ -220,7 +220,7 @@ namespace XUM.Installer.InstallerTasks
         /// </summary>
         public static string GetManagerServerAddressFromConfig()
         {
-            string retruned_address = "localhost";
+            string returnedAddress = "localhost";
             try
             {
                 string[] values ={Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
@@ -238,14 +238,14 @@ namespace XUM.Installer.InstallerTasks
                     string hostName = settingsObject.AsObject()["ServerOptions"]["Hostname"].GetValue<string>();
 
                     if (!string.IsNullOrEmpty(hostName))
-                        retruned_address = hostName;
+                        returnedAddress = hostName;
                 }
             }
             catch (Exception e)
             {
                 Trace.WriteLine(e.ToString());
             }
-            return retruned_address;
+            return returnedAddress;
         }
 
         /// <summary>

@@ -230,7 +230,7 @@ namespace XUM.Installer.InstallerTasks
         {
             // Build product name using OEM manager info
             string approvedUserGroupAbbrev = OemManager.Instance.GetAbbreviation(OemManager.Instance.BrandName, OemManager.Instance.ProductName) + " Allowed Users";
-            var adminGroupCommonName = $"{OemManager.Instance.BrandName} {OemManager.Instance.ProductName} Allowed Users Group";
+            var groupDescription = $"{OemManager.Instance.BrandName} {OemManager.Instance.ProductName} Allowed Users Group";
 
             // If the group description is longer than 48 characters, truncate to the first 48 characters
             // but we also want to make sure it doesn't cut off in the middle of a word
@@ -238,9 +238,9 @@ namespace XUM.Installer.InstallerTasks
             // Words are kept while the running length plus the next word stays under 48. The
             // trailing space is kept, and a first word of 48 or more characters gives an empty
             // description.
-            if (adminGroupCommonName.Length > NAME_LENGTH)
+            if (groupDescription.Length > NAME_LENGTH)
             {
-                var words = adminGroupCommonName.Split(' ');
+                var words = groupDescription.Split(' ');
                 var newName = new StringBuilder();
                 foreach (var word in words)
                 {
@@ -249,12 +249,12 @@ namespace XUM.Installer.InstallerTasks
 
                     newName.Append(word).Append(' ');
                 }
-                adminGroupCommonName = newName.ToString();
+                groupDescription = newName.ToString();
             }
 
             // The local group is created through PowerShell
             string groupNameLiteral = approvedUserGroupAbbrev.Replace("'", "''");
-            string descriptionLiteral = adminGroupCommonName.Replace("'", "''");
+            string descriptionLiteral = groupDescription.Replace("'", "''");
 
             string results;
             // The script is idempotent: it creates the group only if missing, and adds the current
