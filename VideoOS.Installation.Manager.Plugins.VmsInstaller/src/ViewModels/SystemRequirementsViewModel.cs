@@ -495,20 +495,20 @@ namespace VideoOS.Installation.Manager.Plugins.VmsInstaller.ViewModels
             using (var fs = new FileStream(filePath, FileMode.Create))
             using (var sw = new StreamWriter(fs) { AutoFlush = true })
             {
-                var objectOffsets = new List<string>();
+                var objects = new List<string>();
                 var offsets = new List<long>();
 
                 sw.Write("%PDF-1.4\n");
 
                 // Object 1: Catalog
                 offsets.Add(fs.Position);
-                objectOffsets.Add("1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
-                sw.Write(objectOffsets[objectOffsets.Count - 1]);
+                objects.Add("1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
+                sw.Write(objects[objects.Count - 1]);
 
                 // Object 2: Pages
                 offsets.Add(fs.Position);
-                objectOffsets.Add("2 0 obj\n<< /Type /Pages /Kids [3 0 R] /Count 1 >>\nendobj\n");
-                sw.Write(objectOffsets[objectOffsets.Count - 1]);
+                objects.Add("2 0 obj\n<< /Type /Pages /Kids [3 0 R] /Count 1 >>\nendobj\n");
+                sw.Write(objects[objects.Count - 1]);
 
                 // Object 3: Page
                 var contentBuilder = new System.Text.StringBuilder();
@@ -544,25 +544,25 @@ namespace VideoOS.Installation.Manager.Plugins.VmsInstaller.ViewModels
                 var contentLength = System.Text.Encoding.ASCII.GetByteCount(contentString);
 
                 offsets.Add(fs.Position);
-                objectOffsets.Add($"3 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>\nendobj\n");
-                sw.Write(objectOffsets[objectOffsets.Count - 1]);
+                objects.Add($"3 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>\nendobj\n");
+                sw.Write(objects[objects.Count - 1]);
 
                 // Object 4: Content
                 offsets.Add(fs.Position);
-                objectOffsets.Add($"4 0 obj\n<< /Length {contentLength} >>\nstream\n{contentString}endstream\nendobj\n");
-                sw.Write(objectOffsets[objectOffsets.Count - 1]);
+                objects.Add($"4 0 obj\n<< /Length {contentLength} >>\nstream\n{contentString}endstream\nendobj\n");
+                sw.Write(objects[objects.Count - 1]);
 
                 // Object 5: Font
                 offsets.Add(fs.Position);
-                objectOffsets.Add("5 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>\nendobj\n");
-                sw.Write(objectOffsets[objectOffsets.Count - 1]);
+                objects.Add("5 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>\nendobj\n");
+                sw.Write(objects[objects.Count - 1]);
 
                 // Xref table
                 var xrefStart = fs.Position;
                 sw.Write("xref\n");
                 // The count is one more than the number of objects, because entry 0 is the
                 // required free entry.
-                sw.Write($"0 {objectOffsets.Count + 1}\n");
+                sw.Write($"0 {objects.Count + 1}\n");
                 sw.Write("0000000000 65535 f \n");
                 foreach (var offset in offsets)
                 {
@@ -572,7 +572,7 @@ namespace VideoOS.Installation.Manager.Plugins.VmsInstaller.ViewModels
                 }
 
                 sw.Write("trailer\n");
-                sw.Write($"<< /Size {objectOffsets.Count + 1} /Root 1 0 R >>\n");
+                sw.Write($"<< /Size {objects.Count + 1} /Root 1 0 R >>\n");
                 sw.Write("startxref\n");
                 // startxref points at the byte where the "xref" keyword begins.
                 sw.Write($"{xrefStart}\n");
