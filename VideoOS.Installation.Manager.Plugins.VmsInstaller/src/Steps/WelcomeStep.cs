@@ -37,9 +37,9 @@ internal sealed class WelcomeStep : IWizardStep, IProgressAwareStep
     /// With no OEM help link, the secondary button gets no text and no icon, and the wizard leaves
     /// its handling alone.
     /// </summary>
-    public string? SecondaryButtonText => HasSetupGuideUri ? Resources.SetupGuide : (string?)null;
+    public string? SecondaryButtonText => HasSetupGuideUri ? Resources.SetupGuide : null;
 
-    public ImageSource? SecondaryButtonIcon => HasSetupGuideUri ? SetupGuideIcon : (ImageSource?)null;
+    public ImageSource? SecondaryButtonIcon => HasSetupGuideUri ? SetupGuideIcon : null;
 
     public bool HandlesSecondaryAction => HasSetupGuideUri;
 
