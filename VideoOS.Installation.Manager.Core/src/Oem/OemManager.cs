@@ -359,7 +359,7 @@ namespace VideoOS.Installation.Manager.Core.Oem
             /// assembly. Because AddResource keeps the first value, an earlier assembly wins on
             /// duplicate names.
             /// </summary>
-            public static void LoadEmbededOemResource()
+            public static void LoadEmbeddedOemResource()
             {
                 // OEM values may be embedded in Assemblies compiled by the customer
                 var assemblies = new[]
@@ -405,7 +405,7 @@ namespace VideoOS.Installation.Manager.Core.Oem
         {
             if (!_isOemPackageLoaded)
             {
-                OemResourceManager.LoadEmbededOemResource();
+                OemResourceManager.LoadEmbeddedOemResource();
                 _isOemPackageLoaded = true;
             }
         }

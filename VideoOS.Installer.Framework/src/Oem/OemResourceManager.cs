@@ -127,7 +127,7 @@ public static class OemResourceManager
         }
     }
 
-    internal static void LoadEmbededOemResource()
+    internal static void LoadEmbeddedOemResource()
     {
         var xmlSettings = new XmlDocument()
         {

@@ -102,7 +102,7 @@ public static class ResourceLoader
         // Initialize.
         DateTimeOffset.TryParseExact(compile, "O", CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
         // OEM resources are loaded before the product definitions are mapped.
-        VideoOS.Installer.Framework.Oem.OemResourceManager.LoadEmbededOemResource();
+        VideoOS.Installer.Framework.Oem.OemResourceManager.LoadEmbeddedOemResource();
 
         // A config_version of "1.0" uses the legacy mapper; any other value or none is read as a
         // JSON list of definitions.
