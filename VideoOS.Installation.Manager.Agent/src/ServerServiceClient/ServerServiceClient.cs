@@ -329,14 +329,11 @@ class ServerServiceClient : IServerServiceClient
                 return default!;
             }
             response.EnsureSuccessStatusCode();
-            if (response.IsSuccessStatusCode)
+            var contentAsString = await response.Content.ReadAsStringAsync(cancellationToken);
+            return JsonSerializer.Deserialize<T>(contentAsString, new JsonSerializerOptions
             {
-                var contentAsString = await response.Content.ReadAsStringAsync(cancellationToken);
-                return JsonSerializer.Deserialize<T>(contentAsString, new JsonSerializerOptions
-                {
-                    PropertyNamingPolicy = JsonNamingPolicy.CamelCase
-                })!;
-            }
+                PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+            })!;
         }
         catch (Exception ex)
         {
@@ -349,7 +346,6 @@ class ServerServiceClient : IServerServiceClient
             }
             throw;
         }
-        return new T();
     }
 
     private async Task<bool> PutRequest(string relativePath, object body, CancellationToken cancellationToken)
