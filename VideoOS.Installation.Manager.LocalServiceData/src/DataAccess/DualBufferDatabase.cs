@@ -285,19 +285,8 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
             bool useLock = useReadLockOverride ?? UseReaderLock;
             try
             {
-                if (!useLock)
-                {
-                    using var connNoLock = new SqliteConnection(_readerConn!.ConnectionString);
-                    connNoLock.Open();
-                    var options = new DbContextOptionsBuilder<TContext>().UseSqlite(connNoLock).Options;
-                    TContext contextNoLock = contextFactory != null
-                        ? contextFactory(options)
-                        : CtorCache<TContext>.Create(options);
-                    using (contextNoLock)
-                        return action(contextNoLock);
-                }
-                // The locked path opens its own connection to the same shared-cache memory
-                // database, because the database lives on while _readerConn stays open.
+                // Each read opens its own connection to the same shared-cache memory database,
+                // because the database lives on while _readerConn stays open.
                 using (var conn = new SqliteConnection(_readerConn!.ConnectionString))
                 {
                     conn.Open();
@@ -307,6 +296,8 @@ namespace VideoOS.Installation.Manager.LocalServiceData.DataAccess
                         : CtorCache<TContext>.Create(options);
                     using (context)
                     {
+                        if (!useLock)
+                            return action(context);
                         int lockWaitStart = Environment.TickCount;
                         // The lock is taken after the context is built, so only the action itself
                         // blocks a sync.
