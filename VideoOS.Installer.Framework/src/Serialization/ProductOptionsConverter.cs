@@ -14,7 +14,7 @@ namespace VideoOS.Installer.Framework.Serialization
     public class ProductOptionsConverter : JsonConverter<BaseProductOptions>
     {
         /// <inheritdoc/>
-        public override bool CanConvert(Type typeToConvert) => typeof(BaseProductOptions).IsAssignableFrom(typeToConvert);
+        public override bool CanConvert(Type typeToConvert) => typeToConvert == typeof(BaseProductOptions);
 
         /// <inheritdoc/>
         public override BaseProductOptions? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions serializerOptions)
@@ -62,16 +62,6 @@ namespace VideoOS.Installer.Framework.Serialization
 
         /// <inheritdoc/>
         public override void Write(Utf8JsonWriter writer, BaseProductOptions productOptions, JsonSerializerOptions serializerOptions)
-        {
-            var options = new JsonSerializerOptions(serializerOptions);
-            for (int i = options.Converters.Count - 1; i >= 0; i--)
-            {
-                if (options.Converters[i] is ProductOptionsConverter)
-                {
-                    options.Converters.RemoveAt(i);
-                }
-            }
-            JsonSerializer.Serialize(writer, (object)productOptions, options);
-        }
+            => JsonSerializer.Serialize(writer, (object)productOptions, serializerOptions);
     }
 }
