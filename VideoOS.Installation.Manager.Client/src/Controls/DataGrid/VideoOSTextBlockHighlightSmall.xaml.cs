@@ -31,7 +31,7 @@ namespace VideoOS.Installation.Manager.Client.Controls.DataGrid
             DependencyProperty.Register("HighLightText", typeof(string), typeof(VideoOSTextBlockHighlightSmall), new PropertyMetadata(null, new PropertyChangedCallback(OnChangeHighLightText)));
 
         public static readonly DependencyProperty HighLightTextBackgroundProperty =
-            DependencyProperty.Register("HighLightTextBackground", typeof(Brush), typeof(VideoOSTextBlockHighlightSmall), new PropertyMetadata(null, (d, e) => { if (d is VideoOSTextBlockHighlightSmall t) t.UpdateContent(t.HighLightText); }));
+            DependencyProperty.Register("HighLightTextBackground", typeof(Brush), typeof(VideoOSTextBlockHighlightSmall), new PropertyMetadata(null, new PropertyChangedCallback(OnChangeHighLightTextBackground)));
 
         public VideoOSTextBlockHighlightSmall()
         {
@@ -90,6 +90,13 @@ namespace VideoOS.Installation.Manager.Client.Controls.DataGrid
         private void OnChangeHighLightText(DependencyPropertyChangedEventArgs e)
         {
             UpdateContent((string)e.NewValue);
+        }
+
+        private static void OnChangeHighLightTextBackground(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (!(d is VideoOSTextBlockHighlightSmall textBlock))
+                return;
+            textBlock.UpdateContent(textBlock.HighLightText);
         }
 
         private static void OnChangeText(DependencyObject d, DependencyPropertyChangedEventArgs e)
