@@ -32,6 +32,17 @@ public class AgentAndSitesTests(ServiceFixture service)
 
         Assert.Equal(HttpStatusCode.Forbidden, (await impostor.Http.GetAsync("agent/v1/tasks")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await service.CreateClient().GetAsync("agent/v1/tasks")).StatusCode);
+
+        // An authorised agent's certificate opens the agents hub under its own host name only, not
+        // under another host's name, whose tasks it would then be sent.
+        var other = await service.RegisterAgentAsync();
+        var own = service.WebSocketHub($"agentshub?agentHostName={other.Host}", other.Certificate);
+        await own.StartAsync();
+        var claim = service.WebSocketHub($"agentshub?agentHostName={agent.Host}", other.Certificate);
+        try { await claim.StartAsync(); } catch (Exception) { }
+        await ServiceFixture.Until(() => Task.FromResult(claim.State == HubConnectionState.Disconnected));
+        Assert.Equal(agent.Hub.ConnectionId, SignalR.AgentsCommunicator.Connections[agent.Host]);
+        Assert.Equal(HubConnectionState.Connected, own.State);
     }
 
     [Fact]

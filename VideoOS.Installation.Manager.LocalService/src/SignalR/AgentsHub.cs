@@ -126,6 +126,15 @@ namespace VideoOS.Installation.Manager.LocalService.SignalR
                 return (AuthorizationResult.FailedCertMismatch, agentId);
             }
 
+            // The host name must be the one stored for this agent, or the connection would take
+            // another host's tasks.
+            var site = await DbServiceSites.FindSiteByIdAsync(agentId);
+            if (!string.Equals(site?.Hostname, agentHostName, StringComparison.OrdinalIgnoreCase))
+            {
+                Logger.LogError("Agent hub authorization: Host name {agentHostName} does not belong to agent : {agentId}", agentHostName, agentId);
+                return (AuthorizationResult.FailedIncorrectCert, agentId);
+            }
+
             return (AuthorizationResult.Success, agentId);
         }
     }
