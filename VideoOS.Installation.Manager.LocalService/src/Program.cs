@@ -220,7 +220,7 @@ public class Program
                 .AllowAnyHeader()
                 .AllowAnyMethod()
                 .SetIsOriginAllowed(_ => true)
-                .AllowCredentials();
+                .DisallowCredentials();
         });
         app.UseMiddleware<BootupGateMiddleware>();
         app.UseAuthentication();

@@ -32,5 +32,12 @@ public class StartupTests(ServiceFixture service)
     {
         Assert.Equal(HttpStatusCode.Unauthorized, (await service.CreateClient().GetAsync("/Sites")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await service.CreateClient().PostAsync("/Login/token", null)).StatusCode);
+
+        // A page of another origin is not allowed to send the user's credentials to the service.
+        var preflight = new HttpRequestMessage(HttpMethod.Options, "/Sites");
+        preflight.Headers.Add("Origin", "https://page.example");
+        preflight.Headers.Add("Access-Control-Request-Method", "GET");
+        var answer = await service.CreateClient().SendAsync(preflight);
+        Assert.False(answer.Headers.Contains("Access-Control-Allow-Credentials"));
     }
 }
