@@ -744,6 +744,12 @@ public class Startup
 
     static void ProductInstaller_OnDeployFinished(bool success, int exitCode)
     {
+        // A failed deployment ends the command with its error code instead of success.
+        if (!success)
+        {
+            Singleton<Startup>.Instance.ExitCode = (ErrorCodes)exitCode;
+            return;
+        }
         Trace.WriteLine($"Done!");
     }
 

@@ -171,6 +171,23 @@ public class FrameworkRulesTests
     }
 
     [Fact]
+    public void Deployment_ThatFails_IsReportedAsFailed_WithAPackageWithoutFilesSelected()
+    {
+        var products = ResourceLoader.ProductDefinitions = Load();
+        // The client's package has no Files, so it has no archive to count.
+        Singleton<ConfigurationHelper>.Instance.ChangeProductSelection(products[1], true);
+        var installer = new ProductInstaller();
+        var results = new List<(bool, int)>();
+        installer.OnDeployFinished += (success, exitCode) => results.Add((success, exitCode));
+
+        installer.AddToDeployQueue([new("no-such-product", Path.GetTempPath())], InstallState.Install);
+        installer.WaitUntilFinished();
+        Singleton<ConfigurationHelper>.Instance.ChangeProductSelection(products[1], false);
+
+        Assert.Equal([(false, (int)ErrorCodes.CommandError)], results);
+    }
+
+    [Fact]
     public void Requirements_CheckInstalledSharedFrameworks()
     {
         var netCore = Requirement.Defaults.RuntimeNetCore8;

@@ -142,10 +142,15 @@ namespace VideoOS.Installer.Framework.UI.ViewModel
         }
 
         /// <summary>
-        /// Moves to the page after this one when deployment finishes.
+        /// Moves to the page after this one when deployment finishes, or to the error page when it failed.
         /// </summary>
         private void Instance_OnDeployFinished(bool success, int exitCode)
         {
+            if (!success)
+            {
+                GoToErrorCommand?.Execute(null);
+                return;
+            }
             var navigationService = Singleton<DependencyService>.Instance.GetRequiredService<INavigationService>();
             navigationService.MoveNext();
         }

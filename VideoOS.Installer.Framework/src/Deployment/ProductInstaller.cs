@@ -96,7 +96,7 @@ namespace VideoOS.Installer.Framework.Deployment
             // packages with 10, 20 and 5 entries gives 35.
             _globalTotalProgress = Singleton<ConfigurationHelper>.Instance.SelectedProducts
                 .Sum(pd =>  pd.Packages
-                    .Sum(p => p.Archive.ContentInfo.Count));
+                    .Sum(p => p.Archive?.ContentInfo.Count ?? 0));
 
             _globalCurrentProgress = 0;
 
@@ -106,81 +106,90 @@ namespace VideoOS.Installer.Framework.Deployment
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 _poolWaiter.WaitOne();
-                // The queue is not synchronized. Everything relies on one worker draining it while
-                // no other caller enqueues at the same time.
-                while (_queue.Count > 0)
+                var success = true;
+                try
                 {
-                    var childItem = _queue.Dequeue();
-                    var productRequiredState = childItem.productRequiredState;
-                    // An ID with no matching definition aborts the worker thread with this
-                    // exception. OnDeployFinished is then never raised and WaitUntilFinished does
-                    // not return.
-                    var productDefinition = ResourceLoader.ProductDefinitions?.FirstOrDefault(pd => pd.ProductId == childItem.productId)
-                        ?? throw new InvalidOperationException($"Cannot found product definition by ID=[{childItem.productId}]");
+                    // The queue is not synchronized. Everything relies on one worker draining it while
+                    // no other caller enqueues at the same time.
+                    while (_queue.Count > 0)
+                    {
+                        var childItem = _queue.Dequeue();
+                        var productRequiredState = childItem.productRequiredState;
+                        // An ID with no matching definition ends the run with this exception, which
+                        // is reported as a failed deployment.
+                        var productDefinition = ResourceLoader.ProductDefinitions?.FirstOrDefault(pd => pd.ProductId == childItem.productId)
+                            ?? throw new InvalidOperationException($"Cannot found product definition by ID=[{childItem.productId}]");
 
-                    OnDeploymentProductChange?.Invoke(productDefinition);
+                        OnDeploymentProductChange?.Invoke(productDefinition);
 
-                    switch (productRequiredState)
+                        switch (productRequiredState)
+                        {
+                            case InstallState.Install:
+                            {
+                                // Install runs the custom handler's BeforeInstall step before the
+                                // default one. Uninstall, below, runs the default step first and the
+                                // custom one after.
+                                productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.BeforeInstall, OnDeploymentProgress);
+
+                                ProcessRequest(InstallState.BeforeInstall, childItem.installLocation, productDefinition);
+                                // The default Install step extracts the archive and registers
+                                // services. It must finish before the custom Install step and before
+                                // AfterInstall, which starts services and creates shortcuts.
+                                ProcessRequest(productRequiredState, childItem.installLocation, productDefinition);
+
+                                productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.Install, OnDeploymentProgress);
+
+                                ProcessRequest(InstallState.AfterInstall, childItem.installLocation, productDefinition);
+                                productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.AfterInstall, OnDeploymentProgress);
+                            }
+
+                            break;
+
+                            case InstallState.Uninstall:
+                            {
+                                // The default BeforeUninstall step does nothing. The real stopping and
+                                // removal happen in the default Uninstall step.
+                                ProcessRequest(InstallState.BeforeUninstall, childItem.installLocation, productDefinition);
+                                productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.BeforeUninstall, OnDeploymentProgress);
+
+                                ProcessRequest(productRequiredState, childItem.installLocation, productDefinition);
+                                productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.Uninstall, OnDeploymentProgress);
+
+                                ProcessRequest(InstallState.AfterUninstall, childItem.installLocation, productDefinition);
+                                productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.AfterUninstall, OnDeploymentProgress);
+                            }
+                            break;
+                        }
+                    }
+
+                    // This switch uses the state captured from the method parameter, not the state of
+                    // each queued item. Every item added in one call shares that state.
+                    switch(productRequiredState)
                     {
                         case InstallState.Install:
                         {
-                            // Install runs the custom handler's BeforeInstall step before the
-                            // default one. Uninstall, below, runs the default step first and the
-                            // custom one after.
-                            productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.BeforeInstall, OnDeploymentProgress);
-
-                            ProcessRequest(InstallState.BeforeInstall, childItem.installLocation, productDefinition);
-                            // The default Install step extracts the archive and registers
-                            // services. It must finish before the custom Install step and before
-                            // AfterInstall, which starts services and creates shortcuts.
-                            ProcessRequest(productRequiredState, childItem.installLocation, productDefinition);
-
-                            productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.Install, OnDeploymentProgress);
-
-                            ProcessRequest(InstallState.AfterInstall, childItem.installLocation, productDefinition);
-                            productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.AfterInstall, OnDeploymentProgress);
+                            // Make a backup of the installer to ProgramData for Control Panel orchestration
+                            WindowsHelper.CopyInstallerToProgramData();
+                            WindowsHelper.CreateControlPanelMainSetupAssets();
+                            break;
                         }
-
-                        break;
-
                         case InstallState.Uninstall:
                         {
-                            // The default BeforeUninstall step does nothing. The real stopping and
-                            // removal happen in the default Uninstall step.
-                            ProcessRequest(InstallState.BeforeUninstall, childItem.installLocation, productDefinition);
-                            productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.BeforeUninstall, OnDeploymentProgress);
-
-                            ProcessRequest(productRequiredState, childItem.installLocation, productDefinition);
-                            productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.Uninstall, OnDeploymentProgress);
-
-                            ProcessRequest(InstallState.AfterUninstall, childItem.installLocation, productDefinition);
-                            productDefinition.DeployHandler?.ProcessTask(productDefinition, childItem.installLocation, InstallState.AfterUninstall, OnDeploymentProgress);
+                            WindowsHelper.CleanupControlPanelAssets();
+                            break;
                         }
-                        break;
+
                     }
                 }
-
-                // This switch uses the state captured from the method parameter, not the state of
-                // each queued item. Every item added in one call shares that state.
-                switch(productRequiredState)
+                catch (Exception ex)
                 {
-                    case InstallState.Install:
-                    {
-                        // Make a backup of the installer to ProgramData for Control Panel orchestration
-                        WindowsHelper.CopyInstallerToProgramData();
-                        WindowsHelper.CreateControlPanelMainSetupAssets();
-                        break;
-                    }
-                    case InstallState.Uninstall:
-                    {
-                        WindowsHelper.CleanupControlPanelAssets();
-                        break;
-                    }
-
+                    // A failed step ends the run: the items left in the queue are dropped and the run is
+                    // reported as failed, so WaitUntilFinished still returns.
+                    success = false;
+                    _queue.Clear();
+                    Trace.WriteLine($"[ProductInstaller] Deployment failed: {ex}");
                 }
-                // The result is always reported as success. Failures surface only as exceptions on
-                // the worker thread.
-                OnDeployFinished?.Invoke(true, default);
+                OnDeployFinished?.Invoke(success, success ? default : (int)ErrorCodes.CommandError);
                 _deploymentWaiter.Set();
                 _poolWaiter.Reset();
             });
