@@ -188,6 +188,25 @@ public class FrameworkRulesTests
     }
 
     [Fact]
+    public void Uninstall_WithoutRootFolder_DeletesOnlyTheProductsOwnFiles()
+    {
+        var location = Directory.CreateTempSubdirectory("fw-uninstall").FullName;
+        var agent = Load()[0];
+        agent.RootFolder = string.Empty;
+        foreach (var file in new[] { "agent.exe", "a.json", "Server/server.exe" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(location, file))!);
+            File.WriteAllText(Path.Combine(location, file), "x");
+        }
+
+        typeof(ProductInstaller).GetMethod("DefaultUninstallHandler", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(new ProductInstaller(), [location, agent]);
+
+        Assert.Equal([Path.Combine(location, "Server", "server.exe")], Directory.GetFiles(location, "*", SearchOption.AllDirectories));
+        Directory.Delete(location, true);
+    }
+
+    [Fact]
     public void Requirements_CheckInstalledSharedFrameworks()
     {
         var netCore = Requirement.Defaults.RuntimeNetCore8;

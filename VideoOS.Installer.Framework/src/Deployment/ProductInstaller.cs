@@ -274,10 +274,16 @@ namespace VideoOS.Installer.Framework.Deployment
 
             OnDeploymentProgress?.Invoke($"{Resources.Removing} {productDefinition.Name}", 0, 0, _globalCurrentProgress, _globalTotalProgress);
 
-            var appDir = Path.Combine(installLocation, productDefinition.RootFolder);
+            var appDir = Path.Combine(installLocation, productDefinition.RootFolder ?? string.Empty);
+            // Without a RootFolder the product's files lie directly in the shared install location,
+            // so only the entries of its own archives are deleted there.
+            var ownFolder = !string.IsNullOrEmpty(productDefinition.RootFolder);
             if (Directory.Exists(appDir))
             {
-                var allFiles = Directory.GetFiles(appDir, "*", SearchOption.AllDirectories);
+                var allFiles = ownFolder
+                    ? Directory.GetFiles(appDir, "*", SearchOption.AllDirectories)
+                    : productDefinition.Packages.SelectMany(p => p.Archive?.ContentInfo.Keys ?? Enumerable.Empty<string>())
+                        .Select(entry => Path.Combine(appDir, entry)).Where(File.Exists).ToArray();
                 var progress = 0;
 
                 foreach (var filePath in allFiles)
@@ -293,7 +299,8 @@ namespace VideoOS.Installer.Framework.Deployment
 
                 // Directory.Delete then removes the empty subfolders that are left after the files
                 // were deleted.
-                Directory.Delete(appDir, true);
+                if (ownFolder)
+                    Directory.Delete(appDir, true);
             }
 
             // Clean up empty leftover directory of installLocation, otherwise the client may misinterpret the product as installed.
@@ -436,7 +443,7 @@ namespace VideoOS.Installer.Framework.Deployment
             var productLocation = installLocation;
 
             // With an empty RootFolder, files go directly into installLocation. The uninstall path
-            // still combines installLocation with RootFolder.
+            // then deletes only the product's archive entries there.
             if (!string.IsNullOrEmpty(productDefinition.RootFolder))
             {
                 productLocation = Path.Combine(installLocation, productDefinition.RootFolder);
