@@ -405,10 +405,9 @@ namespace VideoOS.Installer.Framework.Deployment
                             var srvPass = secret.Where(vr => vr.Info == EncryptedOptionInfo.ServicePassword).FirstOrDefault();
                             // The ??= operator keeps any username or password already set on the
                             // product. Stored secrets only fill in what is missing.
-                            prod.Username ??= srvName.EncryptedData;
-                            // This dereferences srvName and srvPass without a null check. A
-                            // secrets list that lacks either entry throws here.
-                            if (!string.IsNullOrEmpty(srvPass.EncryptedData))
+                            prod.Username ??= srvName?.EncryptedData;
+                            // A secrets list that lacks either entry leaves that value as it is.
+                            if (!string.IsNullOrEmpty(srvPass?.EncryptedData))
                                 prod.Password ??= EncryptionHelper.Decrypt(srvPass.EncryptedData).AsSecureString();
                             OnDeploymentStateChange?.Invoke($"{Resources.StartingService}: {package.Name}, {Resources.Account}: {prod.Username}");
                         }
