@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using VideoOS.Installer.Framework;
 using VideoOS.Installer.Framework.Build;
 using VideoOS.Installer.Framework.Deployment;
@@ -204,6 +205,19 @@ public class FrameworkRulesTests
 
         Assert.Equal([Path.Combine(location, "Server", "server.exe")], Directory.GetFiles(location, "*", SearchOption.AllDirectories));
         Directory.Delete(location, true);
+    }
+
+    [Fact]
+    public void SecurityOption_CanBeAddedToTheSettingsItIsWrittenTo()
+    {
+        using var rsa = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=service.example", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
+        var settings = new System.Text.Json.Nodes.JsonObject
+        {
+            ["Certificate"] = new ConfigurationHelper { SelectedCertificate = certificate }.GetSecurityOptionAsJsonNode()
+        };
+        Assert.Equal("service.example", (string)settings["Certificate"]!["Subject"]!);
     }
 
     [Fact]

@@ -164,9 +164,9 @@ public class ConfigurationHelper
                 }
             );
 
-            // Returns the node built for the anonymous object, which the array holds as its only
-            // element.
-            return jsonArray.First();
+            // Returns a copy of the node built for the anonymous object, since the array's own
+            // element cannot be added to the caller's configuration while the array holds it.
+            return jsonArray.First()?.DeepClone();
         }
 
         return null;
