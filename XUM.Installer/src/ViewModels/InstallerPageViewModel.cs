@@ -86,16 +86,15 @@ namespace XUM.Installer.ViewModels
             IsReadyToStart = false;
             OnPropertyChanged(nameof(IsReadyToStart));
 
-            // Passes each selected product's Id with its definition's install location; the
-            // InstallLocation typed on this page is not used here.
-            IEnumerable<KeyValuePair> selectedProducts = Products.Where(p => p.IsSelected).Select(s => new KeyValuePair(s.Id, s.ProductDefinition.InstallLocation));
+            // Passes each selected product's Id with the InstallLocation chosen on this page.
+            IEnumerable<KeyValuePair> selectedProducts = Products.Where(p => p.IsSelected).Select(s => new KeyValuePair(s.Id, InstallLocation));
             Singleton<ProductInstaller>.Instance.AddToDeployQueue(selectedProducts, InstallState.Install);
         }
 
         private void BrowseFolderAction()
         {
             // Turning off name and existence checks lets the file dialog be used to pick a folder;
-            // the placeholder file name is kept as part of the returned path.
+            // the folder of the returned path is taken, without the placeholder file name.
             OpenFileDialog dlg = new OpenFileDialog
             {
                 ValidateNames = false,
@@ -106,7 +105,7 @@ namespace XUM.Installer.ViewModels
 
             if (dlg.ShowDialog() == true)
             {
-                InstallLocation = dlg.FileName;
+                InstallLocation = System.IO.Path.GetDirectoryName(dlg.FileName);
                 OnPropertyChanged(nameof(InstallLocation));
             }
         }
