@@ -115,7 +115,7 @@ namespace XUM.Installer.ViewModels
             ResourceLoader.Initialize();
             // Every product starts unselected, so nothing is installed until the user picks it.
             Products = ResourceLoader.ProductDefinitions.Select(pi =>
-                new ProductViewItem
+                new ProductViewItem(null!, pi)
                 {
                     IsSelected = false,
                     ProductName = pi.Name
