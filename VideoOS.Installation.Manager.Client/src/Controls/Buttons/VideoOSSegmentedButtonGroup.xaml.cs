@@ -95,9 +95,8 @@ namespace VideoOS.Installation.Manager.Client.Controls.Buttons
                     {
                         // Find and select the segment item with this type
                         SelectedSegmentType = type;
-                        // ItemsSource is enumerated without a null check, so passing a SegmentType
-                        // before ItemsSource is set throws.
-                        foreach (var segment in ItemsSource)
+                        // Before ItemsSource is set there is no item to select.
+                        foreach (var segment in ItemsSource ?? Enumerable.Empty<SegmentItem>())
                         {
                             if (segment.Type.Equals(type))
                             {
@@ -167,10 +166,9 @@ namespace VideoOS.Installation.Manager.Client.Controls.Buttons
             {
                 // Find and set the corresponding SegmentItem
                 var segmentType = (SegmentType)e.NewValue;
-                // ItemsSource is not checked for null here, so setting SelectedSegmentType before
-                // ItemsSource is assigned throws. If no item has the type, SelectedSegment stays
+                // Before ItemsSource is assigned, or if no item has the type, SelectedSegment stays
                 // unchanged.
-                foreach (var segment in group.ItemsSource)
+                foreach (var segment in group.ItemsSource ?? Enumerable.Empty<SegmentItem>())
                 {
                     if (segment.Type.Equals(segmentType))
                     {
