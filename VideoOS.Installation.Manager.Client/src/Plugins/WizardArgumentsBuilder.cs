@@ -32,5 +32,13 @@ namespace VideoOS.Installation.Manager.Client.Plugins
         /// spaces stays as written.
         /// </summary>
         public string Build() => string.Join(" ", _fragments);
+
+        /// <summary>
+        /// The wizard notes the count before a step adds its fragments and cuts back to it when the
+        /// user goes back to that step, so leaving it forward again does not add them twice.
+        /// </summary>
+        internal int Count => _fragments.Count;
+
+        internal void RemoveFrom(int count) => _fragments.RemoveRange(count, _fragments.Count - count);
     }
 }

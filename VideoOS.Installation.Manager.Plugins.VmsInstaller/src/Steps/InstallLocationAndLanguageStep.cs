@@ -74,7 +74,8 @@ internal sealed class InstallLocationAndLanguageStep : IWizardStep, IProgressAwa
     {
         if (direction == WizardStepDirection.Forward)
         {
-            // Because the arguments are appended, leaving forward more than once adds them again.
+            // The wizard drops these when the user comes back to this step, so leaving forward
+            // again replaces them.
             context.Arguments.Append(_viewModel.BuildInstallArguments());
         }
     }

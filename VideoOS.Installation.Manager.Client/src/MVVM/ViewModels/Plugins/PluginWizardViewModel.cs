@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using VideoOS.Installation.Manager.Client.Plugins;
 using VideoOS.Installation.Manager.Client.Properties;
 using VideoOS.Installation.Manager.MVVM;
 using VideoOS.Installation.Manager.Plugins.Sdk;
@@ -58,6 +59,7 @@ public sealed class PluginWizardViewModel : ViewModelBase
     private string _primaryButtonText = string.Empty;
     private bool _isAdvancing;
     private bool _isClosed;
+    private readonly Stack<int> _argumentCounts = new();
     private INotifyWizardActionsChanged? _actionsChangedSource;
 
     public PluginWizardViewModel(
@@ -254,6 +256,7 @@ public sealed class PluginWizardViewModel : ViewModelBase
         }
 
         // OnLeaving runs on the last step too, before the wizard closes as completed.
+        _argumentCounts.Push((_context.Arguments as WizardArgumentsBuilder)?.Count ?? 0);
         current.OnLeaving(_context, WizardStepDirection.Forward);
 
         if (IsLastStep)
@@ -295,6 +298,9 @@ public sealed class PluginWizardViewModel : ViewModelBase
         {
             // The step is told it is being left backward before the previous step is entered.
             _steps[_currentIndex].OnLeaving(_context, WizardStepDirection.Backward);
+            // The previous step adds its arguments again when it is left forward again.
+            if (_argumentCounts.TryPop(out var count))
+                (_context.Arguments as WizardArgumentsBuilder)?.RemoveFrom(count);
             MoveTo(_currentIndex - 1, WizardStepDirection.Backward);
             return;
         }
