@@ -58,9 +58,8 @@ namespace XUM.Installer.ViewModels
 
         public override void OnNavigatedTo()
         {
-            // Clears the completion flag on arrival, so the flag only ever marks the next time
-            // this page is reached.
-            Singleton<ConfigurationHelper>.Instance.DeploymentSettings.Remove(INSTALLATION_COMPLETED_MODE);
+            // Reaching this page marks the run as completed.
+            Singleton<ConfigurationHelper>.Instance.DeploymentSettings[INSTALLATION_COMPLETED_MODE] = string.Empty;
 
             if (Singleton<ProductInstaller>.Instance.DeploymentState == InstallState.Install)
             {
